@@ -1,0 +1,30 @@
+using MediatR;
+using BrameLor.Application.Common.Interfaces;
+using BrameLor.Application.Dashboard.Common;
+using Microsoft.EntityFrameworkCore;
+
+namespace BrameLor.Application.Dashboard.Queries;
+
+public record GetTasksSummaryQuery(Guid ProjectId) : IRequest<TasksSummaryDto>;
+
+public class GetTasksSummaryQueryHandler : IRequestHandler<GetTasksSummaryQuery, TasksSummaryDto>
+{
+    private IApplicationDbContext _context;
+
+    public GetTasksSummaryQueryHandler(IApplicationDbContext context)
+    {
+        _context = context;
+    }
+
+    public async Task<TasksSummaryDto> Handle(GetTasksSummaryQuery request, CancellationToken cancellationToken)
+    {
+        var tasks = _context.Tasks.AsNoTracking()
+            .Where(t => t.ProjectId == request.ProjectId);
+
+        int toDoCount = await tasks.CountAsync(t => t.Status.Name == "Новая", cancellationToken);
+        int inProgressCount = await tasks.CountAsync(t => t.Status.Name == "В работе", cancellationToken);
+        int reviewCount = await tasks.CountAsync(t => t.Status.Name == "На проверке", cancellationToken);
+
+        return new TasksSummaryDto(toDoCount, inProgressCount, reviewCount);
+    }
+}

@@ -1,0 +1,9 @@
+namespace BrameLor.Application.Licensing;
+
+public sealed class InstallLicenseRequest
+{
+    /// <summary>
+    /// Raw signed licence token, passed unchanged to ILicenseService.InstallAsync.
+    /// </summary>
+    public required string LicenseJwt { get; init; }
+}

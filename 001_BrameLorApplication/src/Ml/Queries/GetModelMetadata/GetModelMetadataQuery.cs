@@ -1,0 +1,8 @@
+using MediatR;
+
+namespace BrameLor.Application.Ml.Queries.GetModelMetadata;
+
+/// <summary>
+/// Answers null when no model is marked active.
+/// </summary>
+public record GetModelMetadataQuery : IRequest<Common.ModelMetadataDto?>;

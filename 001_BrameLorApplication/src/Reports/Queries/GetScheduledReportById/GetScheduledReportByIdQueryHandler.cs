@@ -1,0 +1,57 @@
+using BrameLor.Application.Common.Interfaces;
+using BrameLor.Application.Reports.Common;
+using MediatR;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+
+namespace BrameLor.Application.Reports.Queries.GetScheduledReportById;
+
+/// <summary>
+/// Обработчик запроса получения запланированного отчета по ID
+/// </summary>
+public class GetScheduledReportByIdQueryHandler : IRequestHandler<GetScheduledReportByIdQuery, ScheduledReportDto>
+{
+    private readonly IApplicationDbContext _context;
+    private readonly ILogger<GetScheduledReportByIdQueryHandler> _logger;
+
+    public GetScheduledReportByIdQueryHandler(
+        IApplicationDbContext context,
+        ILogger<GetScheduledReportByIdQueryHandler> _logger)
+    {
+        _context = context;
+        this._logger = _logger;
+    }
+
+    public async Task<ScheduledReportDto> Handle(
+        GetScheduledReportByIdQuery request, 
+        CancellationToken cancellationToken)
+    {
+        _logger.LogInformation(
+            "Получение запланированного отчета {ScheduledReportId}", 
+            request.Id);
+
+        var scheduledReport = await _context.ScheduledReports
+            .Include(sr => sr.ReportTemplate)
+            .FirstOrDefaultAsync(sr => sr.Id == request.Id, cancellationToken);
+
+        if (scheduledReport == null)
+        {
+            _logger.LogWarning(
+                "Запланированный отчет {ScheduledReportId} не найден", 
+                request.Id);
+            return null!;
+        }
+
+        return new ScheduledReportDto
+        {
+            Id = scheduledReport.Id,
+            ReportTemplateId = scheduledReport.ReportTemplateId,
+            ReportTemplateName = scheduledReport.ReportTemplate?.Name ?? "Unknown",
+            ScheduleCron = scheduledReport.ScheduleCron,
+            Recipients = scheduledReport.Recipients,
+            IsActive = scheduledReport.IsActive,
+            CreatedAt = scheduledReport.CreatedAt,
+            LastGeneratedAt = scheduledReport.LastGeneratedAt
+        };
+    }
+}

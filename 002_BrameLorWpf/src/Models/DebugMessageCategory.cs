@@ -1,0 +1,15 @@
+namespace BrameLor.Wpf.Models;
+
+/// <summary>
+/// Categories used to tag debug console messages.
+/// </summary>
+public enum DebugMessageCategory
+{
+    Network,
+    FileDownload,
+    FileUpload,
+    Cache,
+    DeltaSync,
+    Update,
+    Info
+}

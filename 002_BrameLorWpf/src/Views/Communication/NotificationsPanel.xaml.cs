@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace BrameLor.Wpf.Views.Communication;
+
+public partial class NotificationsPanel : UserControl
+{
+    public NotificationsPanel()
+    {
+        InitializeComponent();
+    }
+}

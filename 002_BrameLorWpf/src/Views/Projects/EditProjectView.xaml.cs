@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace BrameLor.Wpf.Views.Projects;
+
+public partial class EditProjectView : UserControl
+{
+    /// <summary>
+    /// Code-behind only builds the XAML; the view has no handlers of its own.
+    /// </summary>
+    public EditProjectView()
+    {
+        InitializeComponent();
+    }
+}
