@@ -8,6 +8,9 @@ namespace BrameLor.Domain.Entities
         Read = 1,
         Write = 2,
         Delete = 3,
-        FullAccess = 4
+        FullAccess = 4,
+        Move = Write,
+        Admin = FullAccess,
+        Administer = FullAccess
     }
 }

@@ -13,15 +13,15 @@ public enum DeviceIdentifierType
 }
 
 /// <summary>
-/// Numbers do not follow time order: DueToday is 4 while Overdue is 0.
+/// Numbers do not follow time order: DeadlineToday is 4 while OverdueDay1 is 0.
 /// </summary>
 public enum TaskDeadlineReminderKind
 {
-    Overdue = 0,
-    Day1 = 1,
-    Day2 = 2,
-    Day3 = 3,
-    DueToday = 4
+    OverdueDay1 = 0,
+    Deadline1DayBefore = 1,
+    Deadline2DaysBefore = 2,
+    Deadline3DaysBefore = 3,
+    DeadlineToday = 4
 }
 
 public enum DeviceStatus

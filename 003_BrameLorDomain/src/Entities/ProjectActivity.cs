@@ -1,0 +1,25 @@
+namespace BrameLor.Domain.Entities;
+
+/// <summary>
+/// One entry of a project's activity history; ChangeDescription holds JSON.
+/// </summary>
+public class ProjectActivity
+{
+    public Guid Id { get; set; }
+
+    public Guid ProjectId { get; set; }
+
+    public DateTime CreatedAt { get; set; }
+
+    public string ActionType { get; set; } = string.Empty;
+
+    public string ChangeDescription { get; set; } = string.Empty;
+
+    public Guid? TaskId { get; set; }
+
+    public long UserId { get; set; }
+
+    public Project Project { get; set; } = null!;
+
+    public User User { get; set; } = null!;
+}
