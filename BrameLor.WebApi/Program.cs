@@ -1,4 +1,8 @@
+using BrameLor.Application;
+
 var builder = WebApplication.CreateBuilder(args);
+
+builder.Services.AddApplication();
 
 var app = builder.Build();
 

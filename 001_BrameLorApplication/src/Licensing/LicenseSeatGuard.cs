@@ -2,7 +2,6 @@ namespace BrameLor.Application.Licensing;
 
 using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
-using BrameLor.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 
 public sealed class LicenseSeatGuard : ILicenseSeatGuard

@@ -36,7 +36,7 @@ public class AddUserToGroupCommandHandler : IRequestHandler<AddUserToGroupComman
         if (group is null)
         {
             _logger.LogWarning("⚠️ Группа с ID {GroupId} не найдена", request.GroupId);
-            throw new Common.Exceptions.NotFoundException(nameof(UserGroup), request.GroupId);
+            throw new BrameLor.Application.Common.Exceptions.NotFoundException(nameof(UserGroup), request.GroupId);
         }
 
         // Проверяем существование пользователя
@@ -47,7 +47,7 @@ public class AddUserToGroupCommandHandler : IRequestHandler<AddUserToGroupComman
         if (user is null)
         {
             _logger.LogWarning("⚠️ Пользователь с ID {UserId} не найден", request.UserId);
-            throw new Common.Exceptions.NotFoundException(nameof(User), request.UserId);
+            throw new BrameLor.Application.Common.Exceptions.NotFoundException(nameof(User), request.UserId);
         }
 
         // Проверяем, не состоит ли уже пользователь в группе

@@ -34,7 +34,7 @@ public class AssignGroupToProjectCommandHandler : IRequestHandler<AssignGroupToP
         if (project is null)
         {
             _logger.LogWarning("⚠️ Проект с ID {ProjectId} не найден", request.ProjectId);
-            throw new Common.Exceptions.NotFoundException(nameof(Project), request.ProjectId);
+            throw new BrameLor.Application.Common.Exceptions.NotFoundException(nameof(Project), request.ProjectId);
         }
 
         // Проверяем существование группы
@@ -46,7 +46,7 @@ public class AssignGroupToProjectCommandHandler : IRequestHandler<AssignGroupToP
         if (group is null)
         {
             _logger.LogWarning("⚠️ Группа с ID {GroupId} не найдена", request.GroupId);
-            throw new Common.Exceptions.NotFoundException(nameof(UserGroup), request.GroupId);
+            throw new BrameLor.Application.Common.Exceptions.NotFoundException(nameof(UserGroup), request.GroupId);
         }
 
         // Проверяем, не назначена ли уже группа к проекту (без проверки роли - каждая группа может быть назначена один раз)

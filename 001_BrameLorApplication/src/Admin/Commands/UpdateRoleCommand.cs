@@ -79,7 +79,7 @@ public class UpdateRoleCommandHandler : IRequestHandler<UpdateRoleCommand, Unit>
         // Системные роли нельзя переименовать
         if (!string.IsNullOrWhiteSpace(request.Name) && request.Name != role.Name)
         {
-            if (Common.Security.SystemRoles.IsProtected(role.Name))
+            if (BrameLor.Application.Common.Security.SystemRoles.IsProtected(role.Name))
             {
                 _logger.LogWarning("Попытка переименовать системную роль: {RoleName}", role.Name);
                 throw new InvalidOperationException($"Системную роль «{role.Name}» нельзя переименовывать");

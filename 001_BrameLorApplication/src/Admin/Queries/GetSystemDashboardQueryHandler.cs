@@ -103,24 +103,24 @@ namespace BrameLor.Application.Admin.Queries
             var dashboard = new SystemDashboardDto(
                 TotalUsers: totalUsers,
                 ActiveUsers: activeUsers,
-                InactiveUsers: inactiveUsers,
-                TotalGroups: totalGroups,
-                TotalMembers: totalMembers,
+                BlockedUsers: inactiveUsers,
+                TotalUserGroups: totalGroups,
+                TotalGroupMembers: totalMembers,
                 TotalProjects: totalProjects,
                 ActiveProjects: activeProjects,
                 ArchivedProjects: archivedProjects,
                 TotalTasks: totalTasks,
                 TasksByStatus: tasksBackend,
                 TotalFiles: totalFiles,
-                BackendStorageUsedBytes: backendStorage,
-                PendingActivationUsers: pendingActivationUsers,
-                LastBackupAt: lastBackupAt,
+                TotalStorageSizeBytes: backendStorage,
+                PendingUsers: pendingActivationUsers,
+                LastBackupDate: lastBackupAt,
                 HangfireAvailable: hangfireAvailable,
-                RecurringJobs: recurringJobs,
-                L3CacheSizeBytes: l3Stats.UsedBytes,
+                HangfireRecurringJobs: recurringJobs,
+                L3CacheUsedBytes: l3Stats.UsedBytes,
                 L3CacheLimitBytes: l3Stats.LimitBytes,
                 L3CacheFillPercent: l3Stats.FillPercent,
-                L3EntryCount: l3Stats.EntryCount);
+                L3CacheEntryCount: l3Stats.EntryCount);
 
             _logger.LogInformation("✅ Метрики дашборда собраны: {TotalUsers} пользователей, {TotalProjects} проектов, {TotalTasks} задач",
                 totalUsers, totalProjects, totalTasks);

@@ -91,7 +91,7 @@ public interface IApplicationDbContext
     // Module 5: Reporting & Dashboard
     DbSet<ReportTemplate> ReportTemplates { get; }
     DbSet<Report> Reports { get; }
-    DbSet<Dashboard> Dashboards { get; }
+    DbSet<BrameLor.Domain.Entities.Dashboard> Dashboards { get; }
     DbSet<Widget> Widgets { get; }
     DbSet<ScheduledReport> ScheduledReports { get; }
     DbSet<IncomingDocument> IncomingDocuments { get; }

@@ -1,6 +1,5 @@
 using BrameLor.Domain.Entities;
 using BrameLor.Application.IncomingDocuments.Common;
-using BrameLor.Application.Common.Mappings;
 
 namespace BrameLor.Application.IncomingDocuments.Common;
 

@@ -178,15 +178,11 @@ public class AddProjectMemberCommandHandler : IRequestHandler<AddProjectMemberCo
             // The folder path is built from the project name alone, e.g. a project named "Alpha"
             // gives "/Alpha".
             var projectPath = "/" + project.Name;
-            // Sent with no user, workspace or project id, so the notice goes to everyone, not only
-            // the new member.
+            // The notice goes to everyone, not only the new member.
             await _vfsNotificationService.NotifyVFSChangedAsync(
                 path: projectPath,
-                action: "Created",
+                changeType: "Created",
                 isDirectory: true,
-                userId: null, // Broadcast to all
-                workspaceId: null,
-                projectId: null,
                 cancellationToken: cancellationToken);
 
             _logger.LogInformation(
@@ -207,7 +203,7 @@ public class AddProjectMemberCommandHandler : IRequestHandler<AddProjectMemberCo
             // The member is told directly, using the name and description loaded with the project
             // above.
             await _vfsNotificationService.NotifyProjectMemberAddedAsync(
-                memberUserId: request.UserId,
+                userId: request.UserId,
                 projectId: request.ProjectId,
                 projectName: project.Name,
                 projectDescription: project.Description,
@@ -233,7 +229,7 @@ public class AddProjectMemberCommandHandler : IRequestHandler<AddProjectMemberCo
 
             await _communicationNotificationService.SendProjectMemberAddedNotificationAsync(
                 projectId: request.ProjectId,
-                memberUserId: request.UserId,
+                userId: request.UserId,
                 projectName: project.Name,
                 addedByUserName: currentUser,
                 cancellationToken: cancellationToken);

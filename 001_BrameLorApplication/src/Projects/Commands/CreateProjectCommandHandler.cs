@@ -152,14 +152,10 @@ public class CreateProjectCommandHandler : IRequestHandler<CreateProjectCommand,
                 _logger.LogInformation("📁 Папка проекта должна появиться в Windows Explorer на диске B: как '{ProjectName}'", project.Name);
 
                 // Отправляем уведомление о новой VFS папке
-                // ParentFolderId = null означает, что папка создается в корне VFS, поэтому parentFolderId тоже null
                 await _notificationService.NotifyVFSChangedAsync(
                     projectFolder.Path,
                     "Created",
-                    isFolder: true,
-                    userId: null,
-                    parentFolderId: null,
-                    folderId: null,
+                    isDirectory: true,
                     cancellationToken: cancellationToken);
             }
             catch (Exception vfsEx)

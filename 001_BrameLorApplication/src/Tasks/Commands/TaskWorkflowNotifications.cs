@@ -1,6 +1,6 @@
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Tasks.Common;
-using BrameLor.Application.Tasks.Common.TaskAssigneeWorkflow;
+using static BrameLor.Application.Tasks.Common.TaskAssigneeWorkflow;
 using BrameLor.Domain.Entities;
 using BrameLor.Domain.Events.TaskManagement;
 using Microsoft.Extensions.Logging;

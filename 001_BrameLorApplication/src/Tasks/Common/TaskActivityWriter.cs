@@ -2,7 +2,6 @@ using System.Text.Json;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
-using Task = System.Threading.Tasks.Task;
 using TaskEntity = BrameLor.Domain.Entities.Task;
 
 namespace BrameLor.Application.Tasks.Common;

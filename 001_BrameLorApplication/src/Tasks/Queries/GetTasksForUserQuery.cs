@@ -4,7 +4,6 @@ using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Common.Models;
 using BrameLor.Application.Tasks.Common;
-using BrameLor.Domain.Constants;
 using BrameLor.Domain.Entities;
 using Microsoft.EntityFrameworkCore;
 

@@ -435,7 +435,7 @@ public class SendMessageCommandHandler : IRequestHandler<SendMessageCommand, Mes
             // entry when they are.
             var managerId = await _context.Projects.AsNoTracking()
                 .Where(p => p.Id == projectId)
-                .Select(p => p.ManagerId)
+                .Select(p => (long?)p.ManagerId)
                 .FirstOrDefaultAsync(cancellationToken);
 
             if (managerId.HasValue)

@@ -40,7 +40,7 @@ public sealed class SyncOneCFinanceCommandHandler(
         var rawTransactions = await oneCClient.GetTransactionsAsync(
             fromUtc,
             toUtc,
-            accountCode: null,
+            contractId: null,
             cancellationToken: cancellationToken);
 
         // 1С может вернуть несколько строк бухгалтерских регистров для одного документа одинаковой суммы

@@ -1,4 +1,3 @@
-using BrameLor.Application.Common.Mappings;
 
 namespace BrameLor.Application.IncomingDocuments.Queries.GetRegisteredDocuments;
 

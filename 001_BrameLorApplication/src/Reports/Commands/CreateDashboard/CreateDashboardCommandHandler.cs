@@ -36,7 +36,7 @@ public class CreateDashboardCommandHandler : IRequestHandler<CreateDashboardComm
             currentUserId, request.Name);
 
         // The dashboard is created with no widgets. The id and the UTC timestamp are set here.
-        var dashboard = new Dashboard
+        var dashboard = new Domain.Entities.Dashboard
         {
             Id = Guid.NewGuid(),
             Name = request.Name,

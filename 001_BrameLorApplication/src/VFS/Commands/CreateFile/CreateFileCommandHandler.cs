@@ -327,7 +327,7 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 // Запись в ProjectActivity для Phase 2.3 Activity Statistics.
                 BrameLor.Application.Dashboard.Common.ProjectActivityWriter.WriteVfsItems(
                     _context, projectId.Value, userId.Value, "vfs_folders_added", "VFS", project?.Name,
-                    [new BrameLor.Application.Dashboard.Common.VfsActivityItem(virtualFolder.Name, IsDirectory: true)]);
+                    [new BrameLor.Application.Dashboard.Common.VfsActivityItem(virtualFolder.Name, IsFolder: true)]);
 
                 await _context.SaveChangesAsync(cancellationToken);
                 

@@ -127,7 +127,7 @@ public class LockFileCommandHandler : IRequestHandler<LockFileCommand, LockFileC
                 LastHeartbeatAt = DateTime.UtcNow
             };
 
-            (int deletedNonAtomic, int deletedStale) = await _fileLockRepository.DeleteExpiredAndCreateLockAsync(
+            (FileLock? createdLock, int deletedStale) = await _fileLockRepository.DeleteExpiredAndCreateLockAsync(
                 file.Id, 
                 newLock, 
                 cancellationToken);

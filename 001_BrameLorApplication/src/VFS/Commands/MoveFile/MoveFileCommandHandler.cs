@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using MediatR;
 using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
-using BrameLor.Application.VFS.Commands.UploadFile;
 using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Application.VFS.Common.Utilities;
 using BrameLor.Domain.Entities;

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using BrameLor.Application.VFS.Common.Exceptions;
 using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Domain.Entities;
+using File = BrameLor.Domain.Entities.File;
 using BrameLor.Application.Common.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using System.Security.Cryptography;
@@ -282,9 +283,9 @@ public class UnlockFileCommandHandler : IRequestHandler<UnlockFileCommand, Unloc
             
             await _notificationService.NotifyFileLockChangedAsync(
                 fileId: file.Id,
-                lockUserId: @lock.UserId,
-                lockUserName: userName,
-                lockMachineName: @lock.MachineName,
+                userId: @lock.UserId,
+                userName: userName,
+                machineName: @lock.MachineName,
                 isLocked: false, // Разблокирован
                 filePath: file.Path,
                 cancellationToken: cancellationToken);

@@ -219,13 +219,13 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
                 }
 
                 await _notificationService.NotifyVFSChangedAsync(
-                    relativePath: request.Path,
+                    path: request.Path,
                     changeType: "Modified",
                     isDirectory: false,
-                    newPath: null,
-                    targetId: file.Id,
-                    exceptClientId: exceptClientId,
-                    cancellationToken);
+                    oldPath: null,
+                    fileId: file.Id,
+                    senderClientInstanceId: exceptClientId,
+                    cancellationToken: cancellationToken);
 
                 _logger.LogDebug(
                     "📡 UploadFilePatch: SignalR уведомление отправлено для патча файла {Path}, FileId={FileId}",

@@ -10,6 +10,7 @@ using BrameLor.Application.VFS.Common.Exceptions;
 using BrameLor.Application.VFS.Common.Utilities;
 using BrameLor.Domain.Entities;
 using System.Security.Cryptography;
+using Task = System.Threading.Tasks.Task;
 
 /// <summary>
 /// Обработчик команды записи файла
@@ -285,7 +286,7 @@ public class WriteFileCommandHandler : IRequestHandler<WriteFileCommand, WriteFi
                     StringComparison.OrdinalIgnoreCase);
 
             await _storageAdapter.StoreFileAsync(finalContent, storagePath, cancellationToken,
-                overwriteIfExists: shouldReplaceStorageObject);
+                allowOverwrite: shouldReplaceStorageObject);
 
             var fileHash = ComputeHash(finalContent);
 

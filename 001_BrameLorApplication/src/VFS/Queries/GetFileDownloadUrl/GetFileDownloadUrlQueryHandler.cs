@@ -1,6 +1,7 @@
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Domain.Entities;
+using File = BrameLor.Domain.Entities.File;
 using FluentValidation;
 using MediatR;
 using Microsoft.Extensions.Logging;

@@ -2,6 +2,7 @@ using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Domain.Entities;
+using File = BrameLor.Domain.Entities.File;
 using MediatR;
 
 namespace BrameLor.Application.VFS.Queries.GetFileLocation;

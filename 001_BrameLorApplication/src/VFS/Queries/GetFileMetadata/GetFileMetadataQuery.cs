@@ -295,7 +295,7 @@ public class FilePermissionInfo
     /// <summary>
     /// Список явных разрешений
     /// </summary>
-    public List<ExplicitPermission> ExplicitPermissions { get; init; } = [];
+    public List<ExplicitPermission> ExplicitPermissions { get; set; } = [];
 }
 
 /// <summary>

@@ -1,0 +1,10 @@
+namespace BrameLor.Application.VFS.Common.Interfaces;
+
+/// <summary>
+/// Totals of a file cache.
+/// </summary>
+public class CacheStatistics
+{
+    public long EntryCount { get; set; }
+    public long TotalSizeBytes { get; set; }
+}
