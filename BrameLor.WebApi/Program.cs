@@ -1,13 +1,87 @@
+using System.Text.Json.Serialization;
 using BrameLor.Application;
+using BrameLor.Application.Common.Interfaces;
+using BrameLor.Application.Licensing;
+using BrameLor.Domain.Entities;
+using BrameLor.Stubs.Directory;
+using BrameLor.WebApi;
+using BrameLor.WebApi.Data;
+using BrameLor.WebApi.Endpoints;
+using BrameLor.WebApi.Services;
+using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.JwtBearer;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.IdentityModel.Tokens;
 
 var builder = WebApplication.CreateBuilder(args);
+var configuration = builder.Configuration;
 
 builder.Services.AddApplication();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddMemoryCache();
+builder.Services.AddProblemDetails();
+builder.Services.AddExceptionHandler<ApiExceptionHandler>();
+builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.NumberHandling = JsonNumberHandling.AllowReadingFromString);
+
+// Data
+builder.Services.AddDbContext<ApplicationDbContext>((sp, o) =>
+    o.UseNpgsql(sp.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection")));
+builder.Services.AddScoped<IApplicationDbContext>(sp => sp.GetRequiredService<ApplicationDbContext>());
+
+// Sign-in, the current user and the licence
+var jwt = configuration.GetSection("Jwt").Get<JwtSettings>() ?? new JwtSettings();
+var signingKey = new RsaSecurityKey(JwtTokenGenerator.LoadOrCreateKey(Path.Combine(builder.Environment.ContentRootPath, jwt.SigningKeyPath)));
+builder.Services.AddSingleton(jwt);
+builder.Services.AddSingleton(signingKey);
+builder.Services.AddSingleton<IJwtTokenGenerator, JwtTokenGenerator>();
+builder.Services.AddScoped<ICurrentUserService, CurrentUserService>();
+builder.Services.AddScoped<IPasswordHasher<User>, PasswordHasher<User>>();
+builder.Services.AddScoped<IAuditLogService, AuditLogService>();
+builder.Services.AddSingleton<ILicenseClock, SystemLicenseClock>();
+builder.Services.AddSingleton<ILicenseService, LicenseService>();
+builder.Services.AddSingleton<FileDirectory>();
+builder.Services.AddSingleton<IAdAuthenticationService>(sp => sp.GetRequiredService<FileDirectory>());
+builder.Services.AddSingleton<IAdUserLookupService>(sp => sp.GetRequiredService<FileDirectory>());
+builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
+    .AddJwtBearer(o =>
+    {
+        o.MapInboundClaims = false;
+        o.TokenValidationParameters = new TokenValidationParameters
+        {
+            ValidIssuer = jwt.Issuer,
+            ValidAudience = jwt.Audience,
+            IssuerSigningKey = signingKey,
+            NameClaimType = JwtClaims.Name,
+            RoleClaimType = JwtClaims.Role
+        };
+        // SignalR clients pass the token in the query string.
+        o.Events = new JwtBearerEvents
+        {
+            OnMessageReceived = context =>
+            {
+                var token = context.Request.Query["access_token"];
+                if (!string.IsNullOrEmpty(token) && context.HttpContext.Request.Path.StartsWithSegments("/hubs"))
+                    context.Token = token;
+                return Task.CompletedTask;
+            }
+        };
+    })
+    .AddScheme<AuthenticationSchemeOptions, WindowsSignInHandler>(WindowsSignInHandler.SchemeName, null);
+builder.Services.AddAuthorization();
 
 var app = builder.Build();
 
+await DatabaseSeeder.SeedAsync(app.Services);
+
+app.UseExceptionHandler();
+app.UseAuthentication();
+app.UseAuthorization();
+
 app.MapMethods("/api/health", new[] { HttpMethods.Get, HttpMethods.Head }, () => Results.Ok(new { status = "Healthy" }))
     .AllowAnonymous();
+app.MapAuthEndpoints();
+app.MapLicenseEndpoints();
 
 app.Run();
 
