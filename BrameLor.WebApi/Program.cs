@@ -8,6 +8,8 @@ using BrameLor.WebApi;
 using BrameLor.WebApi.Data;
 using BrameLor.WebApi.Endpoints;
 using BrameLor.WebApi.Services;
+using Hangfire;
+using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Identity;
@@ -70,6 +72,11 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddScheme<AuthenticationSchemeOptions, WindowsSignInHandler>(WindowsSignInHandler.SchemeName, null);
 builder.Services.AddAuthorization();
 
+// Recurring work runs on Hangfire, kept in the same database.
+builder.Services.AddHangfire((sp, config) => config.UsePostgreSqlStorage(o =>
+    o.UseNpgsqlConnection(sp.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"))));
+builder.Services.AddHangfireServer();
+
 var app = builder.Build();
 
 await DatabaseSeeder.SeedAsync(app.Services);
@@ -82,6 +89,9 @@ app.MapMethods("/api/health", new[] { HttpMethods.Get, HttpMethods.Head }, () =>
     .AllowAnonymous();
 app.MapAuthEndpoints();
 app.MapLicenseEndpoints();
+
+// Recurring jobs
+var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
 
 app.Run();
 
