@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace BrameLor.Application.Reports.Common;
 
 /// <summary>
@@ -8,5 +10,6 @@ public class WidgetDataDto
     public Guid WidgetId { get; set; }
     public string Type { get; set; } = string.Empty;
     public object Data { get; set; } = new();
+    [JsonPropertyName("updatedAt")]
     public DateTime LastUpdated { get; set; }
 }

@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using System.Text.Json;
 using BrameLor.Application.Reports.Common;
+using BrameLor.Application.Tasks.Common;
 
 namespace BrameLor.Application.Reports.Commands.GenerateReport;
 
@@ -225,11 +226,11 @@ public class GenerateReportCommandHandler : IRequestHandler<GenerateReportComman
         {
             Name = p.Name,
             TotalTasks = p.Tasks?.Count ?? 0,
-            CompletedTasks = p.Tasks?.Count(t => t.Status?.Name == "Выполнена") ?? 0,
+            CompletedTasks = p.Tasks?.Count(t => t.Status?.Name == TaskStatusNames.Completed) ?? 0,
             InProgressTasks = p.Tasks?.Count(t => t.Status?.Name == "В работе") ?? 0,
             TeamSize = p.Members?.Count ?? 0,
             Progress = p.Tasks?.Any() == true 
-                ? (double)p.Tasks.Count(t => t.Status?.Name == "Выполнена") / (double)p.Tasks.Count * 100 
+                ? (double)p.Tasks.Count(t => t.Status?.Name == TaskStatusNames.Completed) / (double)p.Tasks.Count * 100 
                 : 0,
             CreatedAt = p.CreatedAt.ToString("yyyy-MM-dd HH:mm:ss")
         }).ToList();
@@ -270,7 +271,7 @@ public class GenerateReportCommandHandler : IRequestHandler<GenerateReportComman
             {
                 Date = g.Key.ToString("yyyy-MM-dd"),
                 CreatedCount = g.Count(),
-                CompletedCount = g.Count(t => t.StatusName == "Выполнена")
+                CompletedCount = g.Count(t => t.StatusName == TaskStatusNames.Completed)
             })
             .OrderBy(x => x.Date)
             .ToList();

@@ -78,8 +78,8 @@ public class GetWidgetDataQueryHandler(
         // Type matching is exact and case-sensitive; any other value throws.
         return type switch
         {
-            "Number" => await GenerateNumberWidgetDataAsync(config, userId, cancellationToken),
-            "BarChart" => await GenerateBarChartWidgetDataAsync(config, userId, cancellationToken),
+            "Number" or "Metric" => await GenerateNumberWidgetDataAsync(config, userId, cancellationToken),
+            "BarChart" or "Chart" => await GenerateBarChartWidgetDataAsync(config, userId, cancellationToken),
             "PieChart" => await GeneratePieChartWidgetDataAsync(config, userId, cancellationToken),
             "LineChart" => await GenerateLineChartWidgetDataAsync(config, userId, cancellationToken),
             "Table" => await GenerateTableWidgetDataAsync(config, userId, cancellationToken),
