@@ -37,7 +37,8 @@ var signingKey = new RsaSecurityKey(JwtTokenGenerator.LoadOrCreateKey(Path.Combi
 builder.Services.AddSingleton(jwt);
 builder.Services.AddSingleton(signingKey);
 builder.Services.AddSingleton<IJwtTokenGenerator, JwtTokenGenerator>();
-builder.Services.AddScoped<ICurrentUserService, CurrentUserService>();
+builder.Services.AddScoped<CurrentUserService>();
+builder.Services.AddScoped<ICurrentUserService>(sp => sp.GetRequiredService<CurrentUserService>());
 builder.Services.AddScoped<IPasswordHasher<User>, PasswordHasher<User>>();
 builder.Services.AddScoped<IAuditLogService, AuditLogService>();
 builder.Services.AddSingleton<ILicenseClock, SystemLicenseClock>();
@@ -76,6 +77,9 @@ builder.Services.AddAuthorization();
 builder.Services.AddHangfire((sp, config) => config.UsePostgreSqlStorage(o =>
     o.UseNpgsqlConnection(sp.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"))));
 builder.Services.AddHangfireServer();
+builder.Services.AddSingleton<ReportExportService>();
+builder.Services.AddSingleton<IReportExportService>(sp => sp.GetRequiredService<ReportExportService>());
+builder.Services.AddScoped<IScheduledReportJobService, ScheduledReportJobService>();
 
 var app = builder.Build();
 
@@ -89,6 +93,9 @@ app.MapMethods("/api/health", new[] { HttpMethods.Get, HttpMethods.Head }, () =>
     .AllowAnonymous();
 app.MapAuthEndpoints();
 app.MapLicenseEndpoints();
+app.MapReportEndpoints();
+app.MapReportDashboardEndpoints();
+app.MapScheduledReportEndpoints();
 
 // Recurring jobs
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();

@@ -134,6 +134,7 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext
         b.Entity<TaskGroupAssignment>().HasIndex(a => new { a.TaskId, a.UserGroupId }).IsUnique();
 
         b.Entity<Report>().HasOne(r => r.GeneratedByUser).WithMany().HasForeignKey(r => r.GeneratedBy);
+        b.Entity<Report>().HasOne(r => r.Template).WithMany().HasForeignKey(r => r.TemplateId).OnDelete(DeleteBehavior.SetNull);
 
         b.Entity<IncomingDocument>().HasIndex(d => d.MessageId).IsUnique();
         b.Entity<OneCContractTransaction>()

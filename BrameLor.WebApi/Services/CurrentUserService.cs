@@ -13,7 +13,10 @@ public class CurrentUserService : ICurrentUserService
 
     public CurrentUserService(IHttpContextAccessor httpContextAccessor) => _httpContextAccessor = httpContextAccessor;
 
-    private ClaimsPrincipal? User => _httpContextAccessor.HttpContext?.User;
+    /// <summary>The user that work outside a request (a Hangfire job) runs as, in this scope.</summary>
+    public ClaimsPrincipal? RunAs { get; set; }
+
+    private ClaimsPrincipal? User => RunAs ?? _httpContextAccessor.HttpContext?.User;
 
     public long? UserId => long.TryParse(User?.FindFirstValue(JwtClaims.Subject), out var id) ? id : null;
 
