@@ -1,9 +1,11 @@
 using System.Text.Json.Serialization;
 using BrameLor.Application;
 using BrameLor.Application.Common.Interfaces;
+using BrameLor.Application.Finance.Common;
 using BrameLor.Application.Licensing;
 using BrameLor.Domain.Entities;
 using BrameLor.Stubs.Directory;
+using BrameLor.Stubs.OneC;
 using BrameLor.WebApi;
 using BrameLor.WebApi.Data;
 using BrameLor.WebApi.Endpoints;
@@ -72,6 +74,12 @@ builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddScheme<AuthenticationSchemeOptions, WindowsSignInHandler>(WindowsSignInHandler.SchemeName, null);
 builder.Services.AddAuthorization();
 
+// Project permissions, 1C:Accounting (a stand-in reading a data file) and the mail classifier's models
+builder.Services.AddScoped<IProjectAuthorizationService, ProjectAuthorizationService>();
+builder.Services.Configure<OneCIntegrationSettings>(configuration.GetSection(OneCIntegrationSettings.SectionName));
+builder.Services.AddSingleton<IOneCClient, FileOneCClient>();
+builder.Services.AddSingleton<IMlModelStorageService, MlModelStorageService>();
+
 // Recurring work runs on Hangfire, kept in the same database.
 builder.Services.AddHangfire((sp, config) => config.UsePostgreSqlStorage(o =>
     o.UseNpgsqlConnection(sp.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"))));
@@ -89,9 +97,17 @@ app.MapMethods("/api/health", new[] { HttpMethods.Get, HttpMethods.Head }, () =>
     .AllowAnonymous();
 app.MapAuthEndpoints();
 app.MapLicenseEndpoints();
+app.MapFinanceEndpoints();
+app.MapIncomingDocumentEndpoints();
+app.MapMlEndpoints();
 
 // Recurring jobs
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
+var oneCSettings = configuration.GetSection(OneCIntegrationSettings.SectionName).Get<OneCIntegrationSettings>() ?? new OneCIntegrationSettings();
+if (oneCSettings.Enabled)
+    recurringJobs.AddOrUpdate<OneCFinanceSyncJob>(OneCFinanceSyncJob.JobId, job => job.RunAsync(CancellationToken.None), OneCFinanceSyncJob.Cron(oneCSettings.SyncIntervalMinutes));
+else
+    recurringJobs.RemoveIfExists(OneCFinanceSyncJob.JobId);
 
 app.Run();
 
