@@ -25,12 +25,19 @@ public class ServerFactory : WebApplicationFactory<Program>
 
     public string ConnectionString { get; } = $"{BaseConnection};Database=bramelor_test_{Guid.NewGuid():N}";
 
+    /// <summary>This run's folder: the 1C data file the tests write, and the stored ML models.</summary>
+    public string TempDirectory { get; } = Directory.CreateTempSubdirectory("bramelor_test_").FullName;
+
+    public string OneCDataFile => Path.Combine(TempDirectory, "onec-data.json");
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         builder.UseEnvironment("Production");
         builder.UseSetting("ConnectionStrings:DefaultConnection", ConnectionString);
         builder.UseSetting("InitialAdmin:Email", AdminEmail);
         builder.UseSetting("InitialAdmin:Password", AdminPassword);
+        builder.UseSetting("OneCIntegration:DataFile", OneCDataFile);
+        builder.UseSetting("MlModelStorage:RootPath", Path.Combine(TempDirectory, "ml-models"));
     }
 
     /// <summary>A client signed in with the given credentials.</summary>
@@ -77,6 +84,7 @@ public class ServerFactory : WebApplicationFactory<Program>
     public override async ValueTask DisposeAsync()
     {
         await base.DisposeAsync();
+        Directory.Delete(TempDirectory, recursive: true);
         NpgsqlConnection.ClearAllPools();
         await using var connection = new NpgsqlConnection($"{BaseConnection};Database=postgres");
         await connection.OpenAsync();
