@@ -3,18 +3,21 @@ using BrameLor.Application;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Finance.Common;
 using BrameLor.Application.Licensing;
+using BrameLor.Application.Devices;
 using BrameLor.Domain.Entities;
 using BrameLor.Stubs.Directory;
 using BrameLor.Stubs.OneC;
 using BrameLor.WebApi;
 using BrameLor.WebApi.Data;
 using BrameLor.WebApi.Endpoints;
+using BrameLor.WebApi.Hubs;
 using BrameLor.WebApi.Services;
 using Hangfire;
 using Hangfire.PostgreSql;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.AspNetCore.Identity;
+using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.IdentityModel.Tokens;
 
@@ -81,6 +84,14 @@ builder.Services.Configure<OneCIntegrationSettings>(configuration.GetSection(One
 builder.Services.AddSingleton<IOneCClient, FileOneCClient>();
 builder.Services.AddSingleton<IMlModelStorageService, MlModelStorageService>();
 
+// Realtime: the notifications and chat hubs, and what pushes through them
+builder.Services.AddSignalR();
+builder.Services.AddSingleton<IUserIdProvider, SubjectUserIdProvider>();
+builder.Services.AddSingleton<ClientInstanceConnections>();
+builder.Services.AddScoped<IVFSNotificationService, VFSNotificationService>();
+builder.Services.AddScoped<ICommunicationNotificationService, CommunicationNotificationService>();
+builder.Services.AddSingleton<IDeviceOnlineSystemInfoRequestService, DeviceOnlineSystemInfoRequestService>();
+
 // Recurring work runs on Hangfire, kept in the same database.
 builder.Services.AddHangfire((sp, config) => config.UsePostgreSqlStorage(o =>
     o.UseNpgsqlConnection(sp.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"))));
@@ -107,6 +118,9 @@ app.MapScheduledReportEndpoints();
 app.MapFinanceEndpoints();
 app.MapIncomingDocumentEndpoints();
 app.MapMlEndpoints();
+app.MapDeviceOnlineSystemInfoEndpoints();
+app.MapHub<NotificationHub>("/hubs/notifications");
+app.MapHub<ChatHub>("/hubs/chat");
 
 // Recurring jobs
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();

@@ -484,6 +484,6 @@ public class SendMessageCommandHandler : IRequestHandler<SendMessageCommand, Mes
 
         return await _context.Users
             .AsNoTracking()
-            .FirstOrDefaultAsync(u => u.Email.ToLower().StartsWith(lower + "@", StringComparison.Ordinal), cancellationToken);
+            .FirstOrDefaultAsync(u => u.Email.ToLower().StartsWith(lower + "@"), cancellationToken);
     }
 }
