@@ -17,6 +17,9 @@ public class ApiExceptionHandler : IExceptionHandler
 
     public async ValueTask<bool> TryHandleAsync(HttpContext httpContext, Exception exception, CancellationToken cancellationToken)
     {
+        // The Application also refuses with these plain exceptions (a protected role, a duplicate
+        // name); the same types thrown by a library stay server faults.
+        var fromApplication = exception.TargetSite?.DeclaringType?.Assembly == typeof(ValidationException).Assembly;
         var (status, code) = exception switch
         {
             ValidationException => (StatusCodes.Status400BadRequest, "VALIDATION"),
@@ -30,6 +33,8 @@ public class ApiExceptionHandler : IExceptionHandler
             DemoStorageQuotaExceededException => (StatusCodes.Status507InsufficientStorage, "STORAGE_QUOTA"),
             OneCIntegrationException onec => (onec.IsConfigurationError ? StatusCodes.Status503ServiceUnavailable : StatusCodes.Status502BadGateway, "ONEC"),
             BadHttpRequestException bad => (bad.StatusCode, "BAD_REQUEST"),
+            KeyNotFoundException when fromApplication => (StatusCodes.Status404NotFound, "NOT_FOUND"),
+            InvalidOperationException when fromApplication => (StatusCodes.Status400BadRequest, "INVALID_OPERATION"),
             OperationCanceledException when httpContext.RequestAborted.IsCancellationRequested => (499, "CANCELLED"),
             _ => (StatusCodes.Status500InternalServerError, "SERVER_ERROR")
         };

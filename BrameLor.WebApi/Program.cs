@@ -3,6 +3,7 @@ using BrameLor.Application;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Finance.Common;
 using BrameLor.Application.Licensing;
+using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Domain.Entities;
 using BrameLor.Stubs.Directory;
 using BrameLor.Stubs.OneC;
@@ -89,11 +90,17 @@ builder.Services.AddSingleton<ReportExportService>();
 builder.Services.AddSingleton<IReportExportService>(sp => sp.GetRequiredService<ReportExportService>());
 builder.Services.AddScoped<IScheduledReportJobService, ScheduledReportJobService>();
 
+// Administration: backups, recurring jobs and the file cache's statistics
+builder.Services.AddSingleton<IDatabaseBackupService, DatabaseBackupService>();
+builder.Services.AddSingleton<IHangfireRecurringJobsInfo, HangfireRecurringJobsInfo>();
+builder.Services.AddSingleton<IL3CacheService, L3CacheService>();
+
 var app = builder.Build();
 
 await DatabaseSeeder.SeedAsync(app.Services);
 
 app.UseExceptionHandler();
+app.UseUpdateFeed();
 app.UseAuthentication();
 app.UseAuthorization();
 
@@ -107,6 +114,9 @@ app.MapScheduledReportEndpoints();
 app.MapFinanceEndpoints();
 app.MapIncomingDocumentEndpoints();
 app.MapMlEndpoints();
+app.MapAdminEndpoints();
+app.MapBandwidthTestEndpoints();
+app.MapBugReportEndpoints();
 
 // Recurring jobs
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();

@@ -25,7 +25,7 @@ public class ServerFactory : WebApplicationFactory<Program>
 
     public string ConnectionString { get; } = $"{BaseConnection};Database=bramelor_test_{Guid.NewGuid():N}";
 
-    /// <summary>This run's folder: the 1C data file the tests write, and the stored ML models.</summary>
+    /// <summary>This run's folder: the 1C data file the tests write, the stored ML models, backups, the update feed and bug reports.</summary>
     public string TempDirectory { get; } = Directory.CreateTempSubdirectory("bramelor_test_").FullName;
 
     public string OneCDataFile => Path.Combine(TempDirectory, "onec-data.json");
@@ -38,6 +38,9 @@ public class ServerFactory : WebApplicationFactory<Program>
         builder.UseSetting("InitialAdmin:Password", AdminPassword);
         builder.UseSetting("OneCIntegration:DataFile", OneCDataFile);
         builder.UseSetting("MlModelStorage:RootPath", Path.Combine(TempDirectory, "ml-models"));
+        builder.UseSetting("Backups:Path", Path.Combine(TempDirectory, "backups"));
+        builder.UseSetting("Updates:FeedPath", Path.Combine(TempDirectory, "updates"));
+        builder.UseSetting("BugReports:Path", Path.Combine(TempDirectory, "bug-reports"));
     }
 
     /// <summary>A client signed in with the given credentials.</summary>

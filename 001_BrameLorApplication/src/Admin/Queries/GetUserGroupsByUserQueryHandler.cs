@@ -23,7 +23,8 @@ public class GetUserGroupsByUserQueryHandler : IRequestHandler<GetUserGroupsByUs
 
     /// <summary>
     /// The counts are part of the projection, so they are computed in the query and the collections
-    /// are never loaded; sorting applies to the projected name.
+    /// are never loaded; the sort by name comes before the projection, as the database cannot sort
+    /// by the projected record.
     /// </summary>
     public async Task<List<UserGroupDto>> Handle(GetUserGroupsByUserQuery request, CancellationToken cancellationToken)
     {
@@ -33,6 +34,7 @@ public class GetUserGroupsByUserQueryHandler : IRequestHandler<GetUserGroupsByUs
         var groups = await _context.UserGroupMembers
             .Where(ugm => ugm.UserId == request.UserId)
             .Select(ugm => ugm.UserGroup)
+            .OrderBy(g => g.Name)
             .Select(g => new UserGroupDto(
                 g.Id,
                 g.Name,
@@ -43,7 +45,6 @@ public class GetUserGroupsByUserQueryHandler : IRequestHandler<GetUserGroupsByUs
                 g.CreatedAt,
                 g.UpdatedAt
             ))
-            .OrderBy(g => g.Name)
             .ToListAsync(cancellationToken);
 
         _logger.LogInformation("✅ Пользователь {UserId} состоит в {Count} группах", request.UserId, groups.Count);
