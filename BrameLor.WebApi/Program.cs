@@ -4,6 +4,7 @@ using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Finance.Common;
 using BrameLor.Application.Licensing;
 using BrameLor.Application.Devices;
+using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Domain.Entities;
 using BrameLor.Stubs.Directory;
 using BrameLor.Stubs.OneC;
@@ -100,11 +101,17 @@ builder.Services.AddSingleton<ReportExportService>();
 builder.Services.AddSingleton<IReportExportService>(sp => sp.GetRequiredService<ReportExportService>());
 builder.Services.AddScoped<IScheduledReportJobService, ScheduledReportJobService>();
 
+// Administration: backups, recurring jobs and the file cache's statistics
+builder.Services.AddSingleton<IDatabaseBackupService, DatabaseBackupService>();
+builder.Services.AddSingleton<IHangfireRecurringJobsInfo, HangfireRecurringJobsInfo>();
+builder.Services.AddSingleton<IL3CacheService, L3CacheService>();
+
 var app = builder.Build();
 
 await DatabaseSeeder.SeedAsync(app.Services);
 
 app.UseExceptionHandler();
+app.UseUpdateFeed();
 app.UseAuthentication();
 app.UseAuthorization();
 
@@ -121,6 +128,9 @@ app.MapMlEndpoints();
 app.MapDeviceOnlineSystemInfoEndpoints();
 app.MapHub<NotificationHub>("/hubs/notifications");
 app.MapHub<ChatHub>("/hubs/chat");
+app.MapAdminEndpoints();
+app.MapBandwidthTestEndpoints();
+app.MapBugReportEndpoints();
 
 // Recurring jobs
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
