@@ -1,6 +1,7 @@
 using System.Text.Json.Serialization;
 using BrameLor.Application;
 using BrameLor.Application.Common.Interfaces;
+using BrameLor.Application.Communication.Configuration;
 using BrameLor.Application.Finance.Common;
 using BrameLor.Application.Licensing;
 using BrameLor.Application.Devices;
@@ -92,6 +93,7 @@ builder.Services.AddSingleton<ClientInstanceConnections>();
 builder.Services.AddScoped<IVFSNotificationService, VFSNotificationService>();
 builder.Services.AddScoped<ICommunicationNotificationService, CommunicationNotificationService>();
 builder.Services.AddSingleton<IDeviceOnlineSystemInfoRequestService, DeviceOnlineSystemInfoRequestService>();
+builder.Services.Configure<ChatSettings>(configuration.GetSection(ChatSettings.SectionName));
 
 // Recurring work runs on Hangfire, kept in the same database.
 builder.Services.AddHangfire((sp, config) => config.UsePostgreSqlStorage(o =>
@@ -126,6 +128,8 @@ app.MapFinanceEndpoints();
 app.MapIncomingDocumentEndpoints();
 app.MapMlEndpoints();
 app.MapDeviceOnlineSystemInfoEndpoints();
+app.MapChatEndpoints();
+app.MapNotificationEndpoints();
 app.MapHub<NotificationHub>("/hubs/notifications");
 app.MapHub<ChatHub>("/hubs/chat");
 app.MapAdminEndpoints();

@@ -1,6 +1,7 @@
 using BrameLor.Application.Communication.Commands.MarkMessagesAsRead;
 using BrameLor.Application.Communication.Commands.SendMessage;
 using BrameLor.Application.Communication.Common;
+using BrameLor.Application.Communication.Queries.GetChatMessages;
 using BrameLor.WebApi.Services;
 using MediatR;
 using Microsoft.AspNetCore.Authorization;
@@ -39,7 +40,15 @@ public class ChatHub : Hub
         await Clients.Group(GroupOf(message.ChatId)).SendAsync("ReceiveMessage", message);
     }
 
-    public Task JoinChat(string chatId) => Groups.AddToGroupAsync(Context.ConnectionId, GroupOf(Guid.Parse(chatId)));
+    /// <summary>
+    /// Joins only a caller who may read the chat: the history query decides, as for the REST read
+    /// (a chat member; for a project chat, whoever may view the project), and refuses anyone else.
+    /// </summary>
+    public async Task JoinChat(string chatId)
+    {
+        await SendForCallerAsync(new GetChatMessagesQuery { ChatId = Guid.Parse(chatId), Limit = 0 });
+        await Groups.AddToGroupAsync(Context.ConnectionId, GroupOf(Guid.Parse(chatId)));
+    }
 
     public Task LeaveChat(string chatId) => Groups.RemoveFromGroupAsync(Context.ConnectionId, GroupOf(Guid.Parse(chatId)));
 

@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BrameLor.Domain.Entities;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 
@@ -28,9 +27,9 @@ public class RealtimeTests(ServerFactory factory)
                 new ChatMember { ChatId = chatId, UserId = readerId, JoinedAt = DateTime.UtcNow });
             return db.SaveChangesAsync();
         });
-        await using var sender = await ConnectAsync("/hubs/chat", senderClient);
-        await using var reader = await ConnectAsync("/hubs/chat", readerClient);
-        await using var readerNotifications = await ConnectAsync("/hubs/notifications", readerClient);
+        await using var sender = await factory.ConnectAsync("/hubs/chat", senderClient);
+        await using var reader = await factory.ConnectAsync("/hubs/chat", readerClient);
+        await using var readerNotifications = await factory.ConnectAsync("/hubs/notifications", readerClient);
         var received = new TaskCompletionSource<JsonElement>();
         var mentioned = new TaskCompletionSource<string>();
         reader.On<JsonElement>("ReceiveMessage", m => received.TrySetResult(m));
@@ -54,8 +53,8 @@ public class RealtimeTests(ServerFactory factory)
         var admin = await factory.AdminAsync();
         var (deviceClient, _) = await factory.NewUserAsync();
         var instanceId = Guid.NewGuid();
-        await using var device = await ConnectAsync("/hubs/notifications", deviceClient, instanceId);
-        await using var otherDevice = await ConnectAsync("/hubs/notifications", deviceClient, Guid.NewGuid());
+        await using var device = await factory.ConnectAsync("/hubs/notifications", deviceClient, instanceId);
+        await using var otherDevice = await factory.ConnectAsync("/hubs/notifications", deviceClient, Guid.NewGuid());
         var otherAsked = false;
         otherDevice.On<Guid, Guid>("RequestDeviceOnlineSystemInfo", (_, _) => otherAsked = true);
         device.On<Guid, Guid>("RequestDeviceOnlineSystemInfo", async (requestId, target) =>
@@ -70,21 +69,5 @@ public class RealtimeTests(ServerFactory factory)
         Assert.Equal("CORP\\ivanov", report.GetProperty("windowsUser").GetString());
         Assert.False(otherAsked);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"/api/v1/device-online-system-info/{Guid.NewGuid()}")).StatusCode);
-    }
-
-    private async Task<HubConnection> ConnectAsync(string path, HttpClient signedIn, Guid? instanceId = null)
-    {
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(factory.Server.BaseAddress, path), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => factory.Server.CreateHandler();
-                o.Transports = HttpTransportType.LongPolling;
-                o.AccessTokenProvider = () => Task.FromResult(signedIn.DefaultRequestHeaders.Authorization?.Parameter);
-                if (instanceId != null)
-                    o.Headers["X-Client-Instance-Id"] = instanceId.Value.ToString();
-            })
-            .Build();
-        await connection.StartAsync();
-        return connection;
     }
 }

@@ -3,8 +3,10 @@ using System.Net.Http.Json;
 using BrameLor.Domain.Entities;
 using BrameLor.WebApi.Data;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
@@ -75,6 +77,23 @@ public class ServerFactory : WebApplicationFactory<Program>
             await db.SaveChangesAsync();
             return (await SignInAsync(email, password), user.Id);
         }
+    }
+
+    /// <summary>A hub connection signed in as the given client (long polling through the test server).</summary>
+    public async Task<HubConnection> ConnectAsync(string path, HttpClient signedIn, Guid? instanceId = null)
+    {
+        var connection = new HubConnectionBuilder()
+            .WithUrl(new Uri(Server.BaseAddress, path), o =>
+            {
+                o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+                o.Transports = HttpTransportType.LongPolling;
+                o.AccessTokenProvider = () => Task.FromResult(signedIn.DefaultRequestHeaders.Authorization?.Parameter);
+                if (instanceId != null)
+                    o.Headers["X-Client-Instance-Id"] = instanceId.Value.ToString();
+            })
+            .Build();
+        await connection.StartAsync();
+        return connection;
     }
 
     /// <summary>Runs work against the server's own database.</summary>
