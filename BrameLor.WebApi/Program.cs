@@ -82,6 +82,7 @@ builder.Services.AddAuthorization();
 
 // Project permissions, 1C:Accounting (a stand-in reading a data file) and the mail classifier's models
 builder.Services.AddScoped<IProjectAuthorizationService, ProjectAuthorizationService>();
+builder.Services.AddScoped<ITaskAuthorizationService, TaskAuthorizationService>();
 builder.Services.Configure<OneCIntegrationSettings>(configuration.GetSection(OneCIntegrationSettings.SectionName));
 builder.Services.AddSingleton<IOneCClient, FileOneCClient>();
 builder.Services.AddSingleton<IMlModelStorageService, MlModelStorageService>();
@@ -102,6 +103,9 @@ builder.Services.AddHangfireServer();
 builder.Services.AddSingleton<ReportExportService>();
 builder.Services.AddSingleton<IReportExportService>(sp => sp.GetRequiredService<ReportExportService>());
 builder.Services.AddScoped<IScheduledReportJobService, ScheduledReportJobService>();
+builder.Services.AddSingleton(TimeProvider.System);
+builder.Services.AddScoped<TaskDeadlineReminderJobService>();
+builder.Services.AddScoped<ITaskDeadlineReminderJobService>(sp => sp.GetRequiredService<TaskDeadlineReminderJobService>());
 
 // Administration: backups, recurring jobs and the file cache's statistics
 builder.Services.AddSingleton<IDatabaseBackupService, DatabaseBackupService>();
@@ -130,6 +134,9 @@ app.MapMlEndpoints();
 app.MapDeviceOnlineSystemInfoEndpoints();
 app.MapChatEndpoints();
 app.MapNotificationEndpoints();
+app.MapTaskEndpoints();
+app.MapChecklistEndpoints();
+app.MapCommentEndpoints();
 app.MapHub<NotificationHub>("/hubs/notifications");
 app.MapHub<ChatHub>("/hubs/chat");
 app.MapAdminEndpoints();
@@ -143,6 +150,8 @@ if (oneCSettings.Enabled)
     recurringJobs.AddOrUpdate<OneCFinanceSyncJob>(OneCFinanceSyncJob.JobId, job => job.RunAsync(CancellationToken.None), OneCFinanceSyncJob.Cron(oneCSettings.SyncIntervalMinutes));
 else
     recurringJobs.RemoveIfExists(OneCFinanceSyncJob.JobId);
+recurringJobs.AddOrUpdate<TaskDeadlineReminderJobService>(TaskDeadlineReminderJobService.JobId, job => job.ProcessScanSlotAsync(CancellationToken.None),
+    TaskDeadlineReminderJobService.Cron, new RecurringJobOptions { TimeZone = TimeZoneInfo.Local });
 
 app.Run();
 
