@@ -106,6 +106,10 @@ public class ApplicationDbContext : DbContext, IApplicationDbContext
         b.Entity<TaskFile>().HasKey(tf => new { tf.TaskId, tf.FileId });
         b.Entity<TaskDeadlineReminderLog>().HasIndex(l => l.IdempotencyKey).IsUnique();
 
+        // A task's comments, checklists and view states go with it.
+        b.Entity<Comment>().HasOne<TaskEntity>().WithMany().HasForeignKey(c => c.TaskId);
+        b.Entity<Checklist>().HasOne<TaskEntity>().WithMany().HasForeignKey(c => c.TaskId);
+        b.Entity<TaskViewState>().HasOne<TaskEntity>().WithMany().HasForeignKey(v => v.TaskId);
         b.Entity<Comment>().HasMany(c => c.Replies).WithOne().HasForeignKey(c => c.ParentCommentId);
         b.Entity<CommentReaction>().HasIndex(r => new { r.CommentId, r.UserId, r.ReactionType }).IsUnique();
 
