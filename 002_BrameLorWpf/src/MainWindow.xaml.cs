@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Shell;
 using BrameLor.Wpf.Configuration;
+using BrameLor.Wpf.Common;
 using BrameLor.Wpf.Helpers;
 using BrameLor.Wpf.Services;
 using BrameLor.Wpf.Services.VFS;

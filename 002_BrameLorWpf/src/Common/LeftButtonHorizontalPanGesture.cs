@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 
-namespace BrameLor.Wpf.Common;
+namespace BrameLor.Wpf.Helpers;
 
 /// <summary>
 /// Горизонтальная прокрутка <see cref="ScrollViewer"/> левой кнопкой мыши по фону полосы (как на вкладке задачи).

@@ -32,8 +32,8 @@ public sealed class DeadlineHighlightBrushConverter : IMultiValueConverter
         {
             DeadlineHighlightHelper.DeadlineHighlightKind.Overdue => OverdueBrush,
             DeadlineHighlightHelper.DeadlineHighlightKind.DueSoon => DueSoonBrush,
-            _ => Application.Current?.TryFindResource("MaterialDesignBodyLight") as Brush
-                 ?? Application.Current?.TryFindResource("MaterialDesignBody") as Brush
+            _ => System.Windows.Application.Current?.TryFindResource("MaterialDesignBodyLight") as Brush
+                 ?? System.Windows.Application.Current?.TryFindResource("MaterialDesignBody") as Brush
                  ?? parameter as Brush
                  ?? Brushes.Gray
         };

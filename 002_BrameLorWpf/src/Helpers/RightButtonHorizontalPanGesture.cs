@@ -116,7 +116,7 @@ internal sealed class RightButtonHorizontalPanGesture
             return;
         }
 
-        var navigationPreferences = (Application.Current as App)?.Services
+        var navigationPreferences = (System.Windows.Application.Current as App)?.Services
             .GetService(typeof(INavigationPreferences)) as INavigationPreferences;
         // A missing preferences service counts as enabled; only an explicit false turns
         // right-click back off.

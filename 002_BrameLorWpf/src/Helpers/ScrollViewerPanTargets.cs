@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
+using BrameLor.Wpf.Common;
 using BrameLor.Wpf.ViewModels.Tasks;
 
 namespace BrameLor.Wpf.Helpers;

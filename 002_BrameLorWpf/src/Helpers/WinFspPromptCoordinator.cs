@@ -51,7 +51,7 @@ internal static class WinFspPromptCoordinator
     /// </summary>
     internal static bool ShouldDeferDialogAtBootstrap()
     {
-        if (Application.Current == null)
+        if (System.Windows.Application.Current == null)
         {
             return true;
         }
@@ -69,7 +69,7 @@ internal static class WinFspPromptCoordinator
     /// </summary>
     internal static bool CanShowRootDialogNow()
     {
-        var window = Application.Current?.MainWindow;
+        var window = System.Windows.Application.Current?.MainWindow;
         // If the window is hidden, not yet loaded or minimized, a modal dialog would appear where
         // nobody sees it.
         if (window == null || !window.IsLoaded || !window.IsVisible)
@@ -144,7 +144,7 @@ internal static class WinFspPromptCoordinator
     /// </summary>
     internal static void QueueDialogFireAndForget(ISnackbarMessageQueue snackbar, ILogger? logger = null)
     {
-        var dispatcher = Application.Current?.Dispatcher;
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
         // Without an application dispatcher there is no UI thread for a dialog, so the snackbar is
         // the only way to tell the user.
         if (dispatcher == null)

@@ -1,3 +1,4 @@
+using BrameLor.Application.Authentication.Common;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;

@@ -8,6 +8,7 @@ using BrameLor.Wpf.Services.TimeTracking;
 using BrameLor.Wpf.Services.VFS;
 using BrameLor.Application.Common;
 using BrameLor.Application.VFS.Common;
+using BrameLor.Application.VFS.Queries.GetFileLocation;
 using BrameLor.Application.Projects.Common;
 using BrameLor.Application.Tasks.Common;
 using Microsoft.Extensions.Logging;

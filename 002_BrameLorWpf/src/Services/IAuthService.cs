@@ -1,3 +1,4 @@
+using BrameLor.Application.Authentication.Common;
 namespace BrameLor.Wpf.Services;
 
 /// <summary>

@@ -1,6 +1,7 @@
 using BrameLor.Application.Projects.Common;
 using BrameLor.Application.Tasks.Common;
 using BrameLor.Application.VFS.Common;
+using BrameLor.Application.VFS.Queries.GetFileLocation;
 
 namespace BrameLor.Wpf.Services;
 

@@ -10,5 +10,5 @@ public interface ILookupService
 {
     Task<IEnumerable<TaskStatusDto>> GetTaskStatusesAsync(bool forceRefresh = false);
     Task<IEnumerable<PriorityDto>> GetPrioritiesAsync(bool forceRefresh = false);
-    Task<IEnumerable<UserDto>> GetUsersAsync(bool forceRefresh = false);
+    Task<IEnumerable<UserDto>> GetUsersAsync(bool forceRefresh = false, bool activeOnly = false);
 }

@@ -45,7 +45,7 @@ public class LookupService : ILookupService
                 .ConfigureAwait(false);
 
             // A JSON null body becomes an empty list rather than null.
-            return takeStatuses ?? Array.Empty<TaskStatusDto>();
+            return takeStatuses ?? [];
         }
         catch (UnauthorizedAccessException)
         {
@@ -76,7 +76,7 @@ public class LookupService : ILookupService
                 .ReadFromJsonAsync<List<PriorityDto>>(_jsonSerializerOptions)
                 .ConfigureAwait(false);
 
-            return takePriorities ?? Array.Empty<PriorityDto>();
+            return takePriorities ?? [];
         }
         catch (UnauthorizedAccessException)
         {
@@ -109,7 +109,7 @@ public class LookupService : ILookupService
                 .ReadFromJsonAsync<List<UserDto>>(_jsonSerializerOptions)
                 .ConfigureAwait(false);
 
-            return takeUsers ?? Array.Empty<UserDto>();
+            return takeUsers ?? [];
         }
         catch (UnauthorizedAccessException)
         {
@@ -172,12 +172,14 @@ public class LookupService : ILookupService
     /// Если true — всегда идет на сервер. 
     /// Если false — отдает из памяти, если данные свежее 10 минут.
     /// </param>
+    /// <param name="activeOnly">If true, only users whose account is active.</param>
     /// <returns>Коллекция пользователей (UserDto).</returns>
-    public async Task<IEnumerable<UserDto>> GetUsersAsync(bool forceRefresh = false)
+    public async Task<IEnumerable<UserDto>> GetUsersAsync(bool forceRefresh = false, bool activeOnly = false)
     {
         // Users expire after 10 minutes, statuses and priorities after an hour.
-        return await _lookupCache.GetUsersAsync(LoadUsersFromNetworkAsync, forceRefresh
+        var users = await _lookupCache.GetUsersAsync(LoadUsersFromNetworkAsync, forceRefresh
             ).ConfigureAwait(false);
+        return activeOnly ? users.Where(u => u.IsActive) : users;
     }
 
     #endregion

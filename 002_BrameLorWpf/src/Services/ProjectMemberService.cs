@@ -52,7 +52,7 @@ namespace BrameLor.Wpf.Services
                 // turns into an empty result.
                 var members = await response.Content.ReadFromJsonAsync<List<ProjectMemberModel>>(_jsonOptions);
                 _logger.LogDebug("Загружено {Count} участников проекта {ProjectId}", members?.Count ?? 0, projectId);
-                return members?.AsReadOnly() ?? Array.Empty<ProjectMemberModel>();
+                return (IReadOnlyCollection<ProjectMemberModel>?)members?.AsReadOnly() ?? Array.Empty<ProjectMemberModel>();
             }
             catch (Exception ex)
             {
@@ -179,7 +179,7 @@ namespace BrameLor.Wpf.Services
 
                 var roles = await response.Content.ReadFromJsonAsync<List<RoleModel>>(_jsonOptions);
                 _logger.LogDebug("Загружено {Count} назначаемых ролей для проекта {ProjectId}", roles?.Count ?? 0, projectId);
-                return roles?.AsReadOnly() ?? Array.Empty<RoleModel>();
+                return (IReadOnlyCollection<RoleModel>?)roles?.AsReadOnly() ?? Array.Empty<RoleModel>();
             }
             catch (Exception ex)
             {

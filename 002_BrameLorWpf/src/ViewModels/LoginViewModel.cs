@@ -1,3 +1,4 @@
+using BrameLor.Application.Authentication.Common;
 using System;
 using System.Windows.Controls;
 using System.Windows.Input;

@@ -180,7 +180,7 @@ public class TaskCommentsViewModel : ViewModelBase
             LoadOlderEnabled = false;
             _logger.LogInformation("📋 Загрузка хвоста комментариев для задачи {TaskId}", TaskId);
             // Offset 0 with descending order asks for the newest PageSize comments.
-            var timelineComments = await _commentService.GetTaskCommentsAsync(TaskId, PageSize, 0, descending: true);
+            var timelineComments = await _commentService.GetTaskCommentsAsync(TaskId, PageSize, 0);
 
             // The list is cleared again after the await, so calling this twice leaves only the
             // latest result.
@@ -229,7 +229,7 @@ public class TaskCommentsViewModel : ViewModelBase
             IsLoadingOlder = true;
             _logger.LogInformation("📋 Подгрузка старых комментариев TaskId={TaskId} offset={Offset}", TaskId, _olderOffset);
 
-            var older = await _commentService.GetTaskCommentsAsync(TaskId, PageSize, _olderOffset, descending: true);
+            var older = await _commentService.GetTaskCommentsAsync(TaskId, PageSize, _olderOffset);
 
             // An empty batch only stops further loads. The list and offset stay unchanged.
             if (older.Count == 0)

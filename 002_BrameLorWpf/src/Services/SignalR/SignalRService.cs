@@ -9,7 +9,6 @@ using System.IO;
 using System.Text.Json;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using BrameLor.Wpf.Services.SsoAuth;
 
 namespace BrameLor.Wpf.Services.SignalR
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
-using BrameLor.Application.Tasks.Requests.Write;
 using BrameLor.Wpf.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -491,7 +491,7 @@ public class UpdateService : IUpdateService, IDisposable
                 VelopackSafePaths.GetFailedApplyMarkerPath(),
                 expectedVersion);
 
-            _logger.LogInformation("Запуск Update.exe (WaitExitThenApplyUpdatesAsync), затем Environment.Exit...");
+            _logger.LogInformation("Запуск Update.exe (WaitExitThenApplyUpdates), затем Environment.Exit...");
 
             var velopackOptions = new UpdateOptions { ExplicitChannel = _updateChannel };
             var mgr = new UpdateManager(_updateServerUrl, velopackOptions);
@@ -499,7 +499,7 @@ public class UpdateService : IUpdateService, IDisposable
             // Velopack's Update.exe waits for this process to exit before it applies the package.
             // Environment.Exit(0) follows straight after so that the wait ends. Without it the
             // installer would be blocked until the user closed the app themselves.
-            await mgr.WaitExitThenApplyUpdatesAsync(
+            mgr.WaitExitThenApplyUpdates(
                 targetAsset,
                 silent: false,
                 restart: true,

@@ -1,6 +1,4 @@
-using BrameLor.WebApi.Models.Responses;
 using BrameLor.Wpf.Models;
-using BrameLor.Wpf.Services.Implementation;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Concurrent;

@@ -6,7 +6,6 @@ using System.Text.Json;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using BrameLor.Wpf.Models;
-using BrameLor.Wpf.Utils;
 
 namespace BrameLor.Wpf.Services.VFS;
 

@@ -7,10 +7,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using BrameLor.Wpf.Services.VFS.P2P;
-using VirtualFile = BrameLor.Wpf.Services.VFS.P2P.VirtualFileInfo;
-using BrameLor.Wpf.Services.VFS.Chunking;
-using BrameLor.Wpf.Services.VFS.Cache;
+using VirtualFile = BrameLor.Wpf.Services.VFS.VirtualFileInfo;
 using Octodiff.Core;
 using Octodiff.Diagnostics;
 

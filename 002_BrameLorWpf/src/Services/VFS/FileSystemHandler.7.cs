@@ -12,7 +12,6 @@ using BrameLor.Wpf.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using BrameLor.Wpf.Models.VFS;
 using System.Text.Json;
 using Velopack.Sources;
 

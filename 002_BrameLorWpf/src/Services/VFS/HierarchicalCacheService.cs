@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using StabilityInfoLogs;
+using BrameLor.Application.VFS.Common.Interfaces;
 using System.Net;
 using System.Net.Sockets;
 

@@ -1,4 +1,5 @@
 using BrameLor.Application.Licensing;
+using BrameLor.Wpf.Helpers;
 using BrameLor.Wpf.Services.Licensing;
 using MaterialDesignThemes.Wpf;
 using Microsoft.Extensions.Logging;

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
-using BrameLor.Wpf.Services.VFS.Cache;
 
 namespace BrameLor.Wpf.Services.VFS;
 

@@ -33,5 +33,8 @@ public enum NetworkType
     /// Мобильная сеть с высокой задержкой и плохой стабильностью
     /// без предварительного кэширования
     /// </summary>
-    Mobile
+    Mobile,
+
+    /// <summary>No connection to the server.</summary>
+    Offline
 }

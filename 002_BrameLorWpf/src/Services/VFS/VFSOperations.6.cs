@@ -6,8 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Fsp;
 using Microsoft.Extensions.Logging;
-using BrameLor.Wpf.Services.Interfaces;
-using BrameLor.Wpf.ViewModels.Drive;
 
 namespace BrameLor.Wpf.Services.VFS
 {

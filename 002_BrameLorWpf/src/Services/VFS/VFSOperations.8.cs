@@ -1,6 +1,4 @@
 using System.Collections.Concurrent;
-using BrameLor.Application.Dtos.Storage;
-using BrameLor.Wpf.Services.Vfs;
 using Fsp;
 using Microsoft.Extensions.Logging;
 using FileInfo = Fsp.Interop.FileInfo;

@@ -13,9 +13,6 @@ using Microsoft.Extensions.Logging;
 using Fsp;
 using Fsp.Interop;
 using BrameLor.Wpf.Helpers;
-using BrameLor.Wpf.Services.VFS.Resilience;
-using BrameLor.Wpf.Services.VFS.Metrics;
-using BrameLor.Wpf.Services.VFS.SyncStrategy;
 using BrameLor.Wpf.Services.TimeTracking;
 using BrameLor.Wpf.Services.VFS;
 

@@ -275,7 +275,7 @@ public class MailRegistrationViewModel : ViewModelBase
     {
         try
         {
-            var users = await _lookupService.GetUsersAsync(showDisabled: false);
+            var users = await _lookupService.GetUsersAsync(activeOnly: true);
 
             _uiDispatcher.Invoke(() =>
             {
@@ -583,9 +583,6 @@ public class MailRegistrationViewModel : ViewModelBase
 
             await Task.Run(() =>
             {
-                // EPPlus refuses to create a package until a license context is set.
-                OfficeOpenXml.ExcelPackage.LicenseContext = OfficeOpenXml.LicenseContext.Commercial;
-
                 using var package = new OfficeOpenXml.ExcelPackage();
                 var ws = package.Workbook.Worksheets.Add("Зарегистрированные письма");
 

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows.Input;
-using BrameLor.Wpf.Commands;
 using BrameLor.Wpf.Services;
 using BrameLor.Wpf.Services.Finance;
 using BrameLor.Wpf.Services.Finance.Models;

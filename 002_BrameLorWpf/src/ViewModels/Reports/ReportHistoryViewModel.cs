@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using BrameLor.Application.Common.Interfaces;
-using BrameLor.Wpf.Commands;
 using BrameLor.Wpf.Services;
 using BrameLor.Wpf.Services.Reports;
 using BrameLor.Wpf.Services.Reports.Models;

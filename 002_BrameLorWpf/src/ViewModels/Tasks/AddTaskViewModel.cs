@@ -434,7 +434,7 @@ namespace BrameLor.Wpf.ViewModels.Tasks
                     Description: Description,
                     StatusId: SelectedStatus!.Id,
                     PriorityId: SelectedPriority!.Id,
-                    DueDate: nextDueDate,
+                    DeadlineAt: nextDueDate,
                     AssigneeId: null,
                     AssigneeIds: assigneeIds,
                     AuditorIds: auditorIds);

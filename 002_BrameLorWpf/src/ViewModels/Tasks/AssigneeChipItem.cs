@@ -1,5 +1,4 @@
 using BrameLor.Wpf.ViewModels.Projects;
-using BrameLor.Wpf.ViewModels.Time;
 using System.Windows;
 
 namespace BrameLor.Wpf.ViewModels.Tasks;

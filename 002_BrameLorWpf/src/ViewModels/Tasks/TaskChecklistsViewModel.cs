@@ -5,7 +5,6 @@ using System.Windows.Input;
 using BrameLor.Wpf.Views.Dialogs;
 using MaterialDesignThemes.Wpf;
 using BrameLor.Wpf.ViewModels;
-using BrameLor.Wpf.Behaviors;
 
 namespace BrameLor.Wpf.ViewModels.Tasks;
 

@@ -260,8 +260,8 @@ public class TaskDetailViewModel : ViewModelBase
         try
         {
             // Загружаем справочники
-            var statuses = await _lookupService.GetTaskStatusesAsync(includeInactive: false);
-            var priorities = await _lookupService.GetPrioritiesAsync(includeInactive: false);
+            var statuses = await _lookupService.GetTaskStatusesAsync();
+            var priorities = await _lookupService.GetPrioritiesAsync();
 
             // Создаем словари для быстрого поиска (id -> name)
             if (statuses != null)
@@ -340,9 +340,9 @@ public class TaskDetailViewModel : ViewModelBase
             _userTaskTracker.RecordTaskOpened(taskToLoad.Id, taskToLoad.ProjectId);
 
             // Загружаем справочники
-            var statusesTask = _lookupService.GetTaskStatusesAsync(includeInactive: false);
-            var prioritiesTask = _lookupService.GetPrioritiesAsync(includeInactive: false);
-            var usersTask = _lookupService.GetUsersAsync(includeInactive: false);
+            var statusesTask = _lookupService.GetTaskStatusesAsync();
+            var prioritiesTask = _lookupService.GetPrioritiesAsync();
+            var usersTask = _lookupService.GetUsersAsync(activeOnly: true);
             var projectTask = _projectService.GetProjectByIdAsync(taskToLoad.ProjectId);
 
             // The four requests run concurrently. The awaits below only unwrap results that are
@@ -677,12 +677,12 @@ public class TaskDetailViewModel : ViewModelBase
         try
         {
             // The update command carries the current title, description, priority and deadline so
-            // that only the status changes. TaskTypeId is passed as null.
+            // that only the status changes. AssigneeId is passed as null.
             var command = new UpdateTaskCommand(
                 Id: Task.Id,
                 Title: Task.Title,
                 Description: Task.Description,
-                TaskTypeId: null,
+                AssigneeId: null,
                 StatusId: chip.Id,
                 PriorityId: Task.PriorityId,
                 DeadlineAt: Task.DeadlineAt);
@@ -730,7 +730,7 @@ public class TaskDetailViewModel : ViewModelBase
                 Id: Task.Id,
                 Title: Task.Title,
                 Description: Task.Description,
-                TaskTypeId: null,
+                AssigneeId: null,
                 StatusId: Task.StatusId,
                 PriorityId: chip.Id,
                 DeadlineAt: Task.DeadlineAt);
@@ -889,7 +889,7 @@ public class TaskDetailViewModel : ViewModelBase
             CanChangeTaskStatus = updated.CanChangeTaskStatus;
             CanDelete = updated.CanDelete;
 
-            var users = await _lookupService.GetUsersAsync(includeInactive: false);
+            var users = await _lookupService.GetUsersAsync(activeOnly: true);
             PopulateAssigneesAndAuditors(updated, users);
 
             if (notifyOthers)

@@ -419,7 +419,7 @@ public class UploadFileViewModel : ViewModelBase
             }
         };
 
-        var dispatcher = Application.Current?.Dispatcher;
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher != null && !dispatcher.CheckAccess())
         {
             dispatcher.Invoke(close);
@@ -437,7 +437,7 @@ public class UploadFileViewModel : ViewModelBase
         Action enqueue = () =>
             _snackbarMessageQueue.Enqueue(new NotificationMessage(message, type));
 
-        var dispatcher = Application.Current?.Dispatcher;
+        var dispatcher = System.Windows.Application.Current?.Dispatcher;
         if (dispatcher != null && !dispatcher.CheckAccess())
         {
             dispatcher.Invoke(enqueue);

@@ -1,4 +1,3 @@
-using BrameLor.Wpf.Collections;
 using BrameLor.Wpf.Helpers;
 using BrameLor.Wpf.ViewModels.Tasks;
 using System.Windows;

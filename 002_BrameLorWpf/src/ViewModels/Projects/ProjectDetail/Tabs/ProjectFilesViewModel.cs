@@ -1595,14 +1595,14 @@ public class ProjectFilesViewModel : ViewModelBase, IDisposable
                 vfsParentPath ?? "(null)");
 
             // СЦЕНАРИЙ 1: Изменилось содержимое текущей открытой папки — обновляем список файлов
-            if (BrameLor.Wpf.Helpers.ProjectFilesWatcherPathHelper.IsCurrentFolderAffected(eventVfsPath, vfsParentPath, CurrentPath))
+            if (BrameLor.Wpf.Services.ProjectFilesWatcherPathHelper.IsCurrentFolderAffected(eventVfsPath, vfsParentPath, CurrentPath))
             {
                 _logger.LogDebug("FSWatcher: Обновляем текущую папку: {Path}", CurrentPath);
                 await RefreshCurrentFolderAsync();
             }
 
             // СЦЕНАРИЙ 2: Добавлена/удалена подпапка — узел дерева папок требует обновления
-            var syncPath = BrameLor.Wpf.Helpers.ProjectFilesWatcherPathHelper.IsSameFolder(eventVfsPath, CurrentPath) ? CurrentPath : vfsParentPath;
+            var syncPath = BrameLor.Wpf.Services.ProjectFilesWatcherPathHelper.IsSameFolder(eventVfsPath, CurrentPath) ? CurrentPath : vfsParentPath;
             var affectedTreeNode = !string.IsNullOrEmpty(syncPath)
                 ? FindFolderNode(FolderTree, syncPath)
                 : null;

@@ -121,7 +121,7 @@ namespace BrameLor.Wpf.ViewModels.Projects.ProjectDetail.Tabs
                         new LineSeries<double>
                         {
                             Name = "Activity",
-                            Values = summary.TaskActivity.Select(a => a.ActivityCount).ToList(),
+                            Values = summary.TaskActivity.Select(a => (double)a.ActivityCount).ToList(),
                             GeometrySize = 10,
                             Stroke = new SolidColorPaint(SKColors.DeepSkyBlue) { StrokeThickness = 3 },
                             Fill = null
