@@ -112,6 +112,19 @@ builder.Services.AddSingleton<IDatabaseBackupService, DatabaseBackupService>();
 builder.Services.AddSingleton<IHangfireRecurringJobsInfo, HangfireRecurringJobsInfo>();
 builder.Services.AddSingleton<IL3CacheService, L3CacheService>();
 
+// The virtual file system: its tree, versions, locks and rights on the request's DbContext, the
+// storage folder (Storage:RootPath), search over the database, and the runtime's metrics
+builder.Services.AddScoped<IFileRepository, FileRepository>();
+builder.Services.AddScoped<IVirtualFolderRepository, VirtualFolderRepository>();
+builder.Services.AddScoped<IFileVersionRepository, FileVersionRepository>();
+builder.Services.AddScoped<IFileLockRepository, FileLockRepository>();
+builder.Services.AddScoped<IFilePermissionService, FilePermissionService>();
+builder.Services.AddScoped<IFileVersioningService, FileVersioningService>();
+builder.Services.AddSingleton<IStorageAdapter, FolderStorageAdapter>();
+builder.Services.AddSingleton<IStorageAdapterFactory, StorageAdapterFactory>();
+builder.Services.AddScoped<IFileSearchService, FileSearchService>();
+builder.Services.AddSingleton<IMetricsService, MetricsService>();
+
 var app = builder.Build();
 
 await DatabaseSeeder.SeedAsync(app.Services);
@@ -137,6 +150,7 @@ app.MapNotificationEndpoints();
 app.MapTaskEndpoints();
 app.MapChecklistEndpoints();
 app.MapCommentEndpoints();
+app.MapVfsEndpoints();
 app.MapHub<NotificationHub>("/hubs/notifications");
 app.MapHub<ChatHub>("/hubs/chat");
 app.MapAdminEndpoints();
@@ -152,6 +166,7 @@ else
     recurringJobs.RemoveIfExists(OneCFinanceSyncJob.JobId);
 recurringJobs.AddOrUpdate<TaskDeadlineReminderJobService>(TaskDeadlineReminderJobService.JobId, job => job.ProcessScanSlotAsync(CancellationToken.None),
     TaskDeadlineReminderJobService.Cron, new RecurringJobOptions { TimeZone = TimeZoneInfo.Local });
+recurringJobs.AddOrUpdate<FileLockCleanupJob>(FileLockCleanupJob.JobId, job => job.RunAsync(CancellationToken.None), Cron.Minutely());
 
 app.Run();
 

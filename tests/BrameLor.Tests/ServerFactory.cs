@@ -27,7 +27,7 @@ public class ServerFactory : WebApplicationFactory<Program>
 
     public string ConnectionString { get; } = $"{BaseConnection};Database=bramelor_test_{Guid.NewGuid():N}";
 
-    /// <summary>This run's folder: the 1C data file the tests write, the stored ML models, backups, the update feed and bug reports.</summary>
+    /// <summary>This run's folder: the 1C data file the tests write, the stored ML models, backups, the update feed, bug reports and the VFS storage.</summary>
     public string TempDirectory { get; } = Directory.CreateTempSubdirectory("bramelor_test_").FullName;
 
     public string OneCDataFile => Path.Combine(TempDirectory, "onec-data.json");
@@ -43,6 +43,7 @@ public class ServerFactory : WebApplicationFactory<Program>
         builder.UseSetting("Backups:Path", Path.Combine(TempDirectory, "backups"));
         builder.UseSetting("Updates:FeedPath", Path.Combine(TempDirectory, "updates"));
         builder.UseSetting("BugReports:Path", Path.Combine(TempDirectory, "bug-reports"));
+        builder.UseSetting("Storage:RootPath", Path.Combine(TempDirectory, "storage"));
     }
 
     /// <summary>A client signed in with the given credentials.</summary>

@@ -165,8 +165,8 @@ public class GetFileMetadataQueryHandler : IRequestHandler<GetFileMetadataQuery,
                 throw new UnauthorizedAccessException("Недостаточно прав для доступа к файлу");
             }
 
-            // Собираем информацию о файле
-            var tasks = new List<Task>();
+            // Собираем информацию о файле: one after another, as all of it is read through the
+            // request's one DbContext, which runs a single operation at a time
             FileLockInfo? lockInfo = null;
             var versions = new List<FileVersionInfo>();
             FilePermissionInfo? permissions = null;
@@ -174,26 +174,20 @@ public class GetFileMetadataQueryHandler : IRequestHandler<GetFileMetadataQuery,
 
             if (request.IncludeLockInfo)
             {
-                tasks.Add(GetLockInfoAsync(file.Id, cancellationToken)
-                    .ContinueWith(t => lockInfo = t.Result, TaskScheduler.Default));
+                lockInfo = await GetLockInfoAsync(file.Id, cancellationToken);
             }
 
             if (request.IncludeVersions)
             {
-                tasks.Add(GetVersionsAsync(file.Id, request.MaxVersions, cancellationToken)
-                    .ContinueWith(t => versions = t.Result, TaskScheduler.Default));
+                versions = await GetVersionsAsync(file.Id, request.MaxVersions, cancellationToken);
             }
 
             if (request.IncludePermissions)
             {
-                tasks.Add(GetPermissionsAsync(file.Id, userId.Value, cancellationToken)
-                    .ContinueWith(t => permissions = t.Result, TaskScheduler.Default));
+                permissions = await GetPermissionsAsync(file.Id, userId.Value, cancellationToken);
             }
 
-            tasks.Add(GetUsageStatsAsync(file.Id, cancellationToken)
-                .ContinueWith(t => usageStats = t.Result, TaskScheduler.Default));
-
-            await Task.WhenAll(tasks);
+            usageStats = await GetUsageStatsAsync(file.Id, cancellationToken);
 
             // Получаем последнюю версию
             var lastVersion = file.Versions?.OrderByDescending(v => v.VersionNumber).FirstOrDefault();

@@ -134,12 +134,12 @@ public class GetFileTreeQueryHandler : IRequestHandler<GetFileTreeQuery, GetFile
                 var sortedFiles = SortFiles(files, request.SortBy, request.SortDirection);
 
                 // Преобразуем в результат БЕЗ фильтрации прав
-                var foldersTasks = sortedFolders.Select(folder =>
-                    MapToVirtualFolderResultAsync(folder, request.ProjectId, cancellationToken));
-                // Each folder maps in parallel, and each mapping makes two repository calls for
-                // counts. A listing of N subfolders therefore issues 2N extra queries on a cache
-                // miss. Task.WhenAll keeps the order given by the sort.
-                var folderResults = await Task.WhenAll(foldersTasks);
+                // Each folder maps in turn (the repositories share the request's one DbContext),
+                // and each mapping makes two repository calls for counts. A listing of N
+                // subfolders therefore issues 2N extra queries on a cache miss, in sorted order.
+                var folderResults = new List<VirtualFolderResult>();
+                foreach (var folder in sortedFolders)
+                    folderResults.Add(await MapToVirtualFolderResultAsync(folder, request.ProjectId, cancellationToken));
 
                 // This is the full listing before any read-rights check. It is what gets cached,
                 // so it must stay free of per-user filtering, or one user's view would be served
