@@ -201,8 +201,12 @@ public static class VfsEndpoints
                 extensions?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), from ?? 0, size ?? 20), ct)));
 
         // Locks
-        vfs.MapPost("lock", async (LockRequest request, ISender sender, CancellationToken ct) =>
-            Results.Ok(await sender.Send(new LockFileCommand { Path = request.Path ?? string.Empty, MachineName = request.MachineName }, ct)));
+        // The client names no timeout and sends a heartbeat every 5 minutes: a lock lasts Vfs:LockTimeoutSeconds.
+        vfs.MapPost("lock", async (LockRequest request, IConfiguration configuration, ISender sender, CancellationToken ct) =>
+            Results.Ok(await sender.Send(new LockFileCommand
+            {
+                Path = request.Path ?? string.Empty, MachineName = request.MachineName, TimeoutSeconds = configuration.GetValue("Vfs:LockTimeoutSeconds", 900)
+            }, ct)));
 
         // A file that is not locked answers 400, which the client takes as already unlocked.
         vfs.MapPost("unlock", async (UnlockRequest request, ISender sender, CancellationToken ct) =>

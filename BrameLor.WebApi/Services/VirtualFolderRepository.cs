@@ -8,12 +8,19 @@ namespace BrameLor.WebApi.Services;
 /// <summary>
 /// Folders of the virtual tree (a project's root folder is "/{project name}") on the request's own
 /// DbContext, tracked, with their creator; writes are saved at once. Paths match case-insensitively.
+/// A created folder drops its parent's cached listing, as a new project's root folder is made here
+/// and nothing else refreshes the drive's root.
 /// </summary>
 public class VirtualFolderRepository : IVirtualFolderRepository
 {
     private readonly ApplicationDbContext _db;
+    private readonly IL3CacheService _cache;
 
-    public VirtualFolderRepository(ApplicationDbContext db) => _db = db;
+    public VirtualFolderRepository(ApplicationDbContext db, IL3CacheService cache)
+    {
+        _db = db;
+        _cache = cache;
+    }
 
     private IQueryable<VirtualFolder> Folders => _db.VirtualFolders.Include(f => f.CreatedBy);
 
@@ -56,6 +63,7 @@ public class VirtualFolderRepository : IVirtualFolderRepository
         virtualFolder.Path = FileRepository.NormalizePath(virtualFolder.Path);
         _db.VirtualFolders.Add(virtualFolder);
         await _db.SaveChangesAsync(cancellationToken);
+        await _cache.InvalidateFolderByPathAsync(virtualFolder.Path[..virtualFolder.Path.LastIndexOf('/')], cancellationToken);
         return virtualFolder;
     }
 
