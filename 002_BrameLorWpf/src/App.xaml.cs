@@ -560,6 +560,9 @@ public partial class App : System.Windows.Application
         services.AddSingleton<Services.VFS.VFSService>();
         // IVFSService резолвится через VFSService
         services.AddSingleton<Services.VFS.IVFSService>(provider => provider.GetRequiredService<Services.VFS.VFSService>());
+        // The same instance runs as a hosted service: its health monitor starts with the host (the
+        // drive itself is mounted after sign-in, when the licence names the vfs module).
+        services.AddHostedService(provider => provider.GetRequiredService<Services.VFS.VFSService>());
 
         // Регистрация ViewModels — делегат DI-резолвинга
         services.AddSingleton<Func<Type, ViewModels.ViewModelBase>>(serviceProvider => 
@@ -727,6 +730,11 @@ public partial class App : System.Windows.Application
             var mainWindow = _host.Services.GetRequiredService<MainWindow>();
             mainWindow.DataContext = _host.Services.GetRequiredService<ViewModels.MainViewModel>();
             mainWindow.Show();
+
+            // Update check (and its timer), then sign-in with what the last session left.
+            _ = _host.Services.GetRequiredService<Services.Updates.IUpdateService>().InitializeAsync();
+            if (navigationService.CurrentViewModel is ViewModels.LoginViewModel loginViewModel)
+                await loginViewModel.TrySignInWithStoredTokenAsync();
 
             Log.Information("💻 WPF приложение успешно запущено");
             base.OnStartup(e);

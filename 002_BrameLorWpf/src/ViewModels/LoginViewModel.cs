@@ -156,61 +156,7 @@ public class LoginViewModel : ViewModelBase
                     Console.WriteLine($"DEBUG: LoginViewModel - очищен email из хранилища");
                 }
 
-                // Лицензия + VFS: обновляем статус лицензии и запускаем VFS при наличии лицензии.
-                try
-                {
-                    _logger.LogInformation("LoginViewModel: обновление лицензии и запуск VFS");
-                    // A licence or drive failure is logged and swallowed so that sign-in still
-                    // completes without the virtual drive.
-                    VfsBootstrapResult vfsResult =
-                        await LicenseSessionBootstrap.RefreshAndStartVfsIfLicensedAsync(
-                            _licenseStore,
-                            _licenseApi,
-                            _vfsService,
-                            _snackbar,
-                            _logger);
-                    // This is null-conditional here, but RefreshRoleBasedUi below dereferences
-                    // _mainViewModel directly.
-                    _mainViewModel?.HandleVfsBootstrapResult(vfsResult);
-                    _logger.LogInformation("LoginViewModel: лицензия/VFS обработаны ({Status})", vfsResult.Status);
-                }
-                catch (Exception vfsEx)
-                {
-                    _logger.LogWarning(vfsEx, "LoginViewModel: Ошибка при запуске VFS, продолжаем без VFS");
-                }
-
-                // Инициализируем SignalR для real-time обновлений явным await.
-                try
-                {
-                    _logger.LogInformation("LoginViewModel: Запуск SignalR после успешной аутентификации");
-                    // SignalR is awaited before notifications initialise, so the notification
-                    // setup runs after the real-time connection attempt has finished, whether it
-                    // succeeded or failed.
-                    await _signalRService.StartAsync();
-                    _logger.LogInformation("LoginViewModel: SignalR успешно запущен");
-                }
-                catch (Exception signalREx)
-                {
-                    _logger.LogWarning(signalREx, "LoginViewModel: Ошибка при запуске SignalR, продолжаем без SignalR");
-                }
-
-                // Инициализируем NotificationsViewModel после успешной аутентификации
-                try
-                {
-                    _logger.LogInformation("LoginViewModel: Инициализация NotificationsViewModel после успешной аутентификации");
-                    await _notificationsViewModel.InitializeAsync();
-                    _logger.LogInformation("LoginViewModel: NotificationsViewModel успешно инициализирован");
-                }
-                catch (Exception notifEx)
-                {
-                    _logger.LogWarning(notifEx, "LoginViewModel: Ошибка при инициализации NotificationsViewModel, продолжаем без уведомлений");
-                }
-
-                // Обновляем UI, зависящий от роли, до переключения на главный экран.
-                _mainViewModel.RefreshRoleBasedUi();
-
-                // Переходим на главный дашборд.
-                _navigationService.NavigateTo<MainDashboardViewModel>();
+                await CompleteSignInAsync();
             }
             else
             {
@@ -233,6 +179,92 @@ public class LoginViewModel : ViewModelBase
             _isExecuting = false;
             ((AsyncRelayCommand<PasswordBox>)LoginCommand).RaiseCanExecuteChanged();
         }
+    }
+
+    /// <summary>
+    /// Sign-in with what the last session left: the stored token (GET api/auth/me), else Windows
+    /// SSO, else offline the offline ticket. Called once at start; on success the session begins
+    /// as after a password sign-in.
+    /// </summary>
+    public async Task<bool> TrySignInWithStoredTokenAsync()
+    {
+        try
+        {
+            if (!await _authService.ValidateTokenAsync())
+                return false;
+
+            await CompleteSignInAsync();
+            return true;
+        }
+        catch (Exception ex)
+        {
+            // A timeout or any other failure leaves the user on the login page.
+            _logger.LogWarning(ex, "LoginViewModel: вход по сохранённому токену не выполнен");
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// The steps after a token is in hand, in a fixed order: licence and drive, real-time link,
+    /// notifications, role-based UI, then the home dashboard.
+    /// </summary>
+    private async Task CompleteSignInAsync()
+    {
+        // Лицензия + VFS: обновляем статус лицензии и запускаем VFS при наличии лицензии.
+        try
+        {
+            _logger.LogInformation("LoginViewModel: обновление лицензии и запуск VFS");
+            // A licence or drive failure is logged and swallowed so that sign-in still
+            // completes without the virtual drive.
+            VfsBootstrapResult vfsResult =
+                await LicenseSessionBootstrap.RefreshAndStartVfsIfLicensedAsync(
+                    _licenseStore,
+                    _licenseApi,
+                    _vfsService,
+                    _snackbar,
+                    _logger);
+            // This is null-conditional here, but RefreshRoleBasedUi below dereferences
+            // _mainViewModel directly.
+            _mainViewModel?.HandleVfsBootstrapResult(vfsResult);
+            _logger.LogInformation("LoginViewModel: лицензия/VFS обработаны ({Status})", vfsResult.Status);
+        }
+        catch (Exception vfsEx)
+        {
+            _logger.LogWarning(vfsEx, "LoginViewModel: Ошибка при запуске VFS, продолжаем без VFS");
+        }
+
+        // Инициализируем SignalR для real-time обновлений явным await.
+        try
+        {
+            _logger.LogInformation("LoginViewModel: Запуск SignalR после успешной аутентификации");
+            // SignalR is awaited before notifications initialise, so the notification
+            // setup runs after the real-time connection attempt has finished, whether it
+            // succeeded or failed.
+            await _signalRService.StartAsync();
+            _logger.LogInformation("LoginViewModel: SignalR успешно запущен");
+        }
+        catch (Exception signalREx)
+        {
+            _logger.LogWarning(signalREx, "LoginViewModel: Ошибка при запуске SignalR, продолжаем без SignalR");
+        }
+
+        // Инициализируем NotificationsViewModel после успешной аутентификации
+        try
+        {
+            _logger.LogInformation("LoginViewModel: Инициализация NotificationsViewModel после успешной аутентификации");
+            await _notificationsViewModel.InitializeAsync();
+            _logger.LogInformation("LoginViewModel: NotificationsViewModel успешно инициализирован");
+        }
+        catch (Exception notifEx)
+        {
+            _logger.LogWarning(notifEx, "LoginViewModel: Ошибка при инициализации NotificationsViewModel, продолжаем без уведомлений");
+        }
+
+        // Обновляем UI, зависящий от роли, до переключения на главный экран.
+        _mainViewModel.RefreshRoleBasedUi();
+
+        // Переходим на главный дашборд.
+        _navigationService.NavigateTo<MainDashboardViewModel>();
     }
 
     /// <summary>
