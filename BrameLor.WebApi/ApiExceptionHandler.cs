@@ -35,6 +35,7 @@ public class ApiExceptionHandler : IExceptionHandler
             BadHttpRequestException bad => (bad.StatusCode, "BAD_REQUEST"),
             KeyNotFoundException when fromApplication => (StatusCodes.Status404NotFound, "NOT_FOUND"),
             InvalidOperationException when fromApplication => (StatusCodes.Status400BadRequest, "INVALID_OPERATION"),
+            ArgumentException when fromApplication => (StatusCodes.Status400BadRequest, "INVALID_ARGUMENT"),
             OperationCanceledException when httpContext.RequestAborted.IsCancellationRequested => (499, "CANCELLED"),
             _ => (StatusCodes.Status500InternalServerError, "SERVER_ERROR")
         };

@@ -5,6 +5,7 @@ using BrameLor.Application.Communication.Configuration;
 using BrameLor.Application.Finance.Common;
 using BrameLor.Application.Licensing;
 using BrameLor.Application.Devices;
+using BrameLor.Application.TimeTracking.Exports;
 using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Domain.Entities;
 using BrameLor.Stubs.Directory;
@@ -125,6 +126,9 @@ builder.Services.AddSingleton<IStorageAdapterFactory, StorageAdapterFactory>();
 builder.Services.AddScoped<IFileSearchService, FileSearchService>();
 builder.Services.AddSingleton<IMetricsService, MetricsService>();
 
+// Time tracking: the time report's xlsx export
+builder.Services.AddSingleton<ITimeTrackingExcelExportService, TimeTrackingExcelExportService>();
+
 var app = builder.Build();
 
 await DatabaseSeeder.SeedAsync(app.Services);
@@ -156,6 +160,7 @@ app.MapHub<ChatHub>("/hubs/chat");
 app.MapAdminEndpoints();
 app.MapBandwidthTestEndpoints();
 app.MapBugReportEndpoints();
+app.MapTimeTrackingEndpoints();
 
 // Recurring jobs
 var recurringJobs = app.Services.GetRequiredService<IRecurringJobManager>();
