@@ -8,8 +8,9 @@ namespace BrameLor.WebApi.Services;
 /// <summary>
 /// Project access and permissions from the database. The system roles Админ and Директор may do
 /// everything; anyone else reaches a project as its manager, a member, or through a user group.
-/// A permission comes from the project role of the membership or group access: an administrator
-/// project role (the creator's) holds all of them, any other role those in its RolePermissions.
+/// The project's manager holds the project-manager permissions; otherwise a permission comes from
+/// the project role of the membership or group access: an administrator project role (the
+/// creator's) holds all of them, any other role those in its RolePermissions.
 /// </summary>
 public class ProjectAuthorizationService : IProjectAuthorizationService
 {
@@ -25,6 +26,10 @@ public class ProjectAuthorizationService : IProjectAuthorizationService
     public async Task<bool> HasPermissionAsync(long userId, Guid projectId, string permissionName, CancellationToken cancellationToken = default)
     {
         if (await HasSystemAdminRoleAsync(userId, cancellationToken))
+            return true;
+
+        if (ProjectMemberRoleRules.ProjectManagerPermissions.Contains(permissionName)
+            && await _db.Projects.AnyAsync(p => p.Id == projectId && p.ManagerId == userId, cancellationToken))
             return true;
 
         var roleIds = await ProjectRoleIds(userId, projectId).Distinct().ToListAsync(cancellationToken);
