@@ -44,7 +44,7 @@ public class ProjectTests(ServerFactory factory)
     });
 
     [Fact]
-    public async Task Creating_a_project_makes_its_root_folder_and_the_creator_its_admin_member()
+    public async Task Creating_a_project_makes_its_root_folder_and_the_creator_its_admin_member_and_a_rename_moves_the_folder()
     {
         var client = await factory.AdminAsync();
         var adminId = await AdminIdAsync();
@@ -59,6 +59,10 @@ public class ProjectTests(ServerFactory factory)
         var owner = Assert.Single(project.Members);
         Assert.Equal((adminId, "Owner", await RoleIdAsync("Админ")), (owner.UserId, owner.Role, owner.RoleId));
         Assert.True(await factory.DbAsync(db => db.VirtualFolders.AnyAsync(f => f.ProjectId == projectId && f.Path == "/" + name && f.ParentFolderId == null)));
+
+        // Renaming the project moves its root folder.
+        (await client.PutAsJsonAsync($"/api/projects/{projectId}", new { projectId, name = name + "-2", description = "Описание" })).EnsureSuccessStatusCode();
+        Assert.Equal("/" + name + "-2", await factory.DbAsync(db => db.VirtualFolders.Where(f => f.ProjectId == projectId && f.ParentFolderId == null).Select(f => f.Path).SingleAsync()));
     }
 
     [Fact]
