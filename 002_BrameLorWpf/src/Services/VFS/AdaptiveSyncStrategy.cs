@@ -106,7 +106,7 @@ namespace BrameLor.Wpf.Services.VFS
 
                 // Получаем текущее качество сети
                 var networkQuality = await _networkService.GetNetworkQualityAsync(
-                    forceUpdate: false,
+                    forceRefresh: false,
                     cancellationToken: cancellationToken);
 
                 var networkType = networkQuality.NetworkType;
@@ -211,7 +211,7 @@ namespace BrameLor.Wpf.Services.VFS
             try
             {
                 var networkQuality = await _networkService.GetNetworkQualityAsync(
-                    forceUpdate: false,
+                    forceRefresh: false,
                     cancellationToken: cancellationToken);
 
                 // This runs the full decision again, so every call also adds one history record
@@ -518,7 +518,7 @@ namespace BrameLor.Wpf.Services.VFS
         /// </summary>
         public async Task<double> GetBandwidthBytesPerSecAsync(CancellationToken cancellationToken = default)
         {
-            var quality = await _networkService.GetNetworkQualityAsync(forceUpdate: false, cancellationToken);
+            var quality = await _networkService.GetNetworkQualityAsync(forceRefresh: false, cancellationToken);
             // Uses the same conversion and 1 B/s floor as the decision, so callers work with the
             // same bandwidth figure.
             return Math.Max(1.0, quality.BandwidthMbps * 1024 * 1024 / 8);

@@ -6,6 +6,7 @@ using System.Text.Json;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
 using BrameLor.Wpf.Models;
+using BrameLor.Application.VFS.Common.Interfaces;
 
 namespace BrameLor.Wpf.Services.VFS;
 
@@ -125,7 +126,7 @@ public partial class FileSystemHandler : IFileSystemHandler
                         targetSize = offset + data.Length;
 
                     if (targetSize > 0 && targetSize <= MaxPendingFileSize &&
-                        await TryCreatePendingWithSeedAsync(virtualPath, fileId, targetSize, seed: true))
+                        await TryCreatePendingWithSeedAsync(virtualPath, fileId, targetSize, useSeed: true))
                     {
                         // The pending entry was just created under the exact virtualPath, so the
                         // key is switched to it. A key resolved earlier could differ in case and
@@ -152,7 +153,7 @@ public partial class FileSystemHandler : IFileSystemHandler
                  // because those old bytes would come back under the new data.
                  if (fileId.HasValue && !isTruncated)
                      seed = await ShouldUsePendingSeedAsync(fileId.Value, virtualPath);
-                 if (await TryCreatePendingWithSeedAsync(virtualPath, fileId, expectedSize, seed: seed))
+                 if (await TryCreatePendingWithSeedAsync(virtualPath, fileId, expectedSize, useSeed: seed))
                  {
                      pendingKey = virtualPath;
                      CopyChunkIntoPendingClamped(_pendingFullFile[pendingKey], data, offset);
@@ -178,7 +179,7 @@ public partial class FileSystemHandler : IFileSystemHandler
                     {
                         if (!_pendingFullFile.ContainsKey(pendingKey))
                         {
-                            var seedOk = await TryCreatePendingWithSeedAsync(virtualPath, fileId, eofAfterChunk, seed: false);
+                            var seedOk = await TryCreatePendingWithSeedAsync(virtualPath, fileId, eofAfterChunk, useSeed: false);
                             if (!seedOk)
                             {
                                 _logger.LogWarning("Create grow pending: не удалось выделить буфер {Size:N0} для {Path}", eofAfterChunk, virtualPath);

@@ -693,7 +693,7 @@ namespace BrameLor.Wpf.Services.VFS
         private async Task<int> SpillPendingPrefixThenChunkedWriteAsync(string virtualPath, byte[] prefix, byte[] data, long offset)
         {
             // 1) Префикс на сервер.
-            var w0 = await WriteFileStreamingAsync(virtualPath, prefix, 0L, forClose: true);
+            var w0 = await WriteFileStreamingAsync(virtualPath, prefix, 0L, sendExpectedHash: true);
             _logger.LogInformation(
                 "Overflow pending spill: prefix {Prefix:N0} @0 для {Path}, HTTP BytesWritten={HttpWritten:N0}",
                 prefix.Length, virtualPath, w0);
@@ -710,7 +710,7 @@ namespace BrameLor.Wpf.Services.VFS
             _chunkedWriteSpillPaths[virtualPath] = 1;
 
             // 3) Сам чанк — обычный WriteFileStreamingAsync; caller'у возвращаем data.Length.
-            var w1 = await WriteFileStreamingAsync(virtualPath, data, offset, forClose: false);
+            var w1 = await WriteFileStreamingAsync(virtualPath, data, offset, sendExpectedHash: false);
             _logger.LogInformation(
                 "Overflow pending → ChunkedWrite: {Path} offset={Offset:N0} chunk={Chunk:N0}, HTTP BytesWritten={HttpWritten:N0}, returning Length={Length:N0}",
                 virtualPath, offset, data.Length, w1, data.Length);

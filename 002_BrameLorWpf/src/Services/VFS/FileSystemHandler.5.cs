@@ -663,7 +663,7 @@ public partial class FileSystemHandler : IFileSystemHandler
                 virtualPath, patchData.Length, 1.0 - (double)patchData.Length / data.Length, baseVersion);
 
             transferStopwatch.Start();
-            var (bytesWritten, newVersion, success) = await SendPatchStreamingAsync(virtualPath, patchData, data.Length, baseVersion);
+            var (bytesWritten, newVersion, success) = await SendPatchStreamingAsync(virtualPath, baseVersion, patchData, data.Length);
             transferStopwatch.Stop();
 
             // Zero bytes written or zero new version is treated as failure even when success is

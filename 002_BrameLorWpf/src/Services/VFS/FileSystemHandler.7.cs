@@ -125,7 +125,7 @@ namespace BrameLor.Wpf.Services.VFS
             {
                 _logger.LogWarning("FileSystemHandler: Файл не найден физически {VirtualPath}: {Message} - инвалидируем кэш метаданных", virtualPath, ex.Message);
                 // Invalidation runs as fire-and-forget, so the rethrow does not wait on it.
-                _ = Task.Run(() => InvalidateMetadataCacheAsync(virtualPath));
+                _ = Task.Run(() => InvalidateMetadataCache(virtualPath));
                 OnFileOperationCompleted(FileOperationType.Read, virtualPath, false, stopwatch.Elapsed, ex, null);
                 throw;
             }

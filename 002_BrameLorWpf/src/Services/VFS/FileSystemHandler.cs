@@ -7,6 +7,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using BrameLor.Wpf.Services;
 using BrameLor.Wpf.Models;
+using BrameLor.Application.VFS.Common.Interfaces;
 
 namespace BrameLor.Wpf.Services.VFS;
 

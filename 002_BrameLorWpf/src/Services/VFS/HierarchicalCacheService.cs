@@ -461,6 +461,16 @@ public class HierarchicalCacheService : IHierarchicalCacheService, IDisposable
         }
     }
 
+    /// <summary>
+    /// Число путей с метаданными и со списками содержимого папок в L2
+    /// </summary>
+    public Task<(int MetadataEntries, int DirectoryListings)> GetFileMetadataCacheStatsAsync()
+    {
+        if (_localFileCache is not LocalFileCache localCache)
+            return Task.FromResult((0, 0));
+        return Task.FromResult((localCache.FindKeysWithPrefix("metadata:").Count, localCache.FindKeysWithPrefix("dircontents:").Count));
+    }
+
     public async Task ClearAllAsync(CancellationToken cancellationToken = default)
     {
         _logger.LogInformation("Начинается полная очистка кэша (file:* → stale:* через Rekey, metadata/dircontents удаляются)");

@@ -27,4 +27,5 @@ public interface IHierarchicalCacheService
     Task ClearAllAsync(CancellationToken cancellationToken = default);
 
     Task<CacheStatistics> GetCacheStatisticsAsync(CancellationToken cancellationToken = default);
+    Task<(int MetadataEntries, int DirectoryListings)> GetFileMetadataCacheStatsAsync();
 }

@@ -117,7 +117,7 @@ namespace BrameLor.Wpf.Services.VFS
                     {
                         try
                         {
-                            NotifyOfChange(NotifyAction.Modified, parentDir, isDirectory: true);
+                            NotifyOfChange(NotifyAction.Modified, parentDir, directoryListingChanged: true);
                             _logger.LogTrace("⚡ CreateEx: Родительская папка уведомлена о создании временного файла: {ParentDir}", 
                                 parentDir);
                         }

@@ -127,7 +127,7 @@ namespace BrameLor.Wpf.Services.VFS
         
         // ✅ Проверяем кэш метаданных (Layer 0)
         if (_l0MetadataCache.TryGetValue(context.FileName, out var cachedMetadata) &&
-            DateTime.UtcNow - cachedMetadata.CachedAt < L0_CACHE_TTL)
+            DateTime.UtcNow - cachedMetadata.CacheTime < L0_CACHE_TTL)
         {
             var info = cachedMetadata.Info;
             FileInfo.FileAttributes = (uint)info.Attributes;

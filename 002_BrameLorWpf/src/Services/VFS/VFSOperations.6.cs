@@ -156,6 +156,13 @@ namespace BrameLor.Wpf.Services.VFS
             }
         }
 
+        /// <summary>Убирает из L0-кэша метаданных путь и, для папки, всё, что под ней.</summary>
+        private void InvalidateL0MetadataCache(string path, bool isDirectory)
+        {
+            foreach (var key in _l0MetadataCache.Keys.Where(key => OpsPathMatches(key, path, isDirectory)).ToList())
+                _l0MetadataCache.TryRemove(key, out _);
+        }
+
         #endregion
 
         /// <summary>
@@ -713,7 +720,7 @@ namespace BrameLor.Wpf.Services.VFS
                 try
                 {
                     NotifyOfChange(Fsp.Interop.NotifyAction.Modified,
-                                            "\\", isDirectory: false);
+                                            "\\", directoryListingChanged: false);
                     _logger.LogInformation(
                         "VFS_FULL_INVALIDATION: Explorer уведомлён об "
                         + "изменении корневой директории");

@@ -669,7 +669,7 @@ namespace BrameLor.Wpf.Services.VFS
                 }
 
                 // After the per-file unlocks, a client-wide unlock also runs.
-                await _fileSystemHandler.UnlockAllFilesForClientAsync().ConfigureAwait(false);
+                await _fileSystemHandler.UnlockAllServerLocksForCurrentUserAsync().ConfigureAwait(false);
             }
             catch (Exception ex)
             {

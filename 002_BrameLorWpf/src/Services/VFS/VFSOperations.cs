@@ -45,7 +45,7 @@ namespace BrameLor.Wpf.Services.VFS
         private readonly ConcurrentDictionary<Guid, string> _fileIdToPath = new();
         // Кэш метаданных L0
         private readonly ConcurrentDictionary<string, (VirtualFileInfo Info, DateTime CacheTime)> _l0MetadataCache = new(StringComparer.OrdinalIgnoreCase);
-        (Fsp.Interop.FileInfo, DateTime)? _rootDirectoryCache;
+        (Fsp.Interop.FileInfo Info, DateTime CachedTime)? _rootDirectoryCache;
 
         private readonly ConcurrentDictionary<string, WriteBuffer> _writeBuffers = new();
         private readonly ConcurrentDictionary<string, ConcurrentDictionary<FileContext, byte>> _openContextsByPath = new(StringComparer.OrdinalIgnoreCase);
