@@ -6,7 +6,8 @@ namespace BrameLor.Wpf.Models;
 public sealed class MailMessage
 {
     public string MessageId { get; init; } = string.Empty;
-    public uint ImapUid { get; init; }
+    /// <summary>The message's UID in the folder it was read from; null when it is not known.</summary>
+    public uint? ImapUid { get; init; }
     public string From { get; init; } = string.Empty;
     public string? FromName { get; init; }
     public string SenderDomain { get; init; } = string.Empty;

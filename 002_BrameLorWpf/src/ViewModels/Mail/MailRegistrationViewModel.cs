@@ -447,12 +447,12 @@ public class MailRegistrationViewModel : ViewModelBase
                         // AssigneeOptions; if employees failed to load or the predicted person was
                         // removed, the letter stays without a preselected assignee.
                         var matchedOption = AssigneeOptions
-                            .FirstOrDefault(a => a.MlLabel == prediction.Value.label);
+                            .FirstOrDefault(a => a.MlLabel == prediction.Value.Label);
 
                         if (matchedOption != null)
                         {
                             item.SuggestedAssignee = matchedOption;
-                            item.SuggestionConfidence = prediction.Value.confidence;
+                            item.SuggestionConfidence = prediction.Value.Score;
                             item.SelectedAssignee = matchedOption;
                         }
                     }
