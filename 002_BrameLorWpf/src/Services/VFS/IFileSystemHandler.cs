@@ -16,4 +16,7 @@ public interface IFileSystemHandler
     Task<bool> DeleteAsync(string virtualPath, bool recursive = false);
     Task InvalidateCachesAfterProjectRootRenameAsync(string? oldRootVirtualPath, string? newRootVirtualPath);
     Task UnlockAllServerLocksForCurrentUserAsync();
+    Task<List<FilePermissionClientDto>?> GetFilePermissionsAsync(Guid fileId);
+    Task<bool> GrantPermissionAsync(Guid fileId, long? targetUserId, int? targetRoleId, string permissionType, string? comment = null);
+    Task<bool> RevokePermissionAsync(Guid fileId, long? targetUserId, int? targetRoleId, string? permissionType = null);
 }

@@ -578,7 +578,7 @@ public class FileDetailViewModel : ViewModelBase
                             // last-modified date falls back to the creation date.
                             Version = metadata.CurrentVersion ?? 1,
                             Author = "—",
-                            ModifiedDate = Helpers.UtcDisplayTime.ToLocal(metadata.LastModifiedAt ?? metadata.CreatedAt),
+                            ModifiedDate = Helpers.UtcDisplayTime.ToLocal(metadata.LastModifiedAt != default ? metadata.LastModifiedAt : metadata.CreatedAt),
                             Action = "Создан",
                             FileSize = metadata.Size,
                             IsFirstVersion = true
