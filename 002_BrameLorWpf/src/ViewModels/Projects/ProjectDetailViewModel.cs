@@ -166,7 +166,7 @@ namespace BrameLor.Wpf.ViewModels.Projects
             mainViewModel.HideTaskDetail();
         // The filter is applied before the tab switch, so the tab shows filtered data when it
         // appears.
-        TasksViewModel.ApplySummaryCategoryFilter(category, apply: true);
+        TasksViewModel.ApplySummaryCategoryFilter(category, suppressNextTaskOpen: true);
         // The switch is queued at Background priority so it runs after pending layout and binding
         // work; a direct assignment could be overridden by that work.
         System.Windows.Application.Current.Dispatcher.BeginInvoke(
