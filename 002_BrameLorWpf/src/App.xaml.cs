@@ -606,6 +606,7 @@ public partial class App : System.Windows.Application
         services.AddTransient<ViewModels.Tasks.TaskDetailViewModel>();
         services.AddTransient<ViewModels.Tasks.AttachFileToTaskViewModel>();
         services.AddTransient<ViewModels.Dialogs.BugReportDialogViewModel>();
+        services.AddSingleton<Func<ViewModels.Dialogs.BugReportDialogViewModel>>(sp => () => sp.GetRequiredService<ViewModels.Dialogs.BugReportDialogViewModel>());
         services.AddSingleton<Func<ViewModels.Tasks.AttachFileToTaskViewModel>>(sp => () => sp.GetRequiredService<ViewModels.Tasks.AttachFileToTaskViewModel>());
         services.AddTransient<ViewModels.Projects.ProjectDetail.Tabs.ProjectMembersViewModel>();
         services.AddTransient<ViewModels.Projects.ProjectDetail.Tabs.AddMemberViewModel>();
@@ -641,6 +642,8 @@ public partial class App : System.Windows.Application
         services.AddTransient<ViewModels.Reports.ReportTemplatesViewModel>();
         services.AddTransient<ViewModels.Reports.ReportHistoryViewModel>();
         services.AddTransient<ViewModels.Reports.ScheduledReportsViewModel>();
+        services.AddSingleton<Func<Guid, ViewModels.Reports.DashboardDetailViewModel>>(sp =>
+            dashboardId => ActivatorUtilities.CreateInstance<ViewModels.Reports.DashboardDetailViewModel>(sp, dashboardId));
         // Reports-3: финансовые отчёты по проектам и план-факт.
         services.AddTransient<ViewModels.Reports.FinanceProjectsListViewModel>();
         services.AddTransient<ViewModels.Reports.PlanFactTimelineViewModel>();

@@ -9,6 +9,7 @@ namespace MaterialDesignThemes.Wpf;
 public enum PackIconKind
 {
     Bell,
+    Bug,
     Cellphone,
     WindowClose,
     WindowMaximize,
@@ -21,6 +22,7 @@ public class PackIcon : FrameworkElement
     private static readonly Dictionary<PackIconKind, Geometry> Shapes = new()
     {
         [PackIconKind.Bell] = Shape("M12,22A2,2 0 0 0 14,20H10A2,2 0 0 0 12,22M18,16V11A6,6 0 0 0 13,5.1V4H11V5.1A6,6 0 0 0 6,11V16L4,18V19H20V18Z"),
+        [PackIconKind.Bug] = Shape("M7,14A5,6 0 1 0 17,14A5,6 0 1 0 7,14ZM9.5,6A2.5,2.5 0 1 0 14.5,6A2.5,2.5 0 1 0 9.5,6ZM2,10H7V11H2ZM17,10H22V11H17ZM2,14H7V15H2ZM17,14H22V15H17ZM3,18H7V19H3ZM17,18H21V19H17Z"),
         [PackIconKind.Cellphone] = Shape("F0M7,2H17V22H7ZM9,4V18H15V4Z"),
         [PackIconKind.WindowClose] = Shape("M5.4,4L12,10.6L18.6,4L20,5.4L13.4,12L20,18.6L18.6,20L12,13.4L5.4,20L4,18.6L10.6,12L4,5.4Z"),
         [PackIconKind.WindowMaximize] = Shape("F0M4,4H20V20H4ZM6,8V18H18V8Z"),

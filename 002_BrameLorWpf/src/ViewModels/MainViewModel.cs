@@ -6,6 +6,7 @@ using BrameLor.Wpf.Services;
 using BrameLor.Wpf.Services.SignalR;
 using BrameLor.Wpf.Services.VFS;
 using BrameLor.Wpf.ViewModels.Communication;
+using BrameLor.Wpf.ViewModels.Dialogs;
 using BrameLor.Wpf.ViewModels.Mail;
 using BrameLor.Wpf.ViewModels.Projects;
 using BrameLor.Wpf.ViewModels.Reports;
@@ -29,6 +30,7 @@ public class MainViewModel : ViewModelBase
     private readonly IAuthService _authService;
     private readonly ICurrentUserService _currentUserService;
     private readonly SignalRService _signalRService;
+    private readonly Func<BugReportDialogViewModel> _bugReportDialogFactory;
     private TaskDetailViewModel? _taskDetailViewModel;
     private bool _isSignedIn;
     private bool _isAnalyticsVisible;
@@ -47,7 +49,8 @@ public class MainViewModel : ViewModelBase
         ICurrentUserService currentUserService,
         ISessionGate sessionGate,
         SignalRService signalRService,
-        IOptions<MobileAppSettings> mobileAppSettings)
+        IOptions<MobileAppSettings> mobileAppSettings,
+        Func<BugReportDialogViewModel> bugReportDialogFactory)
     {
         _navigationService = navigationService;
         NavigationViewModel = navigationViewModel;
@@ -60,6 +63,7 @@ public class MainViewModel : ViewModelBase
         _authService = authService;
         _currentUserService = currentUserService;
         _signalRService = signalRService;
+        _bugReportDialogFactory = bugReportDialogFactory;
 
         MobileAppLinkViewModel.Configure(mobileAppSettings.Value.Url);
 
@@ -73,6 +77,7 @@ public class MainViewModel : ViewModelBase
         NavigateToSettingsCommand = new RelayCommand(_ => _navigationService.NavigateTo<SettingsViewModel>());
         NavigateToHelpCommand = new RelayCommand(_ => _navigationService.NavigateTo<HelpViewModel>());
         LogoutCommand = new RelayCommand(_ => EndSession());
+        ReportBugCommand = new AsyncRelayCommand(ShowBugReportDialogAsync);
 
         _navigationService.CurrentViewModelChanged += OnCurrentViewModelChanged;
         // A server 401 closes the gate (AuthenticationDelegatingHandler); the session then ends here.
@@ -129,6 +134,7 @@ public class MainViewModel : ViewModelBase
     public ICommand NavigateToSettingsCommand { get; }
     public ICommand NavigateToHelpCommand { get; }
     public ICommand LogoutCommand { get; }
+    public ICommand ReportBugCommand { get; }
 
     /// <summary>
     /// Called after every sign-in: the menu, the user's name and the role-gated items follow the
@@ -207,6 +213,15 @@ public class MainViewModel : ViewModelBase
     }
 
     public void MarkWinFspTrayBalloonShown() => IsWinFspTrayBalloonPending = false;
+
+    /// <summary>The header's bug icon: the bug report in the root dialog, unless a dialog is open there.</summary>
+    private async Task ShowBugReportDialogAsync()
+    {
+        if (DialogHost.GetDialogSession("RootDialog") is not null)
+            return;
+
+        await DialogHost.Show(_bugReportDialogFactory(), "RootDialog");
+    }
 
     private void NavigateToProjectTab(Guid projectId, int tabIndex, string? projectName, string? projectDescription)
     {

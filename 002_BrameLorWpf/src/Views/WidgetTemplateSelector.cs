@@ -10,6 +10,7 @@ public class WidgetTemplateSelector : DataTemplateSelector
     public DataTemplate? RecentProjectsTemplate { get; set; }
     public DataTemplate? TasksTemplate { get; set; }
     public DataTemplate? NotificationsHistoryTemplate { get; set; }
+    public DataTemplate? ActivityStreamTemplate { get; set; }
     public DataTemplate? UnknownWidgetTemplate { get; set; }
 
     /// <summary>
@@ -28,6 +29,7 @@ public class WidgetTemplateSelector : DataTemplateSelector
             RecentProjectsWidgetViewModel => RecentProjectsTemplate,
             TasksWidgetViewModel => TasksTemplate,
             NotificationsHistoryWidgetViewModel => NotificationsHistoryTemplate,
+            ActivityStreamWidgetViewModel => ActivityStreamTemplate,
             MainDashboardUnknownWidgetViewModel => UnknownWidgetTemplate,
             _ => base.SelectTemplate(item, container)
         };

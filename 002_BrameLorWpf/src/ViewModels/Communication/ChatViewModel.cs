@@ -383,6 +383,7 @@ namespace BrameLor.Wpf.ViewModels.Communication
                 // A full page of 50 is taken to mean older history may exist. A shorter page
                 // disables loading more.
                 HasMoreMessages = messages.Count >= PageSize;
+                _ = MarkOthersMessagesReadAsync(Messages);
 
                 _logger.LogInformation("✅ Загружено {Count} сообщений для чата {ChatId}", messages.Count, CurrentChat.Id);
                 MessagesChanged?.Invoke();
@@ -888,6 +889,25 @@ namespace BrameLor.Wpf.ViewModels.Communication
             }
         }
 
+        /// <summary>
+        /// Others' unread messages on screen are reported read through the hub (MessagesRead), which
+        /// stores the receipt and tells the chat; a failure only loses the receipt.
+        /// </summary>
+        private async Task MarkOthersMessagesReadAsync(IEnumerable<MessageDto> messages)
+        {
+            var ids = messages.Where(m => !m.IsRead && m.UserId != CurrentUserId).Select(m => m.Id.ToString()).ToList();
+            if (CurrentChat == null || ids.Count == 0)
+                return;
+            try
+            {
+                await _signalRService.MarkMessagesAsReadAsync(CurrentChat.Id.ToString(), ids);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogDebug(ex, "Не удалось отметить сообщения прочитанными в чате {ChatId}", CurrentChat.Id);
+            }
+        }
+
         private void HandleNewMessage(MessageDto dto)
         {
             // Messages for other chats are ignored.
@@ -898,6 +918,7 @@ namespace BrameLor.Wpf.ViewModels.Communication
             _logger.LogDebug("💬 Получено новое сообщение {MessageId} в чат {ChatId}", dto.Id, dto.ChatId);
 
             Messages.Add(dto);
+            _ = MarkOthersMessagesReadAsync(new[] { dto });
 
             // A message from the person shown as typing clears the indicator straight away. The
             // match is by user name.

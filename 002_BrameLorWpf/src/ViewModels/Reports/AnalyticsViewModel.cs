@@ -30,6 +30,10 @@ public class AnalyticsViewModel : ViewModelBase
 
     public FinanceProjectsListViewModel FinanceProjectsList { get; }
     public PlanFactTimelineViewModel PlanFactTimeline { get; }
+    public ReportTemplatesViewModel ReportTemplates { get; }
+    public ReportHistoryViewModel ReportHistory { get; }
+    public ScheduledReportsViewModel ScheduledReports { get; }
+    public DashboardsViewModel Dashboards { get; }
     internal bool SuppressHistoryPush
     {
         get => _suppressHistoryPush;
@@ -98,7 +102,11 @@ public class AnalyticsViewModel : ViewModelBase
         FinanceProjectsListViewModel financeProjectsList,
         PlanFactTimelineViewModel planFactTimeline,
         ILicenseStatusStore licenseStore,
-        ILogger<AnalyticsViewModel> logger)
+        ILogger<AnalyticsViewModel> logger,
+        ReportTemplatesViewModel reportTemplates,
+        ReportHistoryViewModel reportHistory,
+        ScheduledReportsViewModel scheduledReports,
+        DashboardsViewModel dashboards)
     {
         _currentUserService = currentUserService;
         _navigationService = navigationService;
@@ -106,6 +114,10 @@ public class AnalyticsViewModel : ViewModelBase
         _licenseStore = licenseStore;
         FinanceProjectsList = financeProjectsList;
         PlanFactTimeline = planFactTimeline;
+        ReportTemplates = reportTemplates;
+        ReportHistory = reportHistory;
+        ScheduledReports = scheduledReports;
+        Dashboards = dashboards;
         // The licence can change at runtime; the dependent flags are re-raised so the stub and
         // actions update without a tab switch.
         _licenseStore.Changed += (_, _) =>
@@ -115,6 +127,17 @@ public class AnalyticsViewModel : ViewModelBase
             OnPropertyChanged(nameof(IsPlanFactActionsVisible));
         };
         CheckUserAccess();
+        // The reports tab (0) is the one shown first: its lists load with the page.
+        if (IsAnalyticsVisible)
+            _ = LoadReportsAsync();
+    }
+
+    private async Task LoadReportsAsync()
+    {
+        await ReportTemplates.InitializeAsync();
+        await ReportHistory.InitializeAsync();
+        await ScheduledReports.InitializeAsync();
+        await Dashboards.InitializeAsync();
     }
 
     /// <summary>Без записи в историю навигации вкладок.</summary>

@@ -189,11 +189,11 @@ public class DashboardsViewModel : ViewModelBase
             _logger.LogInformation("Открытие дашборда '{DashboardName}' (ID: {DashboardId})", dashboard.Name, dashboard.Id);
 
             // A fresh detail view model is built per open, and it loads its own data before the
-            // message appears.
+            // dashboard is shown in the root dialog.
             var detailViewModel = _dashboardDetailViewModelFactory(dashboard.Id);
             await detailViewModel.InitializeAsync();
 
-            await _dialogService.ShowInfoAsync("Дашборд открыт", $"Дашборд '{dashboard.Name}' загружен.\n\nДетальный просмотр будет доступен в следующей версии.");
+            await MaterialDesignThemes.Wpf.DialogHost.Show(detailViewModel, "RootDialog");
             _logger.LogInformation("Дашборд {DashboardId} успешно инициализирован", dashboard.Id);
         }
         catch (Exception ex)

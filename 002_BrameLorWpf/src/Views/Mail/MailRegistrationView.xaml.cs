@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using BrameLor.Wpf.Helpers;
 using BrameLor.Wpf.ViewModels.Mail;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 namespace BrameLor.Wpf.Views.Mail
 {
     /// <summary>
