@@ -310,8 +310,9 @@ public class AuthService : IAuthService
                         }
                     }
 
-                    // Offline success does not set the Authorization header or the access token;
-                    // the client is only told the ticket is valid.
+                    // As online: the token is kept (persisted per remember_me), so the next start can
+                    // sign in offline again after LoginViewModel's SetAccessToken dropped the stored copy.
+                    _tokenService.SetAccessToken(token, CheckRememberMeSetting());
                     return true;
                 }
 

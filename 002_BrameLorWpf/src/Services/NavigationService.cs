@@ -316,7 +316,9 @@ public class NavigationService : INavigationService
 
         public static NavigationEntry FromCurrentViewModel(ViewModelBase current)
         {
-            if (current == null)
+            // The login page is never a history step: back from the first page after sign-in
+            // must not show the login form to a signed-in user.
+            if (current == null || current is LoginViewModel)
                 return null;
 
             // A task page whose task is not loaded yet, or has an empty id, falls through to a

@@ -47,7 +47,14 @@ public class SessionTests(ServerFactory factory)
         tokens.SetAccessToken(result!.AccessToken, persist: true);
         var unreachable = new HttpClient(new UnreachableServer()) { BaseAddress = factory.Server.BaseAddress };
 
-        Assert.True(await NewAuth(unreachable, new TokenService(storage, new SessionGate()), storage).ValidateTokenAsync());
+        storage.Save("remember_me", "True");
+        for (var start = 0; start < 2; start++)
+        {
+            // Each start as LoginViewModel runs it: the remembered token handed to AuthService, then checked.
+            var auth = NewAuth(unreachable, new TokenService(storage, new SessionGate()), storage);
+            auth.SetAccessToken(storage.Retrieve("access_token")!);
+            Assert.True(await auth.ValidateTokenAsync());
+        }
 
         var ticket = storage.Retrieve("offline_ticket")!;
         storage.Save("offline_ticket", ticket[..^4] + (ticket.EndsWith("AAAA") ? "BBBB" : "AAAA"));
