@@ -309,6 +309,8 @@ namespace BrameLor.Wpf.ViewModels
                     {
                         projectToUpdate.Name = EditingProject.Name;
                         projectToUpdate.Description = EditingProject.Description;
+                        // As the edit dialog does: the sidebar and the snapshot cache take the new name too.
+                        _projectUpdateNotifier.NotifyProjectUpdated(projectToUpdate);
                     }
                     SelectedProject = null; // Возврат из режима редактирования
                 }
@@ -552,7 +554,8 @@ namespace BrameLor.Wpf.ViewModels
                 {
                     _uiDispatcher.Invoke(() =>
                     {
-                        Projects.Remove(projectToDelete);
+                        // Through the notifier, as the detail page does: the list rows, the snapshot cache and the sidebar drop it too.
+                        _projectUpdateNotifier.NotifyProjectDeleted(projectToDelete.Id);
                         SelectedProject = null;
                     });
                 }
