@@ -23,9 +23,8 @@ public class BackupTests(ServerFactory factory)
         (await (await admin.PostAsJsonAsync(url, body)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("jobId").GetString()!;
 
     private static async Task<bool> GroupExistsAsync(HttpClient admin, string name) =>
-        (await admin.GetFromJsonAsync<JsonElement>(await Dbg(admin))).EnumerateArray().Any(g => g.GetProperty("name").GetString() == name);
+        (await admin.GetFromJsonAsync<JsonElement>("/api/admin/groups")).EnumerateArray().Any(g => g.GetProperty("name").GetString() == name);
 
-    static async Task<string> Dbg(HttpClient c) { Console.Error.WriteLine("DBG " + await c.GetStringAsync("/api/admin/groups").ContinueWith(t => t.IsFaulted ? "" : t.Result) + await (await c.GetAsync("/api/admin/groups")).Content.ReadAsStringAsync()); return "/api/admin/groups"; }
     [Fact]
     public async Task A_backup_is_journaled_verified_and_restored_into_the_database()
     {
