@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using BrameLor.Domain.Entities;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using TaskEntity = BrameLor.Domain.Entities.Task;
@@ -125,7 +124,7 @@ public class ProjectTests(ServerFactory factory)
         var client = await factory.AdminAsync();
         var (memberClient, memberId) = await factory.NewUserAsync();
         var projectId = await NewProjectAsync(await AdminIdAsync());
-        await using var hub = await ConnectAsync(memberClient);
+        await using var hub = await factory.ConnectAsync("/hubs/notifications", memberClient);
         var added = new TaskCompletionSource<Guid>();
         var removed = new TaskCompletionSource<Guid>();
         hub.On<Guid, string, string?>("OnProjectMemberAdded", (id, _, _) => added.TrySetResult(id));
@@ -246,19 +245,5 @@ public class ProjectTests(ServerFactory factory)
         Assert.Equal(1, summary.GetProperty("toDo").GetInt32());
         Assert.Equal(userId, team.EnumerateArray().Single().GetProperty("userId").GetInt64());
         Assert.Equal((1, 2), (list.GetArrayLength(), timeline.GetArrayLength()));
-    }
-
-    private async Task<HubConnection> ConnectAsync(HttpClient signedIn)
-    {
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(factory.Server.BaseAddress, "/hubs/notifications"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => factory.Server.CreateHandler();
-                o.Transports = HttpTransportType.LongPolling;
-                o.AccessTokenProvider = () => Task.FromResult(signedIn.DefaultRequestHeaders.Authorization?.Parameter);
-            })
-            .Build();
-        await connection.StartAsync();
-        return connection;
     }
 }

@@ -8,7 +8,6 @@ using BrameLor.Application.Projects.Commands;
 using BrameLor.Domain.Entities;
 using BrameLor.WebApi.Services;
 using MediatR;
-using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -293,8 +292,8 @@ public class VfsTests(ServerFactory factory)
         var admin = await factory.AdminAsync();
         var path = await NewProjectAsync() + "/news.txt";
         var senderInstance = Guid.NewGuid();
-        await using var senderHub = await ConnectAsync(admin, senderInstance);
-        await using var otherHub = await ConnectAsync(admin, Guid.NewGuid());
+        await using var senderHub = await factory.ConnectAsync("/hubs/notifications", admin, senderInstance);
+        await using var otherHub = await factory.ConnectAsync("/hubs/notifications", admin, Guid.NewGuid());
         var heard = new TaskCompletionSource<(string, string, Guid?)>();
         var echoed = false;
         otherHub.On<string, string, bool, string?, Guid?>("ReceiveVFSChange", (p, change, _, _, id) => { if (p == path) heard.TrySetResult((p, change, id)); });
@@ -373,20 +372,5 @@ public class VfsTests(ServerFactory factory)
         new DeltaBuilder().BuildDelta(new MemoryStream(changed), new SignatureReader(signature, new NullProgressReporter()),
             new AggregateCopyOperationsDecorator(new BinaryDeltaWriter(delta)));
         return delta.ToArray();
-    }
-
-    private async Task<HubConnection> ConnectAsync(HttpClient signedIn, Guid instanceId)
-    {
-        var connection = new HubConnectionBuilder()
-            .WithUrl(new Uri(factory.Server.BaseAddress, "/hubs/notifications"), o =>
-            {
-                o.HttpMessageHandlerFactory = _ => factory.Server.CreateHandler();
-                o.Transports = HttpTransportType.LongPolling;
-                o.AccessTokenProvider = () => Task.FromResult(signedIn.DefaultRequestHeaders.Authorization?.Parameter);
-                o.Headers["X-Client-Instance-Id"] = instanceId.ToString();
-            })
-            .Build();
-        await connection.StartAsync();
-        return connection;
     }
 }
