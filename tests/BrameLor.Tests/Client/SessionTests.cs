@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using BrameLor.Application.Licensing;
 using BrameLor.Wpf.Helpers;
@@ -71,7 +72,7 @@ public class SessionTests(ServerFactory factory)
         gate.SessionClosed += () => ended = true;
         var client = AuthenticatedClient(new TokenService(storage, gate), gate);
 
-        var login = await client.PostAsync("api/auth/login", JsonContent(new { email = ServerFactory.AdminEmail, password = "wrong" }));
+        var login = await client.PostAsJsonAsync("api/auth/login", new { email = ServerFactory.AdminEmail, password = "wrong" });
         Assert.Equal(HttpStatusCode.Unauthorized, login.StatusCode);
         Assert.True(gate.IsOpen);
 
@@ -142,9 +143,6 @@ public class SessionTests(ServerFactory factory)
         {
             BaseAddress = factory.Server.BaseAddress
         };
-
-    private static StringContent JsonContent(object body) =>
-        new(System.Text.Json.JsonSerializer.Serialize(body), System.Text.Encoding.UTF8, "application/json");
 
     private sealed class MemoryStorage : ISecureStorageService
     {
