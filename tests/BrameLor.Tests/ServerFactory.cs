@@ -116,7 +116,7 @@ public class ServerFactory : WebApplicationFactory<Program>
         await command.ExecuteNonQueryAsync();
     }
 
-    private sealed record SignInResult(long UserId, string AccessToken, string OfflineTicket);
+    private sealed record SignInResult(string AccessToken);
 }
 
 [CollectionDefinition("server")]
