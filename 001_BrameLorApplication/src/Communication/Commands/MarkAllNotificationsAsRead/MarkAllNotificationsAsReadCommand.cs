@@ -1,7 +1,6 @@
 using BrameLor.Application.Common.Interfaces;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging;
 
 namespace BrameLor.Application.Communication.Commands.MarkAllNotificationsAsRead;
 
@@ -15,33 +14,22 @@ public class MarkAllNotificationsAsReadCommandHandler : IRequestHandler<MarkAllN
 {
     private readonly IApplicationDbContext _context;
     private readonly ICurrentUserService _currentUserService;
-    private readonly ILogger<MarkAllNotificationsAsReadCommandHandler> _logger;
 
-    public MarkAllNotificationsAsReadCommandHandler(
-        IApplicationDbContext context,
-        ICurrentUserService currentUserService,
-        ILogger<MarkAllNotificationsAsReadCommandHandler> logger)
+    public MarkAllNotificationsAsReadCommandHandler(IApplicationDbContext context, ICurrentUserService currentUserService)
     {
         _context = context;
         _currentUserService = currentUserService;
-        _logger = logger;
     }
 
     public async Task<Unit> Handle(MarkAllNotificationsAsReadCommand request, CancellationToken cancellationToken)
     {
-        if (!_currentUserService.UserId.HasValue)
-        {
-            throw new UnauthorizedAccessException("User not authorized");
-        }
+        var currentUserId = _currentUserService.UserId
+                            ?? throw new UnauthorizedAccessException("User not authorized");
 
-        var currentUserId = _currentUserService.UserId.Value;
-
-        // ExecuteUpdateAsync runs straight in the database, so no SaveChangesAsync is needed.
-        var updated = await _context.Notifications
+        await _context.Notifications
             .Where(n => n.UserId == currentUserId && !n.IsRead)
             .ExecuteUpdateAsync(s => s.SetProperty(n => n.IsRead, true), cancellationToken);
 
-        _logger.LogInformation("✅ Пользователь {UserId} отметил прочитанными {Count} уведомлений", currentUserId, updated);
         return Unit.Value;
     }
 }

@@ -1,7 +1,6 @@
 using BrameLor.Application.Common.Interfaces;
 using MediatR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Logging;
 
 namespace BrameLor.Application.Communication.Queries.GetUnreadNotificationsCount;
 
@@ -17,16 +16,11 @@ public class GetUnreadNotificationsCountQueryHandler : IRequestHandler<GetUnread
 {
     private readonly IApplicationDbContext _context;
     private readonly ICurrentUserService _currentUserService;
-    private readonly ILogger<GetUnreadNotificationsCountQueryHandler> _logger;
 
-    public GetUnreadNotificationsCountQueryHandler(
-        IApplicationDbContext context,
-        ICurrentUserService currentUserService,
-        ILogger<GetUnreadNotificationsCountQueryHandler> logger)
+    public GetUnreadNotificationsCountQueryHandler(IApplicationDbContext context, ICurrentUserService currentUserService)
     {
         _context = context;
         _currentUserService = currentUserService;
-        _logger = logger;
     }
 
     public async Task<int> Handle(GetUnreadNotificationsCountQuery request, CancellationToken cancellationToken)
@@ -34,12 +28,7 @@ public class GetUnreadNotificationsCountQueryHandler : IRequestHandler<GetUnread
         var currentUserId = _currentUserService.UserId
                             ?? throw new UnauthorizedAccessException("User not authorized");
 
-        // Counts the caller's own unread notifications, the same rows GetUserNotificationsQuery
-        // lists with UnreadOnly.
-        var count = await _context.Notifications
+        return await _context.Notifications
             .CountAsync(n => n.UserId == currentUserId && !n.IsRead, cancellationToken);
-
-        _logger.LogInformation("🔔 Непрочитанных уведомлений у пользователя {UserId}: {Count}", currentUserId, count);
-        return count;
     }
 }
