@@ -5,8 +5,4 @@ namespace BrameLor.Application.VFS.Common.Interfaces;
 /// </summary>
 public class CacheInfo
 {
-    public Guid FileVersionId { get; set; }
-    public long SizeBytes { get; set; }
-    public CachePriority Priority { get; set; }
-    public DateTime LastAccessedAt { get; set; }
 }

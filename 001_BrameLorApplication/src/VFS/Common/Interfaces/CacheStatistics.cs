@@ -5,6 +5,4 @@ namespace BrameLor.Application.VFS.Common.Interfaces;
 /// </summary>
 public class CacheStatistics
 {
-    public long EntryCount { get; set; }
-    public long TotalSizeBytes { get; set; }
 }
