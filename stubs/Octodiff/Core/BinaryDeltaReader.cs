@@ -5,22 +5,20 @@ using Octodiff.Diagnostics;
 namespace Octodiff.Core;
 
 /// <summary>Reads a delta written by BinaryDeltaWriter from the stream's current position.</summary>
-public class BinaryDeltaReader : IDeltaReader
+public class BinaryDeltaReader
 {
-    private readonly Stream _stream;
     private readonly BinaryReader _reader;
-    private readonly IProgressReporter _progressReporter;
     private byte[]? _expectedHash;
 
     public BinaryDeltaReader(Stream deltaStream, IProgressReporter progressReporter)
     {
-        _stream = deltaStream;
         _reader = new BinaryReader(deltaStream, Encoding.UTF8, leaveOpen: true);
-        _progressReporter = progressReporter;
     }
 
+    /// <summary>The SHA-256 hash of the file the delta rebuilds.</summary>
     public byte[] ExpectedHash => _expectedHash ??= ReadHeader();
 
+    /// <summary>Calls writeData for each literal and copy(offset, length) for each basis range, in order.</summary>
     public void Apply(Action<byte[]> writeData, Action<long, long> copy)
     {
         _ = ExpectedHash;
@@ -40,13 +38,8 @@ public class BinaryDeltaReader : IDeltaReader
                 default:
                     throw new InvalidDataException($"Unknown delta command {command}.");
             }
-            ReportProgress();
         }
-        ReportProgress();
     }
-
-    private void ReportProgress() =>
-        _progressReporter.ReportProgress("Applying delta", _stream.Position, Format.Total(_stream));
 
     private byte[] ReadHeader()
     {

@@ -10,7 +10,7 @@ namespace Octodiff.Core;
 /// </summary>
 public class DeltaBuilder
 {
-    public void BuildDelta(Stream newFileStream, ISignatureReader signatureReader, IDeltaWriter deltaWriter)
+    public void BuildDelta(Stream newFileStream, SignatureReader signatureReader, IDeltaWriter deltaWriter)
     {
         byte[] data;
         using (var buffer = new MemoryStream())

@@ -34,7 +34,4 @@ internal static class Format
         var hash = reader.ReadBytes(HashLength);
         return hash.Length == HashLength ? hash : throw new EndOfStreamException();
     }
-
-    /// <summary>The total passed to a progress reporter: the stream's length, or -1 when unknown.</summary>
-    public static long Total(Stream stream) => stream.CanSeek ? stream.Length : -1;
 }

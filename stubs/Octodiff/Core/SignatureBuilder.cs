@@ -6,7 +6,7 @@ namespace Octodiff.Core;
 /// <summary>Cuts the basis file, from its current position, into fixed-size blocks and writes their checksums.</summary>
 public class SignatureBuilder
 {
-    public void Build(Stream basisFileStream, ISignatureWriter signatureWriter)
+    public void Build(Stream basisFileStream, SignatureWriter signatureWriter)
     {
         signatureWriter.WriteMetadata(Format.BlockSize);
         var buffer = new byte[Format.BlockSize];

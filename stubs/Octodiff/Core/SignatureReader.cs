@@ -5,15 +5,13 @@ using Octodiff.Diagnostics;
 namespace Octodiff.Core;
 
 /// <summary>Reads a signature written by SignatureWriter from the stream's current position.</summary>
-public class SignatureReader : ISignatureReader
+public class SignatureReader
 {
     private readonly Stream _stream;
-    private readonly IProgressReporter _progressReporter;
 
     public SignatureReader(Stream signatureStream, IProgressReporter progressReporter)
     {
         _stream = signatureStream;
-        _progressReporter = progressReporter;
     }
 
     public Signature ReadSignature()
@@ -24,10 +22,7 @@ public class SignatureReader : ISignatureReader
         var blocks = new List<SignatureBlock>();
         long offset = 0;
         for (int length; (length = reader.ReadInt32()) != 0; offset += length)
-        {
             blocks.Add(new SignatureBlock(offset, length, reader.ReadUInt32(), Format.ReadHash(reader)));
-            _progressReporter.ReportProgress("Reading signature", _stream.Position, Format.Total(_stream));
-        }
         return new Signature(blockSize, blocks);
     }
 }

@@ -7,7 +7,7 @@ namespace Octodiff.Core;
 /// Writes a signature to a stream: the header and the block size, then per block its length, rolling
 /// checksum and hash, then a zero length that ends the list. The stream is left open.
 /// </summary>
-public class SignatureWriter : ISignatureWriter
+public class SignatureWriter
 {
     private readonly BinaryWriter _writer;
 
