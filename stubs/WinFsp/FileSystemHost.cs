@@ -7,12 +7,8 @@ namespace Fsp;
 
 public class FileSystemHost : IDisposable
 {
-    private readonly FileSystemBase _fileSystem;
-    private string? _mountPoint;
-
     public FileSystemHost(FileSystemBase FileSystem)
     {
-        _fileSystem = FileSystem;
     }
 
     public ushort SectorSize { get; set; }
@@ -42,19 +38,13 @@ public class FileSystemHost : IDisposable
             "Unable to load DLL 'winfsp-x64.dll': the WinFsp driver is not present (stand-in build).");
     }
 
-    public string MountPoint() => _mountPoint ?? string.Empty;
+    public string MountPoint() => string.Empty;
 
-    public void Unmount()
-    {
-        if (_mountPoint is null)
-            return;
-        _mountPoint = null;
-        _fileSystem.Unmounted(this);
-    }
+    public void Unmount() { }
 
     public int NotifyBegin(uint Timeout) => FileSystemBase.STATUS_INVALID_DEVICE_REQUEST;
     public int Notify(NotifyInfo[] NotifyInfoArray) => FileSystemBase.STATUS_INVALID_DEVICE_REQUEST;
     public int NotifyEnd() => FileSystemBase.STATUS_INVALID_DEVICE_REQUEST;
 
-    public void Dispose() => Unmount();
+    public void Dispose() { }
 }

@@ -5,7 +5,6 @@ namespace Fsp.Interop;
 public struct FileInfo
 {
     public uint FileAttributes;
-    public uint ReparseTag;
     public ulong AllocationSize;
     public ulong FileSize;
     public ulong CreationTime;
@@ -14,18 +13,15 @@ public struct FileInfo
     public ulong ChangeTime;
     public ulong IndexNumber;
     public uint HardLinks;
-    public uint EaSize;
 }
 
 public struct VolumeInfo
 {
     public ulong TotalSize;
     public ulong FreeSize;
-    private string? _label;
 
-    public void SetVolumeLabel(string VolumeLabel) => _label = VolumeLabel.Length > 32 ? VolumeLabel[..32] : VolumeLabel;
-
-    public override string ToString() => _label ?? string.Empty;
+    /// <summary>The label goes to the driver, which this stand-in does not have.</summary>
+    public void SetVolumeLabel(string VolumeLabel) { }
 }
 
 /// <summary>A change notification for one path, as the drive code fills it.</summary>
