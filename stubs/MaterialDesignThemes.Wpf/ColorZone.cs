@@ -1,5 +1,5 @@
 // Replacement for MaterialDesignThemes' ColorZone (package not served): a band coloured by its
-// mode, from the application's theme brushes when it defines them.
+// mode.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -10,9 +10,7 @@ namespace MaterialDesignThemes.Wpf;
 public enum ColorZoneMode
 {
     Standard,
-    PrimaryLight,
     PrimaryMid,
-    PrimaryDark,
 }
 
 public class ColorZone : Border
@@ -34,14 +32,8 @@ public class ColorZone : Border
 
     private void ApplyMode()
     {
-        var (key, fallback) = Mode switch
-        {
-            ColorZoneMode.PrimaryLight => ("PrimaryHueLightBrush", Color.FromRgb(0x9F, 0xA8, 0xDA)),
-            ColorZoneMode.PrimaryMid => ("PrimaryHueMidBrush", Color.FromRgb(0x3F, 0x51, 0xB5)),
-            ColorZoneMode.PrimaryDark => ("PrimaryHueDarkBrush", Color.FromRgb(0x30, 0x3F, 0x9F)),
-            _ => ("MaterialDesignPaper", Colors.White),
-        };
-        Background = TryFindResource(key) as Brush ?? new SolidColorBrush(fallback);
-        SetValue(TextElement.ForegroundProperty, Mode == ColorZoneMode.Standard ? Brushes.Black : Brushes.White);
+        var primary = Mode == ColorZoneMode.PrimaryMid;
+        Background = primary ? new SolidColorBrush(Color.FromRgb(0x3F, 0x51, 0xB5)) : Brushes.White;
+        SetValue(TextElement.ForegroundProperty, primary ? Brushes.White : Brushes.Black);
     }
 }

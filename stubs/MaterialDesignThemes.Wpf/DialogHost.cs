@@ -11,12 +11,6 @@ public delegate void DialogOpenedEventHandler(object sender, DialogOpenedEventAr
 
 public class DialogOpenedEventArgs : RoutedEventArgs
 {
-    public DialogOpenedEventArgs(DialogSession session)
-    {
-        Session = session;
-    }
-
-    public DialogSession Session { get; }
 }
 
 /// <summary>One open dialog of a host.</summary>
@@ -24,17 +18,12 @@ public class DialogSession
 {
     private readonly DialogHost _host;
 
-    internal DialogSession(DialogHost host, object? content)
+    internal DialogSession(DialogHost host)
     {
         _host = host;
-        Content = content;
     }
 
-    public object? Content { get; }
-
-    public bool IsEnded { get; internal set; }
-
-    public void Close() => Close(null);
+    internal bool IsEnded { get; set; }
 
     public void Close(object? parameter)
     {
@@ -152,12 +141,12 @@ public class DialogHost : ContentControl
     private Task<object?> ShowDialog(object content, DialogOpenedEventHandler? openedEventHandler)
     {
         _result = new TaskCompletionSource<object?>();
-        _session = new DialogSession(this, content);
+        _session = new DialogSession(this);
         DialogContent = content;
         SetValue(IsOpenPropertyKey, true);
         lock (OpenHosts)
             OpenHosts.Add(this);
-        openedEventHandler?.Invoke(this, new DialogOpenedEventArgs(_session));
+        openedEventHandler?.Invoke(this, new DialogOpenedEventArgs());
         return _result.Task;
     }
 

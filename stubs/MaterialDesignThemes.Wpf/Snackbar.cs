@@ -20,21 +20,11 @@ public class SnackbarMessageQueue : ISnackbarMessageQueue
     internal sealed record Message(object Content, object? ActionContent, Action<object?>? ActionHandler,
         object? ActionArgument, TimeSpan Duration);
 
+    private static readonly TimeSpan MessageDuration = TimeSpan.FromSeconds(3);
+
     private readonly LinkedList<Message> _pending = new();
     private Snackbar? _snackbar;
     private Message? _showing;
-
-    public SnackbarMessageQueue()
-        : this(TimeSpan.FromSeconds(3))
-    {
-    }
-
-    public SnackbarMessageQueue(TimeSpan messageDuration)
-    {
-        MessageDuration = messageDuration;
-    }
-
-    public TimeSpan MessageDuration { get; }
 
     public void Enqueue(object content) => Enqueue(content, null, null, null, false, false);
 
