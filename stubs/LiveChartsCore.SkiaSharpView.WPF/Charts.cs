@@ -2,7 +2,6 @@
 // chart renderer is not rebuilt here): CartesianChart and PieChart take the view model's series
 // and axes and show them as text, one line a series: its name and its values, under the labels
 // of the first X axis.
-using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using LiveChartsCore;
@@ -31,8 +30,7 @@ public class PieChart : ContentControl
             lines.Add(header);
         foreach (var series in Series ?? Enumerable.Empty<ISeries>())
         {
-            var values = series.GetType().GetProperty("Values")?.GetValue(series) as IEnumerable;
-            lines.Add($"{series.Name}: {string.Join(", ", values?.Cast<object?>() ?? Enumerable.Empty<object?>())}");
+            lines.Add($"{series.Name}: {string.Join(", ", series.Values?.Cast<object?>() ?? Enumerable.Empty<object?>())}");
         }
         Content = new TextBlock { Text = string.Join(Environment.NewLine, lines), TextWrapping = TextWrapping.Wrap };
     }
