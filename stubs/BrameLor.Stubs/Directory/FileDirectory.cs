@@ -17,8 +17,7 @@ public sealed class FileDirectory : IAdAuthenticationService, IAdUserLookupServi
 
     public FileDirectory(IConfiguration configuration)
     {
-        var path = configuration["Directory:UsersFile"] ?? "Data/directory-users.json";
-        _path = Path.IsPathRooted(path) ? path : Path.Combine(AppContext.BaseDirectory, path);
+        _path = Path.Combine(AppContext.BaseDirectory, configuration["Directory:UsersFile"] ?? "Data/directory-users.json");
     }
 
     /// <summary>

@@ -19,8 +19,7 @@ public sealed class FileOneCClient : IOneCClient
 
     public FileOneCClient(IConfiguration configuration)
     {
-        var path = configuration["OneCIntegration:DataFile"] ?? "Data/onec-data.json";
-        _path = Path.IsPathRooted(path) ? path : Path.Combine(AppContext.BaseDirectory, path);
+        _path = Path.Combine(AppContext.BaseDirectory, configuration["OneCIntegration:DataFile"] ?? "Data/onec-data.json");
     }
 
     public Task<IReadOnlyList<OneCContractDto>> GetContractsAsync(CancellationToken cancellationToken = default) =>
