@@ -11,15 +11,15 @@ namespace BrameLor.WebApi.Services;
 /// </summary>
 public class HangfireRecurringJobsInfo : IHangfireRecurringJobsInfo
 {
-    private readonly JobStorage? _storage;
+    private readonly JobStorage _storage;
 
-    public HangfireRecurringJobsInfo(JobStorage? storage = null) => _storage = storage;
+    public HangfireRecurringJobsInfo(JobStorage storage) => _storage = storage;
 
-    public bool IsAvailable => _storage != null;
+    public bool IsAvailable => true;
 
     public IReadOnlyList<HangfireRecurringJobInfoDto> GetRecurringJobs()
     {
-        using var connection = _storage!.GetConnection();
+        using var connection = _storage.GetConnection();
         return connection.GetRecurringJobs()
             .Select(j => new HangfireRecurringJobInfoDto(j.Id, j.Cron, j.LastExecution, j.NextExecution, j.LastJobState, j.Error))
             .ToList();
