@@ -102,7 +102,6 @@ builder.Services.AddHangfire((sp, config) => config.UsePostgreSqlStorage(o =>
     o.UseNpgsqlConnection(sp.GetRequiredService<IConfiguration>().GetConnectionString("DefaultConnection"))));
 builder.Services.AddHangfireServer();
 builder.Services.AddSingleton<ReportExportService>();
-builder.Services.AddSingleton<IReportExportService>(sp => sp.GetRequiredService<ReportExportService>());
 builder.Services.AddScoped<IScheduledReportJobService, ScheduledReportJobService>();
 builder.Services.AddSingleton(TimeProvider.System);
 builder.Services.AddScoped<TaskDeadlineReminderJobService>();
