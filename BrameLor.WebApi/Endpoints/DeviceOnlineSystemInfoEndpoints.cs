@@ -1,3 +1,4 @@
+using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Security;
 using BrameLor.Application.Devices;
 
@@ -14,16 +15,12 @@ public static class DeviceOnlineSystemInfoEndpoints
 
         // An administrator asks a connected client instance for its system report.
         group.MapGet("{clientInstanceId:guid}", async (Guid clientInstanceId, IDeviceOnlineSystemInfoRequestService requests, CancellationToken ct) =>
-            await requests.TryRequestAsync(clientInstanceId, ReportTimeout, ct) is { } report
-                ? Results.Ok(report)
-                : Results.NotFound(new { error = "Клиент не в сети или не ответил.", title = "Клиент не в сети или не ответил.", errorCode = "NOT_FOUND" }))
+            Results.Ok(await requests.TryRequestAsync(clientInstanceId, ReportTimeout, ct) ?? throw new NotFoundException("Клиент не в сети или не ответил.")))
             .RequireAuthorization(policy => policy.RequireRole(SystemRoles.Admin));
 
         // The client's answer to RequestDeviceOnlineSystemInfo.
         group.MapPost("report", (DeviceOnlineSystemInfoReportRequest request, IDeviceOnlineSystemInfoRequestService requests) =>
-            requests.TryComplete(request.RequestId, request.Report)
-                ? Results.Ok()
-                : Results.NotFound(new { error = "Запрос не найден или истёк.", title = "Запрос не найден или истёк.", errorCode = "NOT_FOUND" }));
+            requests.TryComplete(request.RequestId, request.Report) ? Results.Ok() : throw new NotFoundException("Запрос не найден или истёк."));
 
         return app;
     }

@@ -1,3 +1,4 @@
+using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Security;
 using BrameLor.Application.Licensing;
 
@@ -36,7 +37,7 @@ public static class LicenseEndpoints
         group.MapPost("install", (InstallLicenseRequest request, ILicenseService license) =>
         {
             var result = license.TryInstall(request.LicenseJwt);
-            return result.Success ? Results.Ok(result) : Results.BadRequest(new { error = result.Message, title = result.Message, errorCode = result.Code });
+            return result.Success ? Results.Ok(result) : throw new LicenseException(result.Message, result.Code, StatusCodes.Status400BadRequest);
         }).RequireAuthorization(policy => policy.RequireRole(SystemRoles.Admin));
 
         return app;

@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Security.Cryptography;
+using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Ml.Commands.SubmitTrainingBatch;
 using BrameLor.Application.Ml.Commands.UploadModel;
@@ -63,9 +64,7 @@ public static class MlEndpoints
                 ModelStream = model,
                 SourceClientId = string.IsNullOrEmpty(form["sourceClientId"]) ? null : form["sourceClientId"].ToString()
             }, ct);
-            return metadata is null
-                ? Results.Conflict(new { error = "Модель не лучше текущей на сервере.", title = "Модель не лучше текущей на сервере.", errorCode = "CONFLICT" })
-                : Results.Ok(metadata);
+            return Results.Ok(metadata ?? throw new ConflictException("Модель не лучше текущей на сервере."));
         });
 
         return app;
