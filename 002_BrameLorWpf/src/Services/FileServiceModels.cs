@@ -1,3 +1,5 @@
+using BrameLor.Application.VFS.Queries.GetFileMetadata;
+
 namespace BrameLor.Wpf.Services;
 
 /// <summary>
@@ -35,16 +37,8 @@ public sealed class DirectoryTreeDto
 /// <summary>
 /// One stored version of a file.
 /// </summary>
-public sealed class FileVersionInfoDto
+public sealed class FileVersionInfoDto : FileVersionInfo
 {
-    public Guid Id { get; init; }
-    public int VersionNumber { get; init; }
-    public long Size { get; init; }
-    public string? Hash { get; init; }
-    public DateTime CreatedAt { get; init; }
-    public string? CreatedBy { get; init; }
-    public string? ChangeDescription { get; init; }
-    public bool IsMajorVersion { get; init; }
 }
 
 /// <summary>
