@@ -61,13 +61,5 @@ public class DpapiSecureStorageService : ISecureStorageService
         }
     }
 
-    private string PathFor(string key)
-    {
-        // Keys are the code's own constants; anything outside letters, digits, '_' and '-' is
-        // replaced so a key can never leave the folder.
-        var safe = new StringBuilder(key.Length);
-        foreach (var ch in key)
-            safe.Append(char.IsLetterOrDigit(ch) || ch == '_' || ch == '-' ? ch : '_');
-        return Path.Combine(_directory, safe + ".bin");
-    }
+    private string PathFor(string key) => Path.Combine(_directory, key + ".bin");
 }
