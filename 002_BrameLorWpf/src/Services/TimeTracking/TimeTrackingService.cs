@@ -10,12 +10,6 @@ namespace BrameLor.Wpf.Services.TimeTracking;
 /// </summary>
 public class TimeTrackingService : ITimeTrackingService
 {
-    /// <summary>The server's routes this client calls.</summary>
-    public static class Routes
-    {
-        public const string BulkTimeLogs = "api/time-tracking/logs/bulk";
-    }
-
     private readonly HttpClient _httpClient;
 
     public TimeTrackingService(HttpClient httpClient)
@@ -25,7 +19,7 @@ public class TimeTrackingService : ITimeTrackingService
 
     public async Task SubmitBulkTimeLogsAsync(List<TimeLogEntrySubmission> entries)
     {
-        var response = await _httpClient.PostAsJsonAsync(Routes.BulkTimeLogs, new { Entries = entries });
+        var response = await _httpClient.PostAsJsonAsync("api/time-tracking/logs/bulk", new { Entries = entries });
         if (response.StatusCode == HttpStatusCode.Unauthorized)
             throw new UnauthorizedAccessException("Сессия закрыта: записи времени остаются в очереди");
         response.EnsureSuccessStatusCode();
