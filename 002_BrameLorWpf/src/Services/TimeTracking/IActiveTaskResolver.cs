@@ -1,10 +1,9 @@
 namespace BrameLor.Wpf.Services.TimeTracking;
 
 /// <summary>
-/// The task the user is working on now, if it is still active.
+/// Whether a task still counts as active for the user (time is credited only to active tasks).
 /// </summary>
 public interface IActiveTaskResolver
 {
-    Task<Guid?> ResolveActiveTaskAsync();
     Task<bool> IsTaskActiveAsync(Guid taskId);
 }

@@ -9,6 +9,4 @@ public interface ITimeLogSyncService
 {
     Task EnqueueTimeLogAsync(TimeLogEntrySubmission entry);
     Task StartSyncLoopAsync(CancellationToken cancellationToken);
-    Task FlushQueueAsync();
-    int GetPendingCount();
 }

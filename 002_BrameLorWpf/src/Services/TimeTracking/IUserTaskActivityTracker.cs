@@ -6,7 +6,6 @@ namespace BrameLor.Wpf.Services.TimeTracking;
 public interface IUserTaskActivityTracker
 {
     void RecordTaskOpened(Guid taskId, Guid projectId);
-    void RecordTaskEdited(Guid taskId, Guid projectId);
     void RecordLastActiveTask(Guid taskId, Guid projectId);
     UserTaskActivitySnapshot? GetLastTask();
     UserTaskActivitySnapshot? GetLastTaskForProject(Guid projectId);
