@@ -5,49 +5,12 @@ namespace BrameLor.Wpf.ViewModels;
 /// <summary>
 /// Command over an async delegate; while a run is in progress it cannot execute again.
 /// </summary>
-public class AsyncRelayCommand : ICommand
+public class AsyncRelayCommand : AsyncRelayCommand<object>
 {
-    private readonly Func<Task> _execute;
-    private readonly Func<bool>? _canExecute;
-    private bool _isExecuting;
-
     public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+        : base(_ => execute(), canExecute == null ? null : _ => canExecute())
     {
-        _execute = execute;
-        _canExecute = canExecute;
     }
-
-    public event EventHandler? CanExecuteChanged
-    {
-        add => CommandManager.RequerySuggested += value;
-        remove => CommandManager.RequerySuggested -= value;
-    }
-
-    public bool IsExecuting => _isExecuting;
-
-    public bool CanExecute(object? parameter) => !_isExecuting && (_canExecute?.Invoke() ?? true);
-
-    public async void Execute(object? parameter) => await ExecuteAsync();
-
-    public async Task ExecuteAsync()
-    {
-        if (_isExecuting)
-            return;
-
-        _isExecuting = true;
-        RaiseCanExecuteChanged();
-        try
-        {
-            await _execute();
-        }
-        finally
-        {
-            _isExecuting = false;
-            RaiseCanExecuteChanged();
-        }
-    }
-
-    public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
 }
 
 /// <summary>
@@ -71,14 +34,10 @@ public class AsyncRelayCommand<T> : ICommand
         remove => CommandManager.RequerySuggested -= value;
     }
 
-    public bool IsExecuting => _isExecuting;
-
     public bool CanExecute(object? parameter) =>
         !_isExecuting && (_canExecute?.Invoke(parameter is T value ? value : default) ?? true);
 
-    public async void Execute(object? parameter) => await ExecuteAsync(parameter is T value ? value : default);
-
-    public async Task ExecuteAsync(T? parameter)
+    public async void Execute(object? parameter)
     {
         if (_isExecuting)
             return;
@@ -87,7 +46,7 @@ public class AsyncRelayCommand<T> : ICommand
         RaiseCanExecuteChanged();
         try
         {
-            await _execute(parameter);
+            await _execute(parameter is T value ? value : default);
         }
         finally
         {
