@@ -3,7 +3,6 @@ using System.Windows.Input;
 using BrameLor.Wpf.Services;
 using BrameLor.Wpf.Services.VFS;
 using MaterialDesignThemes.Wpf;
-using Microsoft.Extensions.Logging;
 
 namespace BrameLor.Wpf.ViewModels.Projects.Files;
 
@@ -17,7 +16,6 @@ public class FilePermissionsViewModel : ViewModelBase
 
     private readonly IFileSystemHandler _fileSystemHandler;
     private readonly IProjectMemberService _projectMemberService;
-    private readonly ILogger<FilePermissionsViewModel> _logger;
     private Guid _fileId;
     private string _fileName = string.Empty;
     private ProjectMemberModel? _selectedMember;
@@ -27,12 +25,10 @@ public class FilePermissionsViewModel : ViewModelBase
 
     public FilePermissionsViewModel(
         IFileSystemHandler fileSystemHandler,
-        IProjectMemberService projectMemberService,
-        ILogger<FilePermissionsViewModel> logger)
+        IProjectMemberService projectMemberService)
     {
         _fileSystemHandler = fileSystemHandler;
         _projectMemberService = projectMemberService;
-        _logger = logger;
 
         GrantCommand = new AsyncRelayCommand(GrantAsync, () => SelectedMember != null && !string.IsNullOrEmpty(SelectedPermissionType));
         RevokeCommand = new AsyncRelayCommand<FilePermissionClientDto>(RevokeAsync, p => p != null);
@@ -112,7 +108,6 @@ public class FilePermissionsViewModel : ViewModelBase
         if (await _fileSystemHandler.GrantPermissionAsync(_fileId, SelectedMember.UserId, null, SelectedPermissionType))
         {
             _changed = true;
-            _logger.LogInformation("Право {Type} на {FileId} выдано пользователю {UserId}", SelectedPermissionType, _fileId, SelectedMember.UserId);
             await LoadPermissionsAsync();
         }
         else
