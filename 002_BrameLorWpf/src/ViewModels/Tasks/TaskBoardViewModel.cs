@@ -55,8 +55,8 @@ public class TaskBoardViewModel : ViewModelBase
         _filters = filters;
         _currentUserService = currentUserService;
 
-        MoveCardCommand = new AsyncRelayCommand<TaskBoardMoveRequest>(MoveCardAsync, request => request != null);
-        OpenTaskDetailCommand = new AsyncRelayCommand<TaskBoardCardModel>(OpenTaskDetailAsync, card => card != null);
+        MoveCardCommand = new AsyncRelayCommand<TaskBoardMoveRequest>(MoveCardAsync);
+        OpenTaskDetailCommand = new AsyncRelayCommand<TaskBoardCardModel>(OpenTaskDetailAsync);
 
         _taskUpdateNotifier.TaskUpdated += OnTaskChanged;
         _taskUpdateNotifier.TaskCreated += OnTaskChanged;
@@ -135,13 +135,10 @@ public class TaskBoardViewModel : ViewModelBase
     /// </summary>
     private async Task MoveCardAsync(TaskBoardMoveRequest? request)
     {
-        if (request == null)
+        if (request == null || request.Card.Task.Task.StatusId == request.TargetStatusId)
             return;
 
         var task = request.Card.Task.Task;
-        var target = Columns.FirstOrDefault(c => c.StatusId == request.TargetStatusId);
-        if (target == null || task.StatusId == request.TargetStatusId)
-            return;
 
         try
         {
@@ -173,26 +170,11 @@ public class TaskBoardViewModel : ViewModelBase
     private void OnTaskChanged(TaskDto task)
     {
         var old = RemoveCard(task.Id);
-        if (!_filters.Apply([task]).Any())
+        if (!_filters.Apply([task]).Any() || (old == null && !IsMine(task)))
             return;
 
         var column = Columns.FirstOrDefault(c => c.StatusId == task.StatusId);
-        if (column == null)
-            return;
-
-        var card = CreateCard(task, column.Name);
-        if (old != null)
-        {
-            card.AttachedFilesCount = old.AttachedFilesCount;
-            card.TotalCommentsCount = old.TotalCommentsCount;
-            card.ChecklistTotalItemsCount = old.ChecklistTotalItemsCount;
-            card.ChecklistCompletedItemsCount = old.ChecklistCompletedItemsCount;
-        }
-        else if (!IsMine(task))
-        {
-            return;
-        }
-        column.Cards.Insert(0, card);
+        column?.Cards.Insert(0, CreateCard(task, column.Name));
     }
 
     private void OnTaskDeleted(Guid taskId) => RemoveCard(taskId);
