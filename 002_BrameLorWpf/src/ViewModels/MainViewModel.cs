@@ -70,7 +70,6 @@ public class MainViewModel : ViewModelBase
         GoBackCommand = new RelayCommand(_ => _navigationService.GoBack(), _ => IsSignedIn && _navigationService.CanGoBack);
         GoForwardCommand = new RelayCommand(_ => _navigationService.GoForward(), _ => IsSignedIn && _navigationService.CanGoForward);
         NavigateToDashboardCommand = new RelayCommand(_ => _navigationService.NavigateTo<MainDashboardViewModel>());
-        NavigateToProjectsCommand = new RelayCommand(_ => _navigationService.NavigateTo<ProjectsViewModel>());
         NavigateToTasksCommand = new RelayCommand(_ => _navigationService.NavigateTo<TasksViewModel>());
         NavigateToAnalyticsCommand = new RelayCommand(_ => _navigationService.NavigateTo<AnalyticsViewModel>());
         NavigateToMailCommand = new RelayCommand(_ => _navigationService.NavigateTo<MailRegistrationViewModel>());
@@ -127,7 +126,6 @@ public class MainViewModel : ViewModelBase
     public ICommand GoBackCommand { get; }
     public ICommand GoForwardCommand { get; }
     public ICommand NavigateToDashboardCommand { get; }
-    public ICommand NavigateToProjectsCommand { get; }
     public ICommand NavigateToTasksCommand { get; }
     public ICommand NavigateToAnalyticsCommand { get; }
     public ICommand NavigateToMailCommand { get; }
