@@ -193,7 +193,7 @@ public class TaskTests(ServerFactory factory)
         var login = $"petrov{Guid.NewGuid():N}";
         var mentionedId = await factory.DbAsync(async db =>
         {
-            var user = new User { Email = login, FullName = "Петров", UserSource = "ad", IsActive = true, IsActivated = true, CreatedAt = DateTime.UtcNow };
+            var user = new User { Email = $"{login}@corp.local", FullName = "Петров", UserSource = "ad", IsActive = true, IsActivated = true, CreatedAt = DateTime.UtcNow };
             db.Users.Add(user);
             await db.SaveChangesAsync();
             return user.Id;

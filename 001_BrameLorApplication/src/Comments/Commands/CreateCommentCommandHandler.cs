@@ -41,7 +41,7 @@ public class CreateCommentCommandHandler : IRequestHandler<CreateCommentCommand,
 
     /// <summary>
     /// Captures the word after each @; since \w does not match dots or the @ sign, a full email
-    /// address is never captured whole.
+    /// address is never captured whole, so the word is also matched with the part before the @.
     /// </summary>
     private static readonly Regex MentionRegex = new Regex(@"@(\w+)", RegexOptions.Compiled);
 
@@ -176,9 +176,12 @@ public class CreateCommentCommandHandler : IRequestHandler<CreateCommentCommand,
             {
                 try
                 {
-                    // Находим пользователя по username (ищем по email, который является username)
+                    // Находим пользователя по email целиком, иначе по части email до @
+                    var lower = username.ToLower();
                     var mentionedUser = await _context.Users
-                        .FirstOrDefaultAsync(u => u.Email.ToLower() == username.ToLower(), cancellationToken);
+                        .FirstOrDefaultAsync(u => u.Email.ToLower() == lower, cancellationToken)
+                        ?? await _context.Users
+                        .FirstOrDefaultAsync(u => u.Email.ToLower().StartsWith(lower + "@"), cancellationToken);
                     if (mentionedUser != null)
                     {
                         _logger.LogInformation(
