@@ -548,11 +548,14 @@ public partial class App : System.Windows.Application
 
         // FileSystemHandler — делает HTTP-запросы к API → обязан работать через
         // AuthenticationDelegatingHandler. Таймаут клиента — 5 минут.
-        services.AddHttpClient<Services.VFS.IFileSystemHandler, Services.VFS.FileSystemHandler>(client =>
+        var fileSystemHandlerClient = services.AddHttpClient<Services.VFS.IFileSystemHandler, Services.VFS.FileSystemHandler>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
             client.Timeout = TimeSpan.FromMinutes(5);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
+        // One instance for the driver, the files tab and OnExit, so the tab hears the driver's events.
+        services.AddSingleton<Services.VFS.IFileSystemHandler>(sp => sp.GetRequiredService<Microsoft.Extensions.Http.ITypedHttpClientFactory<Services.VFS.FileSystemHandler>>()
+            .CreateClient(sp.GetRequiredService<System.Net.Http.IHttpClientFactory>().CreateClient(fileSystemHandlerClient.Name)));
 
         services.AddSingleton<Services.VFS.IVFSDriver, Services.VFS.VFSDriver>();
         // The concrete VFSService is registered first and IVFSService forwards to it. Both names
