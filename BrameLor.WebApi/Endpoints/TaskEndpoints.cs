@@ -110,13 +110,13 @@ public static class TaskEndpoints
                 Description = request.Description,
                 IsRequired = request.IsRequired
             }, ct);
-            return result.Success ? Results.Ok(result) : Failed(result.ErrorMessage);
+            return result.Success ? Results.Ok(result) : throw new BadHttpRequestException(result.ErrorMessage!);
         });
 
         group.MapDelete("{taskId:guid}/files/{fileId:guid}", async (Guid taskId, Guid fileId, ISender sender, CancellationToken ct) =>
         {
             var result = await sender.Send(new DetachFileFromTaskCommand { TaskId = taskId, FileId = fileId }, ct);
-            return result.Success ? Results.NoContent() : Failed(result.ErrorMessage);
+            return result.Success ? Results.NoContent() : throw new BadHttpRequestException(result.ErrorMessage!);
         });
 
         app.MapPost("api/admin/deadline-reminders/run", async (ITaskDeadlineReminderJobService reminders, CancellationToken ct) =>
@@ -127,6 +127,4 @@ public static class TaskEndpoints
 
         return app;
     }
-
-    private static IResult Failed(string? message) => Results.BadRequest(new { error = message, title = message });
 }
