@@ -1,6 +1,7 @@
 using BrameLor.Application.Admin.Commands;
 using BrameLor.Application.Admin.Common;
 using BrameLor.Application.Admin.Queries;
+using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Common.Security;
 using BrameLor.Application.Settings.Commands.UpdateGlobalSettings;
 using MediatR;
@@ -153,6 +154,13 @@ public static class AdminEndpoints
         admin.MapGet("file-locks", async (ISender sender, CancellationToken ct) => Results.Ok(await sender.Send(new GetFileLocksQuery(), ct)));
         admin.MapDelete("file-locks/{lockId:guid}", async (Guid lockId, ISender sender, CancellationToken ct) =>
             Results.Ok(await sender.Send(new AdminForceUnlockFileLockCommand(lockId), ct)));
+
+        // Deadline reminders: every reminder due today, at once
+        admin.MapPost("deadline-reminders/run", async (ITaskDeadlineReminderJobService reminders, CancellationToken ct) =>
+        {
+            await reminders.ProcessRemindersAsync(ct);
+            return Results.NoContent();
+        });
 
         // Database backups: each start answers at once with a job to poll
         var backups = admin.MapGroup("backups");

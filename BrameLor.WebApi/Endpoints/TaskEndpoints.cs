@@ -1,6 +1,5 @@
 using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
-using BrameLor.Application.Common.Security;
 using BrameLor.Application.Dashboard.Queries;
 using BrameLor.Application.Tasks.Commands;
 using BrameLor.Application.Tasks.Common;
@@ -10,8 +9,8 @@ using MediatR;
 namespace BrameLor.WebApi.Endpoints;
 
 /// <summary>
-/// Tasks (api/tasks): one route for each method of the client's ITaskService, the client's
-/// tasks-by-file lookup, and an administrator's run of the deadline reminders.
+/// Tasks (api/tasks): one route for each method of the client's ITaskService and the client's
+/// tasks-by-file lookup.
 /// </summary>
 public static class TaskEndpoints
 {
@@ -118,12 +117,6 @@ public static class TaskEndpoints
             var result = await sender.Send(new DetachFileFromTaskCommand { TaskId = taskId, FileId = fileId }, ct);
             return result.Success ? Results.NoContent() : throw new BadHttpRequestException(result.ErrorMessage!);
         });
-
-        app.MapPost("api/admin/deadline-reminders/run", async (ITaskDeadlineReminderJobService reminders, CancellationToken ct) =>
-        {
-            await reminders.ProcessRemindersAsync(ct);
-            return Results.NoContent();
-        }).RequireAuthorization(policy => policy.RequireRole(SystemRoles.Admin, SystemRoles.Director));
 
         return app;
     }
