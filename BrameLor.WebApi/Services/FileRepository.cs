@@ -1,4 +1,5 @@
 using BrameLor.Application.VFS.Common.Interfaces;
+using BrameLor.Application.VFS.Common.Utilities;
 using BrameLor.WebApi.Data;
 using Microsoft.EntityFrameworkCore;
 using FileEntity = BrameLor.Domain.Entities.File;
@@ -17,11 +18,7 @@ public class FileRepository : IFileRepository
     public FileRepository(ApplicationDbContext db) => _db = db;
 
     /// <summary>"A\B/" and "/A/B" are both "/A/B"; empty is "/".</summary>
-    public static string NormalizePath(string? path)
-    {
-        var segments = (path ?? string.Empty).Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries);
-        return "/" + string.Join('/', segments);
-    }
+    public static string NormalizePath(string? path) => "/" + VFSPathGenerator.NormalizeStoragePath(path);
 
     private IQueryable<FileEntity> Full => _db.Files
         .Include(f => f.Versions).ThenInclude(v => v.Locations)
