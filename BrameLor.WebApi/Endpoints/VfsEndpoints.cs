@@ -38,7 +38,7 @@ public static class VfsEndpoints
     public record CreateRequest(string? VirtualPath, FileAttributes Attributes, bool IsDirectory, Guid? ProjectId);
     public record MoveRequest(string? SourcePath, string? DestinationPath, bool ReplaceExisting, string? MoveReason, bool ForceMove);
     public record LockRequest(string? Path, string? MachineName);
-    public record UnlockRequest(Guid? LockId, string? Path);
+    public record UnlockRequest(string? Path);
     public record UnlockAllRequest(string? MachineName);
     public record HeartbeatRequest(Guid LockId);
     public record PermissionRequest(Guid FileId, long? TargetUserId, int? TargetRoleId, string? PermissionType, string? Comment, DateTime? ExpiresAt);
