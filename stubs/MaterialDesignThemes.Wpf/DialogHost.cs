@@ -112,8 +112,6 @@ public class DialogHost : ContentControl
         return host.ShowDialog(content, openedEventHandler);
     }
 
-    public static void Close(object dialogIdentifier) => Close(dialogIdentifier, null);
-
     public static void Close(object dialogIdentifier, object? parameter) => Find(dialogIdentifier).CloseDialog(parameter);
 
     public static bool IsDialogOpen(object dialogIdentifier) => Find(dialogIdentifier).IsOpen;
