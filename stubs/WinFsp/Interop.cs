@@ -56,7 +56,6 @@ public enum NotifyAction : uint
 public enum NotifyFilter : uint
 {
     FileName = 0x1,
-    DirName = 0x2,
     Attributes = 0x4,
     Size = 0x8,
     LastWrite = 0x10,
