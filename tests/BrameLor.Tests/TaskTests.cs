@@ -34,11 +34,11 @@ public class TaskTests(ServerFactory factory)
         return new People(projectId, creator, assignee, auditor, outsider);
     }
 
-    private static async Task<JsonElement> CreateTaskAsync(People p, DateTime? deadlineAt = null, string title = "Обмерный план")
+    private static async Task<JsonElement> CreateTaskAsync(People p, DateTime? deadlineAt = null)
     {
         var response = await p.Creator.Client.PostAsJsonAsync("/api/tasks", new
         {
-            projectId = p.ProjectId, title, description = "Первый этаж", statusId = 1, priorityId = 2, deadlineAt,
+            projectId = p.ProjectId, title = "Обмерный план", description = "Первый этаж", statusId = 1, priorityId = 2, deadlineAt,
             assigneeIds = new[] { p.Assignee.Id }, auditorIds = new[] { p.Auditor.Id }
         });
         response.EnsureSuccessStatusCode();
