@@ -36,6 +36,4 @@ public class RelayCommand<T> : ICommand
     public bool CanExecute(object? parameter) => _canExecute?.Invoke(parameter is T value ? value : default) ?? true;
 
     public void Execute(object? parameter) => _execute(parameter is T value ? value : default);
-
-    public void RaiseCanExecuteChanged() => CommandManager.InvalidateRequerySuggested();
 }
