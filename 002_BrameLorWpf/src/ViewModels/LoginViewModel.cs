@@ -186,21 +186,17 @@ public class LoginViewModel : ViewModelBase
     /// SSO, else offline the offline ticket. Called once at start; on success the session begins
     /// as after a password sign-in.
     /// </summary>
-    public async Task<bool> TrySignInWithStoredTokenAsync()
+    public async Task TrySignInWithStoredTokenAsync()
     {
         try
         {
-            if (!await _authService.ValidateTokenAsync())
-                return false;
-
-            await CompleteSignInAsync();
-            return true;
+            if (await _authService.ValidateTokenAsync())
+                await CompleteSignInAsync();
         }
         catch (Exception ex)
         {
             // A timeout or any other failure leaves the user on the login page.
             _logger.LogWarning(ex, "LoginViewModel: вход по сохранённому токену не выполнен");
-            return false;
         }
     }
 
