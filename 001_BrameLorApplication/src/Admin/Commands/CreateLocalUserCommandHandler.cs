@@ -97,17 +97,25 @@ public class CreateLocalUserCommandHandler : IRequestHandler<CreateLocalUserComm
         // The hasher is passed the user instance, so the user is built before hashing.
         user.PasswordHash = _passwordHasher.HashPassword(user, dto.Password);
 
+        foreach (var roleId in dto.RoleIds)
+        {
+            if (!await _context.Roles.AnyAsync(r => r.Id == roleId, cancellationToken))
+            {
+                throw new NotFoundException("Role", roleId);
+            }
+        }
+
         _context.Users.Add(user);
-        // Saving here gives user.Id a value, which the UserRole rows need. If a role id later
-        // turns out to be unknown, this user remains saved without roles.
+        // Saving here gives user.Id a value, which the UserRole rows need. Role ids are checked
+        // above, so an unknown id stops the call before this user is saved.
         await _context.SaveChangesAsync(cancellationToken);
 
         // Добавление ролей
         if (dto.RoleIds.Any())
         {
             // Each role id is looked up one by one, and an unknown id throws before the role rows
-            // are saved. Duplicate ids in the list each add a UserRole row.
-            foreach (var roleId in dto.RoleIds)
+            // are saved. Duplicate ids in the list are linked once.
+            foreach (var roleId in dto.RoleIds.Distinct())
             {
                 var role = await _context.Roles
                     .FirstOrDefaultAsync(r => r.Id == roleId, cancellationToken);
