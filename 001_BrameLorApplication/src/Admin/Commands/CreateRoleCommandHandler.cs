@@ -58,17 +58,23 @@ public class CreateRoleCommandHandler : IRequestHandler<CreateRoleCommand, int>
             Name = request.Name
         };
 
+        foreach (var permissionId in request.PermissionIds)
+        {
+            if (!await _context.Permissions.AnyAsync(p => p.Id == permissionId, cancellationToken))
+            {
+                throw new NotFoundException("Permission", permissionId);
+            }
+        }
+
         _context.Roles.Add(role);
         // The role is saved before permissions are linked, because RolePermission needs role.Id.
-        // An unknown permission id throws after this save, so the role remains with no
-        // permissions.
+        // Unknown permission ids are rejected above, before the role is saved.
         await _context.SaveChangesAsync(cancellationToken);
 
         if (request.PermissionIds.Any())
         {
-            // Every permission id must exist. Duplicate ids in the list each produce a
-            // RolePermission row.
-            foreach (var permissionId in request.PermissionIds)
+            // Every permission id must exist. Duplicate ids in the list are linked once.
+            foreach (var permissionId in request.PermissionIds.Distinct())
             {
                 var permission = await _context.Permissions
                     .FirstOrDefaultAsync(p => p.Id == permissionId, cancellationToken);
