@@ -55,15 +55,23 @@ public class RegisterAdUserCommandHandler : IRequestHandler<RegisterAdUserComman
             CreatedAt = DateTime.UtcNow
         };
 
+        foreach (var roleId in dto.RoleIds.Distinct())
+        {
+            if (!await _context.Roles.AnyAsync(r => r.Id == roleId, cancellationToken))
+            {
+                throw new NotFoundException("Role", roleId);
+            }
+        }
+
         // First save is needed so user.Id is generated before the UserRole rows reference it.
         _context.Users.Add(user);
         await _context.SaveChangesAsync(cancellationToken);
 
-        // Roles are checked one by one; an unknown role id throws NotFoundException after the user
-        // row is already saved, leaving a user without roles.
+        // Roles are checked one by one; unknown role ids were already rejected before the user
+        // row was saved.
         if (dto.RoleIds.Any())
         {
-            foreach (var roleId in dto.RoleIds)
+            foreach (var roleId in dto.RoleIds.Distinct())
             {
                 var roleExists = await _context.Roles
                     .FirstOrDefaultAsync(r => r.Id == roleId, cancellationToken);
@@ -98,8 +106,7 @@ public class RegisterAdUserCommandHandler : IRequestHandler<RegisterAdUserComman
             }
         }
 
-        // Second save persists only the role links; duplicate ids in RoleIds produce duplicate
-        // UserRole rows.
+        // Second save persists only the role links; duplicate ids in RoleIds are linked once.
         await _context.SaveChangesAsync(cancellationToken);
 
         return user.Id;
