@@ -71,7 +71,11 @@ public class GetTaskCommentsQueryHandler : IRequestHandler<GetTaskCommentsQuery,
                 throw new ForbiddenAccessException();
             }
         }
-        // Если userId == null (анонимный пользователь), пропускаем авторизацию
+        else
+        {
+            // Если userId == null (анонимный пользователь), доступ запрещён
+            throw new ForbiddenAccessException();
+        }
 
         // Берём ПОСЛЕДНИЕ N комментариев, затем возвращаем их в ASC (старые сверху → новые снизу).
         var comments = await _context.Comments
