@@ -34,6 +34,12 @@ public sealed class GetProjectsFinanceSummaryQueryHandler
             "Админ",
             "Директор");
 
+        // Users with neither listed role and no known user id see no projects.
+        if (!hasGlobalAccess && !currentUserId.HasValue)
+        {
+            return [];
+        }
+
         // Only users with neither listed role and a known user id get the membership filter.
         if (!hasGlobalAccess && currentUserId.HasValue)
         {
