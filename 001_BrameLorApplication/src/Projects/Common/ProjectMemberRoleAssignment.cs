@@ -90,13 +90,14 @@ public static class ProjectMemberRoleAssignment
         if (ProjectMemberRoleRules.IsAdminProjectRole(currentRoleName)
             && !ProjectMemberRoleRules.IsAdminProjectRole(newRoleNameResolved))
         {
-            var adminRoles = ProjectMemberRoleRules.AdminProjectRoles.ToList();
             // The count includes the member being demoted, so a count of one or less means they
             // are the last administrator.
-            var adminCount = await context.ProjectMembers
+            var adminCount = (await context.ProjectMembers
                 .AsNoTracking()
-                .CountAsync(pm => pm.ProjectId == projectId
-                    && adminRoles.Contains(pm.Role), cancellationToken);
+                .Where(pm => pm.ProjectId == projectId)
+                .Select(pm => pm.ProjectRole != null ? pm.ProjectRole.Name : pm.Role)
+                .ToListAsync(cancellationToken))
+                .Count(name => ProjectMemberRoleRules.IsAdminProjectRole(name));
 
             if (adminCount <= 1)
             {
