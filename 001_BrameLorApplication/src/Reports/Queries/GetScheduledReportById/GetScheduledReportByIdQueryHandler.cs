@@ -1,3 +1,4 @@
+using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Reports.Common;
 using MediatR;
@@ -39,7 +40,7 @@ public class GetScheduledReportByIdQueryHandler : IRequestHandler<GetScheduledRe
             _logger.LogWarning(
                 "Запланированный отчет {ScheduledReportId} не найден", 
                 request.Id);
-            return null!;
+            throw new NotFoundException(nameof(Domain.Entities.ScheduledReport), request.Id);
         }
 
         return new ScheduledReportDto
