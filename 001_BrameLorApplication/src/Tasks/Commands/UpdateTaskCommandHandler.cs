@@ -163,7 +163,7 @@ public class UpdateTaskCommandHandler : IRequestHandler<UpdateTaskCommand, Unit>
             {
                 // The scalar AssigneeId counts as an existing assignee even without a TaskAssignee
                 // row; if it is dropped, the removal loop in ApplyAssigneeDiffAsync finds no row
-                // for it and First throws.
+                // for it and skips it.
                 existingAssignees.Add(entity.AssigneeId.Value);
             }
 
@@ -520,8 +520,11 @@ public class UpdateTaskCommandHandler : IRequestHandler<UpdateTaskCommand, Unit>
 
         foreach (var removeUserId in toRemove)
         {
-            var assigneeToRemove = entity.Assignees.First(a => a.UserId == removeUserId);
-            _context.TaskAssignees.Remove(assigneeToRemove);
+            var assigneeToRemove = entity.Assignees.FirstOrDefault(a => a.UserId == removeUserId);
+            if (assigneeToRemove != null)
+            {
+                _context.TaskAssignees.Remove(assigneeToRemove);
+            }
         }
 
         foreach (var userId in toAdd)
