@@ -197,15 +197,14 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 var safeExtension = System.IO.Path.GetExtension(safeFileName);
                 var normalizedPathForMuiCheck = request.VirtualPath.Replace('\\', '/').ToLowerInvariant();
 
-                // Matching is on the file name only, so a user file whose name merely contains
-                // ".tmp" anywhere, such as "report.tmp.docx", is also treated as temporary and
-                // never stored. The 8-hex rule only applies to names with no extension, e.g.
-                // "1A2B3C4D".
+                // Matching is on the file name only; ".tmp" counts only as the final extension,
+                // so a user file such as "report.tmp.docx" is stored normally. The 8-hex rule
+                // only applies to names with no extension, e.g. "1A2B3C4D".
                 var isTempOfficeFile = safeFileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase)
                     || safeFileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase)
                     || safeFileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase)
-                    || safeFileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase)
-                    || safeFileName.Contains(".TMP", StringComparison.Ordinal)
+                    || safeFileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase)
+                    || safeFileName.EndsWith(".TMP", StringComparison.Ordinal)
                     || (string.IsNullOrEmpty(safeExtension) && safeFileName.Length == 8
                         && System.Text.RegularExpressions.Regex.IsMatch(safeFileName, "^[0-9A-Fa-f]{8}$"));
 
@@ -214,7 +213,7 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 // file.
                 var isMuiFile = safeFileName.EndsWith(".mun", StringComparison.OrdinalIgnoreCase)
                     || normalizedPathForMuiCheck.Contains("/systemresources/")
-                    || normalizedPathForMuiCheck.Contains("/systemresources");
+                    || normalizedPathForMuiCheck.EndsWith("/systemresources");
 
                 // This filter runs before the duplicate check so a repeated temporary name never
                 // raises a conflict; the fake result carries a fresh random id and a null
