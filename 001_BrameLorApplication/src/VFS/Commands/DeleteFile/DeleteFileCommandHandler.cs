@@ -301,7 +301,7 @@ public class DeleteFileCommandHandler : IRequestHandler<DeleteFileCommand, Delet
             
             // *** ИНВАЛИДИРУЕМ КЕШ РОДИТЕЛЬСКОЙ ПАПКИ ***
             // При удалении любого элемента нужно инвалидировать кеш родительской папки
-            var parentPath = Path.GetDirectoryName(normalizedPath.Replace('\\', '/'));
+            var parentPath = Path.GetDirectoryName(normalizedPath.Replace('\\', '/').TrimEnd('/'));
             if (!string.IsNullOrEmpty(parentPath))
             {
                 try
@@ -514,7 +514,8 @@ public class DeleteFileCommandHandler : IRequestHandler<DeleteFileCommand, Delet
             // *** Сортируем по длине пути (от более длинных к более коротким) ***
             // И обрабатываем только НЕПОСРЕДСТВЕННЫЕ дочерние файлы, подкаталоги обрабатывает DeleteDirectoryAsync
             var directChildFiles = childFiles
-                .Where(f => !f.Path.Substring(directoryPathPrefix.Length).Contains('/'))
+                .Where(f => !f.Path.Substring(directoryPathPrefix.Length).Contains('/')
+                    || !childFilePaths.Any(p => p != f.Path && f.Path.StartsWith(p.TrimEnd('/') + "/")))
                 .OrderByDescending(f => f.Path.Length) // Сначала более длинные пути
                 .ToList();
             
