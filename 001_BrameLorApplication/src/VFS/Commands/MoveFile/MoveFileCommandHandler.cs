@@ -361,6 +361,19 @@ public class MoveFileCommandHandler : IRequestHandler<MoveFileCommand, MoveFileC
                 throw new ForbiddenAccessException($"Недостаточно прав для замены файла: {destinationPath}");
             }
 
+            // Перед удалением убеждаемся, что физический файл текущей версии источника существует
+            var sourceCurrentVersion = sourceFile.GetCurrentVersion();
+            if (sourceCurrentVersion != null && sourceCurrentVersion.FileSize > 0)
+            {
+                var sourceCurrentPath = ResolveVersionStoragePath(sourceCurrentVersion);
+                if (string.IsNullOrEmpty(sourceCurrentPath) || !await _storageAdapter.FileExistsAsync(sourceCurrentPath, cancellationToken))
+                {
+                    throw new InvalidOperationException(
+                        $"Физический файл текущей версии (v{sourceCurrentVersion.VersionNumber}) не найден в хранилище. " +
+                        $"Перемещение отменено до любых изменений. Путь: {sourceCurrentPath ?? "(пусто)"}");
+                }
+            }
+
             // Удаляем существующий файл
             await DeleteFileWithVersionsAsync(existingFile, senderClientInstanceId, cancellationToken);
             replacedExisting = true;
