@@ -268,9 +268,18 @@ public class WriteFileCommandHandler : IRequestHandler<WriteFileCommand, WriteFi
             }
             else
             {
-                // Полная перезапись: новые данные становятся единственным содержимым файла.
+                // Полная перезапись: новые данные становятся единственным содержимым файла
+                // (при offset > 0 данные размещаются по смещению, начало заполняется нулями).
                 _logger.LogDebug("Полная запись файла: размер данных={DataSize}", request.Data.Length);
-                finalContent = request.Data;
+                if (request.Offset > 0)
+                {
+                    finalContent = new byte[(int)request.Offset + request.Data.Length];
+                    Buffer.BlockCopy(request.Data, 0, finalContent, (int)request.Offset, request.Data.Length);
+                }
+                else
+                {
+                    finalContent = request.Data;
+                }
             }
             var project = await _context.Projects.FindAsync(new object[] { file.ProjectId.Value }, cancellationToken);
 
