@@ -124,7 +124,13 @@ public class DownloadDeltaQueryHandler : IRequestHandler<DownloadDeltaQuery, Dow
         }
 
         // 8. Попытаться получить клиентскую версию файла для вычисления дельты
-        if (request.ClientVersion.HasValue)
+        // The delta base is used only when the client's hash matches the stored hash of that version.
+        if (request.ClientVersion.HasValue &&
+            string.Equals(
+                (await _fileVersionRepository.GetByVersionNumberAsync(
+                    file.Id, request.ClientVersion.Value, cancellationToken))?.FileHash,
+                request.ClientHash,
+                StringComparison.OrdinalIgnoreCase))
         {
             var clientVersionData = await TryGetVersionDataAsync(
                 file.Id, request.ClientVersion.Value, cancellationToken);
