@@ -78,7 +78,7 @@ public class GetFileMetadataQueryHandler : IRequestHandler<GetFileMetadataQuery,
                     rawFileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) ||// desktop.ini
                     (string.IsNullOrEmpty(rawExt) &&
                      rawFileName.Length == 8 &&
-                     System.Text.RegularExpressions.Regex.IsMatch(rawFileName, @"^[0-9A-Fa-f]{8}$")); // шестнадцатеричное имя без расширения
+                     System.Text.RegularExpressions.Regex.IsMatch(rawFileName, @"^(?=.*[A-Fa-f])[0-9A-Fa-f]{8}$")); // шестнадцатеричное имя без расширения
 
                 if (isTempOfficeFile)
                 {
