@@ -10,7 +10,8 @@ namespace BrameLor.WebApi.Services;
 /// The server's in-process cache of file contents, file metadata and directory listings, limited
 /// to L3Cache:SizeLimitMB. An entry's size is its byte count (objects: their JSON). Each entry may
 /// belong to a file or folder id, so that all entries of one file or folder can be dropped;
-/// listings are keyed "dircontents:path:{lowercase path without leading /}".
+/// listings are keyed "dircontents:path:{lowercase path without leading /}:project:…", one entry for
+/// each project, filter and sort of that path, and a path's invalidation drops all of them.
 /// </summary>
 public sealed class L3CacheService : IL3CacheService, IDisposable
 {
@@ -48,15 +49,20 @@ public sealed class L3CacheService : IL3CacheService, IDisposable
 
     public Task InvalidateFileAsync(Guid fileId, CancellationToken cancellationToken = default) => RemoveOwned(fileId);
 
-    public Task InvalidateFolderByPathAsync(string folderPath, CancellationToken cancellationToken = default) =>
-        InvalidateAsync(DirectoryPrefix + NormalizePath(folderPath), cancellationToken);
+    public Task InvalidateFolderByPathAsync(string folderPath, CancellationToken cancellationToken = default)
+    {
+        var path = NormalizePath(folderPath);
+        foreach (var key in DirectoryKeys().Where(k => KeyPath(k) == path).ToList())
+            _cache.Remove(key);
+        return Task.CompletedTask;
+    }
 
     public Task InvalidateFolderByPathPrefixAsync(string folderPath, CancellationToken cancellationToken = default)
     {
         var path = NormalizePath(folderPath);
-        foreach (var key in _cache.Keys.OfType<string>().Where(k => k.StartsWith(DirectoryPrefix, StringComparison.Ordinal)).ToList())
+        foreach (var key in DirectoryKeys().ToList())
         {
-            var keyPath = key[DirectoryPrefix.Length..];
+            var keyPath = KeyPath(key);
             if (path.Length == 0 || keyPath == path || keyPath.StartsWith(path + "/", StringComparison.Ordinal))
                 _cache.Remove(key);
         }
@@ -86,6 +92,17 @@ public sealed class L3CacheService : IL3CacheService, IDisposable
 
     /// <summary>Paths come raw from callers (Path.GetDirectoryName, "\" or "/"): "/A\B/" → "a/b".</summary>
     private static string NormalizePath(string path) => path.Replace('\\', '/').Trim('/').ToLowerInvariant();
+
+    private IEnumerable<string> DirectoryKeys() =>
+        _cache.Keys.OfType<string>().Where(k => k.StartsWith(DirectoryPrefix, StringComparison.Ordinal));
+
+    /// <summary>"dircontents:path:a/b:project:…" → "a/b".</summary>
+    private static string KeyPath(string key)
+    {
+        var path = key[DirectoryPrefix.Length..];
+        var end = path.IndexOf(":project:", StringComparison.Ordinal);
+        return end < 0 ? path : path[..end];
+    }
 
     private Task Set(string key, object value, long size, Guid? owner)
     {

@@ -100,10 +100,10 @@ public class GetFileTreeQueryHandler : IRequestHandler<GetFileTreeQuery, GetFile
             // ВАЖНО: НЕ делать case-sensitive! Windows паттерн: iProject == iproject == IPROJECT
             // Используем invariant ToLowerInvariant для консистентности ключей
             var pathForKey = normalizedPath.TrimStart('/').ToLowerInvariant();
-            // The cache key holds only the lowercased path, with no user in it. One cached listing
-            // therefore serves every caller, and "/Docs" and "/docs" share an entry. Rights are
-            // applied after the read, never before the write.
-            var cacheKey = $"dircontents:path:{pathForKey}";
+            // The cache key holds the lowercased path plus project, extension filter and sort, with
+            // no user in it. One cached listing therefore serves every caller, and "/Docs" and
+            // "/docs" share an entry. Rights are applied after the read, never before the write.
+            var cacheKey = $"dircontents:path:{pathForKey}:project:{request.ProjectId}:ext:{request.FileExtensionFilter?.ToLowerInvariant()}:sort:{request.SortBy}:{request.SortDirection}";
 
             // Пробуем получить из кэша (без фильтрации прав)
             var unfilteredResult = await _l3CacheService.GetDirectoryTreeAsync<GetFileTreeQueryResult>(cacheKey, cancellationToken);
