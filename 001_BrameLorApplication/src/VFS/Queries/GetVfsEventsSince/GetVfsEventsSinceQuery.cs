@@ -105,8 +105,8 @@ public class GetVfsEventsSinceQueryHandler : IRequestHandler<GetVfsEventsSinceQu
         var limit = Math.Min(request.MaxEvents, 1000);
         
         // The lower bound is exclusive, so a client can pass the OccurredAt of the last event it
-        // received. Events sharing that exact timestamp but cut off by the limit would be skipped
-        // on the next call.
+        // received. When the limit cuts through a timestamp, every event with that timestamp is
+        // returned so none are skipped on the next call.
         var events = await _context.VfsEventLogs
             .AsNoTracking()
             .Where(e => e.OccurredAt > since)
@@ -124,10 +124,31 @@ public class GetVfsEventsSinceQueryHandler : IRequestHandler<GetVfsEventsSinceQu
             .ToListAsync(cancellationToken);
         
         // One extra row is fetched so HasMore can be known without a separate count query.
-        // Example: limit 1000, 1001 rows fetched gives HasMore true, and 1000 are returned.
+        // Example: limit 1000, 1001 rows fetched gives HasMore true, and 1000 are returned
+        // (more if the last returned timestamp is shared with events beyond the limit).
         var hasMore = events.Count > limit;
         if (hasMore)
+        {
+            var cutOff = events[limit].OccurredAt;
             events = events.Take(limit).ToList();
+            if (events.Count > 0 && events[events.Count - 1].OccurredAt == cutOff)
+            {
+                events.RemoveAll(e => e.OccurredAt == cutOff);
+                events.AddRange(await _context.VfsEventLogs
+                    .AsNoTracking()
+                    .Where(e => e.OccurredAt == cutOff)
+                    .Select(e => new VfsEventDto
+                    {
+                        Path = e.Path,
+                        ChangeType = e.ChangeType,
+                        IsDirectory = e.IsDirectory,
+                        OldPath = e.OldPath,
+                        OccurredAt = e.OccurredAt,
+                        FileId = e.FileId
+                    })
+                    .ToListAsync(cancellationToken));
+            }
+        }
         
         _logger.LogInformation("VFS_EVENT_LOG: Возвращено {EventCount} событий с {Since:O}, HasMore={HasMore}",
             events.Count, request.Since, hasMore);
