@@ -335,7 +335,7 @@ public class ReadFileQueryHandler : IRequestHandler<ReadFileQuery, ReadFileQuery
                 DataHash = dataHash,
                 FileHash = fileVersion.FileHash ?? string.Empty,
                 MimeType = "application/octet-stream", // По умолчанию
-                LastModifiedAt = file.CreatedAt,
+                LastModifiedAt = fileVersion.CreatedAt,
                 Metadata = metadata,
                 Message = $"Успешно прочитано {fileData.Length} байт из файла {request.VirtualPath} (версия {fileVersion.VersionNumber})"
             };
