@@ -60,7 +60,7 @@ public sealed class FileLockReleaseService : IFileLockReleaseService
 					await _fileLockRepository.DeleteAsync(fileLock.Id, cancellationToken);
 					await _l3CacheService.InvalidateFileAsync(fileLock.FileId, cancellationToken);
 
-					userName ??= fileLock.User?.FullName ?? await ResolveUserNameAsync(fileLock.UserId, cancellationToken);
+					userName = fileLock.User?.FullName ?? await ResolveUserNameAsync(fileLock.UserId, cancellationToken);
 					await _notificationService.NotifyFileLockChangedAsync(
 						fileLock.FileId,
 						fileLock.UserId,
@@ -74,7 +74,7 @@ public sealed class FileLockReleaseService : IFileLockReleaseService
 					continue;
 				}
 
-				userName ??= fileLock.User?.FullName ?? await ResolveUserNameAsync(fileLock.UserId, cancellationToken);
+				userName = fileLock.User?.FullName ?? await ResolveUserNameAsync(fileLock.UserId, cancellationToken);
 
 				// The notification comes last. If the delete or the cache step throws, clients are
 				// not told and the lock counts as failed.
