@@ -759,7 +759,7 @@ public partial class App : System.Windows.Application
     /// <summary>
     /// Вызывается при завершении работы приложения
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         Log.Information("💻 🔄 Начинаем процесс завершения WPF приложения. Код выхода: {ExitCode}", e.ApplicationExitCode);
 
@@ -801,13 +801,13 @@ public partial class App : System.Windows.Application
                 if (vfsDriverForExit != null)
                 {
                     Log.Information("💻 🔓 Снимаем серверные блокировки файлов перед shutdown...");
-                    await vfsDriverForExit.ReleaseAllServerLocksAsync();
+                    WaitOnExit(() => vfsDriverForExit.ReleaseAllServerLocksAsync());
                     Log.Information("💻 ✅ Серверные блокировки сняты");
                 }
                 var fsHandlerForExit = _host.Services.GetService<BrameLor.Wpf.Services.VFS.IFileSystemHandler>();
                 if (fsHandlerForExit != null)
                 {
-                    await fsHandlerForExit.UnlockAllServerLocksForCurrentUserAsync();
+                    WaitOnExit(() => fsHandlerForExit.UnlockAllServerLocksForCurrentUserAsync());
                 }
             }
             catch (Exception lockReleaseEx)
@@ -823,7 +823,7 @@ public partial class App : System.Windows.Application
                 try
                 {
                     var signalRStopwatch = System.Diagnostics.Stopwatch.StartNew();
-                    await signalRService.StopAsync();
+                    WaitOnExit(() => signalRService.StopAsync());
                     signalRStopwatch.Stop();
                     Log.Information("💻 ✅ SignalR остановлен явно за {ElapsedMs}ms", signalRStopwatch.ElapsedMilliseconds);
                 }
@@ -843,7 +843,7 @@ public partial class App : System.Windows.Application
             {
                 try
                 {
-                    await imapMailService.DisposeAsync();
+                    WaitOnExit(async () => await imapMailService.DisposeAsync());
                     Log.Information("💻 ✅ IMAP persistent-соединение закрыто");
                 }
                 catch (Exception imapEx)
@@ -867,7 +867,7 @@ public partial class App : System.Windows.Application
                 Log.Information("💻 ⏳ Вызываем _host.StopAsync() с таймаутом 5 секунд...");
                 // StopAsync is given a 5 s budget for the hosted services. Leaving the using block
                 // then disposes the host and every singleton in it.
-                await _host.StopAsync(TimeSpan.FromSeconds(5));
+                WaitOnExit(() => _host.StopAsync(TimeSpan.FromSeconds(5)));
                 stopWatch.Stop();
                 Log.Information("💻 ✅ Хост остановлен успешно за {ElapsedMs}ms", stopWatch.ElapsedMilliseconds);
             }
@@ -892,9 +892,8 @@ public partial class App : System.Windows.Application
             // Освобождение Mutex
             try
             {
-                // ReleaseMutex only works on the thread that acquired it. This async method may
-                // resume on another thread after an await, and the empty catch swallows that error
-                // before Dispose still runs.
+                // ReleaseMutex only works on the thread that acquired it. This method stays on the
+                // UI thread, and the empty catch swallows any error before Dispose still runs.
                 _singleInstanceMutex?.ReleaseMutex();
                 _singleInstanceMutex?.Dispose();
                 _singleInstanceMutex = null;
@@ -904,10 +903,24 @@ public partial class App : System.Windows.Application
             Log.Information("💻 📝 Закрытие Serilog Logger");
             // Logs are flushed last, inside finally, so every earlier shutdown step is recorded
             // even if one of them failed.
-            await Log.CloseAndFlushAsync();
+            Log.CloseAndFlush();
         }
 
         base.OnExit(e);
+    }
+
+    /// <summary>
+    /// Runs a shutdown step on the thread pool and waits for it while the dispatcher keeps
+    /// processing, so a step that marshals to the UI thread (Dispatcher.Invoke, a continuation of
+    /// an operation started there) cannot deadlock against this wait.
+    /// </summary>
+    private static void WaitOnExit(Func<System.Threading.Tasks.Task> step)
+    {
+        var task = System.Threading.Tasks.Task.Run(step);
+        var frame = new System.Windows.Threading.DispatcherFrame();
+        task.ContinueWith(_ => frame.Continue = false, System.Threading.Tasks.TaskScheduler.Default);
+        System.Windows.Threading.Dispatcher.PushFrame(frame);
+        task.GetAwaiter().GetResult();
     }
 
     /// <summary>
