@@ -788,6 +788,10 @@ public partial class MainWindow : Window
 		double restoredWidth = RestoreBounds.Width;
 		double restoredHeight = RestoreBounds.Height;
 		System.Windows.Point screen = PointToScreen(mouseInWindow);
+		if (PresentationSource.FromVisual(this)?.CompositionTarget is { } compositionTarget)
+		{
+			screen = compositionTarget.TransformFromDevice.Transform(screen);
+		}
 
 		WindowState = WindowState.Normal;
 		Width = restoredWidth;
@@ -923,8 +927,8 @@ public partial class MainWindow : Window
 			if (chrome != null)
 			{
 				Thickness resize = chrome.ResizeBorderThickness;
-				mmi.MaxPosition.X += (int)Math.Round(resize.Left);
-				mmi.MaxPosition.Y += (int)Math.Round(resize.Top);
+				mmi.MaxPosition.X -= (int)Math.Round(resize.Left);
+				mmi.MaxPosition.Y -= (int)Math.Round(resize.Top);
 				mmi.MaxSize.X += (int)Math.Round(resize.Left + resize.Right);
 				mmi.MaxSize.Y += (int)Math.Round(resize.Top + resize.Bottom);
 			}
