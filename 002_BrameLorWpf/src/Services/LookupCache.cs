@@ -94,11 +94,11 @@ public sealed class LookupCache : ILookupCache
 
                 // 3. Запускаем загрузку с универсальным самоссылкой
                 Task<IReadOnlyList<T>>? self = null;
-                // The lambda reads self lazily, so by the time the finally block calls getSelf the
-                // variable already holds this task.
+                // The lambda reads self lazily; a load that already finished inside this call is
+                // not kept as the running load, since its finally block could not see it.
                 self = LoadAsync(loader, generationAtStart, () => self!);
 
-                _inFlight = self;
+                _inFlight = self.IsCompleted ? null : self;
                 return self!;
             }
         }
