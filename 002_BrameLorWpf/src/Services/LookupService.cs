@@ -32,7 +32,7 @@ public class LookupService : ILookupService
             var response = await _httpClient.GetAsync("api/lookups/task-statuses").ConfigureAwait(false);
 
             // Checked before EnsureSuccessStatusCode so an expired session surfaces as
-            // UnauthorizedAccessException rather than being swallowed as a network error below.
+            // UnauthorizedAccessException rather than surfacing as a network error below.
             if (response.StatusCode == HttpStatusCode.Unauthorized)
             {
                 throw new UnauthorizedAccessException("Сессия истекла при загрузке статусов задач.");
@@ -54,8 +54,8 @@ public class LookupService : ILookupService
         }
         catch (HttpRequestException)
         {
-            // Сеть моргнула или сервер упал — отдаем пустоту, кэш переживет
-            return Array.Empty<TaskStatusDto>();
+            // Сеть моргнула или сервер упал — пробрасываем ошибку, чтобы кэш не сохранил пустоту
+            throw;
         }
     }
 
@@ -84,9 +84,8 @@ public class LookupService : ILookupService
         }
         catch (HttpRequestException)
         {
-            // Network and non-success status errors yield an empty list, which the cache then
-            // stores for the full TTL like real data.
-            return Array.Empty<PriorityDto>();
+            // Network and non-success status errors are rethrown, so the cache keeps no empty list.
+            throw;
         }
     }
 
@@ -94,8 +93,7 @@ public class LookupService : ILookupService
     {
         try
         {
-            // Same handling as the status loader: 401 is thrown, other HTTP failures give an empty
-            // list.
+            // 401 is thrown, other HTTP failures give an empty list.
             var response = await _httpClient.GetAsync("api/users").ConfigureAwait(false);
 
             if (response.StatusCode == HttpStatusCode.Unauthorized)
