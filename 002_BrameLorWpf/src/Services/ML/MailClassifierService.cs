@@ -55,6 +55,9 @@ public class MailClassifierService : IMailClassifierService
     // Блокировка для операций обучения — только одно обучение одновременно
     private readonly SemaphoreSlim _trainingSemaphore = new(1, 1);
 
+    // Serialises access to the shared DbContext between sample saves and background training
+    private readonly SemaphoreSlim _dbSemaphore = new(1, 1);
+
     public MailClassifierService(
         Microsoft.Extensions.Configuration.IConfiguration configuration,
         Microsoft.Extensions.Logging.ILogger<MailClassifierService> logger,
@@ -123,9 +126,13 @@ public class MailClassifierService : IMailClassifierService
                 BodyPreview = bodyPreview ?? string.Empty
             };
 
-            // PredictionEngine is not thread-safe; this engine is shared, and the same instance
-            // can be used from more than one thread at once.
-            var prediction = engine.Predict(input);
+            // PredictionEngine is not thread-safe; this engine is shared, so calls on the same
+            // instance are serialised by locking on it.
+            MailPrediction prediction;
+            lock (engine)
+            {
+                prediction = engine.Predict(input);
+            }
             if (prediction.Score == null || prediction.Score.Length == 0)
                 return null;
 
@@ -162,18 +169,26 @@ public class MailClassifierService : IMailClassifierService
     {
         try
         {
-            _dbContext.TrainingData.Add(new TrainingRecord
+            await _dbSemaphore.WaitAsync();
+            try
             {
-                Subject = subject ?? string.Empty,
-                SenderEmail = senderEmail ?? string.Empty,
-                SenderDomain = senderDomain ?? string.Empty,
-                BodyPreview = bodyPreview,
-                Label = label,
-                LabelDisplayName = labelDisplayName,
-                CreatedAt = DateTime.UtcNow
-            });
+                _dbContext.TrainingData.Add(new TrainingRecord
+                {
+                    Subject = subject ?? string.Empty,
+                    SenderEmail = senderEmail ?? string.Empty,
+                    SenderDomain = senderDomain ?? string.Empty,
+                    BodyPreview = bodyPreview,
+                    Label = label,
+                    LabelDisplayName = labelDisplayName,
+                    CreatedAt = DateTime.UtcNow
+                });
 
-            await _dbContext.SaveChangesAsync();
+                await _dbContext.SaveChangesAsync();
+            }
+            finally
+            {
+                _dbSemaphore.Release();
+            }
 
             var newTotal = Interlocked.Increment(ref _totalTrainingSamples);
             var newSamples = Interlocked.Increment(ref _samplesAfterLastTrain);
@@ -221,6 +236,7 @@ public class MailClassifierService : IMailClassifierService
     /// <summary>Обновляет статистику выбора исполнителя.</summary>
     private async Task UpdateAssigneeStatsAsync(string label, string? displayName)
     {
+        await _dbSemaphore.WaitAsync();
         try
         {
             var existing = await _dbContext.AssigneeStats.FindAsync(label);
@@ -250,6 +266,10 @@ public class MailClassifierService : IMailClassifierService
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Ошибка при обновлении статистики выбора");
+        }
+        finally
+        {
+            _dbSemaphore.Release();
         }
     }
 
@@ -317,7 +337,16 @@ public class MailClassifierService : IMailClassifierService
         var sw = Stopwatch.StartNew();
         try
         {
-            var totalCount = await _dbContext.TrainingData.CountAsync();
+            int totalCount;
+            await _dbSemaphore.WaitAsync();
+            try
+            {
+                totalCount = await _dbContext.TrainingData.CountAsync();
+            }
+            finally
+            {
+                _dbSemaphore.Release();
+            }
 
             // The early check on the full count avoids loading the window when training could not
             // proceed anyway.
@@ -339,17 +368,26 @@ public class MailClassifierService : IMailClassifierService
             });
 
             // Берём последние SlidingWindowSize записей
-            var recentRecords = await _dbContext.TrainingData
-                .OrderByDescending(t => t.CreatedAt)
-                .Take(SlidingWindowSize)
-                .Select(t => new MailTrainingData
-                {
-                    Subject = t.Subject,
-                    SenderDomain = t.SenderDomain,
-                    BodyPreview = t.BodyPreview ?? string.Empty,
-                    Label = t.Label
-                })
-                .ToListAsync();
+            List<MailTrainingData> recentRecords;
+            await _dbSemaphore.WaitAsync();
+            try
+            {
+                recentRecords = await _dbContext.TrainingData
+                    .OrderByDescending(t => t.CreatedAt)
+                    .Take(SlidingWindowSize)
+                    .Select(t => new MailTrainingData
+                    {
+                        Subject = t.Subject,
+                        SenderDomain = t.SenderDomain,
+                        BodyPreview = t.BodyPreview ?? string.Empty,
+                        Label = t.Label
+                    })
+                    .ToListAsync();
+            }
+            finally
+            {
+                _dbSemaphore.Release();
+            }
 
             // This is checked again because a SlidingWindowSize smaller than MinSamplesForTraining
             // would leave too few rows even when the table has enough.
