@@ -40,9 +40,10 @@ public class MlSyncService : IMlSyncService
     /// </summary>
     private int _unsyncedCount;
     /// <summary>
-    /// Allows one sync at a time; a second caller does not wait but returns at once.
+    /// Allows one sync at a time; a second caller does not wait but returns at once. Static, as the
+    /// service is a typed HTTP client and each resolve gets an instance of its own.
     /// </summary>
-    private readonly SemaphoreSlim _syncSemaphore = new(1, 1);
+    private static readonly SemaphoreSlim _syncSemaphore = new(1, 1);
 
     // ─── DTO ───────────────────────────────────────────────────────────
 
@@ -194,10 +195,15 @@ public class MlSyncService : IMlSyncService
     {
         if (!SyncEnabled) return false;
 
+        // Shares the sync semaphore, so it never overlaps a SyncAsync; while one runs this check
+        // returns at once.
+        if (!await _syncSemaphore.WaitAsync(0))
+        {
+            return false;
+        }
+
         try
         {
-            // Runs outside the semaphore, so it can overlap a SyncAsync that is sending the same
-            // records.
             await SendUnsyncedRecordsAsync();
 
             var serverMeta = await GetServerModelMetadataAsync();
@@ -228,6 +234,10 @@ public class MlSyncService : IMlSyncService
         {
             _logger.LogError(ex, "ML Sync: ошибка при проверке модели");
             return false;
+        }
+        finally
+        {
+            _syncSemaphore.Release();
         }
     }
 
