@@ -81,12 +81,13 @@ public class BouncyCastleSignatureMergeService : ISignatureMergeService
                 var md = ExtractMessageDigest(p.Sd);
                 if (md != null)
                 {
-                    allDigests.Add(md);
+                    var mdAlg = SignerInfo.GetInstance(p.Sd.SignerInfos[0]).DigestAlgorithm.Algorithm.Id;
+                    allDigests.Add(mdAlg + "|" + md);
                 }
             }
-            // Two or more distinct digests mean the files sign different content. Zero or one
-            // digest is accepted.
-            if (allDigests.Count > 1)
+            // Two or more distinct digests under the same digest algorithm mean the files sign
+            // different content. Digests made with different algorithms are not compared.
+            if (allDigests.GroupBy(d => d.Split('|')[0]).Any(g => g.Count() > 1))
             {
                 return SignatureMergeResult.Failure(
                     "Файлы подписей содержат разные значения messageDigest. " +
