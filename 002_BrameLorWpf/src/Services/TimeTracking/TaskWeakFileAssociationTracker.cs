@@ -96,6 +96,7 @@ public class TaskWeakFileAssociationTracker : ITaskWeakFileAssociationTracker
     {
         lock (_lock)
         {
+            EnsureUserLoaded();
             WeakFileAssociationMatch? best = null;
 
             foreach (var (taskId, list) in _byTask)
@@ -284,14 +285,13 @@ public class TaskWeakFileAssociationTracker : ITaskWeakFileAssociationTracker
 
     private void SaveToDisk()
     {
-        // The user is read again at save time, so a save started before a user switch writes the
-        // current user's file.
-        var userId = _currentUserService.UserId;
-        if (userId is null)
-            return;
-
         lock (_lock)
         {
+            // The file written belongs to the user whose state is held in memory.
+            var userId = _loadedUserId;
+            if (userId is null)
+                return;
+
             try
             {
                 var cutoff = DateTime.UtcNow - StaleEntryMaxAge;
