@@ -609,7 +609,11 @@ namespace BrameLor.Wpf.Services.VFS
                 // The history keeps only the newest 1000 entries by dropping the oldest, which
                 // bounds memory and the size of the file.
                 if (_performanceHistory.Count > 1000)
-                    _performanceHistory.RemoveRange(0, _performanceHistory.Count - 1000);
+                {
+                    var removed = _performanceHistory.Count - 1000;
+                    _performanceHistory.RemoveRange(0, removed);
+                    _lastAdaptationRecordCount = Math.Max(0, _lastAdaptationRecordCount - removed);
+                }
 
                 count = _performanceHistory.Count;
             }
