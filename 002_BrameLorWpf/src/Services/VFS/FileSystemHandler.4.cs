@@ -745,7 +745,7 @@ namespace BrameLor.Wpf.Services.VFS
                 return PendingGrowResult.NoOp;
             }
 
-            if (offset < fullBuf.Length)
+            if (offset < 0 || offset + chunkLength <= fullBuf.Length)
             {
                 return PendingGrowResult.NoOp;
             }
