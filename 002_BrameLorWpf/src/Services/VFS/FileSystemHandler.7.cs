@@ -156,7 +156,7 @@ namespace BrameLor.Wpf.Services.VFS
             {
                 _logger.LogError(ex, "FileSystemHandler: HTTP ошибка при чтении {VirtualPath}", virtualPath);
                 OnFileOperationCompleted(FileOperationType.Read, virtualPath, false, stopwatch.Elapsed, ex, null);
-                return Array.Empty<byte>();
+                throw;
             }
             catch (Exception ex)
             {
