@@ -903,6 +903,7 @@ public class HierarchicalCacheService : IHierarchicalCacheService, IDisposable
         if (content.Length > _cacheConfig.SmallFileSizeThreshold)
         {
             _logger.LogDebug("Файл слишком большой для L1 кэша: {Size} байт", content.Length);
+            _memoryCache.Remove(cacheKey);
             return;
         }
 
