@@ -565,7 +565,9 @@ public class LocalFileCache : ILocalFileCache, IDisposable
             try
             {
                 var keyLock = GetKeyLock(fileInfo.Key);
-                await keyLock.WaitAsync(cancellationToken);
+                // A key whose lock is busy (including the caller's own key) is skipped.
+                if (!await keyLock.WaitAsync(0, cancellationToken))
+                    continue;
                 try
                 {
                     await RemoveFileFromCacheAsync(fileInfo.Key, fileInfo.FilePath);
@@ -576,8 +578,8 @@ public class LocalFileCache : ILocalFileCache, IDisposable
                     keyLock.Release();
                 }
 
-                // The fit check runs after each removal, so at least one entry is always evicted
-                // once this loop starts.
+                // The fit check runs after each removal, so the first entry whose lock is free is
+                // always evicted once this loop starts.
                 if (currentSize - freedSpace + neededSpace <= _maxCacheSizeBytes)
                     break;
             }
