@@ -44,6 +44,7 @@ public class NetworkDetectionService : INetworkDetectionService
     private int? _recentBandwidthMbps;
     private int? _recentLatencyMs;
     private DateTime _recentMeasurementsAt = DateTime.MinValue;
+    private DateTime _recentLatencyAt = DateTime.MinValue;
     private static readonly TimeSpan RecentMeasurementsTTL = TimeSpan.FromSeconds(30);
 
     public event EventHandler<NetworkQuality>? NetworkQualityUpdated;
@@ -188,7 +189,7 @@ public class NetworkDetectionService : INetworkDetectionService
             _logger.LogDebug("Измерена HTTP-латентность: {Latency} ms (статус: {StatusCode})", latencyMs, response.StatusCode);
 
             _recentLatencyMs = latencyMs;
-            _recentMeasurementsAt = DateTime.UtcNow;
+            _recentLatencyAt = DateTime.UtcNow;
 
             return latencyMs;
         }
@@ -261,7 +262,8 @@ public class NetworkDetectionService : INetworkDetectionService
             // Если только что были замеры (например, при определении типа сети),
             // используем их вместо повторных измерений.
             if (_recentBandwidthMbps.HasValue && _recentLatencyMs.HasValue &&
-                DateTime.UtcNow - _recentMeasurementsAt < RecentMeasurementsTTL)
+                DateTime.UtcNow - _recentMeasurementsAt < RecentMeasurementsTTL &&
+                DateTime.UtcNow - _recentLatencyAt < RecentMeasurementsTTL)
             {
                 bandwidth = _recentBandwidthMbps.Value;
                 latency = _recentLatencyMs.Value;
