@@ -366,6 +366,9 @@ namespace BrameLor.Wpf.Services.VFS
                 int openInfoResult = GetFileInfo(context, null, out FileInfo);
                 if (openInfoResult != STATUS_SUCCESS)
                 {
+                    Close(context, context);
+                    FileNode0 = null;
+                    FileDesc = null;
                     return openInfoResult;
                 }
 
@@ -448,18 +451,27 @@ namespace BrameLor.Wpf.Services.VFS
                         {
                             _logger.LogWarning("⚠️ Файл не найден физически при pre-caching: {FileName} - возвращаем STATUS_OBJECT_NAME_NOT_FOUND", FileName);
                             InvalidateMetadataCache(FileName);
+                            Close(context, context);
+                            FileNode0 = null;
+                            FileDesc = null;
                             return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
                         }
                         catch (Exception ex) when (ex.InnerException is FileNotFoundException)
                         {
                             _logger.LogWarning("⚠️ Файл не найден физически при pre-caching: {FileName} - возвращаем STATUS_OBJECT_NAME_NOT_FOUND", FileName);
                             InvalidateMetadataCache(FileName);
+                            Close(context, context);
+                            FileNode0 = null;
+                            FileDesc = null;
                             return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
                         }
                         catch (FileNotFoundException)
                         {
                             _logger.LogWarning("⚠️ Файл не найден физически при pre-caching: {FileName} - возвращаем STATUS_OBJECT_NAME_NOT_FOUND", FileName);
                             InvalidateMetadataCache(FileName);
+                            Close(context, context);
+                            FileNode0 = null;
+                            FileDesc = null;
                             return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
                         }
                         catch (Exception ex)
