@@ -308,16 +308,18 @@ namespace BrameLor.Wpf.Services.VFS
                 }
         
                 // ✅ Проверяем активный WriteBuffer
-                if (_writeBuffers.TryGetValue(context.FileName, out var writeBuffer) && writeBuffer.ActualDataLength > 0)
+                if (_writeBuffers.TryGetValue(context.FileName, out var writeBuffer) && writeBuffer.ActualDataLength > 0 &&
+                    Offset >= (ulong)writeBuffer.Offset &&
+                    Offset < (ulong)(writeBuffer.Offset + writeBuffer.ActualDataLength))
                 {
-                    if (Offset < (ulong)writeBuffer.ActualDataLength)
+                    if (Offset < (ulong)(writeBuffer.Offset + writeBuffer.ActualDataLength))
                     {
-                        var available = writeBuffer.ActualDataLength - (long)Offset;
+                        var available = writeBuffer.Offset + writeBuffer.ActualDataLength - (long)Offset;
                         var toRead = (int)Math.Min((int)Length, available);
                 
                         if (toRead > 0)
                         {
-                            Marshal.Copy(writeBuffer.Data, (int)Offset, Buffer, toRead);
+                            Marshal.Copy(writeBuffer.Data, (int)((long)Offset - writeBuffer.Offset), Buffer, toRead);
                             BytesTransferred = (uint)toRead;
                             _logger.LogDebug("⚡ Read from _writeBuffer (write-in-progress): {Bytes} bytes for {FileName}",
                                 toRead, context.FileName);
