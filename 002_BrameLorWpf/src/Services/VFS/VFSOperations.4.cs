@@ -158,10 +158,10 @@ namespace BrameLor.Wpf.Services.VFS
 
                 TryReleaseWriteHandleServerLock(context, "Cleanup");
                 // Takes the fallback path only when this handle has not already given up its write
-                // reference and does not count toward the write reference count. The lock is
+                // reference and counts toward the write reference count. The lock is
                 // released only when the decrement reaches zero, that is, when no write handle is
                 // left on the path.
-                if (!context.WriteRefCountReleased && !context.ContributesToWriteRefCount)
+                if (!context.WriteRefCountReleased && context.ContributesToWriteRefCount)
                 {
                     // Последний write-handle закрыт — освободить блокировку из _serverLocksByPath.
                     // Защита от гонки через TryClaimLockIdForRelease.
