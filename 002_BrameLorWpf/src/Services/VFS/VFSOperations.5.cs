@@ -84,7 +84,7 @@ namespace BrameLor.Wpf.Services.VFS
                         // Перемещаем TempFileBuffer
                         if (_localFileData.TryRemove(FileName, out var fileData))
                         {
-                            _localFileData.TryAdd(NewFileName, fileData);
+                            _localFileData[NewFileName] = fileData;
                             _logger.LogTrace("✅ Rename: Данные перемещены в памяти: {OldSize} байт", fileData.Length);
                         }
 
@@ -94,7 +94,7 @@ namespace BrameLor.Wpf.Services.VFS
                             metadata.VirtualPath = NewFileName;
                             metadata.Name = Path.GetFileName(NewFileName);
                             metadata.LastWriteTime = DateTime.UtcNow;
-                            _localFileMetadata.TryAdd(NewFileName, metadata);
+                            _localFileMetadata[NewFileName] = metadata;
                             _logger.LogTrace("✅ Rename: Метаданные обновлены в памяти");
                         }
 
