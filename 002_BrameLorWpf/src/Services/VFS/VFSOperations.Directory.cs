@@ -73,7 +73,7 @@ internal partial class VFSOperations
                     // Both sides are converted to forward slashes before they are compared,
                     // because GetDirectoryName returns backslash paths while the directory path is
                     // only trimmed.
-                    var tempFileDir = Path.GetDirectoryName(tempFilePath)?.Replace("\\", "/") ?? "";
+                    var tempFileDir = Path.GetDirectoryName(tempFilePath)?.Replace("\\", "/").TrimEnd('/') ?? "";
                     var normalizedDir = normalizedDirPath.Replace("\\", "/");
                     
                     if (tempFileDir.Equals(normalizedDir, StringComparison.OrdinalIgnoreCase))
