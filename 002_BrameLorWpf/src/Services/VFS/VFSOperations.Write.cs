@@ -49,6 +49,13 @@ internal partial class VFSOperations
                 // Получаем или создаём буфер данных для этого файла
                 // Используем TempFileBuffer для динамического роста (как WriteBuffer)
                 var dataBuffer = _localFileData.GetOrAdd(context.FileName, _ => new TempFileBuffer(0));
+                if (WriteToEndOfFile)
+                    Offset = (ulong)dataBuffer.Length;
+                else if (ConstrainedIo)
+                {
+                    if (Offset > (ulong)dataBuffer.Length) Offset = (ulong)dataBuffer.Length;
+                    Length = (uint)Math.Min(Length, (ulong)dataBuffer.Length - Offset);
+                }
 
                 // Вычисляем требуемый размер
                 var endOffset = (long)Offset + (long)Length;
@@ -98,6 +105,26 @@ internal partial class VFSOperations
                 FileInfo.HardLinks = 1;
 
                 return STATUS_SUCCESS;
+            }
+
+            if (WriteToEndOfFile || ConstrainedIo)
+            {
+                if (GetFileInfo(context, null, out var currentInfo) != STATUS_SUCCESS)
+                {
+                    currentInfo = new Fsp.Interop.FileInfo();
+                    AdjustFileSizeForWriteBuffer(context.FileName, ref currentInfo);
+                }
+                if (WriteToEndOfFile)
+                    Offset = currentInfo.FileSize;
+                else
+                {
+                    if (Offset >= currentInfo.FileSize)
+                    {
+                        FileInfo = currentInfo;
+                        return STATUS_SUCCESS;
+                    }
+                    Length = (uint)Math.Min(Length, currentInfo.FileSize - Offset);
+                }
             }
 
             // Проверка лимита размера загрузки
