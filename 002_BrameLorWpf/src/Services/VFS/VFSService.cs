@@ -24,6 +24,7 @@ namespace BrameLor.Wpf.Services.VFS;
         private readonly object _lockObject = new();
         private System.Threading.Timer? _healthCheckTimer;
         private bool _isRunning;
+        private bool _stopRequested; // Остановка запрошена вызывающим кодом, автовосстановление не выполняется
 
         public event EventHandler<VFSServiceStatusEventArgs>? StatusChanged;
 
@@ -149,6 +150,7 @@ namespace BrameLor.Wpf.Services.VFS;
                     _logger.LogWarning("VFSService: Попытка запуска уже запущенной VFS");
                     return;
                 }
+                _stopRequested = false;
             }
 
             try
@@ -205,6 +207,7 @@ namespace BrameLor.Wpf.Services.VFS;
         {
             lock (_lockObject)
             {
+                _stopRequested = true;
                 if (!_isRunning)
                 {
                     _logger.LogWarning("VFSService: Попытка остановки уже остановленной VFS");
@@ -554,7 +557,13 @@ namespace BrameLor.Wpf.Services.VFS;
                 }
 
                 // Автоматическое восстановление при неожиданной остановке
-                if (_autoStartEnabled && !driverRunning)
+                bool stopRequested;
+                lock (_lockObject)
+                {
+                    stopRequested = _stopRequested;
+                }
+
+                if (_autoStartEnabled && !driverRunning && !stopRequested)
                 {
                     _logger.LogWarning("VFSService: VFS неожиданно остановлена, попытка автовосстановления...");
 
