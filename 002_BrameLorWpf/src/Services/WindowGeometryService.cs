@@ -56,13 +56,17 @@ public sealed class WindowGeometryService : IWindowGeometryService
             return false;
 
         var rect = new Rect(left, top, width, height);
+        var primary = System.Windows.Forms.Screen.PrimaryScreen;
+        var scale = primary != null && SystemParameters.PrimaryScreenWidth > 0
+            ? primary.Bounds.Width / SystemParameters.PrimaryScreenWidth
+            : 1.0;
 
         foreach (var screen in System.Windows.Forms.Screen.AllScreens)
         {
             var wa = screen.WorkingArea;
-            var waRect = new Rect(wa.Left, wa.Top, wa.Width, wa.Height);
+            var waRect = new Rect(wa.Left / scale, wa.Top / scale, wa.Width / scale, wa.Height / scale);
             // Both corners must lie in one working area. A window spanning two monitors fails even
-            // when fully visible. Rect uses WPF units while WorkingArea is in screen pixels.
+            // when fully visible. WorkingArea is converted from screen pixels to WPF units.
             if (waRect.Contains(rect.TopLeft) && waRect.Contains(rect.BottomRight))
                 return true;
         }
