@@ -223,7 +223,7 @@ public class NotificationsViewModel : ViewModelBase, IDisposable
             _logger.LogDebug("📡 Загрузка уведомлений");
 
             // Загружаем последние 50 уведомлений
-            var notifications = await _notificationService.GetNotificationsAsync(isRead: true, limit: 50, offset: 0);
+            var notifications = await _notificationService.GetNotificationsAsync(isRead: false, limit: 50, offset: 0);
 
             Notifications.Clear();
             // Sorted newest first so the order matches new items inserted at index 0.
