@@ -519,7 +519,9 @@ public class MailRegistrationViewModel : ViewModelBase
         // Attachments of an incoming letter are fetched by its IMAP UID; for a registered letter
         // the UID is only known once its body has been loaded, so selecting a registry row before
         // the load finishes makes this return without doing anything.
-        var uid = SelectedMail?.Mail.ImapUid ?? SelectedRegisteredMail?.FullMail?.ImapUid;
+        var uid = SelectedTabIndex == 1
+            ? SelectedRegisteredMail?.FullMail?.ImapUid
+            : SelectedMail?.Mail.ImapUid;
         if (uid == null)
             return;
 
