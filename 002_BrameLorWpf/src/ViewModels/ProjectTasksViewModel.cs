@@ -206,6 +206,7 @@ namespace BrameLor.Wpf.ViewModels
             // The filter is reset before loading, so switching projects always starts with every
             // task visible.
             _activeSummaryFilter = ProjectTaskSummaryCategory.Total;
+            ErrorMessage = null;
             // Lookups must load before tasks, because the display models take their status and
             // priority names when they are built. If the order is reversed, every row shows raw
             // ids until the next reload.
@@ -328,8 +329,8 @@ namespace BrameLor.Wpf.ViewModels
             if (SelectedProject == null)
             {
                 System.Console.WriteLine("DEBUG: ProjectTasksViewModel.LoadTasks - проект не выбран");
-                // ErrorMessage is never cleared on a successful load, so a previous error stays
-                // set and keeps HasNoTasks false.
+                // ErrorMessage is cleared by the callers before a new load, so an earlier error
+                // does not keep HasNoTasks false.
                 ErrorMessage = "Проект не выбран";
                 return;
             }
@@ -415,6 +416,7 @@ namespace BrameLor.Wpf.ViewModels
                 if (result is bool success && success)
                 {
                     // Перезагружаем список задач
+                    ErrorMessage = null;
                     await LoadTasks();
                 }
             }
