@@ -119,7 +119,11 @@ namespace BrameLor.Wpf.ViewModels.Projects.Files
         public HeicConversionResult ConversionResult
         {
             get => _conversionResult;
-            private set => SetProperty(ref _conversionResult, value);
+            private set
+            {
+                if (SetProperty(ref _conversionResult, value))
+                    OnPropertyChanged(nameof(ResultSummary));
+            }
         }
 
         public string ProgressText
