@@ -415,6 +415,7 @@ public class FileDetailViewModel : ViewModelBase
         try
         {
             var tree = await _fileService.GetFileTreeAsync(folder.Path);
+            if (_currentFile?.Path != folder.Path) return;
             // A null Files or Folders list from the tree counts as zero.
             int fileCount = tree.Files?.Count ?? 0;
             int folderCount = tree.Folders?.Count ?? 0;
@@ -430,6 +431,7 @@ public class FileDetailViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogWarning(ex, "Не удалось загрузить содержимое папки: {Path}", folder.Path);
+            if (_currentFile?.Path != folder.Path) return;
             // If the tree cannot be read, the size field is left blank and the lists keep whatever
             // the previous selection loaded.
             FileSize = "";
@@ -506,6 +508,7 @@ public class FileDetailViewModel : ViewModelBase
             // Both queries run at once. WhenAll rethrows the first failure, and the catch block
             // then empties both lists, even if one of the queries succeeded.
             await Task.WhenAll(tasksTask, projectsTask);
+            if (_currentFile?.Path != virtualPath) return;
 
             // These awaits complete immediately because WhenAll has already finished; they only
             // unwrap the results.
@@ -523,6 +526,7 @@ public class FileDetailViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ошибка при загрузке связей файла: {VirtualPath}", virtualPath);
+            if (_currentFile?.Path != virtualPath) return;
             // The Has* flags are not raised on this path, so a binding can still show the values
             // from the previous file.
             RelatedTasks = new ObservableCollection<TaskDto>();
@@ -544,6 +548,7 @@ public class FileDetailViewModel : ViewModelBase
             _logger.LogDebug("Загрузка истории файла через API: {VirtualPath}", virtualPath);
 
             var versions = await _fileService.GetFileVersionsAsync(virtualPath);
+            if (_currentFile?.Path != virtualPath) return;
 
             // Map version DTOs to UI model
             if (versions.Count > 0)
@@ -597,6 +602,7 @@ public class FileDetailViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ошибка при загрузке истории файла: {VirtualPath}", virtualPath);
+            if (_currentFile?.Path != virtualPath) return;
             FileHistory = new ObservableCollection<FileHistoryItemDto>();
             OnPropertyChanged(nameof(HasFileHistory));
         }
