@@ -50,7 +50,7 @@ public class AddMemberViewModel : ViewModelBase
     }
 
     public bool CanAdd =>
-        SelectedRole is not null && SelectableUsers.Any(u => u.IsSelected);
+        SelectedRole is not null && _allItems.Any(u => u.IsSelected);
 
     public ICommand AddCommand { get; }
     public ICommand CancelCommand { get; }
@@ -125,7 +125,7 @@ public class AddMemberViewModel : ViewModelBase
     }
 
     public IReadOnlyList<Application.Users.Common.UserDto> GetSelectedUsers() =>
-        SelectableUsers.Where(u => u.IsSelected).Select(u => u.User).ToList();
+        _allItems.Where(u => u.IsSelected).Select(u => u.User).ToList();
 
     private void FilterUsers()
     {
