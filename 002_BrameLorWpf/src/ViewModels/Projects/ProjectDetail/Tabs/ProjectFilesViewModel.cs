@@ -48,6 +48,7 @@ public class ProjectFilesViewModel : ViewModelBase, IDisposable
     private Guid _projectId;
     private bool _isProjectGuest;
     private bool _isLoading;
+    private bool _isLoadingRequested;
     private bool _isRefreshing;
     private string? _errorMessage;
 
@@ -351,16 +352,22 @@ public class ProjectFilesViewModel : ViewModelBase, IDisposable
         {
             // Only the first switch-on schedules the delay; repeated true calls while the flag is
             // already set are ignored, so there is at most one pending timer.
+            _isLoadingRequested = value;
             if (value && !_isLoading)
             {
                 // Включение: с задержкой 300ms, чтобы skeleton не мигал при быстрых операциях
                 _ = Task.Delay(300).ContinueWith(_ =>
                 {
-                    // The field is still false at this point, so this re-check reads the state the
-                    // caller last requested only indirectly; SetProperty raises the change only if
-                    // the value actually differs.
-                    if (_isLoading)
-                        SetProperty(ref _isLoading, true);
+                    // The re-check reads the state the caller last requested; SetProperty raises
+                    // the change only if the value actually differs.
+                    if (_isLoadingRequested && SetProperty(ref _isLoading, true))
+                    {
+                        (CreateFolderCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+                        (UploadFileCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+                        (DeleteFileCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+                        (RenameFileCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+                        (RefreshCommand as AsyncRelayCommand)?.RaiseCanExecuteChanged();
+                    }
                 }, TaskScheduler.FromCurrentSynchronizationContext());
             }
             else if (!value && _isLoading)
@@ -555,8 +562,8 @@ public class ProjectFilesViewModel : ViewModelBase, IDisposable
         if (string.IsNullOrEmpty(p))
             return "/";
 
-        // Если путь выглядит как файл (содержит точку и не оканчивается на '/') — идём к родительской папке
-        if (p.Contains('.') && !p.EndsWith('/'))
+        // Если путь выглядит как файл (последний сегмент содержит точку и путь не оканчивается на '/') — идём к родительской папке
+        if (p.Substring(p.LastIndexOf('/') + 1).Contains('.') && !p.EndsWith('/'))
         {
             var lastSlash = p.LastIndexOf('/');
             if (lastSlash > 0)
