@@ -383,15 +383,17 @@ public sealed class ProjectTimelineViewModel : ViewModelBase
             if (monthEnd > maxDate)
                 monthEnd = maxDate;
 
-            var daysInVisibleSegment = (monthEnd.Date - monthStart.Date).Days + 1;
             var monthName = System.Globalization.CultureInfo.GetCultureInfo("ru-RU")
                 .TextInfo
                 .ToTitleCase(monthCursor.ToString("MMMM", System.Globalization.CultureInfo.GetCultureInfo("ru-RU")));
 
-            // Each month gets its own cell count, rounded up. For example, a 31-day month at 7
-            // days per cell gives 5 cells, which is 180 px.
-            var visibleCells = (int)Math.Ceiling(daysInVisibleSegment / (double)daysPerCell);
-            result.Add(new TimelineMonthHeaderModel(monthName, visibleCells * CellWidth));
+            // Each month's width follows its share of days, so the widths add up to the day grid.
+            // The last month is widened to the end of its final cell.
+            var startPx = (monthStart.Date - minDate.Date).Days / (double)daysPerCell * CellWidth;
+            var endCells = ((monthEnd.Date - minDate.Date).Days + 1) / (double)daysPerCell;
+            if (monthEnd.Date == maxDate.Date)
+                endCells = Math.Ceiling(endCells);
+            result.Add(new TimelineMonthHeaderModel(monthName, endCells * CellWidth - startPx));
             monthCursor = monthCursor.AddMonths(1);
         }
 
