@@ -29,6 +29,7 @@ public class ProjectsNavigationViewModel : ViewModelBase
     /// running.
     /// </summary>
     private volatile bool _pendingReload;
+    private bool _projectsLoaded;
 
     public ObservableCollection<ProjectNavigationItem> Projects
     {
@@ -48,7 +49,7 @@ public class ProjectsNavigationViewModel : ViewModelBase
         set
         {
             // SetProperty returns false when the value is unchanged, so only a real switch to
-            // expanded triggers a load; LoadProjectsAsync itself skips when items already exist.
+            // expanded triggers a load; LoadProjectsAsync itself skips once a load has completed.
             if (SetProperty(ref _isProjectsExpanded, value) && value)
             {
                 // Загружаем проекты при первом раскрытии списка
@@ -247,9 +248,9 @@ public class ProjectsNavigationViewModel : ViewModelBase
 
     private async Task LoadProjectsAsync()
     {
-        // An already filled list counts as loaded; later changes arrive through events, not
+        // A completed load counts as loaded; later changes arrive through events, not
         // through this method.
-        if (Projects.Any() || IsProjectsLoading)
+        if (_projectsLoaded || IsProjectsLoading)
             return;
 
         IsProjectsLoading = true;
@@ -276,6 +277,7 @@ public class ProjectsNavigationViewModel : ViewModelBase
                     }
                 });
 
+                _projectsLoaded = true;
                 return;
             }
 
@@ -296,6 +298,8 @@ public class ProjectsNavigationViewModel : ViewModelBase
                     });
                 }
             });
+
+            _projectsLoaded = true;
         }
         catch (Exception)
         {
