@@ -250,6 +250,7 @@ namespace BrameLor.Wpf.ViewModels
                 if (Projects.All(p => p.Id != newProject.Id))
                 {
                     Projects.Insert(0, newProject);
+                    ProjectListItems.Insert(0, new ProjectListItemModel(newProject, null));
                 }
             });
             // The cache is updated outside the dispatcher call, after the UI insert has run.
