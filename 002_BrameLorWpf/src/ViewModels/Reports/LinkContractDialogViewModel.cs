@@ -27,6 +27,7 @@ public sealed class LinkContractDialogViewModel : ViewModelBase
     private string _searchText = string.Empty;
     private bool _isLoading;
     private string? _errorMessage;
+    private bool _isRevertingLink;
 
     public ICollectionView Contracts { get; }
 
@@ -146,6 +147,11 @@ public sealed class LinkContractDialogViewModel : ViewModelBase
     /// </summary>
     private async void OnCheckedChanged(LinkContractItemModel item, bool isChecked)
     {
+        if (_isRevertingLink)
+        {
+            return;
+        }
+
         try
         {
             if (isChecked)
@@ -160,9 +166,17 @@ public sealed class LinkContractDialogViewModel : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Ошибка привязки договора {ContractId}", item.Contract.ContractId);
-            // Restores the previous state; this goes back through IsLinked and fires the opposite
-            // call once more.
-            item.IsLinked = !isChecked;
+            // Restores the previous state; this goes back through IsLinked, and the callback it
+            // raises is skipped.
+            _isRevertingLink = true;
+            try
+            {
+                item.IsLinked = !isChecked;
+            }
+            finally
+            {
+                _isRevertingLink = false;
+            }
         }
     }
 }
