@@ -70,10 +70,10 @@ public static class PlanFactPaymentAllocator
                     poolFactDate = next.Date;
                 }
 
-                // Skips facts that are zero or negative, ending allocation for this plan.
+                // Skips facts that are zero or negative, moving on to the next fact.
                 if (poolRemaining <= AmountTolerance)
                 {
-                    break;
+                    continue;
                 }
 
                 // Example: plan 100 and fact 150 gives take 100; the remaining 50 goes to the next
