@@ -32,6 +32,7 @@ public sealed class PlanFactTimelineViewModel : ViewModelBase
     private readonly Func<PlannedPaymentsDialogViewModel> _plannedPaymentsDialogFactory;
     private readonly ILogger<PlanFactTimelineViewModel> _logger;
     private bool _isLoading;
+    private bool _reloadPending;
     private double _timelineWidth;
     private double _canvasHeight;
     private string? _emptyHint;
@@ -115,10 +116,13 @@ public sealed class PlanFactTimelineViewModel : ViewModelBase
 
     public async Task LoadAsync()
     {
-        // Calls made while a load is running return at once, so a zoom change during a load does
-        // not start a second pass.
+        // Calls made while a load is running do not start a second pass at once. They mark a
+        // reload, which runs when the current pass ends.
         if (IsLoading)
+        {
+            _reloadPending = true;
             return;
+        }
 
         IsLoading = true;
         try
@@ -202,7 +206,7 @@ public sealed class PlanFactTimelineViewModel : ViewModelBase
                     var normalizedEnd = plannedDateUtc < normalizedStart ? normalizedStart : plannedDateUtc;
                     var geometry = ComputeBarGeometry(displayMin, normalizedStart, normalizedEnd, allocation, out var overdueTailWidth);
 
-                    var laneIndex = AssignLane(laneEnds, normalizedStart, geometry.VisualEndDate, geometry.VisualWidthPx, DaysPerCell);
+                    var laneIndex = AssignLane(laneEnds, normalizedStart < displayMin ? displayMin : normalizedStart, geometry.VisualEndDate, geometry.VisualWidthPx, DaysPerCell);
                     if (laneIndex > maxLaneIndex)
                         maxLaneIndex = laneIndex;
 
@@ -257,6 +261,11 @@ public sealed class PlanFactTimelineViewModel : ViewModelBase
         finally
         {
             IsLoading = false;
+            if (_reloadPending)
+            {
+                _reloadPending = false;
+                _ = LoadAsync();
+            }
         }
     }
 
@@ -346,11 +355,11 @@ public sealed class PlanFactTimelineViewModel : ViewModelBase
         totalWidth = naturalWidth + uiTail + overdueTailWidth;
 
         // The visual end date converts the total pixel width, tails included, back into whole
-        // cells counted from normalizedStart. It is never earlier than the plan end or the last
+        // cells counted from barStart. It is never earlier than the plan end or the last
         // overdue fact.
         var endCell = (int)Math.Ceiling(totalWidth / CellWidth);
         var endDays = Math.Max(1, endCell * DaysPerCell);
-        var endDate = normalizedStart.AddDays(endDays - 1);
+        var endDate = barStart.AddDays(endDays - 1);
         if (endDate < normalizedEnd)
             endDate = normalizedEnd;
 
