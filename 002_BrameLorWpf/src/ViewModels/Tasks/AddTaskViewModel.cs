@@ -467,23 +467,28 @@ namespace BrameLor.Wpf.ViewModels.Tasks
                 // the task they receive carries none of the attachments.
                 _taskUpdateNotifier.NotifyTaskCreated(createdTask);
 
+                var failedAttachments = 0;
                 if (createdTask != null && AttachedFiles.Count > 0)
                 {
                     foreach (var attachedFile in AttachedFiles)
                     {
                         try
                         {
-                            await _taskService.AttachFileToTaskAsync(
+                            if (!await _taskService.AttachFileToTaskAsync(
                                 createdTask.Id,
                                 attachedFile.FileId,
                                 attachedFile.AttachmentType,
                                 attachedFile.Description,
                                 attachedFile.IsRequired
-                            );
+                            ))
+                            {
+                                failedAttachments++;
+                            }
                         }
                         catch (Exception)
                         {
                             // Ошибки прикрепления файлов не прерывают создание задачи
+                            failedAttachments++;
                         }
                     }
                 }
@@ -491,9 +496,16 @@ namespace BrameLor.Wpf.ViewModels.Tasks
                 // Inside the project context no project name is loaded, so a generic phrase is
                 // used.
                 var projectName = _isInProjectContext ? "указанного проекта" : SelectedProject!.Name;
-                var successMessage = AttachedFiles.Count > 0
-                    ? $"Задача '{Title}' для проекта '{projectName}' успешно создана с {AttachedFiles.Count} прикрепленными файлами."
+                var attachedCount = AttachedFiles.Count - failedAttachments;
+                var successMessage = attachedCount > 0
+                    ? $"Задача '{Title}' для проекта '{projectName}' успешно создана с {attachedCount} прикрепленными файлами."
                     : $"Задача '{Title}' для проекта '{projectName}' успешно создана.";
+
+                if (failedAttachments > 0)
+                {
+                    _snackbarMessageQueue.Enqueue(new NotificationMessage(
+                        $"Не удалось прикрепить файлов к задаче: {failedAttachments}.", NotificationType.Error));
+                }
 
                 _snackbarMessageQueue.Enqueue(new NotificationMessage(successMessage, NotificationType.Success));
                 // The dialog closes with true only after success; every error path leaves it open
