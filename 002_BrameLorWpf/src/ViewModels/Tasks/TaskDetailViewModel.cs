@@ -881,9 +881,13 @@ public class TaskDetailViewModel : ViewModelBase
         {
             Task = updated;
             StatusName = GetStatusName(updated.StatusId);
+            PriorityName = GetPriorityName(updated.PriorityId);
 
             foreach (var s in Statuses)
                 s.IsSelected = s.Id == updated.StatusId;
+
+            foreach (var p in Priorities)
+                p.IsSelected = p.Id == updated.PriorityId;
 
             CanRemoveAssignees = updated.CanRemoveAssignees;
             CanChangeTaskStatus = updated.CanChangeTaskStatus;
