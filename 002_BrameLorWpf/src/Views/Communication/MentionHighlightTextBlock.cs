@@ -56,13 +56,24 @@ public class MentionHighlightTextBlock : TextBlock
             new FrameworkPropertyMetadata(TextWrapping.Wrap));
     }
 
+    private readonly EventHandler _foregroundChangedHandler;
+
     public MentionHighlightTextBlock()
     {
         // Foreground is inherited and is not one of the registered properties, so a value-changed
-        // hook is needed to recolour the runs when it changes.
-        DependencyPropertyDescriptor
+        // hook is needed while loaded to recolour the runs when it changes.
+        _foregroundChangedHandler = (_, _) => RebuildInlines();
+        Loaded += (_, _) =>
+        {
+            var descriptor = DependencyPropertyDescriptor
+                .FromProperty(ForegroundProperty, typeof(MentionHighlightTextBlock));
+            descriptor.RemoveValueChanged(this, _foregroundChangedHandler);
+            descriptor.AddValueChanged(this, _foregroundChangedHandler);
+            RebuildInlines();
+        };
+        Unloaded += (_, _) => DependencyPropertyDescriptor
             .FromProperty(ForegroundProperty, typeof(MentionHighlightTextBlock))
-            .AddValueChanged(this, (_, _) => RebuildInlines());
+            .RemoveValueChanged(this, _foregroundChangedHandler);
     }
 
     private static void OnRawTextChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
