@@ -32,6 +32,7 @@ namespace BrameLor.Wpf.Views.Mail
         private bool _registeredWebViewReady;
         private string? _pendingHtml;
         private string? _pendingRegisteredHtml;
+        private RegisteredMailItemViewModel? _subscribedRegisteredMail;
 
         /// <summary>
         /// Each pane is initialised in turn; HTML that arrived before its core existed is held in
@@ -40,6 +41,7 @@ namespace BrameLor.Wpf.Views.Mail
         private async void OnLoaded(object sender, RoutedEventArgs e)
         {
             await MailBodyWebView.EnsureCoreWebView2Async();
+            MailBodyWebView.CoreWebView2.NavigationStarting -= OnNavigationStarting;
             MailBodyWebView.CoreWebView2.NavigationStarting += OnNavigationStarting;
             _webViewReady = true;
             if (_pendingHtml is not null)
@@ -51,6 +53,7 @@ namespace BrameLor.Wpf.Views.Mail
             // The registered pane is awaited only after the first pane finishes, so its pending
             // HTML waits on both initialisations.
             await RegisteredMailBodyWebView.EnsureCoreWebView2Async();
+            RegisteredMailBodyWebView.CoreWebView2.NavigationStarting -= OnNavigationStarting;
             RegisteredMailBodyWebView.CoreWebView2.NavigationStarting += OnNavigationStarting;
             _registeredWebViewReady = true;
             if (_pendingRegisteredHtml is not null)
@@ -98,6 +101,9 @@ namespace BrameLor.Wpf.Views.Mail
             else if (e.PropertyName == nameof(MailRegistrationViewModel.SelectedRegisteredMail))
             {
                 var selected = vm?.SelectedRegisteredMail;
+                if (_subscribedRegisteredMail is not null)
+                    _subscribedRegisteredMail.PropertyChanged -= OnRegisteredMailPropertyChanged;
+                _subscribedRegisteredMail = selected;
                 if (selected is not null)
                 {
                     // Removing before adding keeps one subscription when the same item is selected
