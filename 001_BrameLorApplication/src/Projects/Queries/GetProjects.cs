@@ -40,8 +40,12 @@ public class GetProjectsQueryHandler : IRequestHandler<GetProjectsQuery, IReadOn
 
         // Filter by membership for non-admin/director users
         var userId = _currentUserService.UserId;
-        // Admin or Director sees every project. Without a user id the membership filter is also
-        // skipped, so the unfiltered query runs.
+        // Admin or Director sees every project. Anyone else without a user id sees none.
+        if (!SystemRoles.HasAnyRole(_currentUserService.UserRoles, "Админ", "Директор") && !userId.HasValue)
+        {
+            return [];
+        }
+
         if (!SystemRoles.HasAnyRole(_currentUserService.UserRoles, "Админ", "Директор") && userId.HasValue)
         {
             // Projects where user is a direct member
