@@ -38,8 +38,7 @@ public sealed class GetProjectsTimelineQueryHandler : IRequestHandler<GetProject
         // sees only projects reached through membership or group access.
         if (!SystemRoles.HasAnyRole(_currentUserService.UserRoles, new[] { "Админ", "Директор" }))
         {
-            // With no user id the filter is never applied, so the query still covers every
-            // non-archived project.
+            // With no user id no project is visible.
             if (_currentUserService.UserId is { } currentUserId)
             {
                 var memberProjectIds = _dbContext.ProjectMembers
@@ -59,6 +58,10 @@ public sealed class GetProjectsTimelineQueryHandler : IRequestHandler<GetProject
                 projectsQuery = projectsQuery.Where(project =>
                     memberProjectIds.Contains(project.Id)
                     || groupProjectIds.Contains(project.Id));
+            }
+            else
+            {
+                return [];
             }
         }
 
