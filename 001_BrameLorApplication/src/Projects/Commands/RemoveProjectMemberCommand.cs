@@ -83,8 +83,11 @@ public class RemoveProjectMemberCommandHandler : IRequestHandler<RemoveProjectMe
             }
 
             // ✅ Защита: нельзя удалить последнего администратора проекта
-            var adminCount = await _context.ProjectMembers
-                .CountAsync(m => m.ProjectId == request.ProjectId && AdminProjectRoles.Contains(m.Role), cancellationToken);
+            var adminCount = (await _context.ProjectMembers
+                .Where(m => m.ProjectId == request.ProjectId)
+                .Select(m => m.ProjectRole != null ? m.ProjectRole.Name : m.Role)
+                .ToListAsync(cancellationToken))
+                .Count(name => AdminProjectRoles.Contains(name));
 
             if (adminCount <= 1)
             {
