@@ -114,6 +114,17 @@ public class AdminTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_role_refused_for_an_unknown_permission_is_not_saved_and_can_be_created_again()
+    {
+        var admin = await factory.AdminAsync();
+
+        await AssertRefusedAsync(await admin.PostAsJsonAsync("/api/admin/roles", new { name = "Сметчик", permissionIds = new[] { int.MaxValue } }), HttpStatusCode.NotFound);
+
+        Assert.DoesNotContain((await admin.GetFromJsonAsync<JsonElement>("/api/admin/roles")).EnumerateArray(), r => r.GetProperty("name").GetString() == "Сметчик");
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsJsonAsync("/api/admin/roles", new { name = "Сметчик", permissionIds = Array.Empty<int>() })).StatusCode);
+    }
+
+    [Fact]
     public async Task Protected_and_assigned_roles_refuse_deletion_and_the_admin_role_refuses_edits()
     {
         var admin = await factory.AdminAsync();
