@@ -107,6 +107,22 @@ public class TaskTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task An_assignee_held_only_in_the_single_assignee_field_is_removed_by_an_edit()
+    {
+        var p = await ArrangeAsync();
+        var taskId = (await CreateTaskAsync(p)).GetProperty("id").GetGuid();
+        await factory.DbAsync(db => db.TaskAssignees.Where(a => a.TaskId == taskId).ExecuteDeleteAsync());
+
+        var edit = await p.Creator.Client.PutAsJsonAsync($"/api/tasks/{taskId}", new
+        {
+            id = taskId, title = "Обмерный план", description = "Первый этаж", statusId = 1, priorityId = 2, assigneeIds = Array.Empty<long>()
+        });
+
+        Assert.Equal(HttpStatusCode.NoContent, edit.StatusCode);
+        Assert.Empty((await GetJsonAsync(p.Creator.Client, $"/api/tasks/{taskId}")).GetProperty("assigneeIds").EnumerateArray());
+    }
+
+    [Fact]
     public async Task An_auditor_may_view_but_not_edit_an_outsider_may_do_neither_and_the_creator_deletes()
     {
         var p = await ArrangeAsync();
