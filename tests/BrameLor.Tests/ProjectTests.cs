@@ -146,6 +146,20 @@ public class ProjectTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task An_admin_member_is_demoted_while_the_creator_stays_the_project_admin()
+    {
+        var client = await factory.AdminAsync();
+        var (_, memberId) = await factory.NewUserAsync();
+        var projectId = await (await client.PostAsJsonAsync("/api/projects", new { name = "Проект " + Guid.NewGuid().ToString("N")[..6], description = "Описание", priority = 1 }))
+            .Content.ReadFromJsonAsync<Guid>();
+        (await client.PostAsJsonAsync($"/api/projects/{projectId}/members", new { projectId, userId = memberId, role = "Админ", roleId = await RoleIdAsync("Админ") })).EnsureSuccessStatusCode();
+
+        var demote = await client.PutAsJsonAsync($"/api/projects/{projectId}/members", new { projectId, userId = memberId, role = "Менеджер", roleId = await RoleIdAsync("Менеджер") });
+
+        Assert.Equal(HttpStatusCode.NoContent, demote.StatusCode);
+    }
+
+    [Fact]
     public async Task A_reading_member_may_not_edit_an_outsider_may_not_open_and_the_last_admin_stays()
     {
         var (readerClient, readerId) = await factory.NewUserAsync();
