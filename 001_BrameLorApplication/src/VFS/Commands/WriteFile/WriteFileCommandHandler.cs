@@ -80,14 +80,14 @@ public class WriteFileCommandHandler : IRequestHandler<WriteFileCommand, WriteFi
             bool isOfficeTemp = fileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) ||
                                 fileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) ||
                                 fileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase) ||
-                                fileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase) ||
-                                fileName.Contains(".TMP", StringComparison.Ordinal) ||
+                                fileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) ||
+                                fileName.EndsWith(".TMP", StringComparison.Ordinal) ||
                                 fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) ||
                                 (string.IsNullOrEmpty(ext) && fileName.Length == 8 && System.Text.RegularExpressions.Regex.IsMatch(fileName, "^[0-9A-Fa-f]{8}$"));
 
             bool isSystem = fileName.EndsWith(".mun", StringComparison.OrdinalIgnoreCase) ||
                             normalizedPath.Contains("/systemresources/") ||
-                            normalizedPath.Contains("/systemresources");
+                            normalizedPath.EndsWith("/systemresources");
 
             if (isOfficeTemp || isSystem)
             {
