@@ -82,20 +82,20 @@ public class DeleteFileCommandHandler : IRequestHandler<DeleteFileCommand, Delet
             var normalizedCheckPath = request.VirtualPath.Replace('\\', '/').ToLowerInvariant();
 
             // Names matched here never reach the user check or the database and get a simulated
-            // success. An extension-less 8-character hex name such as "1A2B3C4D" is also treated
-            // as temporary.
+            // success. An extension-less 8-character hex name with a letter, such as "1A2B3C4D"
+            // but not the folder "20240115", is also treated as temporary.
             var isOfficeTempFile = fileNameOnly.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) ||
                               fileNameOnly.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) ||
                               fileNameOnly.StartsWith("~$", StringComparison.OrdinalIgnoreCase) ||
-                              fileNameOnly.Contains(".tmp", StringComparison.OrdinalIgnoreCase) ||
-                              fileNameOnly.Contains(".TMP", StringComparison.Ordinal) ||
+                              fileNameOnly.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) ||
+                              fileNameOnly.EndsWith(".TMP", StringComparison.Ordinal) ||
                               fileNameOnly.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) ||
-                              (string.IsNullOrEmpty(extension) && fileNameOnly.Length == 8 && System.Text.RegularExpressions.Regex.IsMatch(fileNameOnly, @"^[0-9A-Fa-f]{8}$"));
+                              (string.IsNullOrEmpty(extension) && fileNameOnly.Length == 8 && System.Text.RegularExpressions.Regex.IsMatch(fileNameOnly, @"^(?=.*[A-Fa-f])[0-9A-Fa-f]{8}$"));
             // Файлы .mun и файлы из папки системных ресурсов не удаляем:
             // для них возвращается симулированный успешный ответ.
             var isSystemResourceFile = fileNameOnly.EndsWith(".mun", StringComparison.OrdinalIgnoreCase) ||
                                        normalizedCheckPath.Contains("/systemresources/") ||
-                                       normalizedCheckPath.Contains("/systemresources");
+                                       normalizedCheckPath.EndsWith("/systemresources");
 
             if (isOfficeTempFile || isSystemResourceFile)
             {
