@@ -301,14 +301,14 @@ public class MoveFileCommandHandler : IRequestHandler<MoveFileCommand, MoveFileC
             sourceFileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) ||
             sourceFileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) ||
             sourceFileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase) ||
-            sourceFileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase) ||
+            sourceFileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) ||
             (string.IsNullOrEmpty(sourceExt) && sourceFileName.Length == 8 && System.Text.RegularExpressions.Regex.IsMatch(sourceFileName, @"^[0-9A-Fa-f]{8}$"));
 
         bool isDestTempOfficeFile = 
             destFileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) ||
             destFileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) ||
             destFileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase) ||
-            destFileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase) ||
+            destFileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) ||
             (string.IsNullOrEmpty(destExt) && destFileName.Length == 8 && System.Text.RegularExpressions.Regex.IsMatch(destFileName, @"^[0-9A-Fa-f]{8}$"));
 
         // Игнорируем операции перемещения временных файлов Office
