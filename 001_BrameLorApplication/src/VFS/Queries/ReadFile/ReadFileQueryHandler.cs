@@ -70,14 +70,14 @@ public class ReadFileQueryHandler : IRequestHandler<ReadFileQuery, ReadFileQuery
                 fileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) || // ~RF и ~rf
                 fileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) || // ~WRL*.tmp
                 fileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase) || // ~$document.docx
-                fileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase) || // *.tmp
-                fileName.Contains(".TMP", StringComparison.Ordinal) ||
+                fileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) || // *.tmp
+                fileName.EndsWith(".TMP", StringComparison.Ordinal) ||
                 fileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) ||
                 (string.IsNullOrEmpty(extension) && fileName.Length == 8 &&
                  System.Text.RegularExpressions.Regex.IsMatch(fileName, "^[0-9A-Fa-f]{8}$")); // hex-имена (TmpHex)
 
-            // Matching is by name only: any path whose name contains ".tmp" anywhere, or is
-            // exactly eight hex characters with no extension, gets an empty result with a fresh
+            // Matching is by name only: any path whose name ends in ".tmp", or is exactly eight
+            // hex characters with no extension, gets an empty result with a fresh
             // random FileId, and sign-in is the only check run before it. No repository,
             // permission or storage call is made, so a real stored file with such a name can never
             // be read through this handler.
