@@ -73,8 +73,8 @@ public class GetFileMetadataQueryHandler : IRequestHandler<GetFileMetadataQuery,
                     rawFileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) ||   // ~RF16e5c.TMP
                     rawFileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) ||  // ~WRL0001.tmp
                     rawFileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase) ||     // ~$Document.docx
-                    rawFileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase) ||     // document.tmp
-                    rawFileName.Contains(".TMP", StringComparison.Ordinal) ||               // FILE.TMP
+                    rawFileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) ||     // document.tmp
+                    rawFileName.EndsWith(".TMP", StringComparison.Ordinal) ||               // FILE.TMP
                     rawFileName.Equals("desktop.ini", StringComparison.OrdinalIgnoreCase) ||// desktop.ini
                     (string.IsNullOrEmpty(rawExt) &&
                      rawFileName.Length == 8 &&
@@ -700,7 +700,7 @@ public class GetFileMetadataQueryHandler : IRequestHandler<GetFileMetadataQuery,
         
         // Проверка путей к SystemResources (MUI файлы хранятся там)
         if (normalized.Contains("/systemresources/") || normalized.Contains("\\systemresources\\") ||
-            normalized.Contains("/systemresources") || normalized.Contains("\\systemresources"))
+            normalized.EndsWith("/systemresources") || normalized.EndsWith("\\systemresources"))
         {
             _loggerStatic?.LogDebug("🚫 Обнаружен путь к SystemResources (MUI): {Path} - игнорируем", virtualPath);
             return true;
