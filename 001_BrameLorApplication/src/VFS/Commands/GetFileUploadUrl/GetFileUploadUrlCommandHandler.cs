@@ -67,7 +67,7 @@ public class GetFileUploadUrlCommandHandler : IRequestHandler<GetFileUploadUrlCo
             if (fileName.StartsWith("~RF", StringComparison.OrdinalIgnoreCase) ||
                 fileName.StartsWith("~WRL", StringComparison.OrdinalIgnoreCase) ||
                 fileName.StartsWith("~$", StringComparison.OrdinalIgnoreCase) ||
-                fileName.Contains(".tmp", StringComparison.OrdinalIgnoreCase))
+                fileName.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase))
             {
                 _logger.LogDebug("📝 GetFileUploadUrl: Обнаружен временный файл Office: {FileName}. Операция игнорирована.", fileName);
                 throw new InvalidOperationException($"Временные файлы Office не могут быть загружены: {fileName}");
