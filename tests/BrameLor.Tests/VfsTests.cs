@@ -36,6 +36,21 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task Each_projects_root_listing_shows_that_project_alone()
+    {
+        var admin = await factory.AdminAsync();
+        var first = await NewProjectAsync();
+        var second = await NewProjectAsync();
+        var ids = await factory.DbAsync(db => db.Projects.Where(p => "/" + p.Name == first || "/" + p.Name == second).ToDictionaryAsync(p => "/" + p.Name, p => p.Id));
+
+        foreach (var project in new[] { first, second })
+        {
+            var tree = await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/tree?path=%2F&projectId={ids[project]}");
+            Assert.Equal(project, tree.GetProperty("folders").EnumerateArray().Single().GetProperty("path").GetString());
+        }
+    }
+
+    [Fact]
     public async Task A_file_created_in_a_new_folder_is_uploaded_read_back_whole_and_by_range()
     {
         var admin = await factory.AdminAsync();
