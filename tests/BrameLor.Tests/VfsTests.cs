@@ -51,6 +51,20 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_folder_named_as_a_date_is_found_and_deleted()
+    {
+        var admin = await factory.AdminAsync();
+        var folder = await NewProjectAsync() + "/20240115";
+        await CreateAsync(admin, folder, isDirectory: true);
+
+        var meta = await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/meta?path={Uri.EscapeDataString(folder)}");
+
+        Assert.True(meta.GetProperty("isDirectory").GetBoolean());
+        (await admin.DeleteAsync($"{Vfs}/delete?path={Uri.EscapeDataString(folder)}")).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(folder)}")).StatusCode);
+    }
+
+    [Fact]
     public async Task A_file_created_in_a_new_folder_is_uploaded_read_back_whole_and_by_range()
     {
         var admin = await factory.AdminAsync();
