@@ -91,6 +91,23 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_file_whose_name_and_folder_only_resemble_temporary_ones_is_stored_and_read_back()
+    {
+        var admin = await factory.AdminAsync();
+        var folder = await NewProjectAsync() + "/SystemResourcesArchive";
+        await CreateAsync(admin, folder, isDirectory: true);
+        var path = folder + "/report.tmp.docx";
+        var file = await CreateAsync(admin, path);
+        var content = "отчёт"u8.ToArray();
+
+        await UploadAsync(admin, path, content);
+
+        var meta = await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/meta?path={Uri.EscapeDataString(path)}");
+        Assert.Equal(file.GetProperty("id").GetGuid(), meta.GetProperty("id").GetGuid());
+        Assert.Equal(content, await admin.GetByteArrayAsync($"{Vfs}/download?path={Uri.EscapeDataString(path)}"));
+    }
+
+    [Fact]
     public async Task A_changed_version_keeps_the_old_one_and_a_delta_from_the_old_hash_rebuilds_the_new()
     {
         var admin = await factory.AdminAsync();
