@@ -297,6 +297,30 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task Events_sharing_one_time_are_all_delivered_across_the_page_limit()
+    {
+        var admin = await factory.AdminAsync();
+        var project = await NewProjectAsync();
+        var at = new DateTime(2001, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(Random.Shared.Next(1_000_000));
+        var paths = new[] { project + "/a.txt", project + "/b.txt", project + "/c.txt" };
+        await factory.DbAsync(db =>
+        {
+            db.VfsEventLogs.AddRange(paths.Select(p => new VfsEventLog { OccurredAt = at, Path = p, ChangeType = "Created" }));
+            return db.SaveChangesAsync();
+        });
+
+        async Task<List<JsonElement>> PageAsync(DateTimeOffset since) =>
+            (await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/events?since={Uri.EscapeDataString(since.ToString("O"))}&maxEvents=2"))
+                .GetProperty("events").EnumerateArray().ToList();
+
+        var first = await PageAsync(new DateTimeOffset(at.AddSeconds(-1)));
+        var next = await PageAsync(first[^1].GetProperty("occurredAt").GetDateTimeOffset());
+
+        var mine = first.Concat(next).Select(e => e.GetProperty("path").GetString()!).Where(p => p.StartsWith(project + "/"));
+        Assert.Equal(paths, mine.Order());
+    }
+
+    [Fact]
     public async Task Search_and_lookup_by_name_find_a_file()
     {
         var admin = await factory.AdminAsync();
