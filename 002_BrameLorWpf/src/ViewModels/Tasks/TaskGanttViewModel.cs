@@ -534,8 +534,8 @@ public sealed class TaskGanttViewModel : ViewModelBase
     {
         var result = new List<TimelineMonthHeaderModel>();
         // Month headers start from the first of the month holding minDate, and the first month is
-        // clipped to minDate. Each month's width is rounded up to whole cells on its own, so at
-        // coarse zoom the month headers can add up to more than the day-cell width.
+        // clipped to minDate. Each month's width follows its share of days, so the widths add up
+        // to the day-cell width; the last month is widened to the end of its final cell.
         var cursor = new DateTime(minDate.Year, minDate.Month, 1, 0, 0, 0, DateTimeKind.Utc);
 
         while (cursor <= maxDate)
@@ -547,10 +547,14 @@ public sealed class TaskGanttViewModel : ViewModelBase
                 monthEnd = maxDate;
             }
 
-            int daysInPart = (monthEnd.Date - monthStart.Date).Days + 1;
             string title = CultureInfo.GetCultureInfo("ru-RU").TextInfo.ToTitleCase(cursor.ToString("MMMM", CultureInfo.GetCultureInfo("ru-RU")));
-            int monthCellCount = (int)Math.Ceiling((double)daysInPart / daysPerCell);
-            result.Add(new TimelineMonthHeaderModel(title, monthCellCount * TaskGanttViewModel.CellWidth));
+            double startPx = (monthStart.Date - minDate.Date).Days / (double)daysPerCell * TaskGanttViewModel.CellWidth;
+            double endCells = ((monthEnd.Date - minDate.Date).Days + 1) / (double)daysPerCell;
+            if (monthEnd.Date == maxDate.Date)
+            {
+                endCells = Math.Ceiling(endCells);
+            }
+            result.Add(new TimelineMonthHeaderModel(title, endCells * TaskGanttViewModel.CellWidth - startPx));
             cursor = cursor.AddMonths(1);
         }
 
