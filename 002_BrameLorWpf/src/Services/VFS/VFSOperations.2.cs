@@ -246,7 +246,7 @@ namespace BrameLor.Wpf.Services.VFS
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, "Error getting file info for: {FileName}", FileName);
-                    return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                    return STATUS_UNSUCCESSFUL;
                 }
 
                 // A null result means the path is absent on the server; no context has been
@@ -254,7 +254,7 @@ namespace BrameLor.Wpf.Services.VFS
                 if (fileInfo == null)
                 {
                     _logger.LogWarning("File not found: {FileName}", FileName);
-                    return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                    return STATUS_OBJECT_NAME_NOT_FOUND;
                 }
 
                 // Создаем контекст файла
@@ -302,7 +302,7 @@ namespace BrameLor.Wpf.Services.VFS
                                 // failure status.
                                 FileNode0 = null;
                                 FileDesc = null;
-                                return unchecked((int)0xC0000043); // STATUS_SHARING_VIOLATION
+                                return STATUS_SHARING_VIOLATION;
 
                             case LockFileStatus.TransientError:
                                 _logger.LogWarning("⚠️ Не удалось заблокировать файл (сеть/сервер): {FileName}", FileName);
@@ -336,7 +336,7 @@ namespace BrameLor.Wpf.Services.VFS
                                 _logger.LogWarning("🔒 Файл уже заблокирован другим пользователем (re-lock после save): {FileName}", FileName);
                                 FileNode0 = null;
                                 FileDesc = null;
-                                return unchecked((int)0xC0000043); // STATUS_SHARING_VIOLATION
+                                return STATUS_SHARING_VIOLATION;
 
                             case LockFileStatus.TransientError:
                                 _logger.LogWarning("⚠️ Re-lock после save не удался: {FileName}", FileName);
@@ -454,7 +454,7 @@ namespace BrameLor.Wpf.Services.VFS
                             Close(context, context);
                             FileNode0 = null;
                             FileDesc = null;
-                            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                            return STATUS_OBJECT_NAME_NOT_FOUND;
                         }
                         catch (Exception ex) when (ex.InnerException is FileNotFoundException)
                         {
@@ -463,7 +463,7 @@ namespace BrameLor.Wpf.Services.VFS
                             Close(context, context);
                             FileNode0 = null;
                             FileDesc = null;
-                            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                            return STATUS_OBJECT_NAME_NOT_FOUND;
                         }
                         catch (FileNotFoundException)
                         {
@@ -472,7 +472,7 @@ namespace BrameLor.Wpf.Services.VFS
                             Close(context, context);
                             FileNode0 = null;
                             FileDesc = null;
-                            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                            return STATUS_OBJECT_NAME_NOT_FOUND;
                         }
                         catch (Exception ex)
                         {
@@ -501,7 +501,7 @@ namespace BrameLor.Wpf.Services.VFS
                 FileDesc = null;
                 FileInfo = default;
                 NormalizedName = null;
-                return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                return STATUS_UNSUCCESSFUL;
             }
         }
 
@@ -667,7 +667,7 @@ namespace BrameLor.Wpf.Services.VFS
             {
                 _logger.LogError(ex, "💥 OverwriteEx ОШИБКА для '{Path}': {Message}", filePath, ex.Message);
                 FileInfo = default;
-                return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                return STATUS_UNSUCCESSFUL;
             }
         }
     }

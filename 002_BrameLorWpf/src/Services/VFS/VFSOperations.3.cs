@@ -158,7 +158,7 @@ namespace BrameLor.Wpf.Services.VFS
         if (fileInfo == null)
         {
             _logger.LogWarning("File not found: {FileName}", context.FileName);
-            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+            return STATUS_OBJECT_NAME_NOT_FOUND;
         }
         
         // Only successful lookups are cached, so a missing file is queried again on the next call.
@@ -183,7 +183,7 @@ namespace BrameLor.Wpf.Services.VFS
     {
         _logger.LogError(ex, "Failed to get file info");
         FileInfo = new FileInfo();
-        return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+        return STATUS_UNSUCCESSFUL;
     }
 }
 
@@ -345,7 +345,7 @@ namespace BrameLor.Wpf.Services.VFS
 
                     InvalidateMetadataCache(context.FileName);
                     
-                    return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                    return STATUS_OBJECT_NAME_NOT_FOUND;
                 }
                 catch (Exception ex) when (ex.InnerException is FileNotFoundException)
                 {
@@ -354,7 +354,7 @@ namespace BrameLor.Wpf.Services.VFS
 
                     InvalidateMetadataCache(context.FileName);
                     
-                    return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                    return STATUS_OBJECT_NAME_NOT_FOUND;
                 }
                 catch (FileNotFoundException)
                 {
@@ -363,7 +363,7 @@ namespace BrameLor.Wpf.Services.VFS
 
                     InvalidateMetadataCache(context.FileName);
                     
-                    return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                    return STATUS_OBJECT_NAME_NOT_FOUND;
                 }
                 
                 // Нет данных (чтение на или за концом файла) - возвращаем EOF

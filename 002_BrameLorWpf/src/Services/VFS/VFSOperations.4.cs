@@ -326,7 +326,7 @@ namespace BrameLor.Wpf.Services.VFS
                 _logger.LogError(ex, "❌ CanDelete: Ошибка при проверке возможности удаления {FileName}", FileName);
                 // Signed NTSTATUS value. unchecked is needed because the constant is outside the
                 // Int32 range.
-                return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                return STATUS_UNSUCCESSFUL;
             }
         }
     }

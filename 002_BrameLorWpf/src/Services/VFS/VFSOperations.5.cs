@@ -78,7 +78,7 @@ namespace BrameLor.Wpf.Services.VFS
                         if (!_localFileData.ContainsKey(FileName) && !_localFileMetadata.ContainsKey(FileName))
                         {
                             _logger.LogWarning("⚠️ Rename: Временный файл не найден в памяти: {FileName}", FileName);
-                            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                            return STATUS_OBJECT_NAME_NOT_FOUND;
                         }
 
                         // Перемещаем TempFileBuffer
@@ -143,7 +143,7 @@ namespace BrameLor.Wpf.Services.VFS
                         if (!_localFileData.TryGetValue(FileName, out var tempBuf))
                         {
                             _logger.LogWarning("⚠️ Rename: Данные временного файла не найдены в памяти: {FileName}", FileName);
-                            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                            return STATUS_OBJECT_NAME_NOT_FOUND;
                         }
 
                         _logger.LogDebug("Rename: Получены данные временного файла из памяти: {Size} байт", tempBuf.Length);
@@ -153,7 +153,7 @@ namespace BrameLor.Wpf.Services.VFS
                         if (tempBuf.Length == 0)
                         {
                             _logger.LogWarning("Rename: Данные временного файла пусты, отклоняем перенос на сервер: {FileName} -> {NewFileName}", FileName, NewFileName);
-                            return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL (0xC0000001)
+                            return STATUS_UNSUCCESSFUL;
                         }
 
                         byte[] fileData = tempBuf.ToArray();
@@ -167,7 +167,7 @@ namespace BrameLor.Wpf.Services.VFS
                             if (fileData.Length >= 4 && (fileData[0] != 0x50 || fileData[1] != 0x4B || fileData[2] != 0x03 || fileData[3] != 0x04))
                             {
                                 _logger.LogWarning("Rename: Файл {NewFileName} имеет расширение Office, но данные ({Size} байт) не содержат ZIP-сигнатуру (PK). Файл потенциально повреждён, отклоняем загрузку на сервер.", NewFileName, fileData.Length);
-                                return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                                return STATUS_UNSUCCESSFUL;
                             }
                         }
 
@@ -180,7 +180,7 @@ namespace BrameLor.Wpf.Services.VFS
                         if (targetFile != null && !ReplaceIfExists && !isOfficeWriteback)
                         {
                             _logger.LogWarning("⚠️ Rename: Целевой файл уже существует, ReplaceIfExists=false: {NewFileName}", NewFileName);
-                            return unchecked((int)0xC0000035); // STATUS_OBJECT_NAME_COLLISION
+                            return STATUS_OBJECT_NAME_COLLISION;
                         }
 
                         // Создаем или обновляем файл на сервере
@@ -208,7 +208,7 @@ namespace BrameLor.Wpf.Services.VFS
                                 if (createdFile == null)
                                 {
                                     _logger.LogError("❌ Rename: Не удалось создать файл на сервере: {NewFileName}", NewFileName);
-                                    return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                                    return STATUS_UNSUCCESSFUL;
                                 }
                                 
                                 _logger.LogDebug("✅ Rename: Файл создан на сервере, записываем данные...");
@@ -311,7 +311,7 @@ namespace BrameLor.Wpf.Services.VFS
                         {
                             _officeAtomicRename.TryRemove(FileName, out _);
                             _logger.LogWarning("⚠️ Rename: Исходный файл не найден на сервере: {FileName}", FileName);
-                            return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                            return STATUS_OBJECT_NAME_NOT_FOUND;
                         }
 
                         if (originalFile.IsDirectory)
@@ -432,7 +432,7 @@ namespace BrameLor.Wpf.Services.VFS
                         // Явный rollback регистрации atomic-rename, чтобы не оставить stale-связку
                         _officeAtomicRename.TryRemove(FileName, out _);
                         _logger.LogError(ex, "❌ Rename: Ошибка при переносе обычного файла в локальную память: {FileName} -> {NewFileName}", FileName, NewFileName);
-                        return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                        return STATUS_UNSUCCESSFUL;
                     }
                 }
 
@@ -443,7 +443,7 @@ namespace BrameLor.Wpf.Services.VFS
                 if (file == null)
                 {
                     _logger.LogWarning("File not found: {FileName}", FileName);
-                    return unchecked((int)0xC0000034); // STATUS_OBJECT_NAME_NOT_FOUND
+                    return STATUS_OBJECT_NAME_NOT_FOUND;
                 }
 
                 var isDirectory = file.IsDirectory;
@@ -522,7 +522,7 @@ namespace BrameLor.Wpf.Services.VFS
                     _logger.LogWarning("⚠️ Rename: Не удалось переименовать {FileName} -> {NewFileName}", FileName, NewFileName);
                     // A false result from MoveAsync is reported as STATUS_UNSUCCESSFUL, and
                     // nothing is logged about the cause.
-                    return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                    return STATUS_UNSUCCESSFUL;
                 }
             }
             catch (Exception ex)
@@ -530,7 +530,7 @@ namespace BrameLor.Wpf.Services.VFS
                 _logger.LogError(ex, "❌ Rename: Ошибка переименования {FileName} -> {NewFileName}", FileName, NewFileName);
                 // Any exception outside the inner handlers is mapped to STATUS_UNSUCCESSFUL, so
                 // the caller never receives the exception itself.
-                return unchecked((int)0xC0000001); // STATUS_UNSUCCESSFUL
+                return STATUS_UNSUCCESSFUL;
             }
         }
 
