@@ -39,7 +39,7 @@ namespace BrameLor.Wpf.Services.VFS
                     FileName, CreateOptions, FileAttributes, AllocationSize);
 
                 // Определяем тип элемента
-                bool isDirectory = (CreateOptions & 0x00000001U) != 0;
+                bool isDirectory = (CreateOptions & FILE_DIRECTORY_FILE) != 0;
                 _logger.LogInformation("📁 CreateEx: {ItemType} - {FileName}", 
                     isDirectory ? "ПАПКА" : "ФАЙЛ", FileName);
 
@@ -69,7 +69,7 @@ namespace BrameLor.Wpf.Services.VFS
                     var nowFileTime = (ulong)SafeToFileTimeUtc(DateTime.UtcNow);
                     FileInfo = new FspFileInfo
                     {
-                        FileAttributes = FileAttributes != 0 ? (UInt32)FileAttributes : 0x00000080U, // NORMAL
+                        FileAttributes = FileAttributes != 0 ? (UInt32)FileAttributes : (uint)System.IO.FileAttributes.Normal,
                         CreationTime = nowFileTime,
                         LastAccessTime = nowFileTime,
                         LastWriteTime = nowFileTime,

@@ -163,7 +163,7 @@ namespace BrameLor.Wpf.Services.VFS
             var createdInfo = new Fsp.Interop.FileInfo
             {
                 FileAttributes = isDirectory
-                    ? CleanupSetArchiveBit
+                    ? (uint)System.IO.FileAttributes.Directory
                     : (fileAttributes != 0 ? fileAttributes : (uint)System.IO.FileAttributes.Normal),
                 CreationTime = (ulong)SafeToFileTimeUtc(DateTime.UtcNow),
                 LastAccessTime = (ulong)SafeToFileTimeUtc(DateTime.UtcNow),
@@ -312,7 +312,7 @@ namespace BrameLor.Wpf.Services.VFS
                     var rootTime = SafeToFileTimeUtc(DateTime.UtcNow);
                     var rootInfo = new Fsp.Interop.FileInfo
                     {
-                        FileAttributes = CleanupSetArchiveBit,
+                        FileAttributes = (uint)System.IO.FileAttributes.Directory,
                         FileSize = 0,
                         AllocationSize = AlignToAllocationUnit(0),  // Корректное выравнивание
                         CreationTime = (ulong)rootTime,
@@ -577,7 +577,7 @@ namespace BrameLor.Wpf.Services.VFS
             // Создаем новые метаданные для корневого каталога
             var rootInfo = new Fsp.Interop.FileInfo
             {
-                FileAttributes = CleanupSetArchiveBit,
+                FileAttributes = (uint)System.IO.FileAttributes.Directory,
                 FileSize = 0,
                 AllocationSize = 0,
                 CreationTime = (ulong)DateTime.UtcNow.ToFileTimeUtc(),
