@@ -134,7 +134,7 @@ namespace BrameLor.Wpf.Services.VFS
             FileInfo.FileSize = (ulong)info.Size;
             // The allocation size is rounded up to 32 KiB units. Example: a size of 40,000 gives
             // 65,536, and 0 stays 0.
-            FileInfo.AllocationSize = (FileInfo.FileSize + 32768UL - 1) / 32768UL * 32768UL;
+            FileInfo.AllocationSize = (FileInfo.FileSize + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT * ALLOCATION_UNIT;
             FileInfo.CreationTime = (ulong)info.CreationTime.ToFileTimeUtc();
             FileInfo.LastAccessTime = (ulong)info.LastAccessTime.ToFileTimeUtc();
             FileInfo.LastWriteTime = (ulong)info.LastWriteTime.ToFileTimeUtc();
@@ -166,7 +166,7 @@ namespace BrameLor.Wpf.Services.VFS
 
         FileInfo.FileAttributes = (uint)fileInfo.Attributes;
         FileInfo.FileSize = (ulong)fileInfo.Size;
-        FileInfo.AllocationSize = (FileInfo.FileSize + 32768UL - 1) / 32768UL * 32768UL;  // ✅ Округляем до единицы размещения
+        FileInfo.AllocationSize = (FileInfo.FileSize + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT * ALLOCATION_UNIT;  // ✅ Округляем до единицы размещения
         FileInfo.CreationTime = (ulong)fileInfo.CreationTime.ToFileTimeUtc();
         FileInfo.LastAccessTime = (ulong)fileInfo.LastAccessTime.ToFileTimeUtc();
         FileInfo.LastWriteTime = (ulong)fileInfo.LastWriteTime.ToFileTimeUtc();

@@ -440,7 +440,7 @@ namespace BrameLor.Wpf.Services.VFS
             // Выравнивание AllocationSize по размеру кластера (32768 байт = 32 KB)
             // Windows проверяет: должно быть кратно 4096, иначе "Windows keeps checking"
             // 32 KB быстрее, особенно для больших файлов (меньше операций дефрагментации)
-            const ulong ClusterSize = 32768UL;  // 32 KB
+            const ulong ClusterSize = ALLOCATION_UNIT;  // 32 KB
 
             // ClusterSize is a positive constant, so this branch never runs; it only guards the
             // division below if the constant is ever set to zero.

@@ -151,7 +151,7 @@ internal partial class VFSOperations
             {
                 FileAttributes = (uint)fileInfo.Attributes,
                 FileSize = (ulong)effectiveDirSize,
-                AllocationSize = (ulong)((effectiveDirSize + 32768 - 1) / 32768) * 32768,
+                AllocationSize = (ulong)((effectiveDirSize + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT) * ALLOCATION_UNIT,
                 CreationTime = (ulong)SafeToFileTimeUtc(fileInfo.CreationTime),
                 LastAccessTime = (ulong)SafeToFileTimeUtc(fileInfo.LastAccessTime),
                 LastWriteTime = (ulong)SafeToFileTimeUtc(fileInfo.LastWriteTime),
@@ -213,7 +213,7 @@ internal partial class VFSOperations
                 {
                     FileAttributes = (uint)localFileInfo.Attributes,
                     FileSize = (ulong)tempData.Length,
-                    AllocationSize = (ulong)((tempData.Length + 32768 - 1) / 32768) * 32768,
+                    AllocationSize = (ulong)((tempData.Length + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT) * ALLOCATION_UNIT,
                     CreationTime = (ulong)SafeToFileTimeUtc(localFileInfo.CreationTime),
                     LastAccessTime = (ulong)SafeToFileTimeUtc(DateTime.UtcNow),
                     LastWriteTime = (ulong)SafeToFileTimeUtc(localFileInfo.LastWriteTime),
@@ -250,7 +250,7 @@ internal partial class VFSOperations
             {
                 FileAttributes = (uint)(fileInfo.IsDirectory ? FileAttributes.Directory : FileAttributes.Normal),
                 FileSize = (ulong)actualSizeDirInfo,
-                AllocationSize = (ulong)((actualSizeDirInfo + 32768 - 1) / 32768) * 32768,
+                AllocationSize = (ulong)((actualSizeDirInfo + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT) * ALLOCATION_UNIT,
                 CreationTime = (ulong)SafeToFileTimeUtc(fileInfo.CreationTime),
                 LastAccessTime = (ulong)SafeToFileTimeUtc(fileInfo.LastAccessTime),
                 LastWriteTime = (ulong)SafeToFileTimeUtc(fileInfo.LastWriteTime),

@@ -96,7 +96,7 @@ internal partial class VFSOperations
                 FileInfo.FileSize = (ulong)dataBuffer.Length;
                 // Rounds the size up to whole 32 KB units, for example 40000 bytes gives 65536 and
                 // 0 bytes gives 0.
-                FileInfo.AllocationSize = (FileInfo.FileSize + 32768 - 1) / 32768 * 32768;
+                FileInfo.AllocationSize = (FileInfo.FileSize + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT * ALLOCATION_UNIT;
                 var tempFileTime = (ulong)DateTime.UtcNow.ToFileTimeUtc();
                 FileInfo.ChangeTime = FileInfo.CreationTime = FileInfo.LastAccessTime = FileInfo.LastWriteTime = tempFileTime;
                 // The index number comes from the path hash, so it is only stable for as long as
@@ -163,7 +163,7 @@ internal partial class VFSOperations
                 FileInfo.FileAttributes = (uint)FileAttributes.Normal;
                 // Предполагаемый размер = максимальный offset + length
                 FileInfo.FileSize = Offset + Length;
-                FileInfo.AllocationSize = (FileInfo.FileSize + 32768 - 1) / 32768 * 32768;
+                FileInfo.AllocationSize = (FileInfo.FileSize + ALLOCATION_UNIT - 1) / ALLOCATION_UNIT * ALLOCATION_UNIT;
                 // DateTime.Now is local time, but ToFileTimeUtc converts it to UTC, so the stamp
                 // is the same instant as UtcNow.
                 var now = (ulong)DateTime.Now.ToFileTimeUtc();
