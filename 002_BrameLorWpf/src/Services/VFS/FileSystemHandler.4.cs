@@ -440,16 +440,16 @@ namespace BrameLor.Wpf.Services.VFS
                     var lockResponseJson = await lockResponse.Content.ReadAsStringAsync();
                     // A JSON "null" body makes the result null, and reading LockId then throws. On
                     // a non-final attempt that sends the lock request again.
-                    var lockResponse2 = JsonSerializer.Deserialize<LockFileResponseDto>(lockResponseJson, GetJsonReadOptions());
+                    var lockResponseDto = JsonSerializer.Deserialize<LockFileResponseDto>(lockResponseJson, GetJsonReadOptions());
                     
-                    OnFileOperationCompleted(FileOperationType.Lock, virtualPath, true, TimeSpan.Zero, null, $"LockId: {lockResponse2.LockId}");
-                    _logger.LogTrace("FileSystemHandler: LockFile успешно выполнен для {VirtualPath}, LockId: {LockId}", virtualPath, lockResponse2.LockId);
+                    OnFileOperationCompleted(FileOperationType.Lock, virtualPath, true, TimeSpan.Zero, null, $"LockId: {lockResponseDto.LockId}");
+                    _logger.LogTrace("FileSystemHandler: LockFile успешно выполнен для {VirtualPath}, LockId: {LockId}", virtualPath, lockResponseDto.LockId);
 
                     // This runs after the lock is reported as successful; a failed invalidation is
                     // only logged and does not affect the result.
                     await InvalidateParentDirectoryContentsAsync(virtualPath);
 
-                    return LockFileResult.Success(lockResponse2.LockId);
+                    return LockFileResult.Success(lockResponseDto.LockId);
                 }
                 catch (Exception transientEx) when (attempt < maxAttempts)
                 {

@@ -518,13 +518,13 @@ public class NetworkDetectionService : INetworkDetectionService
                 
                 // Рассчитываем скорость в Mbps по фактическому размеру полученных данных
                 var actualSizeBytes = content.Length;
-                // The value is bits per second, whatever the variable name says. It is based on
+                // The value is bits per second. It is based on
                 // the bytes actually received, so a server that returns less than the requested
                 // size still yields a consistent rate.
-                var bytesPerSecond = (double)(actualSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
+                var bitsPerSecond = (double)(actualSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
                 // The divisor is 2^20, so "Mbps" here means 1,048,576 bits per second. For
                 // example, 1 MiB in 0.1 s is 83,886,080 bit/s, giving 80 after truncation to int.
-                var mbps = (int)(bytesPerSecond / 1048576); // Конвертируем биты в Mbps
+                var mbps = (int)(bitsPerSecond / 1048576); // Конвертируем биты в Mbps
                 
                 _logger.LogDebug("Скорость загрузки: {Size} байт за {Time:F2} сек = {Speed} Mbps", 
                     actualSizeBytes, stopwatch.Elapsed.TotalSeconds, mbps);
@@ -576,8 +576,8 @@ public class NetworkDetectionService : INetworkDetectionService
             if (response.IsSuccessStatusCode)
             {
                 // Рассчитываем скорость в Mbps
-                var bytesPerSecond = (double)(testSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
-                var mbps = (int)(bytesPerSecond / 1048576); // Конвертируем биты в Mbps
+                var bitsPerSecond = (double)(testSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
+                var mbps = (int)(bitsPerSecond / 1048576); // Конвертируем биты в Mbps
                 
                 _logger.LogDebug("Скорость отправки: {Size} байт за {Time:F2} сек = {Speed} Mbps", 
                     testSizeBytes, stopwatch.Elapsed.TotalSeconds, mbps);

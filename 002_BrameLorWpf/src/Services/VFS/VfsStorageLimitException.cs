@@ -22,9 +22,9 @@ public sealed class VfsStorageLimitException : IOException
     /// <summary>
     /// 413 maps to FileTooLarge and 507 to DiskFull in FromHttp.
     /// </summary>
-    private const int StatusCodes413 = 413;
+    private const int StatusPayloadTooLarge = 413;
 
-    private const int StatusCodes507 = 507;
+    private const int StatusInsufficientStorage = 507;
 
     public VfsStorageLimitKind Kind { get; }
 
@@ -53,11 +53,11 @@ public sealed class VfsStorageLimitException : IOException
         // A message the server put in the body wins over the built-in text in every branch.
         var serverError = ApiErrorJson.TryReadError(responseBody);
 
-        if (statusCode == StatusCodes413)
+        if (statusCode == StatusPayloadTooLarge)
             return new VfsStorageLimitException(VfsStorageLimitKind.FileTooLarge, statusCode,
                 serverError ?? "Файл слишком большой для загрузки на сервер.");
 
-        if (statusCode == StatusCodes507)
+        if (statusCode == StatusInsufficientStorage)
             return new VfsStorageLimitException(VfsStorageLimitKind.DiskFull, statusCode,
                 serverError ?? "На сервере недостаточно места для этого файла.");
 
