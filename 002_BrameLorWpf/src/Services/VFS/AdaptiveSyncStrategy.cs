@@ -143,7 +143,7 @@ namespace BrameLor.Wpf.Services.VFS
                 }
 
                 // T_full = fileSize/bandwidth + latency
-                var tFull = (double)context.FileSize / bandwidthBps + latencySec;
+                var tFull = context.FileSize / bandwidthBps + latencySec;
 
                 // T_delta = T_build(fileSize) + (fileSize * avgPatchRatio)/bandwidth + latency
                 // predictBuildTimeMs возвращает мс, переводим в сек

@@ -621,8 +621,8 @@ namespace BrameLor.Wpf.Services.VFS
                     if (_partialDownloadTrackers.TryRemove(virtualPath, out var finished))
                     {
                         var fileName = Path.GetFileName(virtualPath);
-                        var fileMb = (double)finished.FileSize / (1024.0 * 1024.0);
-                        var fetchedMb = (double)finished.TotalBytes / (1024.0 * 1024.0);
+                        var fileMb = finished.FileSize / (1024.0 * 1024.0);
+                        var fetchedMb = finished.TotalBytes / (1024.0 * 1024.0);
                         _debugConsoleService.AddMessage(DebugMessageCategory.FileDownload,
                             $"⬇ {fileName} — частичная загрузка: {finished.ChunkCount} кусков, {fetchedMb:F1} МБ из {fileMb:F1} МБ (файл не помещается в кэш)");
                     }

@@ -676,7 +676,7 @@ namespace BrameLor.Wpf.Services.VFS
 
             // The subtraction is done in long so a large offset cannot overflow, and the result is
             // at most data.Length, so the cast to int is exact.
-            var take = (int)Math.Min((long)data.Length, fullBuf.Length - offset);
+            var take = (int)Math.Min(data.Length, fullBuf.Length - offset);
             if (take <= 0)
             {
                 return;

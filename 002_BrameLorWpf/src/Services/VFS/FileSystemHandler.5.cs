@@ -631,8 +631,8 @@ public partial class FileSystemHandler : IFileSystemHandler
             var bandwidthEstimate = await _syncStrategy.GetBandwidthBytesPerSecAsync();
             // Both times divide by the same bandwidth, so this comparison reduces to patch size
             // against file size.
-            var tPatch = (double)patchData.Length / bandwidthEstimate;
-            var tFull = (double)data.Length / bandwidthEstimate;
+            var tPatch = patchData.Length / bandwidthEstimate;
+            var tFull = data.Length / bandwidthEstimate;
 
             // Патч невыгоден, если он не быстрее полной передачи или экономит меньше 20%
             if (tPatch >= tFull || patchData.Length >= data.Length * 0.8)
@@ -640,7 +640,7 @@ public partial class FileSystemHandler : IFileSystemHandler
                 _logger.LogDebug(
                     "Патч неэффективен для {Path}: T_transfer_patch={TPatch:F2}с vs T_transfer_full={TFull:F2}с, patchRatio={Ratio:P0}, fallback к FullTransfer",
                     virtualPath, tPatch, tFull,
-                    (double)patchData.Length / (double)data.Length);
+                    (double)patchData.Length / data.Length);
 
                 _debugConsoleService.AddMessage(Models.DebugMessageCategory.DeltaSync,
                     $"{Path.GetFileName(virtualPath)}: патч {patchData.Length:N0}/{data.Length:N0} байт, fallback FullTransfer");

@@ -521,7 +521,7 @@ public class NetworkDetectionService : INetworkDetectionService
                 // The value is bits per second. It is based on
                 // the bytes actually received, so a server that returns less than the requested
                 // size still yields a consistent rate.
-                var bitsPerSecond = (double)(actualSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
+                var bitsPerSecond = (actualSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
                 // The divisor is 2^20, so "Mbps" here means 1,048,576 bits per second. For
                 // example, 1 MiB in 0.1 s is 83,886,080 bit/s, giving 80 after truncation to int.
                 var mbps = (int)(bitsPerSecond / 1048576); // Конвертируем биты в Mbps
@@ -576,7 +576,7 @@ public class NetworkDetectionService : INetworkDetectionService
             if (response.IsSuccessStatusCode)
             {
                 // Рассчитываем скорость в Mbps
-                var bitsPerSecond = (double)(testSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
+                var bitsPerSecond = (testSizeBytes * 8) / stopwatch.Elapsed.TotalSeconds;
                 var mbps = (int)(bitsPerSecond / 1048576); // Конвертируем биты в Mbps
                 
                 _logger.LogDebug("Скорость отправки: {Size} байт за {Time:F2} сек = {Speed} Mbps", 

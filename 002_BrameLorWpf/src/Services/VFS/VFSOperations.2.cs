@@ -69,7 +69,7 @@ namespace BrameLor.Wpf.Services.VFS
                     var nowFileTime = (ulong)SafeToFileTimeUtc(DateTime.UtcNow);
                     FileInfo = new FspFileInfo
                     {
-                        FileAttributes = FileAttributes != 0 ? (UInt32)FileAttributes : (uint)System.IO.FileAttributes.Normal,
+                        FileAttributes = FileAttributes != 0 ? FileAttributes : (uint)System.IO.FileAttributes.Normal,
                         CreationTime = nowFileTime,
                         LastAccessTime = nowFileTime,
                         LastWriteTime = nowFileTime,

@@ -272,7 +272,7 @@ namespace BrameLor.Wpf.Services.VFS
                     if (Offset < (ulong)cachedData.Length)
                     {
                         var available = (ulong)cachedData.Length - Offset;
-                        var toRead = (int)Math.Min((ulong)Length, available);
+                        var toRead = (int)Math.Min(Length, available);
                 
                         if (toRead > 0)
                         {
@@ -374,7 +374,7 @@ namespace BrameLor.Wpf.Services.VFS
 
                 // The count is capped at Length, in case the server returns more than was asked
                 // for.
-                BytesTransferred = (uint)Math.Min((long)fileData.Length, (long)Length);
+                BytesTransferred = (uint)Math.Min((long)fileData.Length, Length);
                 Marshal.Copy(fileData, 0, Buffer, (int)BytesTransferred);
 
                 _logger.LogDebug("Read completed: {BytesTransferred} bytes", BytesTransferred);

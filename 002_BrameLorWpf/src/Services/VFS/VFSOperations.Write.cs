@@ -58,7 +58,7 @@ internal partial class VFSOperations
                 }
 
                 // Вычисляем требуемый размер
-                var endOffset = (long)Offset + (long)Length;
+                var endOffset = (long)Offset + Length;
                 dataBuffer.EnsureCapacity(endOffset);
 
                 // Копируем данные из буфера WinFsp в динамический буфер
@@ -128,12 +128,12 @@ internal partial class VFSOperations
             }
 
             // Проверка лимита размера загрузки
-            if (IsOverUploadLimit((long)Offset + (long)Length))
+            if (IsOverUploadLimit((long)Offset + Length))
             {
                 _logger.LogWarning(
                     "Write: {Path} offset+len={End:N0} > лимит {Max:N0} → STATUS_FILE_TOO_LARGE",
                     context.FileName,
-                    (long)Offset + (long)Length,
+                    (long)Offset + Length,
                     _fileSystemHandler.MaxUploadFileSizeBytes);
                 BytesTransferred = 0;
                 FileInfo = new Fsp.Interop.FileInfo();
