@@ -1612,8 +1612,7 @@ public class HierarchicalCacheService : IHierarchicalCacheService, IDisposable
             return string.Empty;
         // Different spellings of one folder map to one key. For example, " \Archive\New\ " becomes
         // "archive/new". Keys are case-insensitive because of the lower-casing.
-        var normalized = virtualPath.Trim().Replace('\\', '/').TrimStart('/').TrimEnd('/').ToLowerInvariant();
-        return normalized;
+        return virtualPath.Trim().Replace('\\', '/').TrimStart('/').TrimEnd('/').ToLowerInvariant();
     }
 
     private static string GenerateCacheKeyForMetadata(string virtualPath)
