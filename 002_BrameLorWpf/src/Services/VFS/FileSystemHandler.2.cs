@@ -32,8 +32,8 @@ namespace BrameLor.Wpf.Services.VFS
                 // The path is escaped because it goes into a query string and may contain
                 // characters such as '&', '?' or spaces.
                 string escapedPath = Uri.EscapeDataString(virtualPath);
-                // P3-5: Use "tree" — контроллер имеет [Route("tree")]
-                // P3-3: Use "path" — контроллер принимает параметр path
+                // Use "tree" — контроллер имеет [Route("tree")]
+                // Use "path" — контроллер принимает параметр path
                 string relativeUrl = $"{_vfsApiBaseUrl}/tree?path={escapedPath}";
 
                 var response = await _httpClient.GetAsync(relativeUrl);
@@ -67,7 +67,7 @@ namespace BrameLor.Wpf.Services.VFS
                 var jsonString = await response.Content.ReadAsStringAsync();
                 _logger.LogTrace("📥 JSON ответ от API (длина {Length} символов)", jsonString.Length);
 
-                // P3-6: Используем DirectoryTreeDto — типизированный класс вместо анонимного типа
+                // Используем DirectoryTreeDto — типизированный класс вместо анонимного типа
                 // FileMetadataDto каждого файла/папки
                 DirectoryTreeDto? responseData = null;
                 // A malformed body is logged and yields an empty listing instead of throwing, in
@@ -83,7 +83,7 @@ namespace BrameLor.Wpf.Services.VFS
                     return Enumerable.Empty<VirtualFileInfo>();
                 }
 
-                // P3-6: Объединяем Files + Folders из типизированного DTO.
+                // Объединяем Files + Folders из типизированного DTO.
                 var dtos = new List<FileMetadataDto>();
                 // Files and Folders are merged into one list. Items is used only when both are
                 // absent or empty, so a response that fills both forms is not counted twice.
@@ -227,7 +227,7 @@ namespace BrameLor.Wpf.Services.VFS
             // Затем: проверяем кэш → если пусто, скачиваем → сохраняем.
             // Дедупликация загрузок: одновременное чтение одного файла
             // (ONLYOFFICE + Jellyfin) → только один запрос к серверу.
-            // P3 fix: Use await (not .AsTask().Result) to prevent thread pool starvation
+            // Use await (not .AsTask().Result) to prevent thread pool starvation
             var fileId = await GetFileIdFromPathAsync(virtualPath);
 
             if (fileId.HasValue)
@@ -264,7 +264,7 @@ namespace BrameLor.Wpf.Services.VFS
             // Загружаем весь файл одним запросом (без Range).
             // Все последующие чтения будут через cache (HIT) после первого кэширования.
             //
-            // ДЕДУПЛИКАЦИЯ — параллельные open одного файла skip
+            // ДЕДУПЛИКАЦИЯ — параллельные open одного файла skip
             _logger.LogInformation(
                 "[HTTP] Загружаем целиком {VirtualPath} ({Size} байт) — cache miss, файл помещается в кэш",
                 virtualPath, fileSize);
@@ -294,7 +294,7 @@ namespace BrameLor.Wpf.Services.VFS
             }
             else
             {
-                // FIX 1.1: Дедупликация по пути — параллельные запросы одного файла
+                // Дедупликация по пути — параллельные запросы одного файла
                 var task = _inFlightDownloadsByPath.GetOrAdd(virtualPath, _ =>
                     DownloadFileRangeFromServerAsync(virtualPath, 0, null));
 
@@ -348,7 +348,7 @@ namespace BrameLor.Wpf.Services.VFS
 
             if (data != null)
             {
-                // FIX v4: НЕ кешируем файлы размером 0 байт. DownloadFileRangeFromServerAsync
+                // НЕ кешируем файлы размером 0 байт. DownloadFileRangeFromServerAsync
                 // возвращает new byte[0] при HTTP 416 (STATUS_END_OF_FILE) — кеширование
                 // такого результата заставило бы читать пустой кеш вместо повторного запроса.
                 if (data.Length == 0)
@@ -510,7 +510,7 @@ namespace BrameLor.Wpf.Services.VFS
         private async Task<byte[]?> ReadUncacheableFileRangeAsync(
             string virtualPath, long offset, int length, long fileSize, long versionStamp, Stopwatch stopwatch)
         {
-            // PageRangeCache — вместо загрузки ВСЕГО файла на каждый чанк
+            // PageRangeCache — вместо загрузки ВСЕГО файла на каждый чанк
             // загружаем только страницу, содержащую запрошенный диапазон.
             long pageStart = _pagedRangeCache.GetPageStart(offset);
             int pageLength = _pagedRangeCache.GetPageLength(pageStart, fileSize);

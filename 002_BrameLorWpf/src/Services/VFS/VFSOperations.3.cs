@@ -422,7 +422,7 @@ namespace BrameLor.Wpf.Services.VFS
 
                 writeBuffer.LastWriteTime = DateTime.UtcNow;
 
-                // ✅ BUFFER COLLISION FIX: проверяем нужен ли flush буфера
+                // ✅ проверяем нужен ли flush буфера
                 //
                 // Условия для flush:
                 // 1. Seek-back: новый offset < buffer.Offset — flush и создаём новый буфер

@@ -53,7 +53,7 @@ namespace BrameLor.Wpf.Services.VFS
                 _logger.LogInformation("🔄 Rename: {FileName} -> {NewFileName}, ReplaceIfExists: {ReplaceIfExists}", 
                     FileName, NewFileName, ReplaceIfExists);
 
-                // SCENARIO 1 FIX: КРИТИЧНО - инвалидируем кэш ОБОИХ путей (исходного И целевого) ДО любых операций
+                // КРИТИЧНО - инвалидируем кэш ОБОИХ путей (исходного И целевого) ДО любых операций
                 // Это гарантирует, что Explorer получит свежие данные при переименовании
                 _l0MetadataCache.TryRemove(FileName, out _);
                 _l0MetadataCache.TryRemove(NewFileName, out _);
@@ -456,7 +456,7 @@ namespace BrameLor.Wpf.Services.VFS
                     _logger.LogInformation("✅ Rename: Успешно переименован {ItemType} {FileName} -> {NewFileName}",
                         isDirectory ? "папка" : "файл", FileName, NewFileName);
 
-                    // SCENARIO 2 FIX: Обновляем тикет state, in-flight state и writeback тикет под новыми путями
+                    // Обновляем тикет state, in-flight state и writeback тикет под новыми путями
                     // Это сохраняет прогресс upload/download при переименовании и предотвращает повторную загрузку
                     RebindPathState(FileName, NewFileName, isDirectory);
                     _fileSystemHandler.RebindPathState(FileName, NewFileName, isDirectory);
@@ -485,7 +485,7 @@ namespace BrameLor.Wpf.Services.VFS
                         _fileIdToPath[file.FileId.Value] = NewFileName;
                     }
 
-                    // SCENARIO 2 FIX: Уведомляем Windows Explorer об изменении для наблюдаемого
+                    // Уведомляем Windows Explorer об изменении для наблюдаемого
                     // родительского каталога, а не только прямых системных элементов VFS.
                     try
                     {
@@ -573,7 +573,7 @@ namespace BrameLor.Wpf.Services.VFS
         }
 
         /// <summary>
-        /// FIX: Полный rebind операционных состояний после успешного rename на сервере.
+        /// Полный rebind операционных состояний после успешного rename на сервере.
         /// FileContext.FileName (по значению), _writeBuffers, _localFileData, _localFileMetadata,
         /// _cadDeferredUnlockCts — каждый должен перейти на новый path, иначе после rename
         /// наступает рассинхронизация: кэш отдаёт старые размеры, write-back льёт в

@@ -10,7 +10,7 @@ using Fsp.Interop;
 namespace BrameLor.Wpf.Services.VFS
 {
     /// <summary>
-    /// 🎯 WinFSP операции - ГИБРИДНАЯ система v7.0 (метрики + логирование)
+    /// 🎯 WinFSP операции - ГИБРИДНАЯ система (метрики + логирование)
     /// </summary>
     internal partial class VFSOperations : FileSystemBase, IDisposable
     {
@@ -487,7 +487,7 @@ namespace BrameLor.Wpf.Services.VFS
         }
 
         /// <summary>
-        /// КРИТИЧНОЕ ИСПРАВЛЕНИЕ ДЛЯ MICROSOFT WORD:
+        /// Для Microsoft Word:
         /// Уведомляет Windows Shell об изменении файла/папки для обновления Explorer
         /// </summary>
         private void NotifyOfChange(NotifyAction action, string fileName, bool directoryListingChanged = false)
@@ -730,7 +730,7 @@ namespace BrameLor.Wpf.Services.VFS
         }
 
         /// <summary>
-        /// 🔥 v2.0: Освободить место в кэше чтения, удалив старые файлы до требуемого размера
+        /// 🔥 Освободить место в кэше чтения, удалив старые файлы до требуемого размера
         /// Использует LRU (Least Recently Used) - удаляем самые старые
         /// </summary>
         private void EnsureReadCacheCapacity(long requiredSize)
