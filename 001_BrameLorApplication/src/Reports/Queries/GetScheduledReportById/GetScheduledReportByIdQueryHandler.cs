@@ -17,10 +17,10 @@ public class GetScheduledReportByIdQueryHandler : IRequestHandler<GetScheduledRe
 
     public GetScheduledReportByIdQueryHandler(
         IApplicationDbContext context,
-        ILogger<GetScheduledReportByIdQueryHandler> _logger)
+        ILogger<GetScheduledReportByIdQueryHandler> logger)
     {
         _context = context;
-        this._logger = _logger;
+        _logger = logger;
     }
 
     public async Task<ScheduledReportDto> Handle(

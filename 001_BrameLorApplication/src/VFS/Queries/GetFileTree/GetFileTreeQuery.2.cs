@@ -49,7 +49,7 @@ public class GetFileTreeQueryHandler : IRequestHandler<GetFileTreeQuery, GetFile
         IFilePermissionService filePermissionService,
         IProjectAuthorizationService projectAuthorizationService,
         ICurrentUserService currentUserService,
-        ILogger<GetFileTreeQueryHandler> _logger,
+        ILogger<GetFileTreeQueryHandler> logger,
         IL3CacheService l3CacheService)
     {
         _virtualFolderRepository = virtualFolderRepository;
@@ -57,7 +57,7 @@ public class GetFileTreeQueryHandler : IRequestHandler<GetFileTreeQuery, GetFile
         _filePermissionService = filePermissionService;
         _projectAuthorizationService = projectAuthorizationService;
         _currentUserService = currentUserService;
-        this._logger = _logger;
+        _logger = logger;
         _l3CacheService = l3CacheService;
     }
 
