@@ -122,7 +122,7 @@ public class TaskListViewModel : ViewModelBase
         _unreadCountersCoordinator.RequestRefresh(taskId);
     }
 
-    private void RefreshUnreadCountersForTaskAsync(Guid taskId)
+    private void RefreshUnreadCountersForTask(Guid taskId)
     {
         _unreadCountersCoordinator.RequestRefresh(taskId);
     }
@@ -163,7 +163,7 @@ public class TaskListViewModel : ViewModelBase
             _projectNames.GetValueOrDefault(createdTask.ProjectId, "—"));
         Tasks.Insert(0, new TaskBoardCardModel(display));
         OnPropertyChanged(nameof(HasNoTasks));
-        RefreshUnreadCountersForTaskAsync(createdTask.Id);
+        RefreshUnreadCountersForTask(createdTask.Id);
     }
 
     private void OnTaskUpdated(TaskDto updatedTask)
@@ -192,7 +192,7 @@ public class TaskListViewModel : ViewModelBase
         };
 
         Tasks[index] = updatedCard;
-        RefreshUnreadCountersForTaskAsync(updatedTask.Id);
+        RefreshUnreadCountersForTask(updatedTask.Id);
     }
 
     private async Task OpenTaskDetailAsync(TaskDisplayModel? taskDisplayModel)
