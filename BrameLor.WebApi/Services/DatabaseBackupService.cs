@@ -74,7 +74,7 @@ public class DatabaseBackupService : IDatabaseBackupService
         {
             var path = Path.Combine(_folder, fileName);
             await RunToolAsync("pg_dump", ["--format=custom", $"--exclude-schema={HangfireSchema}", "--file", path, .. ConnectionArguments()]);
-            return (new FileInfo(path).Length, (string?)null);
+            return (new FileInfo(path).Length, null);
         }, cancellationToken);
         return ToBackupDto(job);
     }
@@ -107,7 +107,7 @@ public class DatabaseBackupService : IDatabaseBackupService
         var job = await StartAsync("restore", Path.GetFileName(path), async () =>
         {
             await RunToolAsync("pg_restore", ["--clean", "--if-exists", "--no-owner", "--no-privileges", "--single-transaction", .. ConnectionArguments(), path]);
-            return (new FileInfo(path).Length, (string?)null);
+            return (new FileInfo(path).Length, null);
         }, cancellationToken);
         var dto = ToBackupDto(job);
         return new DatabaseRestoreJobDto(dto.JobId, dto.Phase, dto.ProgressPercent, dto.EstimatedTotalSec, dto.Status, dto.Message, dto.StartedUtc, dto.UpdatedUtc);

@@ -98,7 +98,7 @@ public sealed class DeviceOnlineSystemInfoReporter : IDeviceOnlineSystemInfoRepo
         try
         {
             // TickCount64 is milliseconds since system start, so 5,400,000 ms gives 90 minutes.
-            uptimeMinutes = (long)(Environment.TickCount64 / 60000L);
+            uptimeMinutes = Environment.TickCount64 / 60000L;
         }
         catch
         {
@@ -134,7 +134,7 @@ public sealed class DeviceOnlineSystemInfoReporter : IDeviceOnlineSystemInfoRepo
             var l2 = _configuration.GetValue<int>("VFS:Cache:L2LocalCacheSizeMB", 2048);
             // This is the configured cache capacity, for example 256 + 2048 = 2304 MB by default,
             // not the measured usage.
-            cacheSizeMb = (long)l1 + (long)l2;
+            cacheSizeMb = (long)l1 + l2;
         }
         catch
         {

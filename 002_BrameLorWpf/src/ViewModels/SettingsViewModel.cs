@@ -746,9 +746,9 @@ public sealed class SettingsViewModel : ViewModelBase, IDisposable
             var usedBytes = stats.L1Memory.SizeBytes + stats.L2Local.SizeBytes;
             var l1Mb = _configuration.GetValue("VFS:Cache:L1MemoryCacheSizeMB", 256);
             var l2Mb = _configuration.GetValue("VFS:Cache:L2LocalCacheSizeMB", 2048);
-            // Cast to long before the multiplication so that large MB settings cannot overflow
-            // int.
-            var totalBytes = (long)(l1Mb + l2Mb) * 1024L * 1024L;
+            // The 1024L factors make the multiplication long, so that large MB settings cannot
+            // overflow int.
+            var totalBytes = (l1Mb + l2Mb) * 1024L * 1024L;
             CacheFillPercent = totalBytes > 0
                 ? (int)Math.Clamp(Math.Round(usedBytes / (double)totalBytes * 100), 0, 100)
                 : 0;

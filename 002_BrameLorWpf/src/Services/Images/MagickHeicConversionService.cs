@@ -174,7 +174,7 @@ public class MagickHeicConversionService : IHeicConversionService
                 // Перед записью в JPEG приводим цветовое пространство к sRGB.
                 image.ColorSpace = global::ImageMagick.ColorSpace.sRGB;
                 image.Format = global::ImageMagick.MagickFormat.Jpeg;
-                image.Quality = (uint)JpegQuality;
+                image.Quality = JpegQuality;
                 image.Write(jpgPath);
             }
 

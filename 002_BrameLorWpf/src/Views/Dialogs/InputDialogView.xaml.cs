@@ -35,7 +35,7 @@ namespace BrameLor.Wpf.Views.Dialogs
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
         {
-            DialogHost.Close("RootDialog", (object?)null);
+            DialogHost.Close("RootDialog", null);
         }
 
         /// <summary>

@@ -156,7 +156,7 @@ namespace BrameLor.Wpf.Views.Mail
             // A launch failure is swallowed so a bad link cannot break the mail view.
             try
             {
-                SafeProcessLaunch.Start(uri, (string?)null);
+                SafeProcessLaunch.Start(uri, null);
             }
             catch { /* best-effort */ }
         }

@@ -230,7 +230,7 @@ public class GenerateReportCommandHandler : IRequestHandler<GenerateReportComman
             InProgressTasks = p.Tasks?.Count(t => t.Status?.Name == "В работе") ?? 0,
             TeamSize = p.Members?.Count ?? 0,
             Progress = p.Tasks?.Any() == true 
-                ? (double)p.Tasks.Count(t => t.Status?.Name == TaskStatusNames.Completed) / (double)p.Tasks.Count * 100 
+                ? (double)p.Tasks.Count(t => t.Status?.Name == TaskStatusNames.Completed) / p.Tasks.Count * 100 
                 : 0,
             CreatedAt = p.CreatedAt.ToString("yyyy-MM-dd HH:mm:ss")
         }).ToList();
