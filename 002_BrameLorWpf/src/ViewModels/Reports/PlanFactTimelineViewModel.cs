@@ -507,8 +507,7 @@ public sealed class PlanFactTimelineViewModel : ViewModelBase
             return char.ToUpperInvariant(shortMonth[0]) + (shortMonth.Length > 1 ? shortMonth[1..] : "");
         }
 
-        var fullMonth = culture.TextInfo.ToTitleCase(date.ToString("MMMM", culture));
-        return fullMonth;
+        return culture.TextInfo.ToTitleCase(date.ToString("MMMM", culture));
     }
 
     private void BuildDayHeaders(DateTime minDate, int cellCount)

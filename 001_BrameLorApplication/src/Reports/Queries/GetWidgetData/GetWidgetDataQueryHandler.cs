@@ -117,12 +117,11 @@ public class GetWidgetDataQueryHandler(
         var labels = taskStatusData.Select(x => x.status).ToList();
         var data = taskStatusData.Select(x => x.count).ToList();
 
-        var conv = new
+        return new
         {
             labels,
             data
         };
-        return conv;
     }
 
     private async Task<object> GeneratePieChartWidgetDataAsync(WidgetConfig config, long userId, CancellationToken cancellationToken)
