@@ -7,6 +7,7 @@ using MediatR;
 using Microsoft.EntityFrameworkCore;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Dashboard.Common;
+using BrameLor.Application.Tasks.Common;
 
 namespace BrameLor.Application.Dashboard.Queries;
 
@@ -47,10 +48,10 @@ public class GetProjectOverviewQueryHandler : IRequestHandler<GetProjectOverview
         // Stages are matched by exact status name, so a renamed status, or a task in any other
         // status, counts in total but in no bucket. The four percentages can then sum to less than
         // 100.
-        int todoCount = counts.FirstOrDefault(sc => sc.StatusName == "Новая")?.Count ?? 0;
-        int inProgressCount = counts.FirstOrDefault(sc => sc.StatusName == "В работе")?.Count ?? 0;
-        int reviewCount = counts.FirstOrDefault(sc => sc.StatusName == "На проверке")?.Count ?? 0;
-        int doneCount = counts.FirstOrDefault(sc => sc.StatusName == "Завершена")?.Count ?? 0;
+        int todoCount = counts.FirstOrDefault(sc => sc.StatusName == TaskStatusNames.New)?.Count ?? 0;
+        int inProgressCount = counts.FirstOrDefault(sc => sc.StatusName == TaskStatusNames.InProgress)?.Count ?? 0;
+        int reviewCount = counts.FirstOrDefault(sc => sc.StatusName == TaskStatusNames.OnReview)?.Count ?? 0;
+        int doneCount = counts.FirstOrDefault(sc => sc.StatusName == TaskStatusNames.Completed)?.Count ?? 0;
 
         // Percentages are rounded to two places: 1 of 3 tasks gives 33.33.
         return new ProjectOverviewDto() {

@@ -1,6 +1,7 @@
 using MediatR;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Dashboard.Common;
+using BrameLor.Application.Tasks.Common;
 using Microsoft.EntityFrameworkCore;
 
 namespace BrameLor.Application.Dashboard.Queries;
@@ -21,9 +22,9 @@ public class GetTasksSummaryQueryHandler : IRequestHandler<GetTasksSummaryQuery,
         var tasks = _context.Tasks.AsNoTracking()
             .Where(t => t.ProjectId == request.ProjectId);
 
-        int toDoCount = await tasks.CountAsync(t => t.Status.Name == "Новая", cancellationToken);
-        int inProgressCount = await tasks.CountAsync(t => t.Status.Name == "В работе", cancellationToken);
-        int reviewCount = await tasks.CountAsync(t => t.Status.Name == "На проверке", cancellationToken);
+        int toDoCount = await tasks.CountAsync(t => t.Status.Name == TaskStatusNames.New, cancellationToken);
+        int inProgressCount = await tasks.CountAsync(t => t.Status.Name == TaskStatusNames.InProgress, cancellationToken);
+        int reviewCount = await tasks.CountAsync(t => t.Status.Name == TaskStatusNames.OnReview, cancellationToken);
 
         return new TasksSummaryDto(toDoCount, inProgressCount, reviewCount);
     }

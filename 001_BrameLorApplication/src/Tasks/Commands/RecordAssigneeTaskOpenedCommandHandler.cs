@@ -83,7 +83,7 @@ public class RecordAssigneeTaskOpenedCommandHandler
         // "Новая", the workflow runs again even though StartedAt is set, so the task can still
         // move out of the initial status. A StatusId missing from the map gives null, which counts
         // as "not Новая".
-        if (assignee.StartedAt.HasValue && oldStatus != "Новая")
+        if (assignee.StartedAt.HasValue && oldStatus != TaskStatusNames.New)
         {
             return await TaskDtoMapper.MapAsync(
                 _context,

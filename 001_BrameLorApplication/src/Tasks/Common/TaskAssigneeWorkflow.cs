@@ -26,7 +26,7 @@ public static class TaskAssigneeWorkflow
 
         var map = await statusLookup.GetMapAsync(cancellationToken);
         var current = map.GetValueOrDefault(task.StatusId);
-        if (current == "Новая" && map.TryGetValueByName("В работе", out var inProgressId))
+        if (current == TaskStatusNames.New && map.TryGetValueByName(TaskStatusNames.InProgress, out var inProgressId))
         {
             task.StatusId = inProgressId;
             return new WorkflowResult(true, oldStatusId, task.StatusId);
@@ -105,15 +105,15 @@ public static class TaskAssigneeWorkflow
         if (allCompleted &&
             !string.IsNullOrWhiteSpace(currentName) &&
             TaskStatusNames.AutoPromoteToOnReviewFromStatuses.Contains(currentName) &&
-            map.TryGetValueByName("На проверке", out var onReviewId))
+            map.TryGetValueByName(TaskStatusNames.OnReview, out var onReviewId))
         {
             task.StatusId = onReviewId;
             return;
         }
 
         if (!allCompleted &&
-            currentName == "На проверке" &&
-            map.TryGetValueByName("В работе", out var inProgressId))
+            currentName == TaskStatusNames.OnReview &&
+            map.TryGetValueByName(TaskStatusNames.InProgress, out var inProgressId))
             task.StatusId = inProgressId;
     }
 

@@ -227,7 +227,7 @@ public class GenerateReportCommandHandler : IRequestHandler<GenerateReportComman
             Name = p.Name,
             TotalTasks = p.Tasks?.Count ?? 0,
             CompletedTasks = p.Tasks?.Count(t => t.Status?.Name == TaskStatusNames.Completed) ?? 0,
-            InProgressTasks = p.Tasks?.Count(t => t.Status?.Name == "В работе") ?? 0,
+            InProgressTasks = p.Tasks?.Count(t => t.Status?.Name == TaskStatusNames.InProgress) ?? 0,
             TeamSize = p.Members?.Count ?? 0,
             Progress = p.Tasks?.Any() == true 
                 ? (double)p.Tasks.Count(t => t.Status?.Name == TaskStatusNames.Completed) / p.Tasks.Count * 100 
