@@ -268,7 +268,7 @@ public partial class App : System.Windows.Application
             throw new InvalidOperationException("ApiSettings:BaseUrl не найден в конфигурации приложения. Проверьте appsettings.json.");
         }
 
-        // Chat-Attachments-6 (Ф6): настройки чата из конфигурации `Chat` в appsettings.json.
+        // Настройки чата из конфигурации `Chat` в appsettings.json.
         services.Configure<BrameLor.Application.Communication.Configuration.ChatSettings>(
             Configuration!.GetSection("Chat"));
 
@@ -280,7 +280,7 @@ public partial class App : System.Windows.Application
         services.Configure<BrameLor.Wpf.Configuration.TimeTrackingSettings>(
             Configuration!.GetSection("TimeTracking"));
 
-        // FileUpload-2: настройки загрузки файлов из конфигурации `FileUpload`.
+        // Настройки загрузки файлов из конфигурации `FileUpload`.
         services.Configure<BrameLor.Wpf.Configuration.FileUploadSettings>(
             Configuration!.GetSection("FileUpload"));
 
@@ -292,7 +292,7 @@ public partial class App : System.Windows.Application
         services.Configure<BrameLor.Wpf.Configuration.UiSettings>(
             Configuration!.GetSection("Ui"));
 
-        // PR-7: писатель пользовательского файла настроек.
+        // Писатель пользовательского файла настроек.
         services.AddSingleton<Services.IUserConfigWriter, Services.UserConfigWriter>();
 
         // Сервисы
@@ -301,7 +301,7 @@ public partial class App : System.Windows.Application
         // Извлечение текста из документов.
         services.AddSingleton<Services.IDocumentTextExtractor, Services.DocumentTextExtractor>();
 
-        // E-3 + H-7: Защищённое хранилище (DPAPI) и SessionGate
+        // Защищённое хранилище (DPAPI) и SessionGate
         services.AddSingleton<Services.ISecureStorageService, Services.DpapiSecureStorageService>();
         services.AddSingleton<Services.ISessionGate, Services.SessionGate>();
         services.AddSingleton<Services.ITokenService, Services.TokenService>();
@@ -339,7 +339,7 @@ public partial class App : System.Windows.Application
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // Tasks-4 / Tasks-9: задачи.
+        // Задачи.
         services.AddHttpClient<Services.ITaskService, Services.TaskService>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
@@ -350,38 +350,38 @@ public partial class App : System.Windows.Application
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // Tasks-1: Чек-листы задач.
+        // Чек-листы задач.
         services.AddHttpClient<Services.IChecklistService, Services.ChecklistService>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // Reports-1: модуль «Аналитика» и отчёты.
+        // Модуль «Аналитика» и отчёты.
         services.AddHttpClient<Services.Reports.IReportsService, Services.Reports.ReportsService>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // Reports-2: дашборды.
+        // Дашборды.
         services.AddHttpClient<Services.Reports.IDashboardsService, Services.Reports.DashboardsService>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // Finance-1: финансовый модуль проекта.
+        // Финансовый модуль проекта.
         services.AddHttpClient<Services.Finance.IFinanceService, Services.Finance.FinanceService>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // SK-1: UI-сервис диалогов — единая точка показа окон подтверждения/предупреждения/ошибки.
+        // UI-сервис диалогов — единая точка показа окон подтверждения/предупреждения/ошибки.
         services.AddSingleton<Services.IDialogService, Services.DialogService>();
 
         services.AddHttpClient<Services.ILookupService, Services.LookupService>(client =>
         {
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
-        // DataReload-7: кеш справочников; инвалидация при открытии и закрытии сессии.
+        // Кеш справочников; инвалидация при открытии и закрытии сессии.
         services.AddSingleton<Services.ILookupCache>(sp =>
         {
             // The cache is created inside the factory so it can subscribe to both session events
@@ -392,7 +392,7 @@ public partial class App : System.Windows.Application
             session.SessionOpened += cache.Invalidate;
             return cache;
         });
-        // DataReload-8: фабрика ITaskService с отложенным разрешением.
+        // Фабрика ITaskService с отложенным разрешением.
         services.AddSingleton<Func<Services.ITaskService>>(sp =>
             () => sp.GetRequiredService<Services.ITaskService>());
 
@@ -406,7 +406,7 @@ public partial class App : System.Windows.Application
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // AppBuild-2: превью и сравнение файлов.
+        // Превью и сравнение файлов.
         services.AddSingleton<Services.IFilePreviewService, Services.FilePreviewService>();
         services.AddSingleton<Services.IFileDiffService, Services.FileDiffService>();
         services.AddSingleton<Services.Signatures.ISignatureMergeService, Services.Signatures.BouncyCastleSignatureMergeService>();
@@ -424,10 +424,10 @@ public partial class App : System.Windows.Application
         // UI-диспетчер для маршалинга в UI-поток.
         services.AddSingleton<Services.IUiDispatcher, Services.WpfUiDispatcher>();
 
-        // GlobalChat-8: координатор счётчиков непрочитанных.
+        // Координатор счётчиков непрочитанных.
         services.AddSingleton<Services.Tasks.IUnreadCountersCoordinator, Services.Tasks.UnreadCountersCoordinator>();
 
-        // GlobalChat-9: realtime-канал доставки событий на все клиенты.
+        // Realtime-канал доставки событий на все клиенты.
         services.AddSingleton<Services.SignalR.SignalRService>();
 
         // Short 20 s timeouts are set for the system-info and bug-report clients. Time tracking
@@ -467,7 +467,7 @@ public partial class App : System.Windows.Application
             client.Timeout = TimeSpan.FromMinutes(2);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // Time Tracking C-3: синхронизация логов таймтрекинга.
+        // Time Tracking: синхронизация логов таймтрекинга.
         services.AddSingleton<Services.TimeTracking.ITimeLogSyncService, Services.TimeTracking.TimeLogSyncService>();
 
         // In-memory кеш.
@@ -476,11 +476,11 @@ public partial class App : System.Windows.Application
         // Time Tracking: определение файла/задачи по заголовку окна.
         services.AddSingleton<Services.TimeTracking.WindowTitleFileNameParser>();
         services.AddSingleton<Services.TimeTracking.ITaskWeakFileAssociationTracker, Services.TimeTracking.TaskWeakFileAssociationTracker>();
-        // Time Tracking UTA-5: трекер активности пользователя по задачам.
+        // Time Tracking: трекер активности пользователя по задачам.
         services.AddSingleton<Services.TimeTracking.IUserTaskActivityTracker, Services.TimeTracking.UserTaskActivityTracker>();
-        // Time Tracking UTA-8: трекер файловой активности во VFS.
+        // Time Tracking: трекер файловой активности во VFS.
         services.AddSingleton<Services.TimeTracking.IVfsFileActivityTracker, Services.TimeTracking.VfsFileActivityTracker>();
-        // Time Tracking UTA-8: определение проекта для VFS.
+        // Time Tracking: определение проекта для VFS.
         services.AddSingleton<Services.TimeTracking.IVfsProjectResolver, Services.TimeTracking.VfsProjectResolver>();
         // Time Tracking weak-file: кеш имя файла -> список задач.
         services.AddSingleton<Services.TimeTracking.IFileNameTaskLookupCache, Services.TimeTracking.FileNameTaskLookupCache>();
@@ -491,9 +491,9 @@ public partial class App : System.Windows.Application
         services.AddSingleton<Services.TimeTracking.TaskFileLookupCacheSyncService>();
         services.AddSingleton<Services.TimeTracking.ITaskFileChangeNotifier>(sp =>
             sp.GetRequiredService<Services.TimeTracking.TaskFileLookupCacheSyncService>());
-        // Time Tracking A-4: назначение времени на задачи.
+        // Time Tracking: назначение времени на задачи.
         services.AddSingleton<Services.TimeTracking.ITaskTimeAssignmentService, Services.TimeTracking.TaskTimeAssignmentService>();
-        // Time Tracking R-3: определение активной задачи.
+        // Time Tracking: определение активной задачи.
         services.AddSingleton<Services.TimeTracking.IActiveTaskResolver, Services.TimeTracking.ActiveTaskResolver>();
         // Фоновый сервис таймтрекинга.
         services.AddHostedService<Services.TimeTracking.TimeTrackingBackgroundService>();
@@ -512,7 +512,7 @@ public partial class App : System.Windows.Application
                     CompactionPercentage = 0.25,
                 }));
 
-        // VFS-NEXT-20: HttpClient для INetworkDetectionService.
+        // HttpClient для INetworkDetectionService.
         services.AddHttpClient("NetworkDetection", client =>
         {
             // This named client has no authentication handler. NetworkDetectionService receives
@@ -540,7 +540,7 @@ public partial class App : System.Windows.Application
         // Регистрация локального кеша.
         services.AddSingleton<Services.VFS.ILocalFileCache, Services.VFS.LocalFileCache>();
 
-        // Регистрация иерархического кэша (Sprint 7 - Фаза 1)
+        // Регистрация иерархического кэша
         services.AddSingleton<Services.VFS.IHierarchicalCacheService, Services.VFS.HierarchicalCacheService>();
 
         // ProjectSnapshot: кеш снимков проекта.
@@ -601,7 +601,7 @@ public partial class App : System.Windows.Application
         // registrations have the same lifetime, so resolving either gives the same behaviour.
         services.AddTransient<ViewModels.Tasks.AddTaskViewModel>();
         services.AddTransient<ViewModels.TasksViewModel>();
-        // GlobalLastEvent-14: singleton — общий для списка и доски задач.
+        // Singleton — общий для списка и доски задач.
         services.AddSingleton<ViewModels.Tasks.TasksFiltersViewModel>();
         services.AddTransient<ViewModels.Tasks.TaskListViewModel>();
         services.AddTransient<ViewModels.Tasks.TaskGanttViewModel>();
@@ -635,11 +635,11 @@ public partial class App : System.Windows.Application
         services.AddSingleton<ViewModels.MobileAppLinkViewModel>();
         services.AddTransient<ViewModels.TaskCommentsViewModel>();
         services.AddSingleton<Func<ViewModels.TaskCommentsViewModel>>(sp => () => sp.GetRequiredService<ViewModels.TaskCommentsViewModel>());
-        // Tasks-1: чек-листы задач.
+        // Чек-листы задач.
         services.AddTransient<ViewModels.Tasks.TaskChecklistsViewModel>();
         services.AddSingleton<Func<ViewModels.Tasks.TaskChecklistsViewModel>>(sp =>
             () => sp.GetRequiredService<ViewModels.Tasks.TaskChecklistsViewModel>());
-        // Reports-1: модуль «Аналитика».
+        // Модуль «Аналитика».
         services.AddTransient<ViewModels.Reports.AnalyticsViewModel>();
         services.AddTransient<ViewModels.Reports.DashboardsViewModel>();
         services.AddTransient<ViewModels.Reports.ReportTemplatesViewModel>();
@@ -647,7 +647,7 @@ public partial class App : System.Windows.Application
         services.AddTransient<ViewModels.Reports.ScheduledReportsViewModel>();
         services.AddSingleton<Func<Guid, ViewModels.Reports.DashboardDetailViewModel>>(sp =>
             dashboardId => ActivatorUtilities.CreateInstance<ViewModels.Reports.DashboardDetailViewModel>(sp, dashboardId));
-        // Reports-3: финансовые отчёты по проектам и план-факт.
+        // Финансовые отчёты по проектам и план-факт.
         services.AddTransient<ViewModels.Reports.FinanceProjectsListViewModel>();
         services.AddTransient<ViewModels.Reports.PlanFactTimelineViewModel>();
         services.AddTransient<ViewModels.Reports.LinkContractDialogViewModel>();
@@ -657,7 +657,7 @@ public partial class App : System.Windows.Application
         services.AddSingleton<Func<ViewModels.Reports.PlannedPaymentsDialogViewModel>>(sp =>
             () => sp.GetRequiredService<ViewModels.Reports.PlannedPaymentsDialogViewModel>());
 
-        // ML-2: mail classifier — контекст БД (singleton) и сервис классификации.
+        // Mail classifier — контекст БД (singleton) и сервис классификации.
         services.AddSingleton<Services.ML.MailClassifierDbContext>(sp =>
         {
             // The database context is a singleton, so one instance is shared across threads.
@@ -680,7 +680,7 @@ public partial class App : System.Windows.Application
             client.BaseAddress = new Uri(apiBaseUrl);
         }).AddHttpMessageHandler<Services.AuthenticationDelegatingHandler>();
 
-        // ML-3: пути ML-хранилища — singleton.
+        // Пути ML-хранилища — singleton.
         services.AddSingleton<Services.ML.MlPaths>();
         services.AddSingleton<Services.ML.IMailClassifierService, Services.ML.MailClassifierService>();
         services.AddHttpClient<Services.ML.IMlSyncService, Services.ML.MlSyncService>(client =>
