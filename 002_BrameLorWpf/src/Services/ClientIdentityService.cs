@@ -6,7 +6,7 @@ namespace BrameLor.Wpf.Services;
 /// <summary>
 /// Best-effort источник идентичности клиентского инстанса.
 /// MVP: устойчивый ClientInstanceId хранится в SecureStorage; hostname всегда доступен.
-/// BL-012: добавлены MachineId (суррогат по machine_guid/BIOS UUID) и ClientVersion (для P-12/P-13 диагностики).
+/// Также даёт MachineId (суррогат по machine_guid/BIOS UUID) и ClientVersion для диагностики.
 /// </summary>
 public sealed class ClientIdentityService : IClientIdentityService
 {

@@ -125,7 +125,7 @@ public class AddProjectMemberCommandHandler : IRequestHandler<AddProjectMemberCo
             "✅ Участник {UserId} добавлен в проект {ProjectId} с ролью {Role}",
             request.UserId, request.ProjectId, request.Role);
         
-        // ✅ НОВОЕ: Добавляем пользователя в чат проекта
+        // Добавляем пользователя в чат проекта
         try
         {
             _logger.LogInformation("💬 Поиск чата для проекта {ProjectId}", request.ProjectId);

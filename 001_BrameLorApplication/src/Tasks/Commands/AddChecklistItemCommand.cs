@@ -87,7 +87,7 @@ public class AddChecklistItemCommandHandler : IRequestHandler<AddChecklistItemCo
         _context.ChecklistItems.Add(checklistItem);
         await _context.SaveChangesAsync(cancellationToken);
 
-        // UX-аудит: добавление пункта чек-листа.
+        // Добавление пункта чек-листа.
         if (currentUserId.HasValue)
         {
             var task = await _context.Tasks.AsNoTracking()

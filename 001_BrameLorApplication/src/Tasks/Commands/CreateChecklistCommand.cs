@@ -76,7 +76,7 @@ public class CreateChecklistCommandHandler : IRequestHandler<CreateChecklistComm
         _context.Checklists.Add(checklist);
         await _context.SaveChangesAsync(cancellationToken);
 
-        // UX-аудит: создание чек-листа.
+        // Создание чек-листа.
         if (currentUserId.HasValue)
         {
             var taskFull = await _context.Tasks.AsNoTracking()

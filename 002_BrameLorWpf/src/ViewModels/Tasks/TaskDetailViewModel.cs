@@ -172,7 +172,7 @@ public class TaskDetailViewModel : ViewModelBase
         ApplyOpenSection(openSection);
     }
 
-    /// <summary>Индекс вкладки: детали, комментарии, файлы, чек-листы (KAN-12).</summary>
+    /// <summary>Индекс вкладки: детали, комментарии, файлы, чек-листы.</summary>
     public int SelectedTabIndex
     {
         get => _selectedTabIndex;

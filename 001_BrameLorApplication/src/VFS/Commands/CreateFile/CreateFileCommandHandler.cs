@@ -56,7 +56,7 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
     /// </summary>
     public async Task<CreateFileCommandResult> Handle(CreateFileCommand request, CancellationToken cancellationToken)
     {
-        // Phase 2.10 audit Low (analog file-sync 0.19.17): сквозной correlation —
+        // Сквозной correlation —
         // X-Client-Instance-Id инициатора затолкать в SignalR-уведомления, чтобы
         // создатель VFS-объекта гасил СВОЕ own-эхо локально, а не получал stale-resync.
         Guid? senderClientInstanceId = null;
@@ -323,7 +323,7 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 // above.
                 await _context.SaveChangesAsync(cancellationToken);
 
-                // Запись в ProjectActivity для Phase 2.3 Activity Statistics.
+                // Запись в ProjectActivity.
                 BrameLor.Application.Dashboard.Common.ProjectActivityWriter.WriteVfsItems(
                     _context, projectId.Value, userId.Value, "vfs_folders_added", "VFS", project?.Name,
                     [new BrameLor.Application.Dashboard.Common.VfsActivityItem(virtualFolder.Name, IsFolder: true)]);
@@ -333,7 +333,7 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 _logger.LogInformation("🗂️ CreateFile: ✅ Папка успешно создана в virtual_folders: ID={FolderId}, путь={Path}, проект={ProjectId}", 
                     virtualFolder.Id, virtualFolder.Path, virtualFolder.ProjectId);
 
-                // ?? v0.1.5: Инвалидация L3 кеша для родительской папки после создания
+                // Инвалидация L3 кеша для родительской папки после создания
                 var parentPath = System.IO.Path.GetDirectoryName(virtualFolder.Path.Replace('\\', '/'));
                 if (!string.IsNullOrEmpty(parentPath))
                 {
@@ -446,7 +446,7 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 _logger.LogInformation("🗂️ CreateFile: ✅ Файл успешно создан: ID={FileId}, путь={Path}, проект={ProjectId}", 
                     file.Id, file.Path, file.ProjectId);
 
-                // ?? v0.1.5: Инвалидация L3 кеша для родительской папки после создания файла
+                // Инвалидация L3 кеша для родительской папки после создания файла
                 var parentPath = System.IO.Path.GetDirectoryName(file.Path.Replace('\\', '/'));
                 if (!string.IsNullOrEmpty(parentPath))
                 {

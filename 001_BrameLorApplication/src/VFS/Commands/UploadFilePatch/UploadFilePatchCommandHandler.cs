@@ -99,7 +99,7 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
                 throw new InvalidOperationException($"Базовая версия {request.BaseVersion} не найдена для файла {file.Id}");
             }
 
-            // [НОВОЕ v1.4]: Проверяем хеш патча если он передан
+            // Проверяем хеш патча если он передан
             if (!string.IsNullOrEmpty(request.PatchHash))
             {
                 // Both sides are lowercase hex, and the comparison ignores case as well, so a
@@ -138,7 +138,7 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
             var newFileHash = ComputeSha256Hash(newFileContent);
             var newFileSize = newFileContent.Length;
 
-            // [НОВОЕ v1.4]: Проверяем ожидаемый хеш результирующего файла
+            // Проверяем ожидаемый хеш результирующего файла
             if (!string.IsNullOrEmpty(request.ExpectedResultHash) && 
                 !string.Equals(newFileHash, request.ExpectedResultHash, StringComparison.OrdinalIgnoreCase))
             {
@@ -183,7 +183,7 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
                 "Патч успешно применен для файла {FileId}: новая версия {NewVersion}, экономия трафика {TrafficSaved} байт ({TrafficSavingRatio:P1}), время обработки {ProcessingTime}ms",
                 file.Id, newVersion.VersionNumber, trafficSaved, trafficSavingRatio, stopwatch.ElapsedMilliseconds);
 
-            // 12. [L3 CACHE FIX v1.13]: Инвалидируем кэш родительской папки
+            // 12. Инвалидируем кэш родительской папки
             var parentPath = System.IO.Path.GetDirectoryName(request.Path.Replace('\\', '/'));
             if (!string.IsNullOrEmpty(parentPath))
             {
@@ -205,7 +205,7 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
                 }
             }
 
-            // [v1.17] Отправляем SignalR уведомление о патче файла (WebDAV-операция)
+            // Отправляем SignalR уведомление о патче файла (WebDAV-операция)
             try
             {
                 Guid? exceptClientId = null;
@@ -287,7 +287,7 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
 
     /// <summary>
     /// Вычисляет SHA-256 хеш данных
-    /// [ИСПРАВЛЕНО v1.4]: Унифицировано с сервером - используется нижний регистр (lowercase hex)
+    /// Унифицировано с сервером - используется нижний регистр (lowercase hex)
     /// </summary>
     private static string ComputeSha256Hash(byte[] data)
     {
@@ -295,7 +295,7 @@ public class UploadFilePatchCommandHandler : IRequestHandler<UploadFilePatchComm
         // and ExpectedResultHash.
         using var sha256 = SHA256.Create();
         var hash = sha256.ComputeHash(data);
-        // [v1.4]: Используем нижний регистр как на сервере (Convert.ToHexString + ToLowerInvariant)
+        // Используем нижний регистр как на сервере (Convert.ToHexString + ToLowerInvariant)
         return Convert.ToHexString(hash).ToLowerInvariant();
     }
 }

@@ -5,7 +5,7 @@ namespace BrameLor.Application.VFS.Common.Interfaces;
 
 /// <summary>
 /// Service for managing file versions, patches, and rollbacks.
-/// Implements the patch-based versioning system (PC-04).
+/// Implements the patch-based versioning system.
 /// </summary>
 public interface IFileVersioningService
 {
