@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace BrameLor.Wpf.Helpers;
 
 /// <summary>
-/// Разбор и сборка глубоких ссылок BrameLor (задачи и файлы сущности) — F007 (итерация 9).
+/// Разбор и сборка глубоких ссылок BrameLor (задачи и файлы сущности).
 /// </summary>
 public static class BrameLorDeepLinkHelper
 {
@@ -112,7 +112,7 @@ public static class BrameLorDeepLinkHelper
         return true;
     }
 
-    /// <summary>Находит все глубокие ссылки в тексте (не пересекающиеся) — F007 (итерация 14).</summary>
+    /// <summary>Находит все глубокие ссылки в тексте (не пересекающиеся).</summary>
     public static IEnumerable<BrameLorDeepLinkMatch> FindMatches(string? text)
     {
         if (string.IsNullOrEmpty(text))

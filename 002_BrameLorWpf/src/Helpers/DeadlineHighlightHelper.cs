@@ -8,7 +8,7 @@ namespace BrameLor.Wpf.Helpers;
 public static class DeadlineHighlightHelper
 {
     /// <summary>
-    /// Категория подсветки срока в списке задач (итерация 35).
+    /// Категория подсветки срока в списке задач.
     /// </summary>
     public enum DeadlineHighlightKind
     {

@@ -5,7 +5,7 @@ using BrameLor.Wpf.Common;
 namespace BrameLor.Wpf.Helpers;
 
 /// <summary>
-/// Правила исключения элементов ввода при глобальной кнопочной навигации (итерация 34, F002 п. 2.0).
+/// Правила исключения элементов ввода при глобальной кнопочной навигации.
 /// </summary>
 internal static class NavigationInputTargets
 {

@@ -3,7 +3,7 @@ using BrameLor.Application.Tasks.Common;
 namespace BrameLor.Wpf.Helpers;
 
 /// <summary>
-/// Классификация статуса задачи для сводки по проекту (итерация 59).
+/// Классификация статуса задачи для сводки по проекту.
 /// </summary>
 public static class ProjectTaskSummaryClassifier
 {

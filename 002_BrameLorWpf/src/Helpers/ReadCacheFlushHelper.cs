@@ -31,7 +31,7 @@ internal static class ReadCacheFlushHelper
         if (isChunkedWriteSpillPath)
             return Action.Skip;
 
-        // Запись с середины файла — не обновляем кэш (F003 п. 1.17).
+        // Запись с середины файла — не обновляем кэш.
         if (offset != 0)
             return Action.Skip;
 

@@ -5,7 +5,7 @@ namespace BrameLor.Wpf.Services;
 
 /// <summary>
 /// Best-effort источник идентичности клиентского инстанса.
-/// MVP: устойчивый ClientInstanceId хранится в SecureStorage; hostname всегда доступен.
+/// Устойчивый ClientInstanceId хранится в SecureStorage; hostname всегда доступен.
 /// Также даёт MachineId (суррогат по machine_guid/BIOS UUID) и ClientVersion для диагностики.
 /// </summary>
 public sealed class ClientIdentityService : IClientIdentityService

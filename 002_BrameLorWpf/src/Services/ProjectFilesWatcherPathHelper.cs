@@ -1,7 +1,7 @@
 namespace BrameLor.Wpf.Services;
 
 /// <summary>
-/// Проверка путей событий VFS для обновления текущей папки проекта (итерация 58).
+/// Проверка путей событий VFS для обновления текущей папки проекта.
 /// </summary>
 internal static class ProjectFilesWatcherPathHelper
 {
