@@ -1,4 +1,5 @@
 using BrameLor.Application.Comments.Common;
+using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Domain.Entities;
 using MediatR;
@@ -15,13 +16,19 @@ public class GetCommentByIdQuery : IRequest<CommentDto>
 public class GetCommentByIdQueryHandler : IRequestHandler<GetCommentByIdQuery, CommentDto?>
 {
     private readonly IApplicationDbContext _context;
+    private readonly ICurrentUserService _currentUserService;
+    private readonly ITaskAuthorizationService _taskAuthorizationService;
     private readonly ILogger<GetCommentByIdQueryHandler> _logger;
 
     public GetCommentByIdQueryHandler(
         IApplicationDbContext context,
+        ICurrentUserService currentUserService,
+        ITaskAuthorizationService taskAuthorizationService,
         ILogger<GetCommentByIdQueryHandler> logger)
     {
         _context = context;
+        _currentUserService = currentUserService;
+        _taskAuthorizationService = taskAuthorizationService;
         _logger = logger;
     }
 
@@ -44,6 +51,14 @@ public class GetCommentByIdQueryHandler : IRequestHandler<GetCommentByIdQuery, C
         {
             _logger.LogWarning("⚠️ Комментарий {CommentId} не найден", request.CommentId);
             return null;
+        }
+
+        // 🔐 Авторизация: комментарий видит только тот, кто может просматривать его задачу
+        var userId = _currentUserService.UserId;
+        if (!userId.HasValue || !await _taskAuthorizationService
+                .HasPermissionForTaskAsync(userId.Value, comment.TaskId, "Просмотр задач", cancellationToken))
+        {
+            throw new ForbiddenAccessException();
         }
 
         _logger.LogInformation("✅ Комментарий {CommentId} найден", request.CommentId);

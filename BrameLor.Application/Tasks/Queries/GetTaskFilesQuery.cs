@@ -4,6 +4,7 @@ using System.Collections.Generic;
 namespace BrameLor.Application.Tasks.Queries;
 
 using MediatR;
+using BrameLor.Application.Common.Exceptions;
 using BrameLor.Application.Common.Interfaces;
 using BrameLor.Application.Tasks.Common;
 using Microsoft.EntityFrameworkCore;
@@ -16,14 +17,25 @@ public class GetTaskFilesQuery : IRequest<List<TaskFileDto>>
 public class GetTaskFilesQueryHandler : IRequestHandler<GetTaskFilesQuery, List<TaskFileDto>>
 {
     private readonly IApplicationDbContext _context;
+    private readonly ICurrentUserService _currentUserService;
+    private readonly ITaskAuthorizationService _taskAuthorizationService;
 
-    public GetTaskFilesQueryHandler(IApplicationDbContext context)
+    public GetTaskFilesQueryHandler(
+        IApplicationDbContext context,
+        ICurrentUserService currentUserService,
+        ITaskAuthorizationService taskAuthorizationService)
     {
         _context = context;
+        _currentUserService = currentUserService;
+        _taskAuthorizationService = taskAuthorizationService;
     }
 
     public async Task<List<TaskFileDto>> Handle(GetTaskFilesQuery request, CancellationToken cancellationToken)
     {
+        var userId = _currentUserService.UserId;
+        if (!userId.HasValue || !await _taskAuthorizationService.HasPermissionForTaskAsync(userId.Value, request.TaskId, "Просмотр задач", cancellationToken))
+            throw new ForbiddenAccessException();
+
         var files = await _context.TaskFiles
             .Where(tf => tf.TaskId == request.TaskId)
             .Include(tf => tf.File)
