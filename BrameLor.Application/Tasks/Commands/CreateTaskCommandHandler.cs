@@ -24,6 +24,7 @@ public class CreateTaskCommandHandler : IRequestHandler<CreateTaskCommand, TaskD
     private readonly IMediator _mediator;
     private readonly IVFSNotificationService _notificationService;
     private readonly ILogger<CreateTaskCommandHandler> _logger;
+    private static readonly SemaphoreSlim ReadableIdLock = new(1, 1);
 
     public CreateTaskCommandHandler(
         IApplicationDbContext context, 
@@ -60,11 +61,7 @@ public class CreateTaskCommandHandler : IRequestHandler<CreateTaskCommand, TaskD
                 throw new ForbiddenAccessException();
         }
 
-        // 3. Count tasks in this project
-        var taskCount = await _context.Tasks
-            .CountAsync(t => t.ProjectId == request.ProjectId, cancellationToken);
-
-        // 4. Generate ReadableId (e.g. "LUMI-1")
+        // 3-4. Generate ReadableId (e.g. "LUMI-1"): the prefix here, the number at the save below
         var projectPrefix = new string(project.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(s => s[0]).ToArray()).ToUpper();
         if (projectPrefix.Length > 5)
             projectPrefix = projectPrefix.Substring(0, 5);
@@ -78,10 +75,10 @@ public class CreateTaskCommandHandler : IRequestHandler<CreateTaskCommand, TaskD
         if (request.DeadlineAt.HasValue)
         {
             var dl = request.DeadlineAt.Value;
-            // Unspecified deadlines are taken as server-local time, local ones are kept, and UTC
-            // ones are kept as UTC; all of them are then stored in UTC.
+            // Unspecified deadlines carry no zone and are kept as UTC (as the client sends its
+            // deadlines), local ones are converted, and UTC ones are kept; all are stored in UTC.
             deadlineAt = (dl.Kind == DateTimeKind.Unspecified
-                ? DateTime.SpecifyKind(dl, DateTimeKind.Local)
+                ? DateTime.SpecifyKind(dl, DateTimeKind.Utc)
                 : dl.Kind == DateTimeKind.Local
                     ? dl
                     : DateTime.SpecifyKind(dl, DateTimeKind.Utc)).ToUniversalTime();
@@ -126,7 +123,6 @@ public class CreateTaskCommandHandler : IRequestHandler<CreateTaskCommand, TaskD
         {
             Id = Guid.NewGuid(),
             ProjectId = request.ProjectId,
-            ReadableId = $"{projectPrefix}-{taskCount + 1}",
             Title = request.Title,
             Description = request.Description!,
             StatusId = request.StatusId,
@@ -197,8 +193,25 @@ public class CreateTaskCommandHandler : IRequestHandler<CreateTaskCommand, TaskD
         _context.TaskActivities.Add(activity);
 
         // Task, assignees, auditors and activity are saved together, so any validation failure
-        // above leaves nothing stored.
-        await _context.SaveChangesAsync(cancellationToken);
+        // above leaves nothing stored. The number is the project's highest plus one, read and saved
+        // under one lock, so neither a deleted task nor a create at the same time repeats a number.
+        await ReadableIdLock.WaitAsync(cancellationToken);
+        try
+        {
+            var lastNumber = (await _context.Tasks
+                .Where(t => t.ProjectId == request.ProjectId)
+                .Select(t => t.ReadableId)
+                .ToListAsync(cancellationToken))
+                .Select(r => int.TryParse(r[(r.LastIndexOf('-') + 1)..], out var n) ? n : 0)
+                .DefaultIfEmpty()
+                .Max();
+            entity.ReadableId = $"{projectPrefix}-{lastNumber + 1}";
+            await _context.SaveChangesAsync(cancellationToken);
+        }
+        finally
+        {
+            ReadableIdLock.Release();
+        }
 
         _logger.LogInformation("✅ Задача {TaskId} создана: {TaskTitle}", entity.Id, entity.Title);
 
