@@ -122,12 +122,12 @@ public class UpdateTaskCommandHandler : IRequestHandler<UpdateTaskCommand, Unit>
             _logger.LogInformation("UpdateTaskCommandHandler: Processing DeadlineAt - Original: {Original}, Kind: {Kind}", 
                 deadlineAt, deadlineAt.Kind);
             
-            // Unspecified is read in the server's time zone, not the client's, so a browser in
-            // another zone gets its deadline shifted by the offset between the two.
+            // Unspecified carries no zone and is kept as UTC, as the client sends its deadlines, so
+            // the server's own time zone never shifts it.
             if (deadlineAt.Kind == DateTimeKind.Unspecified)
             {
-                // Если дата без информации о часовом поясе, считаем её локальной
-                entity.DeadlineAt = DateTime.SpecifyKind(deadlineAt, DateTimeKind.Local).ToUniversalTime();
+                // Если дата без информации о часовом поясе, считаем её UTC
+                entity.DeadlineAt = DateTime.SpecifyKind(deadlineAt, DateTimeKind.Utc);
                 _logger.LogInformation("UpdateTaskCommandHandler: Converted Unspecified to UTC: {Converted}", entity.DeadlineAt);
             }
             else if (deadlineAt.Kind == DateTimeKind.Local)
