@@ -235,6 +235,39 @@ public class TaskTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task An_outsider_reads_neither_a_comment_by_its_id_nor_the_files_nor_the_checklists_of_a_task()
+    {
+        var p = await ArrangeAsync();
+        var taskId = (await CreateTaskAsync(p)).GetProperty("id").GetGuid();
+        var comments = $"/api/tasks/{taskId}/comments";
+        var commentId = (await (await p.Creator.Client.PostAsJsonAsync(comments, new { taskId, content = "Размеры кухни" }))
+            .Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+
+        Assert.Equal(HttpStatusCode.OK, (await p.Auditor.Client.GetAsync($"{comments}/{commentId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await p.Outsider.GetAsync($"{comments}/{commentId}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await p.Auditor.Client.GetAsync($"/api/tasks/{taskId}/files")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await p.Outsider.GetAsync($"/api/tasks/{taskId}/files")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await p.Auditor.Client.GetAsync($"/api/tasks/{taskId}/checklists")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await p.Outsider.GetAsync($"/api/tasks/{taskId}/checklists")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_task_created_after_a_deletion_or_at_the_same_time_as_others_gets_a_number_no_other_task_has()
+    {
+        var p = await ArrangeAsync();
+        var firstId = (await CreateTaskAsync(p)).GetProperty("id").GetGuid();
+        await CreateTaskAsync(p);
+        Assert.Equal(HttpStatusCode.NoContent, (await p.Creator.Client.DeleteAsync($"/api/tasks/{firstId}")).StatusCode);
+
+        await CreateTaskAsync(p);
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => CreateTaskAsync(p)));
+
+        var readableIds = (await GetJsonAsync(p.Creator.Client, $"/api/tasks/project/{p.ProjectId}")).EnumerateArray()
+            .Select(t => t.GetProperty("readableId").GetString()).ToList();
+        Assert.Equal(6, readableIds.Distinct().Count());
+    }
+
+    [Fact]
     public async Task Deadline_reminders_reach_each_person_of_a_due_task_once_however_often_the_job_runs()
     {
         var admin = await factory.AdminAsync();
