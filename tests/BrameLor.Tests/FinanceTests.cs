@@ -63,6 +63,24 @@ public class FinanceTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_reading_member_neither_links_nor_unlinks_a_contract()
+    {
+        var admin = await factory.AdminAsync();
+        var projectId = await NewProjectAsync();
+        var (reader, readerId) = await factory.NewUserAsync();
+        await factory.DbAsync(db =>
+        {
+            db.ProjectMembers.Add(new ProjectMember { ProjectId = projectId, UserId = readerId, Role = "Гость", RoleId = db.Roles.Single(r => r.Name == "Гость").Id });
+            return db.SaveChangesAsync();
+        });
+        (await admin.PostAsJsonAsync($"/api/v1/projects/{projectId}/contracts/link", new { contractId = Linked, contractName = "Договор 1" })).EnsureSuccessStatusCode();
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.PostAsJsonAsync($"/api/v1/projects/{projectId}/contracts/link", new { contractId = Other, contractName = "Договор 2" })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.DeleteAsync($"/api/v1/projects/{projectId}/contracts/{Linked}")).StatusCode);
+        Assert.Equal(Linked, (await reader.GetFromJsonAsync<JsonElement>($"/api/v1/projects/{projectId}/contracts/linked")).EnumerateArray().Single().GetProperty("contractId").GetString());
+    }
+
+    [Fact]
     public async Task Synced_1C_transactions_of_linked_contracts_show_in_plan_fact_and_the_summary()
     {
         await WriteOneCDataAsync();

@@ -25,7 +25,7 @@ public sealed class LinkContractToProjectCommandHandler : IRequestHandler<LinkCo
     public async Task<Unit> Handle(LinkContractToProjectCommand request, CancellationToken cancellationToken)
     {
         var userId = _currentUserService.UserId ?? throw new UnauthorizedAccessException();
-        if (!await _projectAuthorization.HasPermissionAsync(userId, request.ProjectId, "Просмотр проектов", cancellationToken))
+        if (!await _projectAuthorization.HasPermissionAsync(userId, request.ProjectId, "Редактирование проектов", cancellationToken))
             throw new ForbiddenAccessException();
 
         if (!await _context.Projects.AnyAsync(p => p.Id == request.ProjectId, cancellationToken))
