@@ -196,6 +196,22 @@ public class ProjectTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_member_s_role_text_is_the_name_of_the_role_given_by_id()
+    {
+        var (managerClient, managerId) = await factory.NewUserAsync();
+        var (_, otherId) = await factory.NewUserAsync();
+        var (_, thirdId) = await factory.NewUserAsync();
+        var projectId = await NewProjectAsync(managerId, (otherId, "Гость"));
+        var guest = await RoleIdAsync("Гость");
+
+        (await managerClient.PutAsJsonAsync($"/api/projects/{projectId}/members", new { userId = otherId, role = "Админ", roleId = guest })).EnsureSuccessStatusCode();
+        (await managerClient.PostAsJsonAsync($"/api/projects/{projectId}/members", new { userId = thirdId, role = "Админ", roleId = guest })).EnsureSuccessStatusCode();
+
+        var roles = await factory.DbAsync(db => db.ProjectMembers.Where(m => m.ProjectId == projectId).Select(m => m.Role).ToListAsync());
+        Assert.Equal(["Гость", "Гость"], roles);
+    }
+
+    [Fact]
     public async Task Lookups_list_task_statuses_priorities_and_users()
     {
         var client = await factory.AdminAsync();
@@ -259,5 +275,22 @@ public class ProjectTests(ServerFactory factory)
         Assert.Equal(1, summary.GetProperty("toDo").GetInt32());
         Assert.Equal(userId, team.EnumerateArray().Single().GetProperty("userId").GetInt64());
         Assert.Equal((1, 2), (list.GetArrayLength(), timeline.GetArrayLength()));
+    }
+
+    [Fact]
+    public async Task A_project_s_timeline_dates_each_task_by_its_creation()
+    {
+        var client = await factory.AdminAsync();
+        var projectId = await NewProjectAsync(await AdminIdAsync());
+        var created = new DateTime(2025, 1, 15, 9, 30, 0, DateTimeKind.Utc);
+        await factory.DbAsync(db =>
+        {
+            db.Tasks.Add(new TaskEntity { Id = Guid.NewGuid(), ProjectId = projectId, Title = "Старая", CreatedById = 1, StatusId = 1, PriorityId = 1, ReadableId = "T-" + Guid.NewGuid().ToString("N")[..6], CreatedAt = created, UpdatedAt = created });
+            return db.SaveChangesAsync();
+        });
+
+        var timeline = await client.GetFromJsonAsync<JsonElement>($"/api/dashboard/projects/{projectId}/timeline");
+
+        Assert.Equal(created, timeline.EnumerateArray().Single().GetProperty("timestamp").GetDateTime().ToUniversalTime());
     }
 }

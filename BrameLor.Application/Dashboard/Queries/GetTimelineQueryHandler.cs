@@ -34,7 +34,7 @@ namespace BrameLor.Application.Dashboard.Queries
                 .OrderByDescending(t => t.ReadableId)
                 .Take(request.Count)
                 .Select(t => new TimelineEventDto(
-                    DateTime.UtcNow,
+                    t.CreatedAt,
                     "Создана задача",
                     $"Задача '{t.Title}' ({t.ReadableId}) была создана."))
                 .ToListAsync(cancellationToken);

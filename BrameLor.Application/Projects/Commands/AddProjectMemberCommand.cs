@@ -112,7 +112,7 @@ public class AddProjectMemberCommandHandler : IRequestHandler<AddProjectMemberCo
         {
             ProjectId = request.ProjectId,
             UserId = request.UserId,
-            Role = request.Role,
+            Role = await _context.Roles.Where(r => r.Id == request.RoleId).Select(r => r.Name).FirstOrDefaultAsync(cancellationToken) ?? request.Role,
             RoleId = request.RoleId
         };
 

@@ -77,9 +77,9 @@ public class UpdateProjectMemberRoleCommandHandler : IRequestHandler<UpdateProje
             request.RoleId,
             cancellationToken);
 
-        // Role and RoleId are both taken from the request as given. Only
-        // EnsureCanModifyMemberRoleAsync stands between the request and the saved values.
-        member.Role = request.NewRole;
+        // RoleId is taken from the request; Role is the name of that role, as
+        // EnsureCanModifyMemberRoleAsync checked it, and the request's text only for an unknown id.
+        member.Role = await _context.Roles.Where(r => r.Id == request.RoleId).Select(r => r.Name).FirstOrDefaultAsync(cancellationToken) ?? request.NewRole;
         member.RoleId = request.RoleId;
 
         await _context.SaveChangesAsync(cancellationToken);
