@@ -169,6 +169,18 @@ public class ReportTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_scheduled_report_is_not_opened_by_a_user_without_an_administrator_role()
+    {
+        var admin = await factory.AdminAsync();
+        var (other, _) = await factory.NewUserAsync();
+        var template = await JsonAsync(admin.PostAsJsonAsync("api/reports/templates", new { name = "Чужое расписание", config = ProjectsConfig, isShared = false }));
+        var scheduled = await JsonAsync(admin.PostAsJsonAsync("api/scheduled-reports", new { templateId = Id(template), cronExpression = "0 6 * * *", recipients = "a@bramelor.local" }));
+
+        Assert.Equal(HttpStatusCode.Unauthorized, (await other.GetAsync($"api/scheduled-reports/{Id(scheduled)}")).StatusCode);
+        (await admin.DeleteAsync($"api/scheduled-reports/{Id(scheduled)}")).EnsureSuccessStatusCode();
+    }
+
+    [Fact]
     public async Task Another_users_templates_reports_dashboards_and_schedules_are_refused()
     {
         var admin = await factory.AdminAsync();

@@ -13,13 +13,16 @@ namespace BrameLor.Application.Reports.Queries.GetScheduledReportById;
 public class GetScheduledReportByIdQueryHandler : IRequestHandler<GetScheduledReportByIdQuery, ScheduledReportDto>
 {
     private readonly IApplicationDbContext _context;
+    private readonly ICurrentUserService _currentUserService;
     private readonly ILogger<GetScheduledReportByIdQueryHandler> _logger;
 
     public GetScheduledReportByIdQueryHandler(
         IApplicationDbContext context,
+        ICurrentUserService currentUserService,
         ILogger<GetScheduledReportByIdQueryHandler> logger)
     {
         _context = context;
+        _currentUserService = currentUserService;
         _logger = logger;
     }
 
@@ -27,9 +30,26 @@ public class GetScheduledReportByIdQueryHandler : IRequestHandler<GetScheduledRe
         GetScheduledReportByIdQuery request, 
         CancellationToken cancellationToken)
     {
+        var currentUserId = _currentUserService.UserId
+            ?? throw new UnauthorizedAccessException("Пользователь не авторизован");
+
         _logger.LogInformation(
             "Получение запланированного отчета {ScheduledReportId}", 
             request.Id);
+
+        var currentUserRoles = _currentUserService.UserRoles ?? Array.Empty<string>();
+
+        if (!currentUserRoles.Any(role =>
+            role.Equals("Админ", StringComparison.OrdinalIgnoreCase) ||
+            role.Equals("Manager", StringComparison.OrdinalIgnoreCase)))
+        {
+            _logger.LogWarning(
+                "Пользователь {UserId} не имеет прав для просмотра запланированных отчетов. Роли: {Roles}",
+                currentUserId,
+                string.Join(", ", currentUserRoles));
+
+            throw new UnauthorizedAccessException("Недостаточно прав для просмотра запланированных отчетов");
+        }
 
         var scheduledReport = await _context.ScheduledReports
             .Include(sr => sr.ReportTemplate)
