@@ -25,6 +25,20 @@ public class IncomingDocumentTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task Mails_registered_at_once_get_different_numbers()
+    {
+        var client = await factory.AdminAsync();
+
+        var registrations = await Task.WhenAll(Enumerable.Range(0, 8).Select(async _ =>
+        {
+            var mail = new { from = "petrov@example.ru", subject = "Одновременно", messageId = $"<{Guid.NewGuid():N}@mail.example>", receivedAt = DateTime.UtcNow };
+            return await (await client.PostAsJsonAsync("/api/incoming-documents/register", mail)).Content.ReadFromJsonAsync<JsonElement>();
+        }));
+
+        Assert.Equal(8, registrations.Select(r => r.GetProperty("registrationNumber").GetString()).Distinct().Count());
+    }
+
+    [Fact]
     public async Task A_processed_mail_is_marked_and_its_id_read_back()
     {
         var client = await factory.AdminAsync();

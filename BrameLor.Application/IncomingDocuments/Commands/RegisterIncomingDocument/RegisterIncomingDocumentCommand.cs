@@ -29,6 +29,9 @@ public class RegisterIncomingDocumentCommandHandler : IRequestHandler<RegisterIn
     private readonly ICurrentUserService _currentUserService;
     private readonly ILogger<RegisterIncomingDocumentCommandHandler> _logger;
 
+    // One registration at a time counts and saves, so no two get the same number.
+    private static readonly SemaphoreSlim RegistrationLock = new(1, 1);
+
     public RegisterIncomingDocumentCommandHandler(
         IApplicationDbContext context,
         ICurrentUserService currentUserService,
@@ -60,56 +63,64 @@ public class RegisterIncomingDocumentCommandHandler : IRequestHandler<RegisterIn
                 $"Документ с MessageId '{request.MessageId}' уже зарегистрирован.");
         }
 
-        // Генерируем регистрационный номер: ВХ-00001/2026
-        var currentYear = DateTime.UtcNow.Year;
-        // The number comes from counting this year's rows by RegisteredAt (UTC), so it is
-        // sequential only while no row of the year is removed; with 41 documents registered so
-        // far, the next gets 42.
-        var registrationCount = await _context.IncomingDocuments
-            .Where(d => d.RegisteredAt.Year == currentYear)
-            .CountAsync(cancellationToken);
-
-        // D5 pads to five digits, e.g. count 41 gives "ВХ-00042/2026"; beyond 99999 the number
-        // simply grows wider.
-        var registrationNumber = $"ВХ-{(registrationCount + 1):D5}/{currentYear}";
-
-        _logger.LogInformation(
-            "Регистрация входящего документа: {RegNumber}, отправитель: {Sender}, тема: {Subject}",
-            registrationNumber, request.SenderEmail, request.Subject);
-
-        // RegisteredAt reads the clock separately from currentYear, so a call made at the turn of
-        // the year can number by one year and store a date in the next.
-        var document = new IncomingDocument
+        await RegistrationLock.WaitAsync(cancellationToken);
+        try
         {
-            RegistrationNumber = registrationNumber,
-            SenderEmail = request.SenderEmail,
-            Subject = request.Subject,
-            BodyPreview = request.BodyPreview?.Length > 500
-                ? request.BodyPreview[..500]
-                : request.BodyPreview,
-            MessageId = request.MessageId,
-            ReceivedAt = request.ReceivedAt,
-            RegisteredAt = DateTime.UtcNow,
-            RegisteredById = userId,
-            AssigneeId = request.AssigneeId,
-            Status = "Registered"
-        };
+            // Генерируем регистрационный номер: ВХ-00001/2026
+            var currentYear = DateTime.UtcNow.Year;
+            // The number comes from counting this year's rows by RegisteredAt (UTC), so it is
+            // sequential only while no row of the year is removed; with 41 documents registered so
+            // far, the next gets 42.
+            var registrationCount = await _context.IncomingDocuments
+                .Where(d => d.RegisteredAt.Year == currentYear)
+                .CountAsync(cancellationToken);
 
-        _context.IncomingDocuments.Add(document);
-        await _context.SaveChangesAsync(cancellationToken);
+            // D5 pads to five digits, e.g. count 41 gives "ВХ-00042/2026"; beyond 99999 the number
+            // simply grows wider.
+            var registrationNumber = $"ВХ-{(registrationCount + 1):D5}/{currentYear}";
 
-        _logger.LogInformation(
-            "Входящий документ зарегистрирован: Id={Id}, RegNumber={RegNumber}",
-            document.Id, registrationNumber);
+            _logger.LogInformation(
+                "Регистрация входящего документа: {RegNumber}, отправитель: {Sender}, тема: {Subject}",
+                registrationNumber, request.SenderEmail, request.Subject);
 
-        // Id is read after SaveChangesAsync, when the store has assigned it.
-        return new IncomingDocumentDto
+            // RegisteredAt reads the clock separately from currentYear, so a call made at the turn of
+            // the year can number by one year and store a date in the next.
+            var document = new IncomingDocument
+            {
+                RegistrationNumber = registrationNumber,
+                SenderEmail = request.SenderEmail,
+                Subject = request.Subject,
+                BodyPreview = request.BodyPreview?.Length > 500
+                    ? request.BodyPreview[..500]
+                    : request.BodyPreview,
+                MessageId = request.MessageId,
+                ReceivedAt = request.ReceivedAt,
+                RegisteredAt = DateTime.UtcNow,
+                RegisteredById = userId,
+                AssigneeId = request.AssigneeId,
+                Status = "Registered"
+            };
+
+            _context.IncomingDocuments.Add(document);
+            await _context.SaveChangesAsync(cancellationToken);
+
+            _logger.LogInformation(
+                "Входящий документ зарегистрирован: Id={Id}, RegNumber={RegNumber}",
+                document.Id, registrationNumber);
+
+            // Id is read after SaveChangesAsync, when the store has assigned it.
+            return new IncomingDocumentDto
+            {
+                Id = document.Id,
+                RegistrationNumber = document.RegistrationNumber,
+                TaskId = document.TaskId,
+                RegisteredAt = document.RegisteredAt
+            };
+        }
+        finally
         {
-            Id = document.Id,
-            RegistrationNumber = document.RegistrationNumber,
-            TaskId = document.TaskId,
-            RegisteredAt = document.RegisteredAt
-        };
+            RegistrationLock.Release();
+        }
     }
 }
 
