@@ -81,6 +81,26 @@ public class FinanceTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_reading_member_neither_adds_edits_nor_deletes_a_planned_payment()
+    {
+        var admin = await factory.AdminAsync();
+        var projectId = await NewProjectAsync();
+        var (reader, readerId) = await factory.NewUserAsync();
+        await factory.DbAsync(db =>
+        {
+            db.ProjectMembers.Add(new ProjectMember { ProjectId = projectId, UserId = readerId, Role = "Гость", RoleId = db.Roles.Single(r => r.Name == "Гость").Id });
+            return db.SaveChangesAsync();
+        });
+        var payments = $"/api/v1/projects/{projectId}/planned-payments";
+        var id = (await (await admin.PostAsJsonAsync(payments, new { plannedDate = new DateTime(2026, 3, 1), amount = 100m })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.PostAsJsonAsync(payments, new { plannedDate = new DateTime(2026, 3, 2), amount = 5m })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.PutAsJsonAsync($"{payments}/{id}", new { plannedDate = new DateTime(2026, 3, 2), amount = 5m })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await reader.DeleteAsync($"{payments}/{id}")).StatusCode);
+        Assert.Equal(100m, (await reader.GetFromJsonAsync<JsonElement>(payments)).EnumerateArray().Single().GetProperty("amount").GetDecimal());
+    }
+
+    [Fact]
     public async Task Synced_1C_transactions_of_linked_contracts_show_in_plan_fact_and_the_summary()
     {
         await WriteOneCDataAsync();

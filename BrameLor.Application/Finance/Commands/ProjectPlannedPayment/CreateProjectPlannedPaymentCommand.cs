@@ -31,7 +31,7 @@ public sealed class CreateProjectPlannedPaymentCommandHandler(
         if (!await projectAuthorization.HasPermissionAsync(
                 userId,
                 request.ProjectId,
-                "Просмотр проектов",
+                "Редактирование проектов",
                 cancellationToken))
             throw new ForbiddenAccessException();
 

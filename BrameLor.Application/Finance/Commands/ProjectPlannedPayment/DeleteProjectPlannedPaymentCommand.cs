@@ -24,7 +24,7 @@ public sealed class DeleteProjectPlannedPaymentCommandHandler(
         if (!await projectAuthorization.HasPermissionAsync(
                 userId,
                 request.ProjectId,
-                "Просмотр проектов",
+                "Редактирование проектов",
                 cancellationToken))
             throw new ForbiddenAccessException();
 

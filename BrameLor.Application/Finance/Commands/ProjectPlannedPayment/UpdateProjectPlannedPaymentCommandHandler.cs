@@ -24,7 +24,7 @@ public sealed class UpdateProjectPlannedPaymentCommandHandler : IRequestHandler<
     public async Task<BrameLor.Application.Finance.Common.ProjectPlannedPaymentDto> Handle(UpdateProjectPlannedPaymentCommand request, CancellationToken cancellationToken)
     {
         var userId = _currentUserService.UserId ?? throw new UnauthorizedAccessException();
-        if (!await _projectAuthorization.HasPermissionAsync(userId, request.ProjectId, "Просмотр проектов", cancellationToken))
+        if (!await _projectAuthorization.HasPermissionAsync(userId, request.ProjectId, "Редактирование проектов", cancellationToken))
             throw new ForbiddenAccessException();
 
         var entity = await _context.ProjectPlannedPayments
