@@ -108,6 +108,20 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_file_named_as_a_date_through_an_upload_link_is_stored_and_read_back()
+    {
+        var admin = await factory.AdminAsync();
+        var project = await NewProjectAsync();
+        var projectId = await factory.DbAsync(db => db.Projects.Where(p => "/" + p.Name == project).Select(p => p.Id).SingleAsync());
+        var path = project + "/20240115";
+
+        var upload = await (await admin.PostAsJsonAsync($"{Vfs}/upload-url", new { path, projectId })).Content.ReadFromJsonAsync<JsonElement>();
+        (await admin.PutAsync(upload.GetProperty("uploadUrl").GetString(), new ByteArrayContent("скан"u8.ToArray()))).EnsureSuccessStatusCode();
+
+        Assert.Equal("скан"u8.ToArray(), await admin.GetByteArrayAsync($"{Vfs}/download?path={Uri.EscapeDataString(path)}"));
+    }
+
+    [Fact]
     public async Task A_changed_version_keeps_the_old_one_and_a_delta_from_the_old_hash_rebuilds_the_new()
     {
         var admin = await factory.AdminAsync();

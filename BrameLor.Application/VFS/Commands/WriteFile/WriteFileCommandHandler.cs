@@ -89,7 +89,9 @@ public class WriteFileCommandHandler : IRequestHandler<WriteFileCommand, WriteFi
                             normalizedPath.Contains("/systemresources/") ||
                             normalizedPath.EndsWith("/systemresources");
 
-            if (isOfficeTemp || isSystem)
+            // Такие имена симулируются, только пока на сервере нет файла по этому пути:
+            // существующий файл записывается как любой другой.
+            if ((isOfficeTemp || isSystem) && await _fileRepository.GetByPathAsync(request.VirtualPath, cancellationToken) == null)
             {
                 _logger.LogDebug("📝 WriteFile: Обнаружен временный файл Office/MUI/системный файл: {FileName}. Возвращаем фейковый успешный ответ БЕЗ записи.", fileName);
                 return new WriteFileCommandResult

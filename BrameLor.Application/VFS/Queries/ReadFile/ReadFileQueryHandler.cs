@@ -76,12 +76,11 @@ public class ReadFileQueryHandler : IRequestHandler<ReadFileQuery, ReadFileQuery
                 (string.IsNullOrEmpty(extension) && fileName.Length == 8 &&
                  System.Text.RegularExpressions.Regex.IsMatch(fileName, "^[0-9A-Fa-f]{8}$")); // hex-имена (TmpHex)
 
-            // Matching is by name only: any path whose name ends in ".tmp", or is exactly eight
-            // hex characters with no extension, gets an empty result with a fresh
-            // random FileId, and sign-in is the only check run before it. No repository,
-            // permission or storage call is made, so a real stored file with such a name can never
-            // be read through this handler.
-            if (isTemporaryFile)
+            // Matching is by name: a path whose name ends in ".tmp", or is exactly eight hex
+            // characters with no extension, gets an empty result with a fresh random FileId
+            // while no file is stored under it; a stored file with such a name is read like any
+            // other.
+            if (isTemporaryFile && await _fileRepository.GetByPathAsync(request.VirtualPath, cancellationToken) == null)
             {
                 _logger.LogDebug("📝 ReadFile: Обнаружен временный файл Office: {FileName}. Возвращаем пустой файл.", fileName);
 
