@@ -122,6 +122,39 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_user_without_rights_neither_reads_nor_moves_a_projects_folder()
+    {
+        var admin = await factory.AdminAsync();
+        var folder = await NewProjectAsync() + "/Docs";
+        await CreateAsync(admin, folder, isDirectory: true);
+        var (outsider, _) = await factory.NewUserAsync();
+
+        var meta = await outsider.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(folder)}");
+        var move = await outsider.PostAsJsonAsync($"{Vfs}/move", new { sourcePath = folder, destinationPath = folder + "-moved", replaceExisting = false });
+
+        Assert.Equal(HttpStatusCode.Forbidden, meta.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, move.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(folder)}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_folder_is_not_moved_over_another_folder_its_mover_may_not_change()
+    {
+        var admin = await factory.AdminAsync();
+        var project = await NewProjectAsync();
+        var (user, userId) = await factory.NewUserAsync();
+        var own = (await CreateAsync(admin, project + "/Own", isDirectory: true)).GetProperty("id").GetGuid();
+        var target = project + "/Target";
+        await CreateAsync(admin, target, isDirectory: true);
+        await factory.DbAsync(db => db.VirtualFolders.Where(f => f.Id == own).ExecuteUpdateAsync(s => s.SetProperty(f => f.CreatedById, userId)));
+
+        var move = await user.PostAsJsonAsync($"{Vfs}/move", new { sourcePath = project + "/Own", destinationPath = target, replaceExisting = true });
+
+        Assert.Equal(HttpStatusCode.Forbidden, move.StatusCode);
+        Assert.NotEqual(own, (await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/meta?path={Uri.EscapeDataString(target)}")).GetProperty("id").GetGuid());
+    }
+
+    [Fact]
     public async Task A_changed_version_keeps_the_old_one_and_a_delta_from_the_old_hash_rebuilds_the_new()
     {
         var admin = await factory.AdminAsync();

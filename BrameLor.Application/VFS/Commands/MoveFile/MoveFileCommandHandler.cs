@@ -461,6 +461,19 @@ public class MoveFileCommandHandler : IRequestHandler<MoveFileCommand, MoveFileC
         Guid? senderClientInstanceId,
         CancellationToken cancellationToken)
     {
+        // Проверяем права на папку
+        // ВАЖНО: Права должны быть разрешены (IsAllowed = true), иначе доступ запрещен
+        var hasPermissions = await _filePermissionService.CheckPermissionAsync(
+            currentUserId, 
+            sourceFolder.Id, 
+            FilePermissionType.Move, 
+            cancellationToken);
+        
+        if (!hasPermissions.IsAllowed)
+        {
+            throw new ForbiddenAccessException($"Недостаточно прав для перемещения папки: {sourcePath}");
+        }
+
         // Pre-flight: вычисляем родительскую папку назначения ПЕРЕД любыми изменениями состояния
         // прямым разрешением пути родительской директории.
         var newParentFolderId = await ResolveMoveFolderParentIdAsync(destinationPath, sourceFolder, cancellationToken);
@@ -475,6 +488,18 @@ public class MoveFileCommandHandler : IRequestHandler<MoveFileCommand, MoveFileC
             if (!replaceExisting)
             {
                 throw new InvalidOperationException($"Папка уже существует: {destinationPath}");
+            }
+
+            // Проверяем права на замену
+            var replacePermissions = await _filePermissionService.CheckPermissionAsync(
+                currentUserId, 
+                existingFolder.Id, 
+                FilePermissionType.Write, 
+                cancellationToken);
+            
+            if (!replacePermissions.IsAllowed)
+            {
+                throw new ForbiddenAccessException($"Недостаточно прав для замены папки: {destinationPath}");
             }
 
             // Удаляем существующую папку

@@ -110,6 +110,15 @@ public class GetFileMetadataQueryHandler : IRequestHandler<GetFileMetadataQuery,
                     _logger.LogInformation("✅ GetFileMetadata: Найдена папка в virtual_folders: {FolderId}, Path={Path}",
                         folder.Id, folder.Path);
 
+                    // Проверяем права доступа на папку
+                    var folderPermission = await _filePermissionService.CheckPermissionAsync(
+                        userId.Value, folder.Id, FilePermissionType.Read, cancellationToken);
+
+                    if (!folderPermission.IsAllowed)
+                    {
+                        throw new UnauthorizedAccessException("Недостаточно прав для доступа к папке");
+                    }
+
                 // Возвращаем информацию о папке в формате GetFileMetadataQueryResult
                 return new GetFileMetadataQueryResult
                 {
