@@ -155,6 +155,24 @@ public class VfsTests(ServerFactory factory)
     }
 
     [Fact]
+    public async Task A_file_in_another_projects_tree_is_not_created_under_ones_own_projects_id()
+    {
+        var admin = await factory.AdminAsync();
+        var theirs = await NewProjectAsync();
+        var mine = await NewProjectAsync();
+        var (member, memberId) = await factory.NewUserAsync();
+        await JoinAsync(mine, memberId, "Менеджер");
+        var projectId = await factory.DbAsync(db => db.Projects.Where(p => "/" + p.Name == mine).Select(p => p.Id).SingleAsync());
+        var path = theirs + "/Inbox/planted.txt";
+
+        var create = await member.PostAsJsonAsync($"{Vfs}/create", new { virtualPath = path, attributes = 128, isDirectory = false, projectId });
+
+        Assert.Equal(HttpStatusCode.Forbidden, create.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(path)}")).StatusCode);
+        await CreateAsync(member, mine + "/Inbox.txt");
+    }
+
+    [Fact]
     public async Task A_changed_version_keeps_the_old_one_and_a_delta_from_the_old_hash_rebuilds_the_new()
     {
         var admin = await factory.AdminAsync();

@@ -86,9 +86,8 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
         _logger.LogInformation("🗂️ CreateFile: ДИАГНОСТИКА - Детали запроса: VirtualPath='{VirtualPath}', IsDirectory={IsDirectory}, Attributes={Attributes}", 
             request.VirtualPath, request.IsDirectory, request.Attributes);
         
-        // An explicit ProjectId from the request always wins; the path is only parsed when none
-        // was given, so a caller-supplied id is never checked against the project name at the
-        // start of the path.
+        // The path is parsed when no ProjectId was given; a path that lies in a project's tree
+        // is checked against that project even when the request names another.
         if (projectId == null)
         {
             _logger.LogInformation("🗂️ CreateFile: ProjectId не указан, пытаемся определить из пути: {Path}", request.VirtualPath);
@@ -106,6 +105,10 @@ public class CreateFileCommandHandler : IRequestHandler<CreateFileCommand, Creat
                 throw new ArgumentException($"Не удалось определить проект для указанного пути: {request.VirtualPath}");
             }
             _logger.LogInformation("🗂️ CreateFile: ✅ ProjectId успешно определен из пути: {ProjectId}", projectId);
+        }
+        else if (await DetermineProjectIdFromPath(request.VirtualPath, cancellationToken) is { } pathProjectId)
+        {
+            projectId = pathProjectId;
         }
 
         // Проверяем права доступа к проекту
