@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using BrameLor.Application.Projects.Commands;
+using BrameLor.Application.VFS.Commands.LockFile;
 using BrameLor.Domain.Entities;
 using BrameLor.WebApi.Services;
 using MediatR;
@@ -283,6 +284,24 @@ public class VfsTests(ServerFactory factory)
         var all = await (await other.PostAsJsonAsync($"{Vfs}/unlock-all", new { machineName = "WS-2" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(2, all.GetProperty("releasedCount").GetInt32());
         Assert.False(await factory.DbAsync(db => db.FileLocks.AnyAsync(l => l.UserId == otherId)));
+    }
+
+    [Fact]
+    public async Task A_user_who_may_only_write_a_file_cannot_take_anothers_lock_on_it_by_force()
+    {
+        var admin = await factory.AdminAsync();
+        var path = await NewProjectAsync() + "/shared.txt";
+        var fileId = (await CreateAsync(admin, path)).GetProperty("id").GetGuid();
+        var (_, writerId) = await factory.NewUserAsync();
+        (await admin.PostAsJsonAsync($"{Vfs}/permissions/grant", new { fileId, targetUserId = writerId, permissionType = "Write" })).EnsureSuccessStatusCode();
+        var lockId = (await (await admin.PostAsJsonAsync($"{Vfs}/lock", new { path, machineName = "WS-ADMIN" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("lockId").GetGuid();
+
+        using var scope = factory.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<CurrentUserService>().RunAs = new ClaimsPrincipal(new ClaimsIdentity([new Claim("sub", writerId.ToString())], "test"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
+            scope.ServiceProvider.GetRequiredService<ISender>().Send(new LockFileCommand { Path = path, MachineName = "WS-2", TimeoutSeconds = 900, ForceAcquire = true }));
+
+        Assert.True(await factory.DbAsync(db => db.FileLocks.AnyAsync(l => l.Id == lockId)));
     }
 
     [Fact]

@@ -97,6 +97,18 @@ public class LockFileCommandHandler : IRequestHandler<LockFileCommand, LockFileC
                         $"Файл уже заблокирован пользователем {existingLock.User?.FullName} с {existingLock.LockedAt:yyyy-MM-dd HH:mm}");
                 }
 
+                // Для принудительного захвата нужны дополнительные права
+                var canForce = await _filePermissionService.CheckPermissionAsync(
+                    currentUserId.Value, 
+                    file.Id, 
+                    FilePermissionType.Administer, // Как и для принудительной разблокировки
+                    cancellationToken);
+
+                if (!canForce.IsAllowed)
+                {
+                    throw new UnauthorizedAccessException("Недостаточно прав для принудительной блокировки файла");
+                }
+
                 // Принудительная блокировка чужой сессии
                 previousLockInfo = new PreviousLockInfo
                 {
