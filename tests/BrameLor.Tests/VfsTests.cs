@@ -167,8 +167,10 @@ public class VfsTests(ServerFactory factory)
         var path = theirs + "/Inbox/planted.txt";
 
         var create = await member.PostAsJsonAsync($"{Vfs}/create", new { virtualPath = path, attributes = 128, isDirectory = false, projectId });
+        var upload = await member.PostAsJsonAsync($"{Vfs}/upload-url", new { path, projectId });
 
         Assert.Equal(HttpStatusCode.Forbidden, create.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, upload.StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(path)}")).StatusCode);
         await CreateAsync(member, mine + "/Inbox.txt");
     }

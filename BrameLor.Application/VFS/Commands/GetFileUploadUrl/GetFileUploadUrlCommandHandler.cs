@@ -1,4 +1,5 @@
 using MediatR;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BrameLor.Application.VFS.Common.Interfaces;
 using BrameLor.Application.Common.Interfaces;
@@ -51,10 +52,15 @@ public class GetFileUploadUrlCommandHandler : IRequestHandler<GetFileUploadUrlCo
                 throw new UnauthorizedAccessException("Пользователь не аутентифицирован");
             }
 
-            // 2. Проверка доступа к проекту
+            // 2. Проверка доступа к проекту, в дереве которого лежит путь (иначе — к указанному)
+            var rootFolderPath = "/" + request.Path.Trim('/').Split('/')[0];
+            var projectId = await _context.VirtualFolders
+                .Where(vf => vf.Path == rootFolderPath && vf.ProjectId != null)
+                .Select(vf => vf.ProjectId)
+                .FirstOrDefaultAsync(cancellationToken) ?? request.ProjectId;
             var hasProjectAccess = await _projectAuthorizationService.HasAccessToProjectAsync(
                 currentUserId.Value, 
-                request.ProjectId, 
+                projectId, 
                 cancellationToken);
 
             if (!hasProjectAccess)
@@ -164,7 +170,7 @@ public class GetFileUploadUrlCommandHandler : IRequestHandler<GetFileUploadUrlCo
                     Id = Guid.NewGuid(),
                     Name = Path.GetFileName(request.Path),
                     Path = request.Path,
-                    ProjectId = request.ProjectId,
+                    ProjectId = projectId,
                     CreatedById = currentUserId.Value,
                     CreatedAt = DateTime.UtcNow
                 };
