@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using BrameLor.Application.Projects.Commands;
+using BrameLor.Application.VFS.Commands.LockFile;
 using BrameLor.Domain.Entities;
 using BrameLor.WebApi.Services;
 using MediatR;
@@ -105,6 +106,73 @@ public class VfsTests(ServerFactory factory)
         var meta = await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/meta?path={Uri.EscapeDataString(path)}");
         Assert.Equal(file.GetProperty("id").GetGuid(), meta.GetProperty("id").GetGuid());
         Assert.Equal(content, await admin.GetByteArrayAsync($"{Vfs}/download?path={Uri.EscapeDataString(path)}"));
+    }
+
+    [Fact]
+    public async Task A_file_named_as_a_date_through_an_upload_link_is_stored_and_read_back()
+    {
+        var admin = await factory.AdminAsync();
+        var project = await NewProjectAsync();
+        var projectId = await factory.DbAsync(db => db.Projects.Where(p => "/" + p.Name == project).Select(p => p.Id).SingleAsync());
+        var path = project + "/20240115";
+
+        var upload = await (await admin.PostAsJsonAsync($"{Vfs}/upload-url", new { path, projectId })).Content.ReadFromJsonAsync<JsonElement>();
+        (await admin.PutAsync(upload.GetProperty("uploadUrl").GetString(), new ByteArrayContent("скан"u8.ToArray()))).EnsureSuccessStatusCode();
+
+        Assert.Equal("скан"u8.ToArray(), await admin.GetByteArrayAsync($"{Vfs}/download?path={Uri.EscapeDataString(path)}"));
+    }
+
+    [Fact]
+    public async Task A_user_without_rights_neither_reads_nor_moves_a_projects_folder()
+    {
+        var admin = await factory.AdminAsync();
+        var folder = await NewProjectAsync() + "/Docs";
+        await CreateAsync(admin, folder, isDirectory: true);
+        var (outsider, _) = await factory.NewUserAsync();
+
+        var meta = await outsider.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(folder)}");
+        var move = await outsider.PostAsJsonAsync($"{Vfs}/move", new { sourcePath = folder, destinationPath = folder + "-moved", replaceExisting = false });
+
+        Assert.Equal(HttpStatusCode.Forbidden, meta.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, move.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(folder)}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task A_folder_is_not_moved_over_another_folder_its_mover_may_not_change()
+    {
+        var admin = await factory.AdminAsync();
+        var project = await NewProjectAsync();
+        var (user, userId) = await factory.NewUserAsync();
+        var own = (await CreateAsync(admin, project + "/Own", isDirectory: true)).GetProperty("id").GetGuid();
+        var target = project + "/Target";
+        await CreateAsync(admin, target, isDirectory: true);
+        await factory.DbAsync(db => db.VirtualFolders.Where(f => f.Id == own).ExecuteUpdateAsync(s => s.SetProperty(f => f.CreatedById, userId)));
+
+        var move = await user.PostAsJsonAsync($"{Vfs}/move", new { sourcePath = project + "/Own", destinationPath = target, replaceExisting = true });
+
+        Assert.Equal(HttpStatusCode.Forbidden, move.StatusCode);
+        Assert.NotEqual(own, (await admin.GetFromJsonAsync<JsonElement>($"{Vfs}/meta?path={Uri.EscapeDataString(target)}")).GetProperty("id").GetGuid());
+    }
+
+    [Fact]
+    public async Task A_file_in_another_projects_tree_is_not_created_under_ones_own_projects_id()
+    {
+        var admin = await factory.AdminAsync();
+        var theirs = await NewProjectAsync();
+        var mine = await NewProjectAsync();
+        var (member, memberId) = await factory.NewUserAsync();
+        await JoinAsync(mine, memberId, "Менеджер");
+        var projectId = await factory.DbAsync(db => db.Projects.Where(p => "/" + p.Name == mine).Select(p => p.Id).SingleAsync());
+        var path = theirs + "/Inbox/planted.txt";
+
+        var create = await member.PostAsJsonAsync($"{Vfs}/create", new { virtualPath = path, attributes = 128, isDirectory = false, projectId });
+        var upload = await member.PostAsJsonAsync($"{Vfs}/upload-url", new { path, projectId });
+
+        Assert.Equal(HttpStatusCode.Forbidden, create.StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, upload.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync($"{Vfs}/meta?path={Uri.EscapeDataString(path)}")).StatusCode);
+        await CreateAsync(member, mine + "/Inbox.txt");
     }
 
     [Fact]
@@ -218,6 +286,24 @@ public class VfsTests(ServerFactory factory)
         var all = await (await other.PostAsJsonAsync($"{Vfs}/unlock-all", new { machineName = "WS-2" })).Content.ReadFromJsonAsync<JsonElement>();
         Assert.Equal(2, all.GetProperty("releasedCount").GetInt32());
         Assert.False(await factory.DbAsync(db => db.FileLocks.AnyAsync(l => l.UserId == otherId)));
+    }
+
+    [Fact]
+    public async Task A_user_who_may_only_write_a_file_cannot_take_anothers_lock_on_it_by_force()
+    {
+        var admin = await factory.AdminAsync();
+        var path = await NewProjectAsync() + "/shared.txt";
+        var fileId = (await CreateAsync(admin, path)).GetProperty("id").GetGuid();
+        var (_, writerId) = await factory.NewUserAsync();
+        (await admin.PostAsJsonAsync($"{Vfs}/permissions/grant", new { fileId, targetUserId = writerId, permissionType = "Write" })).EnsureSuccessStatusCode();
+        var lockId = (await (await admin.PostAsJsonAsync($"{Vfs}/lock", new { path, machineName = "WS-ADMIN" })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("lockId").GetGuid();
+
+        using var scope = factory.Services.CreateScope();
+        scope.ServiceProvider.GetRequiredService<CurrentUserService>().RunAs = new ClaimsPrincipal(new ClaimsIdentity([new Claim("sub", writerId.ToString())], "test"));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() =>
+            scope.ServiceProvider.GetRequiredService<ISender>().Send(new LockFileCommand { Path = path, MachineName = "WS-2", TimeoutSeconds = 900, ForceAcquire = true }));
+
+        Assert.True(await factory.DbAsync(db => db.FileLocks.AnyAsync(l => l.Id == lockId)));
     }
 
     [Fact]
