@@ -119,10 +119,10 @@ public partial class FileSystemHandler : IFileSystemHandler
                 {
                     _expectedFileSizes.TryGetValue(expectedKey, out var preExpectedSize);
                     // The target is the larger of the server size and the size announced at Open,
-                    // extended when the chunk starts at or past that end. Example: existing 1000,
+                    // extended when the chunk ends past that end. Example: existing 1000,
                     // expected 0, offset 1200, chunk 100 gives a target of 1300.
                     var targetSize = Math.Max(existingSize, preExpectedSize);
-                    if (offset >= targetSize)
+                    if (offset + data.Length > targetSize)
                         targetSize = offset + data.Length;
 
                     if (targetSize > 0 && targetSize <= MaxPendingFileSize &&
@@ -142,7 +142,8 @@ public partial class FileSystemHandler : IFileSystemHandler
             }
 
             // 1б) Chunked write: pending ещё не создан, но при Open известен размер больше
-            // первого чанка — создаём pending размером expectedSize и копим чанки до Close.
+            // первого чанка — создаём pending размером expectedSize (или до конца чанка, если он
+            // выходит за expectedSize) и копим чанки до Close.
             // Seed с сервера включается только если ShouldUsePendingSeedAsync это разрешает
             // и файл не был усечён при открытии.
              if (!isChunkedWrite && _expectedFileSizes.TryGetValue(expectedKey, out var expectedSize) && expectedSize > data.Length && expectedSize <= MaxPendingFileSize)
@@ -153,7 +154,7 @@ public partial class FileSystemHandler : IFileSystemHandler
                  // because those old bytes would come back under the new data.
                  if (fileId.HasValue && !isTruncated)
                      seed = await ShouldUsePendingSeedAsync(fileId.Value, virtualPath);
-                 if (await TryCreatePendingWithSeedAsync(virtualPath, fileId, expectedSize, useSeed: seed))
+                 if (await TryCreatePendingWithSeedAsync(virtualPath, fileId, Math.Max(expectedSize, offset + data.Length), useSeed: seed))
                  {
                      pendingKey = virtualPath;
                      CopyChunkIntoPendingClamped(_pendingFullFile[pendingKey], data, offset);
