@@ -34,8 +34,8 @@ public class TaskCommentsViewModel : ViewModelBase
     // Пагинация (хронология: хвост показывается при открытии, старые — по скроллу)
     private bool _isLoadingOlder;
     /// <summary>
-    /// Number of comments already fetched, counted from the newest end. Each descending query skips
-    /// this many, so it must equal the items loaded since the last reset.
+    /// Number of top-level comments already shown, counted from the newest end. Each descending
+    /// query skips this many, so it must equal the top-level items in the list since the last reset.
     /// </summary>
     private int _olderOffset;
     /// <summary>
@@ -289,6 +289,8 @@ public class TaskCommentsViewModel : ViewModelBase
             {
                 // Хронологический низ: новый комментарий добавляется в конец списка
                 Comments.Add(newCommentRaw);
+                // The server counts top-level comments from the newest end, so the offset grows too.
+                _olderOffset++;
             }
 
             // Clearing the text also disables the add command through the NewCommentText setter.
@@ -384,6 +386,8 @@ public class TaskCommentsViewModel : ViewModelBase
             else
             {
                 Comments.Remove(comment);
+                // The deleted comment no longer counts on the server, so the offset shrinks too.
+                _olderOffset--;
             }
 
             _logger.LogInformation("✅ Комментарий удален");
