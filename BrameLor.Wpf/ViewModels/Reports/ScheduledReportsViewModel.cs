@@ -249,9 +249,9 @@ public class ScheduledReportsViewModel : ViewModelBase
                 "Редактирование расписания",
                 schedule.ScheduleCron);
 
-            // If the CRON text is unchanged the edit stops before the recipients prompt, so
-            // recipients alone can't be changed through this dialog.
-            if (string.IsNullOrWhiteSpace(newCron) || newCron == schedule.ScheduleCron) return;
+            // A cancelled or blank CRON stops the edit; an unchanged one still goes on to the
+            // recipients prompt, so recipients alone can be changed.
+            if (string.IsNullOrWhiteSpace(newCron)) return;
 
             var recipientsString = string.Join(", ", schedule.Recipients);
             var newRecipients = await _dialogService.ShowInputDialogAsync(
