@@ -34,6 +34,7 @@ public sealed class ProjectSnapshotCache : IProjectSnapshotCache
     private readonly object _gate = new();
     private DateTime _lastLoadUtc = DateTime.MinValue;
     private Task<IReadOnlyList<ProjectSnapshot>>? _inFlightLoad;
+    private int _generation;
 
     public ProjectSnapshotCache() : this(DefaultTtl)
     {
@@ -77,8 +78,12 @@ public sealed class ProjectSnapshotCache : IProjectSnapshotCache
                 return cached;
             // Callers that arrive while a load is running share its task instead of starting a
             // second call to the loader.
-            _inFlightLoad ??= LoadAndCacheAsync(loader);
+            _inFlightLoad ??= LoadAndCacheAsync(loader, _generation);
             loadTask = _inFlightLoad;
+            // A load that finished at once has already run its finally, so its task is dropped
+            // here; otherwise it would be served forever.
+            if (loadTask.IsCompleted)
+                _inFlightLoad = null;
         }
 
         return await loadTask;
@@ -90,9 +95,10 @@ public sealed class ProjectSnapshotCache : IProjectSnapshotCache
         {
             _lastLoadUtc = DateTime.MinValue;
             _projects.Clear();
-            // Dropping the running task makes the next caller start a new load, but the dropped
-            // load still stores its result when it finishes.
+            // Dropping the running task makes the next caller start a new load; the dropped load
+            // belongs to an older generation and stores nothing when it finishes.
             _inFlightLoad = null;
+            _generation++;
         }
     }
 
@@ -129,7 +135,7 @@ public sealed class ProjectSnapshotCache : IProjectSnapshotCache
         return (DateTime.UtcNow - _lastLoadUtc) <= _ttl;
     }
 
-    private async Task<IReadOnlyList<ProjectSnapshot>> LoadAndCacheAsync(Func<Task<IEnumerable<ProjectModel>>> loader)
+    private async Task<IReadOnlyList<ProjectSnapshot>> LoadAndCacheAsync(Func<Task<IEnumerable<ProjectModel>>> loader, int generation)
     {
         try
         {
@@ -139,10 +145,13 @@ public sealed class ProjectSnapshotCache : IProjectSnapshotCache
                 .ToList();
             lock (_gate)
             {
-                _projects.Clear();
-                foreach (var snapshot in snapshots)
-                    _projects[snapshot.Id] = snapshot;
-                _lastLoadUtc = DateTime.UtcNow;
+                if (generation == _generation)
+                {
+                    _projects.Clear();
+                    foreach (var snapshot in snapshots)
+                        _projects[snapshot.Id] = snapshot;
+                    _lastLoadUtc = DateTime.UtcNow;
+                }
             }
 
             return snapshots.OrderByDescending(p => p.CreatedAt).ToList();
@@ -150,10 +159,11 @@ public sealed class ProjectSnapshotCache : IProjectSnapshotCache
         finally
         {
             // Clearing the task even when the loader throws lets a later call retry instead of
-            // waiting on a faulted task.
+            // waiting on a faulted task; a load an Invalidate dropped leaves the newer task alone.
             lock (_gate)
             {
-                _inFlightLoad = null;
+                if (generation == _generation)
+                    _inFlightLoad = null;
             }
         }
     }
