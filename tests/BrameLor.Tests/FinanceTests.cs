@@ -63,7 +63,7 @@ public class FinanceTests(ServerFactory factory)
     }
 
     [Fact]
-    public async Task A_reading_member_neither_links_nor_unlinks_a_contract()
+    public async Task A_reading_member_changes_neither_contract_links_nor_planned_payments()
     {
         var admin = await factory.AdminAsync();
         var projectId = await NewProjectAsync();
@@ -74,26 +74,12 @@ public class FinanceTests(ServerFactory factory)
             return db.SaveChangesAsync();
         });
         (await admin.PostAsJsonAsync($"/api/v1/projects/{projectId}/contracts/link", new { contractId = Linked, contractName = "Договор 1" })).EnsureSuccessStatusCode();
+        var payments = $"/api/v1/projects/{projectId}/planned-payments";
+        var id = (await (await admin.PostAsJsonAsync(payments, new { plannedDate = new DateTime(2026, 3, 1), amount = 100m })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
 
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.PostAsJsonAsync($"/api/v1/projects/{projectId}/contracts/link", new { contractId = Other, contractName = "Договор 2" })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.DeleteAsync($"/api/v1/projects/{projectId}/contracts/{Linked}")).StatusCode);
         Assert.Equal(Linked, (await reader.GetFromJsonAsync<JsonElement>($"/api/v1/projects/{projectId}/contracts/linked")).EnumerateArray().Single().GetProperty("contractId").GetString());
-    }
-
-    [Fact]
-    public async Task A_reading_member_neither_adds_edits_nor_deletes_a_planned_payment()
-    {
-        var admin = await factory.AdminAsync();
-        var projectId = await NewProjectAsync();
-        var (reader, readerId) = await factory.NewUserAsync();
-        await factory.DbAsync(db =>
-        {
-            db.ProjectMembers.Add(new ProjectMember { ProjectId = projectId, UserId = readerId, Role = "Гость", RoleId = db.Roles.Single(r => r.Name == "Гость").Id });
-            return db.SaveChangesAsync();
-        });
-        var payments = $"/api/v1/projects/{projectId}/planned-payments";
-        var id = (await (await admin.PostAsJsonAsync(payments, new { plannedDate = new DateTime(2026, 3, 1), amount = 100m })).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetGuid();
-
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.PostAsJsonAsync(payments, new { plannedDate = new DateTime(2026, 3, 2), amount = 5m })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.PutAsJsonAsync($"{payments}/{id}", new { plannedDate = new DateTime(2026, 3, 2), amount = 5m })).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.DeleteAsync($"{payments}/{id}")).StatusCode);
