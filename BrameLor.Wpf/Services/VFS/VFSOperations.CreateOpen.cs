@@ -577,14 +577,16 @@ namespace BrameLor.Wpf.Services.VFS
                     return STATUS_SUCCESS;
                 }
 
-                // КРИТИЧНО: Перед перезаписью файла нужно записать все буферизованные данные
-                // чтобы они не перезаписали новые данные
-                if (_writeBuffers.TryGetValue(context.FileName, out var writeBuffer))
+                // КРИТИЧНО: Перезапись усекает файл: буферизованные данные отбрасываются без отправки,
+                // а сервер сразу получает пустой файл (truncate отключает in-place seed старым
+                // содержимым), чтобы старые данные не читались и не оставались хвостом за новыми
+                if (_writeBuffers.TryRemove(context.FileName, out var writeBuffer))
                 {
                     _logger.LogDebug("⚡ Overwrite: Сброс буфера записи для {FileName}, размер={Size} байт",
                         context.FileName, writeBuffer.Data.Length);
-                    FlushWriteBuffer(context.FileName);
                 }
+                _fileSystemHandler.MarkTruncate(context.FileName);
+                _fileSystemHandler.WriteFileAsync(context.FileName, Array.Empty<byte>(), 0).Wait();
 
                 // КРИТИЧНО: Очищаем кэш чтения, т.к. файл перезаписывается
                 RemoveFromReadCache(context.FileName);

@@ -525,14 +525,16 @@ namespace BrameLor.Wpf.Services.VFS
             }
             catch (Exception ex)
             {
-                // Only the storage-limit exception reaches the caller. Any other failure is logged
-                // and swallowed, and the buffer stays in _writeBuffers for later writes.
+                // The storage-limit exception reaches the caller unwrapped. Any other failure,
+                // such as a failed flush whose buffer stays in _writeBuffers, is logged and
+                // rethrown, so the write is reported as failed.
                 var unwrapped = UnwrapAggregated(ex);
                 if (unwrapped is VfsStorageLimitException)
                 {
                     throw unwrapped;
                 }
                 _logger.LogError(ex, "Ошибка в BufferedWrite для {FileName}. Буфер сохранён для дальнейших записей.", fileName);
+                throw;
             }
         }
         
@@ -541,11 +543,12 @@ namespace BrameLor.Wpf.Services.VFS
         /// </summary>
         private void FlushWriteBuffer(string fileName)
         {
+            WriteBuffer? writeBuffer = null;
             try
             {
                 // TryRemove makes flushing claim the buffer: a second concurrent flush finds
                 // nothing and returns. A buffer that was never created is a no-op.
-                if (!_writeBuffers.TryRemove(fileName, out var writeBuffer))
+                if (!_writeBuffers.TryRemove(fileName, out writeBuffer))
                 {
                     return;
                 }
@@ -706,15 +709,20 @@ namespace BrameLor.Wpf.Services.VFS
             }
             catch (Exception ex)
             {
-                // As in BufferedWrite, only the storage-limit exception propagates. Other errors
-                // are logged, and the buffer is already removed, so its unflushed data is not
-                // retried.
+                // After any error the buffer goes back under its name (unless a newer one took
+                // its place), so the next flush sends its data again, and the error reaches the
+                // caller; as in BufferedWrite, the storage-limit exception goes unwrapped.
+                if (writeBuffer != null)
+                {
+                    _writeBuffers.TryAdd(fileName, writeBuffer);
+                }
                 var unwrapped = UnwrapAggregated(ex);
                 if (unwrapped is VfsStorageLimitException)
                 {
                     throw unwrapped;
                 }
                 _logger.LogError(ex, "Ошибка в FlushWriteBuffer для {FileName}", fileName);
+                throw;
             }
         }
         #endregion
